@@ -1,0 +1,617 @@
+using System.Diagnostics.CodeAnalysis;
+using BelvoLor.Client.Api;
+using BelvoLor.Client.Http;
+using BelvoLor.Client.Realtime;
+using BelvoLor.Desktop.Localization;
+
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using BelvoLor.Client;
+using BelvoLor.Desktop.Services;
+using BelvoLor.Desktop.Services.Notifications;
+using BelvoLor.Desktop.ViewModels.Contacts;
+
+namespace BelvoLor.Desktop.ViewModels.Inbox;
+
+public partial class ConversationViewModel
+{
+    /// <summary>
+    /// Re-applies the library to the suggestion list, filtered by the current search text.
+    /// </summary>
+    private void FillCanned()
+    {
+        var query = CannedSearchText.Trim();
+        CannedItems.Clear();
+        string? lastCategory = null;
+        // No query goes to `Ordered`, so the list is ranked by language, then category and title,
+        // and only filtered by `Matches`.
+        foreach (var response in Ordered(null).Where(r => Matches(r, query)))
+        {
+            CannedItems.Add(new CannedResponseItemViewModel(
+                response,
+                group: response.Category is { Length: > 0 } && response.Category != lastCategory));
+            // Updated for uncategorized items too, so a category resumed after one gets a fresh
+            // header.
+            lastCategory = response.Category;
+        }
+
+        // Suppressed, not hidden: while the list is opening there is nothing honest to say yet.
+        IsCannedEmpty = CannedItems.Count == 0 && !IsCannedLoading;
+    }
+
+    /// <summary>
+    /// Applies the selection, clamped against whatever the list currently holds.
+    /// </summary>
+    private void SelectSuggestion(int index)
+    {
+        // With nothing listed the previous selection index is left untouched.
+        if (Suggestions.Count == 0)
+        {
+            return;
+        }
+
+        // An index past either end lands on the nearest item: 7 with three suggestions selects 2,
+        // and -1 selects 0.
+        _selectedSuggestion = Math.Clamp(index, 0, Suggestions.Count - 1);
+        for (var i = 0; i < Suggestions.Count; i++)
+        {
+            Suggestions[i].IsSelected = i == _selectedSuggestion;
+        }
+    }
+
+    private void CloseSuggestions()
+    {
+        _suggestionVersion++;
+        _selectedSuggestion = -1;
+        if (Suggestions.Count > 0)
+        {
+            Suggestions.Clear();
+        }
+        IsSuggestionListOpen = false;
+    }
+
+    /// <summary>
+    /// Library order: responses in the conversation's language first, then shortcut-prefix
+    /// matches, then category and title.
+    /// </summary>
+    private IEnumerable<CannedResponse> Ordered(string? query)
+    {
+        // The visitor's preferred language, falling back to the UI culture.
+        var language = PrimaryLanguage(Conversation?.VisitorPreferredLanguage) ?? L.Culture.TwoLetterISOLanguageName;
+        // Category and title sort by the UI culture, ignoring case.
+        var culture = StringComparer.Create(L.Culture, ignoreCase: true);
+        return _context.CannedResponses.Items
+            .OrderBy(r => PrimaryLanguage(r.Locale) is not { } locale ? 1 : locale == language ? 0 : 2)
+            .ThenBy(r => query is { Length: > 0 } && r.Shortcut?.StartsWith(query, StringComparison.OrdinalIgnoreCase) == true ? 0 : 1)
+            .ThenBy(r => r.Category ?? string.Empty, culture)
+            .ThenBy(r => r.Title, culture);
+    }
+
+    /// <summary>
+    /// An empty query matches every response.
+    /// </summary>
+    private static bool Matches(CannedResponse response, string query) =>
+        query.Length == 0 ||
+        response.Title.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+        response.Content.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+        response.Shortcut?.Contains(query, StringComparison.OrdinalIgnoreCase) == true ||
+        response.Category?.Contains(query, StringComparison.OrdinalIgnoreCase) == true;
+
+    /// <summary>The text after the slash, or null when the draft is not in slash mode.</summary>
+    private static string? SlashQuery(string draft)
+    {
+        // Slash mode needs the slash as the very first character and a single line. Once the draft
+        // gains a newline it is ordinary text.
+        if (draft.Length == 0 || draft[0] != '/' || draft.Contains('\n'))
+        {
+            return null;
+        }
+
+        // `"/ thanks "` gives `"thanks"`, and a lone `"/"` gives an empty query.
+        return draft[1..].Trim();
+    }
+
+    // Matching to the conversation's language is by the primary subtag, exact region aside:
+    // `en-GB` answers a visitor whose browser says `EN-gb`.
+    private static string? PrimaryLanguage(string? tag) =>
+        string.IsNullOrWhiteSpace(tag) ? null : tag.Split('-', '_')[0].Trim().ToLowerInvariant();
+
+    /// <summary>
+    /// Asks the shell to look at this contact in the full Contacts area — which is where
+    /// editing, timeline and attachments are.
+    /// </summary>
+    public event EventHandler<Contact>? ContactAreaRequested;
+
+    /// <summary>
+    /// Whether the contact card has anything to show — a visitor the conversation belongs to.
+    /// </summary>
+    public bool OffersContactCard => CardVisitorId is not null;
+
+    /// <summary>
+    /// The visitor the contact card is about, present or absent. The nil id is not a
+    /// visitor to look up.
+    /// </summary>
+    private string? CardVisitorId
+    {
+        get
+        {
+            var id = Conversation is { } conversation ? ConversationText.VisitorId(conversation) : null;
+            // The nil GUID counts as no visitor, so the card and its lookup are never offered for
+            // it.
+            return id is null or "00000000-0000-0000-0000-000000000000" ? null : id;
+        }
+    }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasContact), nameof(HasNoContact))]
+    public partial ContactDetails? VisitorContact { get; private set; }
+
+    public bool HasContact => VisitorContact is not null;
+
+    // `!HasContact` needs the lookup to have run: without it, every conversation would
+    // announce "no contact yet" for the instant before the request comes back — and the card
+    // is not loaded for a conversation nobody has opened.
+    public bool HasNoContact => _contactLoadedAt is not null &&
+                                VisitorContact is null &&
+                                ContactError is null &&
+                                !IsContactLoading;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasNoContact))]
+    public partial bool IsContactLoading { get; private set; }
+
+    /// <summary>
+    /// The create offer depends on the error, so it is re-announced with it.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasContactError), nameof(HasNoContact), nameof(OffersCreateContact))]
+    public partial string? ContactError { get; private set; }
+
+    public bool HasContactError => ContactError is not null;
+
+    [RelayCommand]
+    private async Task LoadContactCardAsync()
+    {
+        var visitorId = CardVisitorId;
+        if (visitorId is null)
+        {
+            return;
+        }
+
+        // Loaded and still reasonably fresh: opening the same conversation again is no reason
+        // to ask the server the same question.
+        if (IsContactLoading || (_contactLoadedAt is { } loadedAt && _context.Time.GetUtcNow() - loadedAt < ContactCardMaxAge && ContactError is null))
+        {
+            return;
+        }
+
+        // The last known state stays up while the app is paused and nothing has gone wrong.
+        if (_contactLoadedAt is not null && ContactError is null && _context.IsPaused)
+        {
+            return;
+        }
+
+        // Each load takes a new generation. A response or failure that comes back after a later
+        // load has started is dropped, so the card never shows an older answer over a newer one.
+        var generation = ++_contactGeneration;
+        IsContactLoading = true;
+        ContactError = null;
+        try
+        {
+            var contact = await _context.Api.GetContactByVisitorAsync(visitorId);
+            if (generation != _contactGeneration)
+            {
+                return;
+            }
+
+            // A soft-deleted contact is treated exactly like none, so the card offers creation
+            // again.
+            VisitorContact = contact is null or { DeletedAt: not null } ? null : new ContactDetails(contact);
+            // The time is stamped even when no contact was found. That stamp is what lets
+            // `HasNoContact`, and with it the create offer, become true.
+            _contactLoadedAt = _context.Time.GetUtcNow();
+        }
+        catch (Exception exception)
+        {
+            if (generation != _contactGeneration)
+            {
+                return;
+            }
+
+            _context.Observe(exception);
+            // `_contactLoadedAt` is left as it was. Because `ContactError` is now set, the
+            // freshness check no longer applies and the next open retries.
+            ContactError = ApiErrorText.Describe(exception).Message;
+        }
+        finally
+        {
+            // Only the latest load clears the busy flag. A stale one finishing first must not hide
+            // the spinner of the request still running.
+            if (generation == _contactGeneration)
+            {
+                IsContactLoading = false;
+                // `_contactLoadedAt` raises no change notification of its own, so `HasNoContact`
+                // is announced here once the flag is down.
+                OnPropertyChanged(nameof(HasNoContact));
+            }
+        }
+    }
+
+    /// <summary>Raised after a contact has been created for this conversation's visitor.</summary>
+    public event EventHandler? ContactCreated;
+
+    /// <summary>
+    /// Whether the card offers to create a contact: the lookup found none and the tenant is
+    /// not read-only.
+    /// </summary>
+    public bool OffersCreateContact => HasNoContact && !_context.IsTenantReadOnly;
+
+    [ObservableProperty]
+    public partial string? NewContactEmail { get; set; }
+
+    [ObservableProperty]
+    public partial string? NewContactName { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasNewContactError))]
+    public partial string? NewContactError { get; private set; }
+
+    public bool HasNewContactError => NewContactError is not null;
+
+    [ObservableProperty]
+    public partial bool IsCreatingContact { get; private set; }
+
+    [RelayCommand]
+    private async Task CreateContactAsync()
+    {
+        // The busy flag keeps a double click from creating two contacts.
+        if (!OffersCreateContact || IsCreatingContact || CardVisitorId is not { } visitorId)
+        {
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(NewContactEmail))
+        {
+            NewContactError = L.ContactEmailRequired;
+            return;
+        }
+
+        IsCreatingContact = true;
+        NewContactError = null;
+        try
+        {
+            var draft = new ContactDraft(
+                Email: NewContactEmail,
+                DisplayName: string.IsNullOrWhiteSpace(NewContactName) ? null : NewContactName.Trim(),
+                Company: null,
+                PhoneNumber: null,
+                TimeZone: null,
+                PreferredLanguage: null,
+                Tags: null,
+                VisitorId: visitorId);
+            var contact = await _context.Api.CreateContactAsync(draft);
+
+            if (contact is not null)
+            {
+                VisitorContact = new ContactDetails(contact);
+                _contactLoadedAt = _context.Time.GetUtcNow();
+            }
+            else
+            {
+                // A success whose body carries no contact: reload rather than invent one from
+                // the request.
+                _contactLoadedAt = null;
+                // The timestamp was cleared first so the freshness check cannot skip this reload.
+                // Failures of the reload land in `ContactError`, not here.
+                await LoadContactCardAsync();
+            }
+
+            OnPropertyChanged(nameof(HasNoContact));
+            // Raised in both branches, including when the reload found nothing or failed.
+            ContactCreated?.Invoke(this, EventArgs.Empty);
+        }
+        catch (ApiException error) when (
+            error.Code is "ERR_VALIDATION_ERROR" or "ERR_INVALID_VISITOR")
+        {
+            // A rejected visitor wins over a field error. Among validation errors, only an email
+            // problem gets its own message.
+            NewContactError = error.Code == "ERR_INVALID_VISITOR"
+                ? L.ErrorInvalidVisitor
+                : ContactValidation.FieldOf(error, true) == "email" ? L.EmailInvalid : L.ContactInvalid;
+        }
+        catch (Exception exception)
+        {
+            // Any other failure is reported elsewhere and leaves `NewContactError` empty.
+            _context.Report(exception);
+        }
+        finally
+        {
+            IsCreatingContact = false;
+        }
+    }
+
+    [RelayCommand]
+    private void OpenContactInArea()
+    {
+        if (VisitorContact?.Contact is { } contact)
+        {
+            ContactAreaRequested?.Invoke(this, contact);
+        }
+    }
+
+    /// <summary>
+    /// Which Copilot action, if any, is in flight on this conversation — the actions share
+    /// one busy state.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CopilotSuggestCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CopilotSummarizeCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CopilotSentimentCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CopilotImproveCommand))]
+    [NotifyPropertyChangedFor(nameof(IsCopilotThinking))]
+    public partial CopilotAction? RunningCopilotAction { get; private set; }
+
+    /// <summary>
+    /// A short notice about the last Copilot interaction, or null.
+    /// </summary>
+    [ObservableProperty]
+    public partial string? CopilotNotice { get; private set; }
+
+    /// <summary>
+    /// The feedback delivery last started; the caller does not wait for it.
+    /// </summary>
+    internal Task? PendingCopilotFeedback { get; private set; }
+
+    /// <summary>
+    /// Whether to offer Copilot for this conversation at all: the operator can write, the
+    /// conversation is open and Copilot is enabled.
+    /// </summary>
+    public bool OffersCopilot => CanWrite && !IsClosed && !_context.CopilotDisabled;
+
+    /// <summary>Whether an action may start right now.</summary>
+    public bool CanUseCopilot => OffersCopilot && !IsCopilotOffForConversation && RunningCopilotAction is null;
+
+    public bool CanSuggestReply => CanRun(CopilotAction.Suggest);
+
+    public bool CanSummarize => CanRun(CopilotAction.Summarize);
+
+    public bool CanAnalyzeSentiment => CanRun(CopilotAction.Sentiment);
+
+    /// <summary>
+    /// Improve also needs a non-blank draft of at most 5000 characters after trimming.
+    /// </summary>
+    public bool CanImproveDraft => CanRun(CopilotAction.Improve) &&
+                                   !string.IsNullOrWhiteSpace(DraftText) &&
+                                   !IsDraftTooLongToImprove;
+
+    /// <summary>
+    /// Why Improve is off — only set when the draft is too long to be improved.
+    /// </summary>
+    public string? ImproveHintText => OffersCopilot && IsDraftTooLongToImprove ? L.CopilotImproveTooLong : null;
+
+    public bool HasImproveHint => ImproveHintText is not null;
+
+    // Compared on the trimmed text, which is exactly what is sent.
+    private bool IsDraftTooLongToImprove => DraftText.Trim().Length > 5000;
+
+    private bool CanRun(CopilotAction action) => CanUseCopilot && !_deniedCopilotActions.Contains(action);
+
+    /// <summary>Whether the panel has anything to show.</summary>
+    public bool HasCopilotCards => CopilotCards.Count > 0;
+
+    /// <summary>
+    /// Why Copilot is off, or null when it is not.
+    /// </summary>
+    public string? CopilotBlockedText
+    {
+        get
+        {
+            // A per-conversation switch-off is explained before any plan or AI-configuration
+            // block.
+            if (IsCopilotOffForConversation)
+            {
+                return L.CopilotOffForConversation;
+            }
+
+            if (_context.CopilotDisabled)
+            {
+                return _context.IsCopilotLockedForMissingAi
+                    ? L.CopilotBlockedAiNotConfigured
+                    : L.CopilotBlockedByPlan;
+            }
+
+            return null;
+        }
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSuggestReply))]
+    private Task CopilotSuggestAsync() => RunCopilotAsync(
+        CopilotAction.Suggest,
+        L.CopilotSuggestionTitle,
+        async () =>
+        {
+            var suggestion = await _context.Api.SuggestReplyAsync(Id);
+            // No suggestion from the server means no text, so no card is produced.
+            return suggestion is null ? (null, null, Array.Empty<KnowledgeSource>())
+                                      : (suggestion.Text, suggestion.Id, suggestion.Sources);
+        });
+
+    [RelayCommand(CanExecute = nameof(CanSummarize))]
+    private Task CopilotSummarizeAsync() => RunCopilotAsync(
+        CopilotAction.Summarize,
+        L.CopilotSummaryTitle,
+        async () => (await _context.Api.SummarizeConversationAsync(Id))?.Text);
+
+    [RelayCommand(CanExecute = nameof(CanAnalyzeSentiment))]
+    private Task CopilotSentimentAsync() => RunCopilotAsync(
+        CopilotAction.Sentiment,
+        L.CopilotSentimentTitle,
+        async () =>
+        {
+            // Sentiment is a classification, not text the server shows — the label is
+            // localized here
+            var reading = await _context.Api.AnalyzeSentimentAsync(Id);
+            return reading is null ? null : L.SentimentLabel(reading.Label);
+        });
+
+    [RelayCommand(CanExecute = nameof(CanImproveDraft))]
+    private Task CopilotImproveAsync(string? tone)
+    {
+        // The text that was validated is the text that is sent.
+        var draft = DraftText.Trim();
+        // The length is checked again on the same trimmed text that is sent, in case the command
+        // runs with a stale `CanExecute`.
+        if (draft.Length > 5000)
+        {
+            return Task.CompletedTask;
+        }
+
+        // Only a tone from the known catalogue is sent.
+        var knownTone = CopilotTones.IsKnown(tone) ? tone : null;
+        return RunCopilotAsync(
+            CopilotAction.Improve,
+            L.CopilotImprovedTitleFor(knownTone),
+            async () => (await _context.Api.ImproveDraftAsync(draft, knownTone))?.Text);
+    }
+
+    [RelayCommand]
+    private void ApplyCopilot(CopilotCardViewModel card)
+    {
+        // A card that cannot be applied, or a composer that cannot take text, makes this a silent
+        // no-op.
+        if (!card.CanApply || !CanCompose)
+        {
+            return;
+        }
+
+        // Suggestions belong to reply mode — a draft quietly created out of nothing would be
+        // more confusing than a refused button
+        if (!IsReplyMode)
+        {
+            CopilotNotice = L.CopilotOnlyInReply;
+            return;
+        }
+
+        // An improved draft replaces the text, anything else is appended — nothing is sent
+        // on the operator's behalf
+        var draft = DraftText;
+        // Appending adds a single space unless the draft already ends in whitespace. `"Hi"` plus
+        // `"Thanks"` gives `"Hi Thanks"`, while `"Hi\n"` gives `"Hi\nThanks"`.
+        var text = draft.Length == 0 || card.Kind == CopilotAction.Improve
+            ? card.Text
+            : draft + (char.IsWhiteSpace(draft[^1]) ? string.Empty : " ") + card.Text;
+
+        // Truncating an applied suggestion must say so.
+        CopilotNotice = text.Length > 10000 ? L.CopilotTrimmed : null;
+        // The draft is capped at 10000 characters, the same limit the notice above tests.
+        DraftText = text.Length > 10000 ? text[..10000] : text;
+
+        ComposerFocusRequested?.Invoke(this, EventArgs.Empty);
+
+        if (card.SuggestionId is { } id)
+        {
+            // The feedback carries the card's text, not the merged or truncated draft.
+            _copilotFeedback.Applied(id, card.Text);
+        }
+    }
+
+    [RelayCommand]
+    private async Task CopyCopilotAsync(CopilotCardViewModel card)
+    {
+        var copied = await _context.Clipboard.CopyAsync(card.Text);
+        // A failed copy clears the notice instead of showing a message.
+        CopilotNotice = copied ? L.CopilotCopied : null;
+        if (copied && card.SuggestionId is { } id)
+        {
+            _copilotFeedback.Copied(id);
+        }
+    }
+
+    [RelayCommand]
+    private void DismissCopilot(CopilotCardViewModel card)
+    {
+        // Closing a card is an outcome too, reported once per suggestion
+        if (card.SuggestionId is { } id && _copilotFeedback.TryDismiss(id))
+        {
+            // `TryDismiss` succeeds only the first time for an id, so closing a repeated card
+            // sends no second outcome.
+            SendCopilotFeedback([new CopilotFeedbackItem(id, CopilotFeedback.Dismissed, null)]);
+        }
+
+        CopilotCards.Remove(card);
+        OnPropertyChanged(nameof(HasCopilotCards));
+        CopilotNotice = null;
+    }
+
+    /// <summary>
+    /// Adds a suggestion card produced outside the Copilot buttons. Does not require
+    /// <see cref="CanSuggestReply"/>.
+    /// </summary>
+    internal void AddCopilotSuggestion(string text, string? suggestionId = null, IReadOnlyList<KnowledgeSource>? sources = null)
+    {
+        // Empty text never becomes a card.
+        if (text.Length == 0)
+        {
+            return;
+        }
+
+        if (suggestionId is not null)
+        {
+            // A suggestion whose outcome is already settled is not shown again
+            if (_copilotFeedback.IsSettled(suggestionId))
+            {
+                return;
+            }
+        }
+        else if (CopilotCards.Any(c => c.Kind == CopilotAction.Suggest && c.Text == text))
+        {
+            return;
+        }
+
+        Show(CopilotAction.Suggest, L.CopilotSuggestionTitle, text, suggestionId, sources);
+    }
+
+    /// <summary>
+    /// Best-effort delivery of outcomes, skipped while paused, read-only or with Copilot off.
+    /// </summary>
+    private void SendCopilotFeedback(IReadOnlyList<CopilotFeedbackItem> items)
+    {
+        // Nothing is sent once the view model's lifetime is cancelled, nor in any state where the
+        // server would not want the outcome.
+        if (items.Count == 0 || _lifetime.IsCancellationRequested || _context.IsPaused || _context.IsReadOnly || _context.CopilotDisabled)
+        {
+            return;
+        }
+
+        // Only the latest delivery is kept. One still running is replaced here, not cancelled.
+        PendingCopilotFeedback = SendCopilotFeedbackAsync(items, _lifetime.Token);
+    }
+
+    private async Task SendCopilotFeedbackAsync(IReadOnlyList<CopilotFeedbackItem> items, CancellationToken cancellationToken)
+    {
+        // Items go one at a time, and a failure on one does not stop the rest.
+        foreach (var item in items)
+        {
+            try
+            {
+                await _context.Api.SendCopilotFeedbackAsync(item.SuggestionId, item.Action, item.FinalText, cancellationToken);
+            }
+            catch (ApiException error)
+            {
+                // API errors are observed. Any other failure, cancellation included, is dropped.
+                _context.Observe(error);
+            }
+            catch (Exception)
+            {
+                // An outcome is telemetry about an answer that has already served its
+                // purpose; failing to deliver it changes nothing for the operator
+            }
+        }
+    }
+
+    private Task RunCopilotAsync(CopilotAction action, string title, Func<Task<string?>> call) =>
+        RunCopilotAsync(
+            action,
+            title,
+            async () => await call() is { } text ? (text, (string?)null, (IReadOnlyList<KnowledgeSource>)[]) : (null, null, Array.Empty<KnowledgeSource>()));
+}

@@ -1,0 +1,645 @@
+using System.Net;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using BelvoLor.Client.Api;
+using BelvoLor.Client.Http;
+using BelvoLor.Client.Realtime;
+using BelvoLor.Desktop.Localization;
+using BelvoLor.Desktop.Services;
+using BelvoLor.Desktop.ViewModels.Visitors;
+
+#pragma warning disable MVVMTK0050
+
+namespace BelvoLor.Desktop.ViewModels.Inbox;
+
+public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget, IDisposable
+{
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasVisitorSession), nameof(VisitorSessionTitle))]
+    public partial VisitorSessionDetails? VisitorSession { get; private set; }
+
+    public bool HasVisitorSession => VisitorSession is not null;
+
+    /// <summary>
+    /// A null session also gets the "last session" title.
+    /// </summary>
+    public string VisitorSessionTitle => VisitorSession?.IsActive == true
+        ? L.VisitorCurrentSession
+        : L.VisitorLastSession;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasNoVisitorSession))]
+    public partial bool IsSessionLoading { get; private set; }
+
+    [ObservableProperty]
+    public partial string? TransferConfirmationText { get; private set; }
+
+    [ObservableProperty]
+    public partial bool ShowTransferNote { get; private set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(
+        nameof(TransferNoteCounter),
+        nameof(IsTransferNoteTooLong),
+        nameof(AssignOtherHint),
+        nameof(HasAssignOtherHint))]
+    [NotifyCanExecuteChangedFor(nameof(ConfirmTransferCommand), nameof(ConfirmAssignOtherCommand))]
+    public partial string? TransferNote { get; set; }
+
+    public string TransferNoteCounter => L.TransferNoteCounter(TransferNote.Length);
+    public bool IsTransferNoteTooLong => TransferNote.Length > 2000;
+
+    public bool OffersTransfer => CanWrite && !OffersTakeOver && !IsClosed;
+    public bool CanTransfer => OffersTransfer && !IsBusy;
+
+    /// <summary>
+    /// A department target skips the length check because a department never takes a note.
+    /// </summary>
+    public bool CanConfirmTransfer =>
+        ShowTransferConfirmation
+        && CanTransfer
+        && (_pendingDepartment is not null
+            || (_pendingPerson is not null && !IsTransferNoteTooLong));
+
+    public bool OffersAssignOther => ShowTransferConfirmation && _pendingPerson is not null;
+
+    /// <summary>
+    /// Assigning is offered only without a note, and only to someone who is not already the
+    /// assignee.
+    /// </summary>
+    public bool CanConfirmAssignOther =>
+        OffersAssignOther
+        && CanTransfer
+        && string.IsNullOrWhiteSpace(TransferNote)
+        && !IsPendingPersonResponsible;
+
+    public string? AssignOtherHint
+    {
+        get
+        {
+            if (!OffersAssignOther)
+            {
+                return null;
+            }
+
+            if (IsPendingPersonResponsible)
+            {
+                return L.AssignOtherAlreadyResponsible(_pendingPerson!.DisplayName);
+            }
+
+            // Already-responsible takes precedence over the note hint.
+            return string.IsNullOrWhiteSpace(TransferNote) ? null : L.AssignOtherNeedsNoNote;
+        }
+    }
+
+    public bool HasAssignOtherHint => AssignOtherHint is not null;
+
+    public string AssignOtherExplanation =>
+        _pendingPerson is null ? string.Empty : L.AssignOtherExplanation(_pendingPerson.DisplayName);
+
+    /// <summary>
+    /// False when the conversation has no assignee.
+    /// </summary>
+    private bool IsPendingPersonResponsible =>
+        _pendingPerson is not null
+        && Conversation?.AssignedUserId is { } assignee
+        && assignee == _pendingPerson.UserId;
+
+    [RelayCommand(CanExecute = nameof(CanTransfer))]
+    private Task OpenTransferAsync() => OpenTransferDialogAsync(assignOnly: false);
+
+    [RelayCommand(CanExecute = nameof(CanTransfer))]
+    private Task OpenAssignOtherAsync() => OpenTransferDialogAsync(assignOnly: true);
+
+    private async Task OpenTransferDialogAsync(bool assignOnly)
+    {
+        // Clears any target and note left from an earlier opening, so the dialog always starts
+        // with nothing pending.
+        CancelTransfer();
+        ShowAssignConfirmation = false;
+        IsAssignOnly = assignOnly;
+        IsTransferDialogOpen = true;
+        TransferSearchText = string.Empty;
+        IsTeamLoading = true;
+        // First fill shows the cached lists at once. IsTeamLoading is already true, so the
+        // empty-team state stays hidden while loading.
+        FillTeam();
+
+        // Both loaders catch their own exceptions, so WhenAll never throws here and the second
+        // fill always runs.
+        await Task.WhenAll(LoadTeamAsync(), LoadDepartmentsAsync());
+        IsTeamLoading = false;
+        FillTeam();
+    }
+
+    /// <summary>Выбранное из списка — переключение ничего не меняет, пока не подтверждено.</summary>
+    [RelayCommand]
+    private void SelectTransfer(TeamMemberItemViewModel member)
+    {
+        if (!CanTransfer)
+        {
+            return;
+        }
+
+        // The note is cleared only when the person changes. Picking the same person again keeps
+        // what was typed.
+        if (_pendingPerson?.UserId != member.UserId)
+        {
+            TransferNote = string.Empty;
+        }
+
+        _pendingPerson = member;
+        // Picking a person drops any department, and the reverse, so at most one target is
+        // pending.
+        _pendingDepartment = null;
+        TransferTargetName = member.DisplayName;
+        TransferTargetText = member.AutomationName;
+        // The note field is shown only for a full transfer, not in assign-only mode.
+        AskTransfer(L.TransferPersonQuestion(member.DisplayName), withNote: !IsAssignOnly);
+    }
+
+    [RelayCommand]
+    private void SelectDepartment(DepartmentItemViewModel department)
+    {
+        if (!CanTransfer)
+        {
+            return;
+        }
+
+        _pendingPerson = null;
+        _pendingDepartment = department;
+        TransferTargetName = department.Name;
+        TransferTargetText = department.AutomationName;
+        AskTransfer(L.TransferDepartmentQuestion(department.Name), withNote: false);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanConfirmTransfer))]
+    private async Task ConfirmTransferAsync()
+    {
+        bool done;
+
+        if (_pendingPerson is not null)
+        {
+            var person = _pendingPerson;
+            // A blank note is sent as null. The reload is requested only when a note went along.
+            var note = string.IsNullOrWhiteSpace(TransferNote) ? null : TransferNote;
+            done = await RunActionAsync(
+                () => _context.Api.TransferConversationAsync(Id, person.UserId, note),
+                reload: note is null ? null : ReloadAsync,
+                rule: error =>
+                    {
+                        if (error.Code is "ERR_USER_NOT_IN_TENANT" or "ERR_ASSIGNEE_LITE_SEAT")
+                        {
+                            // В списке осталась тень того, кому перевод уже не доступен, — обновить список.
+                            _context.TeamMembers.Invalidate();
+                        }
+                    });
+        }
+        else if (_pendingDepartment is { } department)
+        {
+            done = await RunActionAsync(
+                () => _context.Api.TransferToDepartmentAsync(Id, department.Id),
+                rule: error =>
+                    {
+                        // Отдел ушёл или ушёл из него последний отвечающий — обновить список.
+                        if (error.Code is "ERR_INVALID_DEPARTMENT" or "ERR_DEPARTMENT_NO_AGENTS")
+                        {
+                            _context.Departments.Invalidate();
+                        }
+
+                        if (error.Code == "ERR_FEATURE_NOT_AVAILABLE")
+                        {
+                            _context.Lock("departments");
+                        }
+                    });
+        }
+        else
+        {
+            return;
+        }
+
+        // On failure the question stays open, so the agent can retry or pick another target.
+        if (done)
+        {
+            CancelTransfer();
+        }
+    }
+
+    [RelayCommand(CanExecute = nameof(CanConfirmAssignOther))]
+    private async Task ConfirmAssignOtherAsync()
+    {
+        var person = _pendingPerson;
+        // The CanExecute state can lag behind the pending target, so the rule is checked again
+        // before the request.
+        if (person is null || !CanConfirmAssignOther)
+        {
+            return;
+        }
+
+        if (await RunActionAsync(
+            () => _context.Api.AssignConversationAsync(Id, person.UserId),
+            rule: error =>
+            {
+                if (error.Code is "ERR_USER_NOT_IN_TENANT" or "ERR_ASSIGNEE_LITE_SEAT")
+                {
+                    // В списке осталась тень того, кого уже не назначить, — обновить список.
+                    _context.TeamMembers.Invalidate();
+                }
+            }))
+        {
+            CancelTransfer();
+        }
+    }
+
+    [RelayCommand]
+    private void ChangeTransferTarget()
+    {
+        _pendingPerson = null;
+        _pendingDepartment = null;
+        ShowTransferConfirmation = false;
+        ShowTransferNote = false;
+        NotifyAssignOther();
+    }
+
+    [RelayCommand]
+    private void CancelTransfer()
+    {
+        IsTransferDialogOpen = false;
+        _pendingPerson = null;
+        _pendingDepartment = null;
+        TransferNote = string.Empty;
+        ShowTransferConfirmation = false;
+        ShowTransferNote = false;
+        NotifyAssignOther();
+    }
+
+    /// <summary>
+    /// Перевод уже не доступен — окно с вопросом закрывается само.
+    /// </summary>
+    private void CloseTransferQuestionIfUnavailable()
+    {
+        // The dialog is closed only while a question is shown. The dependent states are re-raised
+        // in every case.
+        if (ShowTransferConfirmation && !OffersTransfer)
+        {
+            IsTransferDialogOpen = false;
+            ShowTransferConfirmation = false;
+            ShowTransferNote = false;
+        }
+
+        NotifyAssignOther();
+    }
+
+    /// <summary>
+    /// These are computed from private fields that raise no change notifications, so every change
+    /// to the pending target must call this.
+    /// </summary>
+    private void NotifyAssignOther()
+    {
+        OnPropertyChanged(nameof(CanConfirmTransfer));
+        OnPropertyChanged(nameof(OffersAssignOther));
+        OnPropertyChanged(nameof(CanConfirmAssignOther));
+        OnPropertyChanged(nameof(AssignOtherHint));
+        OnPropertyChanged(nameof(HasAssignOtherHint));
+        OnPropertyChanged(nameof(AssignOtherExplanation));
+        ConfirmTransferCommand.NotifyCanExecuteChanged();
+        ConfirmAssignOtherCommand.NotifyCanExecuteChanged();
+    }
+
+    private void AskTransfer(string question, bool withNote)
+    {
+        ShowAssignConfirmation = false;
+        TransferConfirmationText = question;
+        ShowTransferNote = withNote;
+        ShowTransferConfirmation = true;
+        NotifyAssignOther();
+        // Raised after all state is set, so handlers see the finished question.
+        TransferPicked?.Invoke(this, EventArgs.Empty);
+    }
+
+    private async Task LoadTeamAsync()
+    {
+        try
+        {
+            await _context.TeamMembers.GetAsync();
+        }
+        catch (Exception ex)
+        {
+            _context.Report(ex);
+        }
+    }
+
+    private async Task LoadDepartmentsAsync()
+    {
+        // The flag is reset on every load. While it is set, FillTeam shows no departments.
+        _departmentsFailed = false;
+
+        // Once locked, departments are neither fetched nor listed.
+        if (_context.IsLocked("departments"))
+        {
+            return;
+        }
+
+        try
+        {
+            await _context.Departments.GetAsync();
+        }
+        catch (ApiException ex)
+        {
+            // The code is observed and the feature locked before marking failure, so the next
+            // opening skips the request.
+            _context.Observe(ex);
+            if (ex.Code == "ERR_FEATURE_NOT_AVAILABLE")
+            {
+                _context.Lock("departments");
+            }
+            _departmentsFailed = true;
+        }
+        catch (Exception)
+        {
+            _departmentsFailed = true;
+        }
+    }
+
+    private void FillTeam()
+    {
+        var query = TransferSearchText.Trim();
+        // Ordering follows the UI culture, while the filter uses ordinal ignore-case matching.
+        var comparer = StringComparer.Create(L.Culture, ignoreCase: true);
+
+        TeamMembers.Clear();
+        foreach (var member in _context.TeamMembers.Items
+                     .Where(m => m.IsAssignable && !_context.Me.Is(m.UserId) && Matches(m, query))
+                     .OrderBy(m => m.DisplayName, comparer))
+        {
+            TeamMembers.Add(new TeamMemberItemViewModel(member));
+        }
+
+        Departments.Clear();
+        if (!_departmentsFailed && !_context.IsLocked("departments"))
+        {
+            foreach (var department in _context.Departments.Items
+                         .Where(d => query.Length == 0 || d.Name.Contains(query, StringComparison.OrdinalIgnoreCase))
+                         .OrderBy(d => d.Name, comparer))
+            {
+                Departments.Add(new DepartmentItemViewModel(department));
+            }
+        }
+
+        HasDepartments = Departments.Count > 0;
+        IsTeamEmpty = TeamMembers.Count == 0 && !IsTeamLoading;
+    }
+
+    private static bool Matches(TeamMember member, string query) =>
+        query.Length == 0
+        || member.DisplayName.Contains(query, StringComparison.OrdinalIgnoreCase)
+        || (member.Email?.Contains(query, StringComparison.OrdinalIgnoreCase) ?? false);
+
+    /// <summary>
+    /// Один запрос перевода на диалог за раз.
+    /// </summary>
+    [ObservableProperty]
+    public partial bool IsTranslationBusy { get; private set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasTranslationResult))]
+    public partial string? TranslationResult { get; private set; }
+
+    public bool HasTranslationResult => TranslationResult is not null;
+
+    public bool TranslationEnabled => Conversation?.TranslationEnabled == true;
+
+    /// <summary>
+    /// Offers ignores the busy flag, so the switch stays visible but disabled during a request.
+    /// </summary>
+    public bool CanSwitchTranslation =>
+        Conversation is not null && !_context.IsReadOnly && !_translationSwitchOff && !IsTranslationBusy;
+
+    public bool OffersTranslationSwitch => Conversation is not null && !_context.IsReadOnly && !_translationSwitchOff;
+
+    public string TranslationToolTip =>
+        L.TranslationToolTip(TranslationEnabled, DetectedLanguage is { } language ? L.LanguageName(language) : null);
+
+    public string DetectedLanguageText => DetectedLanguage is { } language
+        ? L.DetectedLanguage(L.LanguageName(language))
+        : L.LanguageNotDetected;
+
+    public string PreferredLanguageText
+    {
+        get
+        {
+            var tag = Conversation?.VisitorPreferredLanguage;
+            return string.IsNullOrEmpty(tag) ? string.Empty : L.PreferredLanguage(PreferredLanguageName(tag));
+        }
+    }
+
+    public bool HasPreferredLanguage => PreferredLanguageText.Length > 0;
+
+    public bool CanRedetectLanguage => CanSwitchTranslation && DetectedLanguage is not null;
+
+    /// <summary>
+    /// The time check lifts the block after a timeout without any other trigger.
+    /// </summary>
+    public bool CanTranslateNow =>
+        CanSwitchTranslation && TranslationEnabled && !_translateNowOff
+        && !_context.IsLocked("translate_now") && _context.Time.GetUtcNow() >= _translateNowBlockedUntil;
+
+    public bool OffersTranslateNow => OffersTranslationSwitch && !_translateNowOff && !_context.IsLocked("translate_now");
+
+    public bool ShowTranslateNowHint => OffersTranslateNow && !TranslationEnabled;
+
+    /// <summary>Определенный язык посетителя — без него распоряжаться переводом нечем.</summary>
+    private string? DetectedLanguage => Conversation?.TranslationDetectedSource is { Length: > 0 } source ? source : null;
+
+    [RelayCommand(CanExecute = nameof(CanSwitchTranslation))]
+    private Task ToggleTranslationAsync() => SetTranslationAsync(!TranslationEnabled, detectedSource: null);
+
+    /// <summary>
+    /// Стереть определенный ранее язык и определить заново.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanRedetectLanguage))]
+    private Task RedetectLanguageAsync() => SetTranslationAsync(TranslationEnabled, detectedSource: string.Empty);
+
+    [RelayCommand(CanExecute = nameof(CanTranslateNow))]
+    private async Task TranslateNowAsync()
+    {
+        // The old result is cleared first, so a stale count never shows beside a new request.
+        IsTranslationBusy = true;
+        TranslationResult = null;
+        try
+        {
+            var translated = await _context.Api.TranslateConversationNowAsync(Id, _context.Me.Language);
+            TranslationResult = L.TranslatedMessages(translated);
+
+            await ReloadAsync();
+        }
+        catch (TaskCanceledException)
+        {
+            TranslationResult = L.TranslateNowStillRunning;
+            _translateNowBlockedUntil = _context.Time.GetUtcNow() + TranslateNowBlock;
+            AfterAsync(TranslateNowReload, () => ReloadAsync());
+        }
+        catch (ApiException ex) when (ex.Code == "ERR_FEATURE_NOT_AVAILABLE")
+        {
+            // The lock hides the offer too, because OffersTranslateNow checks it.
+            _context.Lock("translate_now");
+            _context.Observe(ex);
+            _context.Report(new PlanRestrictionException(L.TranslateNowNotInPlan));
+        }
+        catch (ApiException ex)
+        {
+            // Unavailable or refused turns translate-now off for this conversation. Other API
+            // errors are only reported and leave it usable.
+            if (ex.Code == "ERR_TRANSLATION_UNAVAILABLE" || IsRefused(ex))
+            {
+                _translateNowOff = true;
+            }
+            _context.Report(ex);
+        }
+        catch (Exception ex)
+        {
+            _context.Report(ex);
+        }
+        finally
+        {
+            // Notified in finally, so commands re-enable on every path.
+            IsTranslationBusy = false;
+            NotifyTranslationStates();
+        }
+    }
+
+    [RelayCommand]
+    private void ToggleMessageTranslation(MessageItemViewModel item)
+    {
+        var state = StateOf(item.Id);
+        state.ShowOriginal = !state.ShowOriginal;
+        ApplyTranslation(item);
+    }
+
+    public void OnTranslation(TranslationEvent translation)
+    {
+        var state = StateOf(translation.MessageId);
+
+        // Only translations into the agent's language are stored as text. For the visitor's
+        // language only a failure is kept.
+        var mine = translation.Target == _context.Me.Language;
+        if (translation.Failed)
+        {
+            if (mine)
+            {
+                state.FailedForMe = true;
+            }
+            else
+            {
+                state.FailedForVisitor = true;
+            }
+        }
+        else if (mine)
+        {
+            state.Text = translation.Content;
+            state.FailedForMe = false;
+        }
+
+        // Every list item with this id is refreshed, not just the first.
+        foreach (var item in Messages)
+        {
+            if (item.Id == translation.MessageId)
+            {
+                ApplyTranslation(item);
+            }
+        }
+    }
+
+    private async Task SetTranslationAsync(bool enabled, string? detectedSource)
+    {
+        IsTranslationBusy = true;
+        try
+        {
+            var updated = await _context.Api.SetConversationTranslationAsync(
+                Id, enabled, detectedSource);
+
+            // A returned conversation is applied directly. Otherwise the header is fetched again.
+            if (updated is not null)
+            {
+                ApplyConversation(updated);
+                return;
+            }
+
+            await ReloadHeaderAsync();
+        }
+        catch (Exception ex)
+        {
+            if (ex is ApiException error && IsRefused(error))
+            {
+                _translationSwitchOff = true;
+            }
+
+            _context.Report(ex);
+            // Fire and forget: the error is already reported, and the refetch only re-syncs the
+            // header.
+            _ = ReloadHeaderAsync(); // состояние диалога могло разойтись
+        }
+        finally
+        {
+            IsTranslationBusy = false;
+            NotifyTranslationStates();
+        }
+    }
+
+    private static bool IsRefused(ApiException error) =>
+        ApiErrorCodes.IsPermissionError(error.Code)
+        || error.Code == "ERR_LITE_SEAT_RESTRICTED"
+        || error.StatusCode == HttpStatusCode.Forbidden && error.Code is null;
+
+    private void ApplyTranslation(MessageItemViewModel item)
+    {
+        // Looking up does not create state, unlike StateOf. A message with no state shows with the
+        // defaults (null text, no failure flags).
+        _translations.TryGetValue(item.Id, out var state);
+
+        item.ApplyTranslation(
+            TranslationEnabled,
+            state?.Text,
+            state?.FailedForMe == true,
+            state?.FailedForVisitor == true,
+            state?.ShowOriginal == true);
+    }
+
+    private void NotifyTranslationStates()
+    {
+        foreach (var property in TranslationStateProperties)
+        {
+            OnPropertyChanged(property);
+        }
+        ToggleTranslationCommand.NotifyCanExecuteChanged();
+        RedetectLanguageCommand.NotifyCanExecuteChanged();
+        TranslateNowCommand.NotifyCanExecuteChanged();
+
+        foreach (var item in Messages)
+        {
+            ApplyTranslation(item);
+        }
+    }
+
+    private TranslationState StateOf(string messageId)
+    {
+        if (!_translations.TryGetValue(messageId, out var state))
+        {
+            _translations[messageId] = state = new TranslationState();
+        }
+
+        return state;
+    }
+
+    /// <summary>
+    /// От сырого тэга сервера (<c>es</c>, <c>pt-BR</c>) до слова на языке оператора. Не
+    /// распознается — показ сырым.
+    /// </summary>
+    private static string PreferredLanguageName(string tag)
+    {
+        // For example "pt-BR" and "pt_BR" give "pt". A code not two letters long, or not a known
+        // language, returns the raw tag.
+        var code = tag.Split('-', '_')[0].ToLowerInvariant();
+        return code is { Length: 2 } && MessageTranslations.IsLanguageCode(code) ? L.LanguageName(code) : tag;
+    }
+}

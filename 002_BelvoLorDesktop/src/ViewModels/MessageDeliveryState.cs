@@ -1,0 +1,11 @@
+namespace BelvoLor.Desktop.ViewModels;
+
+/// <summary>
+/// Sending is first, so an unset delivery state reads as Sending.
+/// </summary>
+public enum MessageDeliveryState
+{
+  Sending,
+  Sent,
+  Failed,
+}
