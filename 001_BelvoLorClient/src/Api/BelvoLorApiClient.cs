@@ -1,12 +1,6 @@
 using System.Net.Http.Json;
 using BelvoLor.Client.Auth;
 using BelvoLor.Client.Http;
-using BelvoLor.Domain.Common;
-using BelvoLor.Domain.Conversations;
-using BelvoLor.Domain.Departments;
-using BelvoLor.Domain.Messages;
-using BelvoLor.Domain.Sessions;
-using BelvoLor.Domain.Users;
 
 namespace BelvoLor.Client.Api;
 
@@ -22,3 +16,4 @@ internal sealed record NoteRequest(string ConversationId, string Content);
 /// </summary>
 internal sealed record NoteResponse(Note Note);
 internal sealed record NotesResponse(List<Note> Notes);
+internal sealed record AvailabilityRequest(string Status);

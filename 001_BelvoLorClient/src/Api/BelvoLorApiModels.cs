@@ -61,6 +61,31 @@ public static class ConversationStatuses
 }
 
 /// <summary>
+/// Conversation priority enum values sent by API v1, lowest first.
+/// </summary>
+public static class Priorities
+{
+    public const string Low = "low";
+    public const string Normal = "normal";
+    public const string High = "high";
+    public const string Urgent = "urgent";
+
+    public static IReadOnlyList<string> All { get; } = [Low, Normal, High, Urgent];
+}
+
+/// <summary>
+/// The agent's own availability values.
+/// </summary>
+public static class AvailabilityStatuses
+{
+    public const string Online = "online";
+    public const string Busy = "busy";
+    public const string Offline = "offline";
+
+    public static IReadOnlyList<string> All { get; } = [Online, Busy, Offline];
+}
+
+/// <summary>
 /// Agent feedback on a copilot suggestion.
 /// </summary>
 public enum CopilotFeedback

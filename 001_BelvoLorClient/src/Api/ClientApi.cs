@@ -6,6 +6,7 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
+using BelvoLor.Client.Auth;
 
 namespace BelvoLor.Client.Api;
 
@@ -74,4 +75,54 @@ public static class MessageTranslations
 
     public static string? SourceLanguage(JsonElement? metadata) =>
         JsonShapes.Text(metadata, "language_code");
+}
+
+/// <summary>
+/// Wires the client into a service collection, as a program builds it: the four named HttpClients
+/// over the primary handler the caller hands in (the network, or an in-process server), the bearer
+/// handler on the two Api clients, and the session over the caller's token store. Resolve
+/// <see cref="AuthSession"/>, <see cref="BelvoLorApi"/> and <see cref="FileTransferClient"/> from it.
+/// </summary>
+public static class BelvoLorClientRegistration
+{
+    /// <summary>A dictation of up to two minutes must be transcribed within one request.</summary>
+    private static readonly TimeSpan LongTimeout = TimeSpan.FromMinutes(5);
+
+    public static IServiceCollection AddBelvoLorClient(this IServiceCollection services,
+        BelvoLorClientOptions options, ITokenStore tokenStore, Func<HttpMessageHandler> primaryHandler,
+        TimeProvider? time = null)
+    {
+        services.AddSingleton(options);
+        services.AddSingleton(tokenStore);
+        services.AddSingleton(time ?? TimeProvider.System);
+        services.AddSingleton(sp => new AuthApi(sp.GetRequiredService<IHttpClientFactory>()));
+        services.AddSingleton(sp => new AuthSession(sp.GetRequiredService<AuthApi>(), tokenStore,
+            sp.GetRequiredService<TimeProvider>(), options));
+        services.AddSingleton<BelvoLorApi>();
+        services.AddSingleton<FileTransferClient>();
+
+        // The handler chains live as long as the program: a primary handler may be one shared
+        // instance, which a rotated chain must not dispose.
+        void Add(string name, Action<HttpClient> configure, bool authenticated)
+        {
+            var builder = services.AddHttpClient(name, configure)
+                .ConfigurePrimaryHttpMessageHandler(primaryHandler)
+                .SetHandlerLifetime(Timeout.InfiniteTimeSpan);
+            if (authenticated)
+            {
+                builder.AddHttpMessageHandler(sp => new AuthenticatedHandler(sp.GetRequiredService<AuthSession>(), options));
+            }
+        }
+
+        Add(AuthApi.HttpClientName, client => client.BaseAddress = options.ApiBaseUrl, authenticated: false);
+        Add(BelvoLorApi.HttpClientName, client => client.BaseAddress = options.ApiBaseUrl, authenticated: true);
+        Add(BelvoLorApi.LongHttpClientName, client =>
+        {
+            client.BaseAddress = options.ApiBaseUrl;
+            client.Timeout = LongTimeout;
+        }, authenticated: true);
+        // Transfers police stalls themselves; a whole-transfer ceiling would cut off a slow link.
+        Add(FileTransferClient.HttpClientName, client => client.Timeout = Timeout.InfiniteTimeSpan, authenticated: false);
+        return services;
+    }
 }

@@ -8,6 +8,13 @@ namespace BelvoLor.Client.Api;
 /// </summary>
 public sealed partial class FileTransferException : Exception
 {
+    public FileTransferException(FileTransferFailure failure, HttpStatusCode? statusCode = null)
+        : base(statusCode is null ? $"File transfer failed: {failure}." : $"File transfer failed: {failure} ({(int)statusCode}).")
+    {
+        Failure = failure;
+        StatusCode = statusCode;
+    }
+
     /// <summary>
     /// Says what kind of failure ended the transfer, and so how the caller should react.
     /// </summary>

@@ -1,8 +1,40 @@
 using System.Globalization;
 using System.Linq;
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using BelvoLor.Client.Realtime;
 
 namespace BelvoLor.Client.Api;
+
+/// One entry of the notification list: the same fields as the live notification.new event, plus
+/// whether it has been read.
+public sealed record AppNotification(
+    string Id, string Kind, string Title, string? Body, string? ConversationId, string? ChannelId,
+    bool IsMention, DateTimeOffset? CreatedAt, bool IsRead)
+{
+    /// <summary>Rows without an id are skipped.</summary>
+    internal static AppNotification? From(JsonElement item)
+    {
+        if (JsonShapes.Text(item, "id") is not { } id)
+        {
+            return null;
+        }
+
+        var data = JsonShapes.Object(item, "data");
+        var metadata = JsonShapes.Object(item, "metadata");
+        return new AppNotification(
+            id,
+            JsonShapes.Text(item, "event", "type") ?? string.Empty,
+            JsonShapes.Text(item, "title") ?? string.Empty,
+            JsonShapes.Text(item, "body"),
+            JsonShapes.Text(item, "conversation_id") ?? JsonShapes.Text(data, "conversation_id")
+                ?? NotificationLinks.ConversationId(JsonShapes.Text(item, "url")),
+            JsonShapes.Text(metadata, "channel_id") ?? JsonShapes.Text(data, "channel_id"),
+            NotificationEventExtensions.IsMention(metadata, data),
+            JsonShapes.Date(item, "created_at"),
+            JsonShapes.Bool(item, "is_read") ?? JsonShapes.Date(item, "read_at") is not null);
+    }
+}
 
 /// The per-user quiet-hours block.
 public sealed record QuietHours(

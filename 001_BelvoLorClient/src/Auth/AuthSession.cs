@@ -2,23 +2,6 @@ using BelvoLor.Client.Http;
 
 namespace BelvoLor.Client.Auth;
 
-/// <summary>The reason a session is ending on the client.</summary>
-public enum SignOutReason
-{
-    UserRequested,
-    RefreshFailed,
-    Revoked,
-}
-
-/// <summary>Informational warnings that do not end the session.</summary>
-public enum SessionWarning
-{
-    /// <summary>The refresh-token store rejected the write; sessions will not survive a restart.</summary>
-    TokenNotPersisted,
-    /// <summary>The server reported that the preferred tenant membership no longer exists.</summary>
-    PreferredTenantUnavailable,
-}
-
 /// <summary>Raised when the client session has ended.</summary>
 public sealed class SignedOutEventArgs : EventArgs
 {
@@ -90,7 +73,7 @@ public sealed class AuthSession
 
     public SessionState State
     {
-        get { lock (_gate) { return _tokens is { AccessToken.Length: > 0 } ? SessionState.Authenticated : SessionState.Anonymous; } }
+        get { lock (_gate) { return _tokens is { AccessToken.Length: > 0 } ? SessionState.SignedIn : SessionState.SignedOut; } }
     }
 
     /// <summary>
@@ -169,7 +152,7 @@ public sealed class AuthSession
         lock (_gate)
         {
             _generation++;
-            // An empty access token makes State report Anonymous and forces the renewal below to
+            // An empty access token makes State report SignedOut and forces the renewal below to
             // present the stored refresh token. Bumping the generation discards any renewal
             // already in flight.
             _tokens = new TokenPair(string.Empty, refreshToken, 0);
@@ -390,7 +373,7 @@ public sealed class AuthSession
             {
                 // The session ends only when this renewal still belongs to the current generation,
                 // so an old failure cannot sign out a newer login.
-                EndSessionIfCurrent(generation, ex.Code == "ERR_AUTH_SESSION_REVOKED" ? SignOutReason.Revoked : SignOutReason.RefreshFailed);
+                EndSessionIfCurrent(generation, ex.Code == "ERR_AUTH_SESSION_REVOKED" ? SignOutReason.SessionRevoked : SignOutReason.SessionExpired);
                 throw new SessionExpiredException("The session could not be renewed.", ex);
             }
 

@@ -668,7 +668,9 @@ public sealed class RealtimeClient(
         }
         finally
         {
-            await transport.CloseAsync().ConfigureAwait(false);
+            // A transport whose connect failed, or whose peer never answers the close, throws
+            // here; that must not replace the outcome and end the loop, so the close is quiet.
+            await Quietly(transport.CloseAsync()).ConfigureAwait(false);
             await transport.DisposeAsync().ConfigureAwait(false);
         }
     }

@@ -107,7 +107,7 @@ public static class RealtimeEventExtensions
         return new CopilotSuggestionEvent(
             ConversationId: ConversationId(realtimeEvent),
             SuggestionId: JsonShapes.Text(data, "suggestion_id", "id"),
-            Suggestion: text)
+            Text: text)
         {
             Sources = KnowledgeSource.ListFrom(data),
         };

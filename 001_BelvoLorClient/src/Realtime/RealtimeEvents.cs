@@ -1,6 +1,19 @@
+using System.Text.Json;
 using BelvoLor.Client.Api;
 
 namespace BelvoLor.Client.Realtime;
+
+/// <summary>
+/// One server envelope. <see cref="Data"/> is <c>default</c> (kind Undefined) when the envelope
+/// carries none.
+/// </summary>
+public sealed record RealtimeEvent(string Event, JsonElement Data, string? Room);
+
+public sealed record TypingEvent(string ConversationId, string? SenderType, string? SenderId, bool IsTyping, string? Preview);
+
+public sealed record NotificationEvent(
+    string? Id, string? Kind, string? Title, string? Body, string? Url, string? ConversationId,
+    DateTimeOffset? Timestamp, string? ChannelId, bool IsMention);
 
 public sealed record VisitorPresenceEvent(string VisitorId, string Status, DateTimeOffset? LastSeenAt);
 
@@ -16,7 +29,7 @@ public sealed record CopilotSuggestionEvent(
 
 public sealed record TeamChatEvent(
     string Name, string? ChannelId, string? MessageId, string UserId, bool? IsMuted,
-    TeamMessage? Message, bool IsShortForm);
+    TeamMessage? Message, bool IsValid);
 
 public sealed record TranslationEvent(string MessageId, string Target, string? Content, bool Failed);
 
