@@ -1,0 +1,406 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using BelvoLor.Client.Api;
+
+namespace BelvoLor.Client.Demo;
+
+/// <summary>
+/// Konversationen, Nachrichten, Notizen und Reaktionen des Demo-Servers.
+/// </summary>
+public sealed partial class DemoApiHandler
+{
+    /// <summary>Closed conversations older than this count as archived.</summary>
+    private static readonly TimeSpan ArchiveAfter = TimeSpan.FromDays(7);
+
+    private readonly List<JsonObject> _notes = [];
+
+    /// <summary>Per message the reactions on it, each with who reacted.</summary>
+    private readonly Dictionary<string, List<(string Emoji, string ReactorType, string ReactorId)>> _reactions = [];
+
+    private DemoConversation Conversation(Call c, string id) =>
+        _conversations.FirstOrDefault(x => x.Id == id && x.TenantId == c.TenantId) ?? throw NotFound();
+
+    private static DateTimeOffset? LastMessageAt(DemoConversation c) => c.Messages.Count > 0 ? c.Messages.Max(m => m.CreatedAt) : null;
+
+    private static DateTimeOffset? CreatedAt(DemoConversation c) => c.Messages.Count > 0 ? c.Messages.Min(m => m.CreatedAt) : null;
+
+    /// <summary>The list honours every filter of ConversationQuery; newest activity first.</summary>
+    private JsonObject Conversations(Call c)
+    {
+        var statuses = c.Arg("status")?.Split(',');
+        var search = c.Arg("search");
+        var from = DateTimeOffset.TryParse(c.Arg("date_from"), out var f) ? f : (DateTimeOffset?)null;
+        var to = DateTimeOffset.TryParse(c.Arg("date_to"), out var t) ? t : (DateTimeOffset?)null;
+        var list = _conversations
+            .Where(x => x.TenantId == c.TenantId)
+            .Where(x => statuses is null || statuses.Contains(x.Status))
+            .Where(x => c.Arg("priority") is not { } priority || x.Priority == priority)
+            .Where(x => c.Arg("assigned_to") is not { } user || x.AssignedUserId == user)
+            .Where(x => c.Arg("widget_id") is not { } widget || widget == WidgetId)
+            .Where(x => c.Arg("visitor_id") is not { } visitor || x.VisitorId == visitor)
+            .Where(x => c.Arg("include_archived") != "false" || !(x.ClosedAt < Now - ArchiveAfter))
+            .Where(x => (from is null || CreatedAt(x) >= from) && (to is null || CreatedAt(x) <= to))
+            .Where(x => string.IsNullOrWhiteSpace(search) || Matches(x, search.Trim()))
+            .OrderByDescending(LastMessageAt)
+            .ToList();
+        var paging = c.Paging(20);
+        return new JsonObject
+        {
+            ["conversations"] = Page(list.Select(ConversationJson), paging),
+            ["total"] = list.Count,
+            ["page"] = paging.Page,
+        };
+    }
+
+    private static bool Matches(DemoConversation c, string search) =>
+        new[] { c.Subject, c.VisitorName, c.VisitorEmail }.Concat(c.Messages.Select(m => m.Content))
+            .Any(text => text?.Contains(search, StringComparison.OrdinalIgnoreCase) == true);
+
+    /// <summary>The inbox counts: active is the handoff queue plus the caller's own open claims.</summary>
+    private JsonObject ConversationCounts(Call c)
+    {
+        var all = _conversations.Where(x => x.TenantId == c.TenantId).ToList();
+        bool Mine(DemoConversation x) => x.AssignedUserId == c.UserId;
+        return new JsonObject
+        {
+            ["active"] = all.Count(x => x.Status == "handoff" || (Mine(x) && x.Status != "closed")),
+            ["handoff"] = all.Count(x => x.Status == "handoff"),
+            ["open"] = all.Count(x => x.Status == "open"),
+            ["closed"] = all.Count(x => x.Status == "closed" && Mine(x)),
+            ["mine"] = all.Count(x => Mine(x) && x.Status != "closed"),
+        };
+    }
+
+    private JsonObject ConversationJson(DemoConversation c) => new()
+    {
+        ["id"] = c.Id,
+        ["tenant_id"] = c.TenantId,
+        ["status"] = c.Status,
+        ["priority"] = c.Priority,
+        ["subject"] = c.Subject,
+        ["assigned_user_id"] = c.AssignedUserId,
+        ["assigned_user"] = c.AssignedUserId is { } user ? PersonJson(user) : null,
+        ["visitor_id"] = c.VisitorId,
+        ["visitor_name"] = c.VisitorName,
+        ["visitor_email"] = c.VisitorEmail,
+        ["visitor_presence"] = c.VisitorPresence,
+        ["visitor_preferred_language"] = _visitors.FirstOrDefault(v => v.Id == c.VisitorId)?.Language,
+        ["unread_count"] = c.UnreadCount,
+        ["translation_enabled"] = c.TranslationEnabled,
+        ["translation_detected_source"] = c.TranslationDetectedSource,
+        ["ai_disabled_at"] = c.AiDisabledAt,
+        ["handoff_at"] = c.HandoffAt,
+        ["closed_at"] = c.ClosedAt,
+        ["last_message_at"] = LastMessageAt(c),
+        ["created_at"] = CreatedAt(c),
+    };
+
+    private static JsonObject MessageJson(DemoConversation c, DemoMessage m) => new()
+    {
+        ["id"] = m.Id,
+        ["conversation_id"] = c.Id,
+        ["sender_type"] = m.SenderType,
+        ["sender_id"] = m.SenderId,
+        ["sender_name"] = m.SenderName,
+        ["content"] = m.Content,
+        ["content_type"] = m.ContentType,
+        ["metadata"] = m.Metadata?.DeepClone(),
+        ["created_at"] = m.CreatedAt,
+        ["seen"] = m.ReadAt is not null,
+    };
+
+    /// <summary>Changes priority, status or subject, whichever the body names.</summary>
+    private JsonObject? UpdateConversation(Call c, DemoConversation conversation)
+    {
+        if (c.Text("priority") is { } priority)
+        {
+            conversation.Priority = Priorities.All.Contains(priority) ? priority : throw Invalid("Unknown priority.", "priority");
+        }
+
+        if (c.Text("status") is { } status)
+        {
+            conversation.Status = status is "open" or "assigned" or "pending" or "handoff" or "closed"
+                ? status
+                : throw Invalid("Unknown status.", "status");
+        }
+
+        conversation.Subject = c.Text("subject") ?? conversation.Subject;
+        return null;
+    }
+
+    /// <summary>Hands the conversation to a full-seat member of the tenant and tells the new owner.</summary>
+    private JsonObject? Assign(Call c, DemoConversation conversation, string userId, string? note = null)
+    {
+        var seat = Membership(userId, c.TenantId)
+            ?? throw Refused(HttpStatusCode.BadRequest, "ERR_USER_NOT_IN_TENANT", "The person is not a member of this tenant.");
+        if (seat.SeatType != "full")
+        {
+            throw Refused(HttpStatusCode.BadRequest, "ERR_ASSIGNEE_LITE_SEAT", "A lite seat cannot take conversations.");
+        }
+
+        conversation.AssignedUserId = userId;
+        conversation.AiDisabledAt ??= Now;
+        if (conversation.Status != "closed")
+        {
+            conversation.Status = "assigned";
+        }
+
+        var data = new JsonObject { ["conversation_id"] = conversation.Id, ["assigned_user_id"] = userId };
+        Publish(conversation.TenantId, note is null ? "conversation.assigned" : "conversation.transferred", data);
+        if (userId != c.UserId)
+        {
+            Notify(conversation.TenantId, userId, note is null ? "conversation.assigned_to_me" : "chat_transferred",
+                conversation.Subject ?? "Konversation", note ?? $"{c.Account.DisplayName} hat Ihnen eine Konversation zugewiesen.",
+                conversation.Id);
+        }
+
+        return null;
+    }
+
+    private JsonObject? TakeOver(Call c, DemoConversation conversation)
+    {
+        Open(conversation);
+        Assign(c, conversation, c.UserId);
+        AddCard(conversation, ContentTypes.AgentTakeover, new JsonObject { ["agent_name"] = c.Account.DisplayName });
+        Publish(conversation.TenantId, "conversation.ai_disabled", new JsonObject { ["conversation_id"] = conversation.Id });
+        return null;
+    }
+
+    /// <summary>The bot answers again: nobody owns the conversation any more.</summary>
+    private JsonObject? ResumeAi(Call c, DemoConversation conversation)
+    {
+        Open(conversation);
+        conversation.AssignedUserId = null;
+        conversation.AiDisabledAt = null;
+        conversation.Status = "open";
+        AddCard(conversation, ContentTypes.AiResumed);
+        Publish(conversation.TenantId, "conversation.ai_resumed", new JsonObject { ["conversation_id"] = conversation.Id });
+        return null;
+    }
+
+    private JsonObject? Close(Call c, DemoConversation conversation)
+    {
+        Open(conversation);
+        conversation.Status = "closed";
+        conversation.ClosedAt = Now;
+        AddMessage(conversation, "system", null, null, "Gespräch wurde geschlossen.", ContentTypes.System);
+        Publish(conversation.TenantId, "conversation.closed", new JsonObject { ["conversation_id"] = conversation.Id });
+        return null;
+    }
+
+    private JsonObject? Reopen(Call c, DemoConversation conversation)
+    {
+        if (conversation.Status != "closed")
+        {
+            throw Refused(HttpStatusCode.Conflict, "ERR_CONVERSATION_NOT_CLOSED", "The conversation is not closed.");
+        }
+
+        conversation.Status = conversation.AssignedUserId is null ? "open" : "assigned";
+        conversation.ClosedAt = null;
+        AddCard(conversation, ContentTypes.ConversationReopened, new JsonObject { ["agent_name"] = c.Account.DisplayName });
+        Publish(conversation.TenantId, "conversation.reopened", new JsonObject { ["conversation_id"] = conversation.Id });
+        return null;
+    }
+
+    /// <summary>
+    /// To a person, or to a department, which hands it to its online full-seat member with the
+    /// fewest open conversations.
+    /// </summary>
+    private JsonObject? Transfer(Call c, DemoConversation conversation)
+    {
+        Open(conversation);
+        var userId = c.Text("user_id");
+        if (c.Text("department_id") is { } departmentId)
+        {
+            var department = InTenant(_departments, c).FirstOrDefault(d => Id(d) == departmentId)
+                ?? throw Refused(HttpStatusCode.BadRequest, "ERR_INVALID_DEPARTMENT", "Unknown department.");
+            userId = department["members"]!.AsArray().Select(m => Text(m, "user_id")!)
+                .Where(u => Availability(u) == "online" && Membership(u, c.TenantId)?.SeatType == "full")
+                .OrderBy(u => _conversations.Count(x => x.AssignedUserId == u && x.Status != "closed"))
+                .FirstOrDefault()
+                ?? throw Refused(HttpStatusCode.Conflict, "ERR_DEPARTMENT_NO_AGENTS", "Nobody in this department is online.");
+        }
+
+        if (userId is null || userId == conversation.AssignedUserId)
+        {
+            throw Refused(HttpStatusCode.BadRequest, "ERR_TRANSFER_TARGET", "Choose someone else to transfer to.");
+        }
+
+        var note = c.Text("note");
+        Assign(c, conversation, userId, note ?? $"{c.Account.DisplayName} hat Ihnen eine Konversation übergeben.");
+        AddCard(conversation, ContentTypes.ConversationTransferred, new JsonObject
+        {
+            ["from"] = c.Account.DisplayName,
+            ["to"] = _accounts.First(a => a.Id == userId).DisplayName,
+            ["note"] = note,
+        });
+        return null;
+    }
+
+    private JsonObject SetTranslation(Call c, DemoConversation conversation)
+    {
+        conversation.TranslationEnabled = Flag(c.Body, "enabled");
+        conversation.TranslationDetectedSource = c.Text("detected_source") is { Length: > 0 } source
+            ? source
+            : conversation.TranslationDetectedSource;
+        Publish(conversation.TenantId, "conversation.translation_changed", new JsonObject { ["conversation_id"] = conversation.Id });
+        return new JsonObject { ["conversation"] = ConversationJson(conversation) };
+    }
+
+    /// <summary>
+    /// The demo has no translation engine: every visitor message not yet in the target language is
+    /// reported as failed for it, with the realtime event the pane listens for.
+    /// </summary>
+    private JsonObject TranslateNow(Call c, DemoConversation conversation)
+    {
+        var target = c.Arg("target") ?? throw Invalid("target is required.", "target");
+        var processed = 0;
+        foreach (var message in conversation.Messages.Where(m => m.SenderType == "visitor"))
+        {
+            var metadata = message.Metadata ?? [];
+            if ((Text(metadata, "language_code") ?? conversation.TranslationDetectedSource ?? "de") == target)
+            {
+                continue;
+            }
+
+            // The metadata object is shared by the stored record, so the failure sticks.
+            if (message.Metadata is null)
+            {
+                var index = conversation.Messages.IndexOf(message);
+                conversation.Messages[index] = message with { Metadata = metadata };
+            }
+
+            (metadata["translation_errors"] ??= new JsonObject())[target] = "unavailable";
+            processed++;
+            Publish(conversation.TenantId, "message.translation_failed",
+                new JsonObject { ["conversation_id"] = conversation.Id, ["message_id"] = message.Id, ["target"] = target },
+                $"conversation:{conversation.Id}");
+        }
+
+        return new JsonObject { ["processed"] = processed };
+    }
+
+    private JsonObject History(Call c, DemoConversation conversation)
+    {
+        var paging = c.Paging(100, 500);
+        var page = conversation.Messages.OrderBy(m => m.CreatedAt)
+            .Skip((paging.Page - 1) * paging.Size).Take(paging.Size).ToList();
+        var reactions = new JsonObject();
+        foreach (var message in page.Where(m => _reactions.ContainsKey(m.Id)))
+        {
+            reactions[message.Id] = new JsonArray([.. _reactions[message.Id].GroupBy(r => r.Emoji).Select(g => new JsonObject
+            {
+                ["emoji"] = g.Key,
+                ["emoji_char"] = ReactionKeys.Character(g.Key),
+                ["count"] = g.Count(),
+                ["reacted_by_me"] = g.Any(r => r.ReactorType == "agent" && r.ReactorId == c.UserId),
+            })]);
+        }
+
+        return new JsonObject
+        {
+            ["messages"] = new JsonArray([.. page.Select(m => MessageJson(conversation, m))]),
+            ["reactions"] = reactions,
+            ["total"] = conversation.Messages.Count,
+            ["page"] = paging.Page,
+        };
+    }
+
+    private JsonObject SendMessage(Call c)
+    {
+        var conversation = Conversation(c, c.Required("conversation_id"));
+        var content = c.Required("content");
+        Open(conversation);
+        var message = AddMessage(conversation, "agent", c.UserId, c.Account.DisplayName, content, c.Text("content_type") ?? "text");
+        return new JsonObject { ["message"] = MessageJson(conversation, message) };
+    }
+
+    private static JsonObject? MarkRead(DemoConversation conversation)
+    {
+        conversation.UnreadCount = 0;
+        return null;
+    }
+
+    /// <summary>Adds the caller's reaction, or takes it back when it is already there.</summary>
+    private JsonObject ToggleReaction(Call c, string messageId)
+    {
+        var conversation = _conversations.FirstOrDefault(x => x.TenantId == c.TenantId && x.Messages.Any(m => m.Id == messageId))
+            ?? throw NotFound();
+        var emoji = c.Required("emoji");
+        if (!ReactionKeys.IsKnown(emoji))
+        {
+            throw Refused(HttpStatusCode.BadRequest, "ERR_INVALID_EMOJI", "Unknown reaction.");
+        }
+
+        var reactions = _reactions.TryGetValue(messageId, out var list) ? list : _reactions[messageId] = [];
+        var action = reactions.Remove((emoji, "agent", c.UserId)) ? "remove" : "add";
+        if (action == "add")
+        {
+            reactions.Add((emoji, "agent", c.UserId));
+        }
+
+        Publish(c.TenantId, "message.reaction", new JsonObject
+        {
+            ["conversation_id"] = conversation.Id,
+            ["message_id"] = messageId,
+            ["emoji"] = emoji,
+            ["emoji_char"] = ReactionKeys.Character(emoji),
+            ["reactor_type"] = "agent",
+            ["reactor_id"] = c.UserId,
+            ["action"] = action,
+        }, $"conversation:{conversation.Id}");
+        return new JsonObject { ["action"] = action, ["emoji"] = emoji };
+    }
+
+    private JsonObject AddNote(Call c)
+    {
+        var conversation = Conversation(c, c.Required("conversation_id"));
+        var note = new JsonObject
+        {
+            ["id"] = NewId(),
+            ["conversation_id"] = conversation.Id,
+            ["content"] = c.Required("content"),
+            ["author_id"] = c.UserId,
+            ["author_name"] = c.Account.DisplayName,
+            ["created_at"] = Now,
+        };
+        _notes.Add(note);
+        return new JsonObject { ["note"] = note.DeepClone() };
+    }
+
+    private JsonObject Notes(DemoConversation conversation) =>
+        new() { ["notes"] = Clones(_notes.Where(n => Text(n, "conversation_id") == conversation.Id)) };
+
+    private JsonObject? DeleteNote(Call c, string id)
+    {
+        var note = _notes.FirstOrDefault(n => Id(n) == id
+            && _conversations.Any(x => x.Id == Text(n, "conversation_id") && x.TenantId == c.TenantId)) ?? throw NotFound();
+        _notes.Remove(note);
+        return null;
+    }
+
+    private static void Open(DemoConversation conversation)
+    {
+        if (conversation.Status == "closed")
+        {
+            throw Refused(HttpStatusCode.Conflict, "ERR_CONVERSATION_CLOSED", "The conversation is closed.");
+        }
+    }
+
+    /// <summary>A system card: like the sample data, its key is both its content and its content type.</summary>
+    private void AddCard(DemoConversation conversation, string key, JsonObject? metadata = null) =>
+        AddMessage(conversation, "system", null, null, key, key, metadata);
+
+    /// <summary>Appends a message and announces it to the whole tenant, so the inbox sees it too.</summary>
+    private DemoMessage AddMessage(DemoConversation conversation, string senderType, string? senderId, string? senderName,
+        string content, string contentType = "text", JsonObject? metadata = null)
+    {
+        var message = new DemoMessage(DemoData.MessageId(conversation.Id, conversation.Messages.Count + 100), Now,
+            senderType, senderId!, senderName!, content, contentType, metadata);
+        conversation.Messages.Add(message);
+        var data = MessageJson(conversation, message);
+        data["message_id"] = message.Id;
+        Publish(conversation.TenantId, "message.new", data);
+        return message;
+    }
+}

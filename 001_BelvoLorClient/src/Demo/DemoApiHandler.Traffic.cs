@@ -1,0 +1,99 @@
+using System.Text.Json.Nodes;
+
+namespace BelvoLor.Client.Demo;
+
+/// <summary>
+/// Simulierter Besucherverkehr: ein Takt, der abwechselnd einen Besucher tippen und schreiben
+/// und einen Besucher die Website betreten oder verlassen lässt.
+/// </summary>
+public sealed partial class DemoApiHandler
+{
+    private static readonly TimeSpan TrafficInterval = TimeSpan.FromSeconds(25);
+
+    private static readonly string[] VisitorFollowUps =
+    [
+        "Sind Sie noch da?",
+        "Ich habe gerade noch einmal nachgesehen – das Problem besteht weiterhin.",
+        "Können Sie mir sagen, wie lange das ungefähr dauert?",
+        "Vielen Dank schon einmal für Ihre Hilfe!",
+    ];
+
+    private ITimer? _traffic;
+    private int _trafficStep;
+    private int _followUps;
+    private DemoConversation? _typing;
+
+    /// <summary>
+    /// One step per tick, in turn: the visitor of the handoff conversation that waited longest
+    /// starts typing; the next tick it reads the agent's replies and sends what it typed; the third
+    /// tick a visitor arrives on the site or leaves it.
+    /// </summary>
+    private void SimulateTraffic()
+    {
+        lock (_gate)
+        {
+            switch (_trafficStep++ % 3)
+            {
+                case 0:
+                    _typing = _conversations.Where(c => c.Status == "handoff" && c.VisitorPresence != "offline").MinBy(LastMessageAt);
+                    if (_typing is { } typing)
+                    {
+                        Publish(typing.TenantId, "typing.start", new JsonObject
+                        {
+                            ["conversation_id"] = typing.Id,
+                            ["sender_type"] = "visitor",
+                            ["sender_id"] = typing.VisitorId,
+                            ["preview"] = VisitorFollowUps[_followUps % VisitorFollowUps.Length],
+                        }, $"conversation:{typing.Id}");
+                    }
+
+                    break;
+                case 1 when _typing is { Status: "handoff" } conversation:
+                    var read = conversation.Messages.Where(m => m.SenderType == "agent" && m.ReadAt is null).ToList();
+                    read.ForEach(m => m.ReadAt = Now);
+                    if (read.Count > 0)
+                    {
+                        Publish(conversation.TenantId, "message.read", new JsonObject
+                        {
+                            ["conversation_id"] = conversation.Id,
+                            ["message_ids"] = new JsonArray([.. read.Select(m => (JsonNode)m.Id)]),
+                            ["read_at"] = Now,
+                        }, $"conversation:{conversation.Id}");
+                    }
+
+                    var text = VisitorFollowUps[_followUps++ % VisitorFollowUps.Length];
+                    AddMessage(conversation, "visitor", conversation.VisitorId, conversation.VisitorName, text);
+                    conversation.UnreadCount++;
+                    if (conversation.AssignedUserId is { } owner)
+                    {
+                        Notify(conversation.TenantId, owner, "message.new_in_my_conversation",
+                            conversation.VisitorName ?? "Besucher", text, conversation.Id);
+                    }
+
+                    break;
+                case 2:
+                    var visitor = _visitors.First(v => v.Id == ArrivingVisitorId);
+                    if (visitor.Presence == "offline")
+                    {
+                        visitor.Presence = "online";
+                        visitor.Sessions++;
+                        visitor.SessionId = NewId();
+                        visitor.Pages = Walk(visitor.TenantId, Now, "Preise");
+                    }
+                    else
+                    {
+                        visitor.Presence = "offline";
+                    }
+
+                    _conversations.Where(c => c.VisitorId == visitor.Id).ToList().ForEach(c => c.VisitorPresence = visitor.Presence);
+                    Publish(visitor.TenantId, "visitor.presence.update", new JsonObject
+                    {
+                        ["visitor_id"] = visitor.Id,
+                        ["status"] = visitor.Presence,
+                        ["last_seen_at"] = Now,
+                    });
+                    break;
+            }
+        }
+    }
+}
