@@ -248,14 +248,14 @@ public sealed partial class DemoApiHandler
     }
 
     /// <summary>
-    /// The demo has no translation engine: every visitor message not yet in the target language is
+    /// The demo has no translation engine: every visitor text not yet in the target language is
     /// reported as failed for it, with the realtime event the pane listens for.
     /// </summary>
     private JsonObject TranslateNow(Call c, DemoConversation conversation)
     {
         var target = c.Arg("target") ?? throw Invalid("target is required.", "target");
         var processed = 0;
-        foreach (var message in conversation.Messages.Where(m => m.SenderType == "visitor"))
+        foreach (var message in conversation.Messages.Where(m => m.SenderType == "visitor" && m.ContentType == "text").ToList())
         {
             var metadata = message.Metadata ?? [];
             if ((Text(metadata, "language_code") ?? conversation.TranslationDetectedSource ?? "de") == target)

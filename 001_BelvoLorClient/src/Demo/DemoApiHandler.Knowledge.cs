@@ -60,7 +60,7 @@ public sealed partial class DemoApiHandler
     /// </summary>
     private JsonObject Suggest(DemoConversation conversation)
     {
-        var question = conversation.Messages.LastOrDefault(m => m.SenderType == "visitor")?.Content ?? string.Empty;
+        var question = conversation.Messages.LastOrDefault(m => m.SenderType == "visitor" && m.ContentType == "text")?.Content ?? string.Empty;
         var words = Regex.Matches(question, @"\w{5,}").Select(m => m.Value).ToList();
         var article = MatchArticles(conversation.TenantId, words, all: false).FirstOrDefault();
         var greeting = conversation.VisitorName is { } name ? $"Hallo {name.Split(' ')[0]}, " : "Hallo, ";
