@@ -1,0 +1,86 @@
+using System.Collections.Concurrent;
+using BelvoLor.Client;
+using BelvoLor.Client.Api;
+using BelvoLor.Client.Auth;
+using BelvoLor.Client.Demo;
+using BelvoLor.Client.Realtime;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Time.Testing;
+
+namespace BelvoLor.Tests;
+
+/// <summary>The realtime client over the demo transports, and the demo server's simulated traffic.</summary>
+public class DemoRealtimeTests
+{
+    [Fact]
+    public async Task The_realtime_client_receives_message_new_after_a_send()
+    {
+        var server = new DemoApiHandler(TimeProvider.System);
+        using var sp = Demo.Over(server);
+        var api = await sp.SignInAsync();
+        var (realtime, events) = await ConnectAsync(sp, new DemoRealtimeTransportFactory(server, simulateTraffic: false));
+        await using var _ = realtime;
+
+        var sent = await api.SendMessageAsync(Demo.Handoff, "Sind Sie noch da?");
+
+        var received = await UntilAsync(events, e => e.ToMessage() is { SenderType: "agent" });
+        Assert.Equal((sent!.Id, Demo.Handoff), (received.ToMessage()!.Id, received.ConversationId()));
+    }
+
+    [Fact]
+    public async Task The_traffic_simulation_lets_a_visitor_type_write_and_arrive()
+    {
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var server = new DemoApiHandler(clock);
+        using var sp = Demo.Over(server, clientTime: TimeProvider.System);
+        await sp.SignInAsync();
+        const string waiting = "c0a80001-0000-4000-8000-000000000007";
+        var (realtime, events) = await ConnectAsync(sp, new DemoRealtimeTransportFactory(server), waiting);
+        await using var _ = realtime;
+
+        clock.Advance(TimeSpan.FromSeconds(75));
+
+        var typing = await UntilAsync(events, e => e.ToTyping() is not null);
+        var written = await UntilAsync(events, e => e.ToMessage() is { SenderType: "visitor" });
+        var arrived = await UntilAsync(events, e => e.ToVisitorPresence() is not null);
+        Assert.Equal((waiting, waiting), (typing.ToTyping()!.ConversationId, written.ConversationId()));
+        Assert.Equal(("v-1010", "online"), (arrived.ToVisitorPresence()!.VisitorId, arrived.ToVisitorPresence()!.Status));
+    }
+
+    /// <summary>Starts a realtime client with the conversation open and waits until it counts as connected.</summary>
+    private static async Task<(RealtimeClient, ConcurrentQueue<RealtimeEvent>)> ConnectAsync(ServiceProvider sp,
+        IRealtimeTransportFactory transports, string? conversationId = null)
+    {
+        var realtime = new RealtimeClient(sp.GetRequiredService<AuthSession>(), transports,
+            sp.GetRequiredService<BelvoLorClientOptions>(), TimeProvider.System, DemoData.TenantMuster);
+        var events = new ConcurrentQueue<RealtimeEvent>();
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        realtime.EventsReceived += (_, batch) => batch.ToList().ForEach(events.Enqueue);
+        realtime.StateChanged += (_, state) =>
+        {
+            if (state == RealtimeState.Connected)
+            {
+                connected.TrySetResult();
+            }
+        };
+        realtime.SetActiveConversation(conversationId);
+        realtime.Start();
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return (realtime, events);
+    }
+
+    private static async Task<RealtimeEvent> UntilAsync(ConcurrentQueue<RealtimeEvent> events, Func<RealtimeEvent, bool> match)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (events.FirstOrDefault(match) is { } found)
+            {
+                return found;
+            }
+
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException("The expected event did not arrive.");
+    }
+}
