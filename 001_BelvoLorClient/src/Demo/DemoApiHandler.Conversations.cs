@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json.Nodes;
 using BelvoLor.Client.Api;
+using BelvoLor.Client.Realtime;
 
 namespace BelvoLor.Client.Demo;
 
@@ -109,19 +110,12 @@ public sealed partial class DemoApiHandler
         ["seen"] = m.ReadAt is not null,
     };
 
-    /// <summary>Changes priority, status or subject, whichever the body names.</summary>
-    private JsonObject? UpdateConversation(Call c, DemoConversation conversation)
+    /// <summary>Changes the priority or the subject, whichever the body names.</summary>
+    private static JsonObject? UpdateConversation(Call c, DemoConversation conversation)
     {
         if (c.Text("priority") is { } priority)
         {
             conversation.Priority = Priorities.All.Contains(priority) ? priority : throw Invalid("Unknown priority.", "priority");
-        }
-
-        if (c.Text("status") is { } status)
-        {
-            conversation.Status = status is "open" or "assigned" or "pending" or "handoff" or "closed"
-                ? status
-                : throw Invalid("Unknown status.", "status");
         }
 
         conversation.Subject = c.Text("subject") ?? conversation.Subject;
@@ -149,7 +143,7 @@ public sealed partial class DemoApiHandler
         Publish(conversation.TenantId, note is null ? "conversation.assigned" : "conversation.transferred", data);
         if (userId != c.UserId)
         {
-            Notify(conversation.TenantId, userId, note is null ? "conversation.assigned_to_me" : "chat_transferred",
+            Notify(conversation.TenantId, userId, note is null ? NotificationKinds.AssignedToMe : NotificationKinds.ChatTransferred,
                 conversation.Subject ?? "Konversation", note ?? $"{c.Account.DisplayName} hat Ihnen eine Konversation zugewiesen.",
                 conversation.Id);
         }
@@ -178,7 +172,7 @@ public sealed partial class DemoApiHandler
         return null;
     }
 
-    private JsonObject? Close(Call c, DemoConversation conversation)
+    private JsonObject? Close(DemoConversation conversation)
     {
         Open(conversation);
         conversation.Status = "closed";
@@ -215,7 +209,7 @@ public sealed partial class DemoApiHandler
             var department = InTenant(_departments, c).FirstOrDefault(d => Id(d) == departmentId)
                 ?? throw Refused(HttpStatusCode.BadRequest, "ERR_INVALID_DEPARTMENT", "Unknown department.");
             userId = department["members"]!.AsArray().Select(m => Text(m, "user_id")!)
-                .Where(u => Availability(u) == "online" && Membership(u, c.TenantId)?.SeatType == "full")
+                .Where(u => u != conversation.AssignedUserId && Availability(u) == "online" && Membership(u, c.TenantId)?.SeatType == "full")
                 .OrderBy(u => _conversations.Count(x => x.AssignedUserId == u && x.Status != "closed"))
                 .FirstOrDefault()
                 ?? throw Refused(HttpStatusCode.Conflict, "ERR_DEPARTMENT_NO_AGENTS", "Nobody in this department is online.");

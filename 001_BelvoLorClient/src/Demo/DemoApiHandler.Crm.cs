@@ -129,6 +129,9 @@ public sealed partial class DemoApiHandler
 
     private JsonObject Ticket(Call c, string id) => Find(InTenant(_tickets, c), id);
 
+    private JsonObject TicketComments(JsonObject ticket) =>
+        new() { ["comments"] = Clones(_ticketComments.Where(t => Text(t, "ticket_id") == Id(ticket))) };
+
     private static bool IsOpen(JsonObject ticket) => Text(ticket, "status") is not ("resolved" or "closed");
 
     private JsonObject TicketCounts(Call c) => new()

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json.Nodes;
+using BelvoLor.Client.Realtime;
 using static BelvoLor.Client.Demo.DemoData;
 
 namespace BelvoLor.Client.Demo;
@@ -208,9 +209,9 @@ public sealed partial class DemoApiHandler
                 ("conversation_id", conversationId),
                 ("metadata", new JsonObject { ["channel_id"] = channelId, ["mention"] = channelId is null ? "false" : "true" }),
                 ("created_at", now.AddMinutes(-minutesAgo)), ("is_read", false)));
-        Note("conversation.handoff_received", "Rückerstattung", "Heike Brandes wartet auf eine Person aus dem Support.", 6,
+        Note(NotificationKinds.HandoffReceived, "Rückerstattung", "Heike Brandes wartet auf eine Person aus dem Support.", 6,
             "c0a80001-0000-4000-8000-000000000007");
-        Note("team.message", "Tom Richter", Text(mention, "content")!, 5, null, "tc-support");
+        Note(NotificationKinds.TeamMessageEvent, "Tom Richter", Text(mention, "content")!, 5, null, "tc-support");
 
         // The file of the first sample conversation holds a one-page PDF.
         const string page = "BT /F1 18 Tf 72 760 Td (Rechnung RE-2026-0815) Tj ET";

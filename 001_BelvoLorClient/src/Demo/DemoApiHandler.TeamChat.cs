@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text.Json.Nodes;
+using BelvoLor.Client.Realtime;
 
 namespace BelvoLor.Client.Demo;
 
@@ -180,7 +181,7 @@ public sealed partial class DemoApiHandler
         Publish(channel.TenantId, "team.message.new", message.DeepClone(), $"team:{channel.Id}");
         foreach (var member in channel.Members.Keys.Where(u => u != senderId))
         {
-            Notify(channel.TenantId, member, "team.message", UserRef(senderId)["display_name"]!.GetValue<string>(), content,
+            Notify(channel.TenantId, member, NotificationKinds.TeamMessageEvent, UserRef(senderId)["display_name"]!.GetValue<string>(), content,
                 channelId: channel.Id, mention: mentions.Contains(member));
         }
 

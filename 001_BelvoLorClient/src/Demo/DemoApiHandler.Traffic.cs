@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using BelvoLor.Client.Realtime;
 
 namespace BelvoLor.Client.Demo;
 
@@ -22,6 +23,15 @@ public sealed partial class DemoApiHandler
     private int _trafficStep;
     private int _followUps;
     private DemoConversation? _typing;
+
+    /// <summary>Starts the simulated visitor traffic once; later calls find the timer running.</summary>
+    public void EnsureTrafficSimulation()
+    {
+        lock (_gate)
+        {
+            _traffic ??= Time.CreateTimer(_ => SimulateTraffic(), null, TrafficInterval, TrafficInterval);
+        }
+    }
 
     /// <summary>
     /// One step per tick, in turn: the visitor of the handoff conversation that waited longest
@@ -66,7 +76,7 @@ public sealed partial class DemoApiHandler
                     conversation.UnreadCount++;
                     if (conversation.AssignedUserId is { } owner)
                     {
-                        Notify(conversation.TenantId, owner, "message.new_in_my_conversation",
+                        Notify(conversation.TenantId, owner, NotificationKinds.NewMessageInMyConversation,
                             conversation.VisitorName ?? "Besucher", text, conversation.Id);
                     }
 

@@ -130,7 +130,7 @@ public sealed partial class DemoApiHandler : HttpMessageHandler
         ("POST", ["conversations", var id, "assign"]) => Assign(c, Conversation(c, id), c.Required("user_id")),
         ("POST", ["conversations", var id, "takeover"]) => TakeOver(c, Conversation(c, id)),
         ("POST", ["conversations", var id, "resume-ai"]) => ResumeAi(c, Conversation(c, id)),
-        ("POST", ["conversations", var id, "close"]) => Close(c, Conversation(c, id)),
+        ("POST", ["conversations", var id, "close"]) => Close(Conversation(c, id)),
         ("POST", ["conversations", var id, "reopen"]) => Reopen(c, Conversation(c, id)),
         ("POST", ["conversations", var id, "transfer"]) => Transfer(c, Conversation(c, id)),
         ("PATCH", ["conversations", var id, "translation"]) => SetTranslation(c, Conversation(c, id)),
@@ -167,7 +167,7 @@ public sealed partial class DemoApiHandler : HttpMessageHandler
         ("GET", ["tickets"]) => Tickets(c),
         ("GET", ["tickets", "count"]) => TicketCounts(c),
         ("GET", ["tickets", var id]) => new JsonObject { ["ticket"] = Ticket(c, id).DeepClone() },
-        ("GET", ["tickets", var id, "comments"]) => new JsonObject { ["comments"] = Clones(_ticketComments.Where(t => Text(t, "ticket_id") == Id(Ticket(c, id)))) },
+        ("GET", ["tickets", var id, "comments"]) => TicketComments(Ticket(c, id)),
         ("POST", ["tickets", var id, "comments"]) => AddTicketComment(c, Ticket(c, id)),
         ("POST", ["tickets", var id, "resolve"]) => ResolveTicket(c, Ticket(c, id)),
 
@@ -208,15 +208,6 @@ public sealed partial class DemoApiHandler : HttpMessageHandler
     };
 
     // --- Realtime ----------------------------------------------------------
-
-    /// <summary>Starts the simulated visitor traffic once; later calls find the timer running.</summary>
-    public void EnsureTrafficSimulation()
-    {
-        lock (_gate)
-        {
-            _traffic ??= Time.CreateTimer(_ => SimulateTraffic(), null, TrafficInterval, TrafficInterval);
-        }
-    }
 
     internal void Register(DemoRealtimeTransport transport)
     {
