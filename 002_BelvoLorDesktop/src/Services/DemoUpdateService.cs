@@ -28,7 +28,7 @@ public sealed class DemoUpdateService(TimeProvider time) : IUpdateService
     /// The short delay lets the UI show a checking state; manual checks and automatic ones behave
     /// the same.
     /// </summary>
-    public async Task<AvailableUpdate?> CheckAsync(bool manual, CancellationToken cancellationToken = default)
+    public async Task<AvailableUpdate?> CheckAsync(bool throwOnError, CancellationToken cancellationToken = default)
     {
         await Task.Delay(Step, time, cancellationToken);
         return OffersUpdate ? new AvailableUpdate(OfferedVersion, null, null) : null;
