@@ -6,6 +6,9 @@ using BelvoLor.Client.Http;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels.Contacts;
+using BelvoLor.Client.Realtime;
+using BelvoLor.Client;
+using System.Diagnostics.CodeAnalysis;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
@@ -36,22 +39,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         IsCannedEmpty = CannedItems.Count == 0 && !IsCannedLoading;
     }
 
-    private void SelectSuggestion(int index)
-    {
-        // Nothing to select: Math.Clamp would throw if the list is empty.
-        if (Suggestions.Count == 0)
-        {
-            return;
-        }
-
-        // An out-of-range index lands on the nearest end: with three suggestions, -1 selects 0 and
-        // 5 selects 2.
-        _selectedSuggestion = Math.Clamp(index, 0, Suggestions.Count - 1);
-        for (var i = 0; i < Suggestions.Count; i++)
-        {
-            Suggestions[i].IsSelected = i == _selectedSuggestion;
-        }
-    }
 
     private void CloseSuggestions()
     {
@@ -104,10 +91,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         || (response.Shortcut?.Contains(query, StringComparison.OrdinalIgnoreCase) ?? false)
         || (response.Category?.Contains(query, StringComparison.OrdinalIgnoreCase) ?? false);
 
-    // A leading slash means a search, not a command (H23): "/stripe" finds a saved answer
-    // in the picker instead of being sent as text.
-    private static string? SlashQuery(string draft) =>
-        draft.Length > 0 && draft[0] == '/' && !draft.Contains('\n') ? draft[1..].Trim() : null;
 
     /// <summary>
     /// "en_US" gives "en" and " PT-br" gives "pt"; null, empty or whitespace gives null, which
@@ -116,7 +99,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     private static string? PrimaryLanguage(string? tag) =>
         string.IsNullOrWhiteSpace(tag) ? null : tag.Split('-', '_')[0].Trim().ToLowerInvariant();
 
-    public event EventHandler<Contact>? ContactAreaRequested;
 
     /// <summary>
     /// There is a contact card to resolve only for a known visitor. A conversation whose
@@ -125,9 +107,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     /// </summary>
     public bool OffersContactCard => CardVisitorId is not null;
 
-    private string? CardVisitorId => Conversation is { } conversation
-        ? ConversationText.VisitorId(conversation) is { } id && id != "00000000-0000-0000-0000-000000000000" ? id : null
-        : null;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasContact), nameof(HasNoContact))]
@@ -135,80 +114,15 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     public bool HasContact => VisitorContact is not null;
 
-    /// <summary>
-    /// The lookup returned "no contact with this visitor" — distinct from <see cref="IsContactLoading"/>
-    /// and <see cref="ContactError"/>, where there may be one that hasn't answered yet (F33).
-    /// </summary>
-    public bool HasNoContact => _contactLoadedAt is not null && VisitorContact is null
-        && ContactError is null && !IsContactLoading;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasNoContact))]
     public partial bool IsContactLoading { get; private set; }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasContactError), nameof(HasNoContact), nameof(OffersCreateContact))]
-    public partial string? ContactError { get; private set; }
 
     public bool HasContactError => ContactError is not null;
 
-    [RelayCommand]
-    private async Task LoadContactCardAsync()
-    {
-        // && binds tighter than ||, so this skips when there is no known visitor, when a load is
-        // already running, or when the last load succeeded and is either younger than
-        // ContactCardMaxAge or the context is paused. A load that ended in an error is always
-        // tried again.
-        if (CardVisitorId is not { } visitorId
-            || IsContactLoading || _contactLoadedAt is { } fresh
-                && ((_context.Time.GetUtcNow() - fresh < ContactCardMaxAge && ContactError is null)
-                    || _context.IsPaused && ContactError is null))
-        {
-            return;
-        }
 
-        // Each load takes a new generation. A load that returns after a newer one has started
-        // drops its result and its error, and only the newest load clears IsContactLoading, so a
-        // slow earlier lookup can't overwrite a later card.
-        var generation = ++_contactGeneration;
-        IsContactLoading = true;
-        ContactError = null;
-        try
-        {
-            var contact = await _context.Api.GetContactByVisitorAsync(visitorId);
-            if (generation != _contactGeneration)
-            {
-                return;
-            }
-
-            // A contact carrying DeletedAt counts as no contact, so the card shows the "no
-            // contact" state and can offer creation.
-            VisitorContact = contact is null || contact.DeletedAt is not null ? null : new ContactDetails(contact);
-            _contactLoadedAt = _context.Time.GetUtcNow();
-        }
-        catch (Exception error)
-        {
-            if (generation != _contactGeneration)
-            {
-                return;
-            }
-
-            _context.Observe(error);
-            ContactError = ApiErrorText.Describe(error).Message;
-        }
-        finally
-        {
-            if (generation == _contactGeneration)
-            {
-                IsContactLoading = false;
-                // HasNoContact also depends on _contactLoadedAt, which raises no change of its
-                // own, so it is announced here once loading is over.
-                OnPropertyChanged(nameof(HasNoContact));
-            }
-        }
-    }
-
-    public event EventHandler? ContactCreated;
 
     /// <summary>
     /// A read-only tenant may read the directory but not write to it — no affordance to
@@ -304,15 +218,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         }
     }
 
-    // --- Copiloto (H18) -----------------------------------------------------------
-
-    /// <summary>Which action, if any, the service is working on right now.</summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(
-        nameof(CopilotSuggestCommand), nameof(CopilotSummarizeCommand),
-        nameof(CopilotSentimentCommand), nameof(CopilotImproveCommand))]
-    [NotifyPropertyChangedFor(nameof(IsCopilotThinking))]
-    public partial CopilotAction? RunningCopilotAction { get; private set; }
 
     /// <summary>
     /// One line of feedback about the last Copilot action: that a suggestion was trimmed
@@ -322,11 +227,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     [ObservableProperty]
     public partial string? CopilotNotice { get; private set; }
 
-    /// <summary>The send of the last Copilot feedback, if any.</summary>
-    internal Task? PendingCopilotFeedback { get; private set; }
 
-    /// <summary>Copilot is offered in a writable, open conversation while the add-on is enabled.</summary>
-    public bool OffersCopilot => CanWrite && !IsClosed && !_context.CopilotDisabled;
 
     /// <summary>
     /// Only one Copilot action runs at a time for the conversation.
@@ -337,11 +238,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public bool CanSuggestReply => CanRun(CopilotAction.Suggest);
     public bool CanSummarize => CanRun(CopilotAction.Summarize);
     public bool CanAnalyzeSentiment => CanRun(CopilotAction.Sentiment);
-    /// <summary>
-    /// The limit applies to the trimmed draft, so 5,003 characters ending in three spaces still
-    /// counts as 5,000 and can be improved.
-    /// </summary>
-    public bool CanImproveDraft => CanRun(CopilotAction.Improve) && !string.IsNullOrWhiteSpace(DraftText) && !IsDraftTooLongToImprove;
 
     /// <summary>
     /// Why "Improve tone" can't run for this draft, when that is the reason — empty while
@@ -361,88 +257,11 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     /// <summary>There is something to show for this conversation.</summary>
     public bool HasCopilotCards => CopilotCards.Count > 0;
 
-    /// <summary>
-    /// Why Copilot cannot be used here right now when that is the reason, and null otherwise.
-    /// The whole add-on goes when the AI runs out of budget, so the text does not speak of
-    /// money; but a missing API key is a different problem for the same option (#10245).
-    /// </summary>
-    public string? CopilotBlockedText => IsCopilotOffForConversation
-        ? L.CopilotOffForConversation
-        : _context.CopilotDisabled
-            ? _context.IsCopilotLockedForMissingAi ? L.CopilotBlockedAiNotConfigured : L.CopilotBlockedByPlan
-            : null;
 
-    /// <summary>Asks the service for a reply suggestion for this conversation.</summary>
-    [RelayCommand(CanExecute = nameof(CanSuggestReply))]
-    private Task CopilotSuggestAsync() => RunCopilotAsync(
-        CopilotAction.Suggest, L.CopilotSuggestionTitle,
-        async () => await _context.Api.SuggestReplyAsync(Id) is { } suggestion
-            ? (suggestion.Text, (string?)suggestion.Id, suggestion.Sources)
-            : (null, null, (IReadOnlyList<KnowledgeSource>)[]));
 
-    [RelayCommand(CanExecute = nameof(CanSummarize))]
-    private Task CopilotSummarizeAsync() => RunCopilotAsync(
-        CopilotAction.Summarize, L.CopilotSummaryTitle,
-        async () => (await _context.Api.SummarizeConversationAsync(Id))?.Text);
 
-    [RelayCommand(CanExecute = nameof(CanAnalyzeSentiment))]
-    private Task CopilotSentimentAsync() => RunCopilotAsync(
-        CopilotAction.Sentiment, L.CopilotSentimentTitle,
-        async () => (await _context.Api.AnalyzeSentimentAsync(Id)) is { } sentiment ? L.SentimentLabel(sentiment.Label) : null);
 
-    [RelayCommand(CanExecute = nameof(CanImproveDraft))]
-    private Task CopilotImproveAsync(string? tone)
-    {
-        // The run spans several awaits but its text work reads the draft only here; the button
-        // only shows for a short, non-blank draft, so a longer one never starts.
-        var draft = DraftText.Trim();
-        if (draft.Length > 5000)
-        {
-            return Task.CompletedTask;
-        }
 
-        // An unrecognised tone is sent as no tone, and the card title drops it too.
-        var knownTone = CopilotTones.IsKnown(tone) ? tone : null;
-        return RunCopilotAsync(
-            CopilotAction.Improve, L.CopilotImprovedTitleFor(knownTone),
-            async () => (await _context.Api.ImproveDraftAsync(draft, knownTone))?.Text);
-    }
-
-    [RelayCommand]
-    private void ApplyCopilot(CopilotCardViewModel card)
-    {
-        if (!card.CanApply || !CanCompose)
-        {
-            return;
-        }
-
-        if (!IsReplyMode)
-        {
-            CopilotNotice = L.CopilotOnlyInReply;
-            return;
-        }
-
-        var current = DraftText;
-        // Improve replaces the whole draft. Other results are appended with one space unless the
-        // draft already ends in whitespace: "Hi" plus "Thanks" gives "Hi Thanks", while "Hi\n"
-        // plus "Thanks" gives "Hi\nThanks".
-        var merged = card.Kind == CopilotAction.Improve || current.Length == 0
-            ? card.Text
-            : current + (char.IsWhiteSpace(current[^1]) ? string.Empty : " ") + card.Text;
-
-        // The draft is capped at 10,000 characters. A 9,990-character draft plus a space and a
-        // 20-character suggestion makes 10,011, so it is cut to 10,000 and the trimmed notice
-        // shows; any other apply clears the notice.
-        CopilotNotice = merged.Length > 10000 ? L.CopilotTrimmed : null;
-        DraftText = merged.Length > 10000 ? merged[..10000] : merged;
-        ComposerFocusRequested?.Invoke(this, EventArgs.Empty);
-
-        if (card.SuggestionId is { } suggestionId)
-        {
-            // The feedback records the card's own text, not the merged draft.
-            _copilotFeedback.Applied(suggestionId, card.Text);
-        }
-    }
 
     [RelayCommand]
     private async Task CopyCopilotAsync(CopilotCardViewModel card)
@@ -456,20 +275,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         }
     }
 
-    [RelayCommand]
-    private void DismissCopilot(CopilotCardViewModel card)
-    {
-        if (card.SuggestionId is { } suggestionId && _copilotFeedback.TryDismiss(suggestionId))
-        {
-            // A suggestion is dismissed only once, so its feedback is sent only once.
-            SendCopilotFeedback([new CopilotFeedbackItem(suggestionId, CopilotFeedback.Dismissed, null)]);
-        }
-
-        // The card is removed even when it has no id or its dismissal was already recorded.
-        CopilotCards.Remove(card);
-        OnPropertyChanged(nameof(HasCopilotCards));
-        CopilotNotice = null;
-    }
 
     /// <summary>
     /// Adds a card for a suggestion. A suggestion without an id whose text is already
@@ -504,19 +309,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         Show(CopilotAction.Suggest, L.CopilotSuggestionTitle, text, suggestionId, sources);
     }
 
-    private void SendCopilotFeedback(IReadOnlyList<CopilotFeedbackItem> items)
-    {
-        // Feedback that can't be sent now is dropped, not queued for later.
-        if (items.Count == 0 || _lifetime.IsCancellationRequested || _context.IsPaused
-            || _context.IsReadOnly || _context.CopilotDisabled)
-        {
-            return;
-        }
-
-        // Only the latest send is kept here; an earlier send still running is no longer reachable
-        // through this property.
-        PendingCopilotFeedback = SendCopilotFeedbackAsync(items, _lifetime.Token);
-    }
 
     private async Task SendCopilotFeedbackAsync(
         IReadOnlyList<CopilotFeedbackItem> items,
@@ -543,8 +335,329 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         }
     }
 
-    /// <summary>Plain result shape for the actions that carry no sources.</summary>
+
+    /// <summary>
+    /// Applies the selection, clamped against whatever the list currently holds.
+    /// </summary>
+    private void SelectSuggestion(int index)
+    {
+        // With nothing listed the previous selection index is left untouched.
+        if (Suggestions.Count == 0)
+        {
+            return;
+        }
+
+        // An index past either end lands on the nearest item: 7 with three suggestions selects 2,
+        // and -1 selects 0.
+        _selectedSuggestion = Math.Clamp(index, 0, Suggestions.Count - 1);
+        for (var i = 0; i < Suggestions.Count; i++)
+        {
+            Suggestions[i].IsSelected = i == _selectedSuggestion;
+        }
+    }
+
+    /// <summary>The text after the slash, or null when the draft is not in slash mode.</summary>
+    private static string? SlashQuery(string draft)
+    {
+        // Slash mode needs the slash as the very first character and a single line. Once the draft
+        // gains a newline it is ordinary text.
+        if (draft.Length == 0 || draft[0] != '/' || draft.Contains('\n'))
+        {
+            return null;
+        }
+
+        // `"/ thanks "` gives `"thanks"`, and a lone `"/"` gives an empty query.
+        return draft[1..].Trim();
+    }
+
+    /// <summary>
+    /// Asks the shell to look at this contact in the full Contacts area — which is where
+    /// editing, timeline and attachments are.
+    /// </summary>
+    public event EventHandler<Contact>? ContactAreaRequested;
+
+    /// <summary>
+    /// The visitor the contact card is about, present or absent. The nil id is not a
+    /// visitor to look up.
+    /// </summary>
+    private string? CardVisitorId
+    {
+        get
+        {
+            var id = Conversation is { } conversation ? ConversationText.VisitorId(conversation) : null;
+            // The nil GUID counts as no visitor, so the card and its lookup are never offered for
+            // it.
+            return id is null or "00000000-0000-0000-0000-000000000000" ? null : id;
+        }
+    }
+
+    // `!HasContact` needs the lookup to have run: without it, every conversation would
+    // announce "no contact yet" for the instant before the request comes back — and the card
+    // is not loaded for a conversation nobody has opened.
+    public bool HasNoContact => _contactLoadedAt is not null &&
+                                VisitorContact is null &&
+                                ContactError is null &&
+                                !IsContactLoading;
+
+    /// <summary>
+    /// The create offer depends on the error, so it is re-announced with it.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasContactError), nameof(HasNoContact), nameof(OffersCreateContact))]
+    public partial string? ContactError { get; private set; }
+
+    [RelayCommand]
+    private async Task LoadContactCardAsync()
+    {
+        var visitorId = CardVisitorId;
+        if (visitorId is null)
+        {
+            return;
+        }
+
+        // Loaded and still reasonably fresh: opening the same conversation again is no reason
+        // to ask the server the same question.
+        if (IsContactLoading || (_contactLoadedAt is { } loadedAt && _context.Time.GetUtcNow() - loadedAt < ContactCardMaxAge && ContactError is null))
+        {
+            return;
+        }
+
+        // The last known state stays up while the app is paused and nothing has gone wrong.
+        if (_contactLoadedAt is not null && ContactError is null && _context.IsPaused)
+        {
+            return;
+        }
+
+        // Each load takes a new generation. A response or failure that comes back after a later
+        // load has started is dropped, so the card never shows an older answer over a newer one.
+        var generation = ++_contactGeneration;
+        IsContactLoading = true;
+        ContactError = null;
+        try
+        {
+            var contact = await _context.Api.GetContactByVisitorAsync(visitorId);
+            if (generation != _contactGeneration)
+            {
+                return;
+            }
+
+            // A soft-deleted contact is treated exactly like none, so the card offers creation
+            // again.
+            VisitorContact = contact is null or { DeletedAt: not null } ? null : new ContactDetails(contact);
+            // The time is stamped even when no contact was found. That stamp is what lets
+            // `HasNoContact`, and with it the create offer, become true.
+            _contactLoadedAt = _context.Time.GetUtcNow();
+        }
+        catch (Exception exception)
+        {
+            if (generation != _contactGeneration)
+            {
+                return;
+            }
+
+            _context.Observe(exception);
+            // `_contactLoadedAt` is left as it was. Because `ContactError` is now set, the
+            // freshness check no longer applies and the next open retries.
+            ContactError = ApiErrorText.Describe(exception).Message;
+        }
+        finally
+        {
+            // Only the latest load clears the busy flag. A stale one finishing first must not hide
+            // the spinner of the request still running.
+            if (generation == _contactGeneration)
+            {
+                IsContactLoading = false;
+                // `_contactLoadedAt` raises no change notification of its own, so `HasNoContact`
+                // is announced here once the flag is down.
+                OnPropertyChanged(nameof(HasNoContact));
+            }
+        }
+    }
+
+    /// <summary>Raised after a contact has been created for this conversation's visitor.</summary>
+    public event EventHandler? ContactCreated;
+
+    /// <summary>
+    /// Which Copilot action, if any, is in flight on this conversation — the actions share
+    /// one busy state.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CopilotSuggestCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CopilotSummarizeCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CopilotSentimentCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CopilotImproveCommand))]
+    [NotifyPropertyChangedFor(nameof(IsCopilotThinking))]
+    public partial CopilotAction? RunningCopilotAction { get; private set; }
+
+    /// <summary>
+    /// The feedback delivery last started; the caller does not wait for it.
+    /// </summary>
+    internal Task? PendingCopilotFeedback { get; private set; }
+
+    /// <summary>
+    /// Whether to offer Copilot for this conversation at all: the operator can write, the
+    /// conversation is open and Copilot is enabled.
+    /// </summary>
+    public bool OffersCopilot => CanWrite && !IsClosed && !_context.CopilotDisabled;
+
+    /// <summary>
+    /// Improve also needs a non-blank draft of at most 5000 characters after trimming.
+    /// </summary>
+    public bool CanImproveDraft => CanRun(CopilotAction.Improve) &&
+                                   !string.IsNullOrWhiteSpace(DraftText) &&
+                                   !IsDraftTooLongToImprove;
+
+    /// <summary>
+    /// Why Copilot is off, or null when it is not.
+    /// </summary>
+    public string? CopilotBlockedText
+    {
+        get
+        {
+            // A per-conversation switch-off is explained before any plan or AI-configuration
+            // block.
+            if (IsCopilotOffForConversation)
+            {
+                return L.CopilotOffForConversation;
+            }
+
+            if (_context.CopilotDisabled)
+            {
+                return _context.IsCopilotLockedForMissingAi
+                    ? L.CopilotBlockedAiNotConfigured
+                    : L.CopilotBlockedByPlan;
+            }
+
+            return null;
+        }
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSuggestReply))]
+    private Task CopilotSuggestAsync() => RunCopilotAsync(
+        CopilotAction.Suggest,
+        L.CopilotSuggestionTitle,
+        async () =>
+        {
+            var suggestion = await _context.Api.SuggestReplyAsync(Id);
+            // No suggestion from the server means no text, so no card is produced.
+            return suggestion is null ? (null, null, Array.Empty<KnowledgeSource>())
+                                      : (suggestion.Text, suggestion.Id, suggestion.Sources);
+        });
+
+    [RelayCommand(CanExecute = nameof(CanSummarize))]
+    private Task CopilotSummarizeAsync() => RunCopilotAsync(
+        CopilotAction.Summarize,
+        L.CopilotSummaryTitle,
+        async () => (await _context.Api.SummarizeConversationAsync(Id))?.Text);
+
+    [RelayCommand(CanExecute = nameof(CanAnalyzeSentiment))]
+    private Task CopilotSentimentAsync() => RunCopilotAsync(
+        CopilotAction.Sentiment,
+        L.CopilotSentimentTitle,
+        async () =>
+        {
+            // Sentiment is a classification, not text the server shows — the label is
+            // localized here
+            var reading = await _context.Api.AnalyzeSentimentAsync(Id);
+            return reading is null ? null : L.SentimentLabel(reading.Label);
+        });
+
+    [RelayCommand(CanExecute = nameof(CanImproveDraft))]
+    private Task CopilotImproveAsync(string? tone)
+    {
+        // The text that was validated is the text that is sent.
+        var draft = DraftText.Trim();
+        // The length is checked again on the same trimmed text that is sent, in case the command
+        // runs with a stale `CanExecute`.
+        if (draft.Length > 5000)
+        {
+            return Task.CompletedTask;
+        }
+
+        // Only a tone from the known catalogue is sent.
+        var knownTone = CopilotTones.IsKnown(tone) ? tone : null;
+        return RunCopilotAsync(
+            CopilotAction.Improve,
+            L.CopilotImprovedTitleFor(knownTone),
+            async () => (await _context.Api.ImproveDraftAsync(draft, knownTone))?.Text);
+    }
+
+    [RelayCommand]
+    private void ApplyCopilot(CopilotCardViewModel card)
+    {
+        // A card that cannot be applied, or a composer that cannot take text, makes this a silent
+        // no-op.
+        if (!card.CanApply || !CanCompose)
+        {
+            return;
+        }
+
+        // Suggestions belong to reply mode — a draft quietly created out of nothing would be
+        // more confusing than a refused button
+        if (!IsReplyMode)
+        {
+            CopilotNotice = L.CopilotOnlyInReply;
+            return;
+        }
+
+        // An improved draft replaces the text, anything else is appended — nothing is sent
+        // on the operator's behalf
+        var draft = DraftText;
+        // Appending adds a single space unless the draft already ends in whitespace. `"Hi"` plus
+        // `"Thanks"` gives `"Hi Thanks"`, while `"Hi\n"` gives `"Hi\nThanks"`.
+        var text = draft.Length == 0 || card.Kind == CopilotAction.Improve
+            ? card.Text
+            : draft + (char.IsWhiteSpace(draft[^1]) ? string.Empty : " ") + card.Text;
+
+        // Truncating an applied suggestion must say so.
+        CopilotNotice = text.Length > 10000 ? L.CopilotTrimmed : null;
+        // The draft is capped at 10000 characters, the same limit the notice above tests.
+        DraftText = text.Length > 10000 ? text[..10000] : text;
+
+        ComposerFocusRequested?.Invoke(this, EventArgs.Empty);
+
+        if (card.SuggestionId is { } id)
+        {
+            // The feedback carries the card's text, not the merged or truncated draft.
+            _copilotFeedback.Applied(id, card.Text);
+        }
+    }
+
+    [RelayCommand]
+    private void DismissCopilot(CopilotCardViewModel card)
+    {
+        // Closing a card is an outcome too, reported once per suggestion
+        if (card.SuggestionId is { } id && _copilotFeedback.TryDismiss(id))
+        {
+            // `TryDismiss` succeeds only the first time for an id, so closing a repeated card
+            // sends no second outcome.
+            SendCopilotFeedback([new CopilotFeedbackItem(id, CopilotFeedback.Dismissed, null)]);
+        }
+
+        CopilotCards.Remove(card);
+        OnPropertyChanged(nameof(HasCopilotCards));
+        CopilotNotice = null;
+    }
+
+    /// <summary>
+    /// Best-effort delivery of outcomes, skipped while paused, read-only or with Copilot off.
+    /// </summary>
+    private void SendCopilotFeedback(IReadOnlyList<CopilotFeedbackItem> items)
+    {
+        // Nothing is sent once the view model's lifetime is cancelled, nor in any state where the
+        // server would not want the outcome.
+        if (items.Count == 0 || _lifetime.IsCancellationRequested || _context.IsPaused || _context.IsReadOnly || _context.CopilotDisabled)
+        {
+            return;
+        }
+
+        // Only the latest delivery is kept. One still running is replaced here, not cancelled.
+        PendingCopilotFeedback = SendCopilotFeedbackAsync(items, _lifetime.Token);
+    }
+
     private Task RunCopilotAsync(CopilotAction action, string title, Func<Task<string?>> call) =>
-        RunCopilotAsync(action, title, async () => (await call(), (string?)null,
-            (IReadOnlyList<KnowledgeSource>)[]));
+        RunCopilotAsync(
+            action,
+            title,
+            async () => await call() is { } text ? (text, (string?)null, (IReadOnlyList<KnowledgeSource>)[]) : (null, null, Array.Empty<KnowledgeSource>()));
 }

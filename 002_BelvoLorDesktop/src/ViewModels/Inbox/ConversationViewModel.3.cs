@@ -11,6 +11,7 @@ using BelvoLor.Client.Api;
 using BelvoLor.Client.Http;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.ViewModels.TeamChat;
+using BelvoLor.Desktop.Services;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
@@ -22,14 +23,11 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public ObservableCollection<CannedResponseItemViewModel> Suggestions { get; } = new();
     /// <summary>Im Composer als Antwortkonserve eingesetzte Text-/Bausteinvorlagen.</summary>
     public ObservableCollection<CannedResponseItemViewModel> CannedItems { get; } = new();
-    /// <summary>Momentan ausgewählter Tastatureintrag im Antwortvorschlag-Dropdown.</summary>
-    private int _selectedSuggestion = -1;
 
     /// <summary>Kommandos, die in diesem Gespräch an der Berechtigung gescheitert sind.</summary>
     private readonly HashSet<CopilotAction> _deniedCopilotActions = new();
     private readonly CopilotFeedbackTracker _copilotFeedback = new();
 
-    public ObservableCollection<CopilotCardViewModel> CopilotCards { get; } = new();
 
     /// <summary>Führt einen Copilot-Aufruf aus und zeigt sein Ergebnis als Karte.</summary>
     private async Task RunCopilotAsync(CopilotAction action, string title,
@@ -90,39 +88,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         }
     }
 
-    /// <summary>Legt eine neue Karte oben an; ein bereits gezeigter Vorschlag wird höchstens
-    /// um seine Quellen ergänzt.</summary>
-    private void Show(CopilotAction action, string title, string text, string? suggestionId = null,
-        IReadOnlyList<KnowledgeSource>? sources = null)
-    {
-        if (suggestionId is not null)
-        {
-            // Cards are matched by SuggestionId, so a repeated suggestion keeps its original card,
-            // position and CreatedAt.
-            var existing = CopilotCards.FirstOrDefault(card => card.SuggestionId == suggestionId);
-            if (existing is not null)
-            {
-                // Sources are added only once: if the card already has sources, or the new list is
-                // null or empty, nothing changes.
-                if (!existing.HasSources && sources is { Count: > 0 })
-                {
-                    // The card is replaced by a new instance at the same index, which the
-                    // collection reports as a replace rather than a move.
-                    CopilotCards[CopilotCards.IndexOf(existing)] = new CopilotCardViewModel(
-                        existing.Kind, existing.Title, existing.Text, existing.CreatedAt, suggestionId, sources);
-                }
-                return;
-            }
-        }
-
-        // Newest cards go to index 0; the list keeps at most 6, so inserting a seventh drops the
-        // oldest one at the end.
-        CopilotCards.Insert(0, new CopilotCardViewModel(action, title, text, _context.Time.GetUtcNow(), suggestionId, sources));
-        while (CopilotCards.Count > 6)
-            CopilotCards.RemoveAt(CopilotCards.Count - 1);
-        // Only this path can change the count, so the replace path does not raise this.
-        OnPropertyChanged(nameof(HasCopilotCards));
-    }
 
     /// <summary>
     /// Keeps every derived copilot property and the four copilot commands in step after the running
@@ -146,18 +111,11 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         CopilotImproveCommand.NotifyCanExecuteChanged();
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(VisitorPresenceText), nameof(HeaderDetails))]
-    public partial string VisitorPresence { get; private set; } = "offline";
 
     public string VisitorPresenceText => ChatFormatting.VisitorPresenceLabel(VisitorPresence);
 
-    private readonly object _headerGate = new();
     private Task _headerReload = Task.CompletedTask;
     public ObservableCollection<MessageItemViewModel> Messages { get; } = new();
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PriorityMenuText))]
-    public partial PriorityOption? SelectedPriority { get; set; }
 
     public IReadOnlyList<PriorityOption> PriorityOptions { get; }
     public UploadQueue Uploads { get; }
@@ -175,7 +133,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         .Where(text => text.Length > 0));
     private readonly Dictionary<string, TranslationState> _translations = new();
 
-    private DateTimeOffset _translateNowBlockedUntil = DateTimeOffset.MinValue;
     public string PriorityValue => Conversation?.Priority ?? string.Empty;
     public string PriorityText => L.Priority(PriorityValue);
     /// <summary>
@@ -200,10 +157,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public bool IsAssignedStatus => Status == "assigned";
     public bool IsPendingStatus => Status == "pending";
     /// <summary>
-    /// False while no conversation is loaded, and always false once the chat is closed.
-    /// </summary>
-    public bool IsAiActive => Conversation is { AiDisabledAt: null } && !IsClosed;
-    /// <summary>
     /// Empty when closed, which removes the AI state from the header.
     /// </summary>
     public string AiStateText => IsClosed ? string.Empty : IsAiActive ? L.AiActive : L.AiPaused;
@@ -217,10 +170,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public partial bool ShowAssignConfirmation { get; private set; }
     [ObservableProperty]
     public partial string AssignConfirmationText { get; private set; } = string.Empty;
-    /// <summary>
-    /// Take-over is offered in handoff, or while the chat is open and the AI still answers.
-    /// </summary>
-    public bool OffersTakeOver => CanWrite && (IsHandoff || (IsOpenStatus && IsAiActive));
     /// <summary>
     /// Assign-to-me is hidden whenever take-over is offered, the chat is closed, or it is already
     /// assigned to the current user.
@@ -278,28 +227,117 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     public IReadOnlyList<DictationLanguageOption> DictationLanguages { get; private set; }
         = Array.Empty<DictationLanguageOption>();
-    public ObservableCollection<KnowledgeHitViewModel> KnowledgeArticles { get; } = new();
     public ObservableCollection<KnowledgeHitViewModel> KnowledgeSnippets { get; } = new();
     // ---- Reaktionen ----
     private readonly Dictionary<string, List<MessageReaction>> _reactions = new();
-    private readonly HashSet<(string MessageId, string Emoji)> _reactionsInFlight = new();
     private readonly HashSet<string> _readByVisitor = new();
     public ObservableCollection<BelvoLor.Desktop.ViewModels.TeamChat.TeamShareChannelViewModel>
         TeamShareChannels { get; } = new();
     public ObservableCollection<DepartmentItemViewModel> Departments { get; } = new();
     public ObservableCollection<TeamMemberItemViewModel> TeamMembers { get; } = new();
+    public event EventHandler<Conversation>? ConversationChanged;
+    public event EventHandler? MarkedRead;
+    public string Id { get; }
+
+    /// <summary>
+    /// Guards _headerReload so concurrent header reloads are chained or shared instead of racing.
+    /// </summary>
+    private readonly object _headerGate = new();
+
+    /// <summary>
+    /// -1 means no suggestion is highlighted; otherwise an index into Suggestions.
+    /// </summary>
+    private int _selectedSuggestion = -1;
+
+    // Presence of the conversation's visitor. "offline" until told otherwise.
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(VisitorPresenceText), nameof(HeaderDetails))]
+    public partial string VisitorPresence { get; private set; } = "offline";
+
+    // Knowledge base hits shown inside the Knowledge Base pane in the composer.
+    public ObservableCollection<KnowledgeHitViewModel> KnowledgeArticles { get; } = new();
+
+    // AI-Copilot suggestions for this conversation.
+    public ObservableCollection<CopilotCardViewModel> CopilotCards { get; } = new();
+
+    /// <summary>
+    /// Keyed by message and emoji so the same reaction cannot be sent twice while a request is
+    /// still pending.
+    /// </summary>
+    private readonly HashSet<(string MessageId, string Emoji)> _reactionsInFlight = new();
+
+    /// <summary>
+    /// MinValue means "translate now" is not throttled until a block time is set.
+    /// </summary>
+    private DateTimeOffset _translateNowBlockedUntil = DateTimeOffset.MinValue;
+
     public ConversationViewModel(string conversationId, ShellContext context, Action<string> notifyTyping)
     {
         Id = conversationId;
         _context = context;
         _notifyTyping = notifyTyping;
-        PriorityOptions = BelvoLor.Client.Api.Priorities.All
-            .Select(priority => new PriorityOption(priority, L.Priority(priority))).ToList();
+        PriorityOptions = Priorities.All.Select(p => new PriorityOption(p, L.Priority(p))).ToList();
+        // The queue gets callbacks into this view model to deliver a finished file message and to
+        // reload and locate it afterwards.
         Uploads = new UploadQueue(context, conversationId, DeliverFileMessage, ReloadAndFindFileAsync);
-        // The context keeps a reference to this view model for as long as this subscription stays.
+        // Subscribes to a context that may outlive this view model; Dispose is where the handler
+        // is expected to be detached.
         context.CapabilitiesChanged += OnCapabilitiesChanged;
     }
-    public event EventHandler<Conversation>? ConversationChanged;
-    public event EventHandler? MarkedRead;
-    public string Id { get; }
+
+    /// <summary>
+    /// AI counts as active only while it was never disabled and the chat is not closed; a closed
+    /// chat shows no AI state at all.
+    /// </summary>
+    public bool IsAiActive => Conversation is { AiDisabledAt: null } && !IsClosed;
+
+    // Stored values stay lower-case API constants; labels are localized.
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PriorityMenuText))]
+    public partial PriorityOption? SelectedPriority { get; set; }
+
+    /// <summary>
+    /// Take-over replaces assign-to-me: it is offered for a handoff, or an open chat the AI is
+    /// still answering, and OffersAssignToMe excludes it.
+    /// </summary>
+    public bool OffersTakeOver => CanWrite && (IsHandoff || (IsOpenStatus && IsAiActive));
+
+    /// <summary>
+    /// Adds a suggestion card at the top. A card with a known suggestionId is never duplicated, so
+    /// repeated results for the same suggestion leave the list order and count unchanged.
+    /// </summary>
+    private void Show(CopilotAction action, string title, string text, string? suggestionId = null, IReadOnlyList<KnowledgeSource>? sources = null)
+    {
+        if (suggestionId is not null)
+        {
+            var existing = CopilotCards.FirstOrDefault(c => c.SuggestionId == suggestionId);
+            if (existing is not null)
+            {
+                // The same suggestion again: only fill in sources it was missing.
+                if (!existing.HasSources && sources is { Count: > 0 })
+                {
+                    // The card is replaced in place rather than mutated, so the collection raises
+                    // a replace notification and the view rebuilds that one card; its kind, title,
+                    // text and creation time are kept from the first arrival.
+                    CopilotCards[CopilotCards.IndexOf(existing)] =
+                        new CopilotCardViewModel(existing.Kind, existing.Title, existing.Text, existing.CreatedAt, suggestionId, sources);
+                }
+
+                // Returning here skips the HasCopilotCards notification, which is fine because the
+                // card count did not change.
+                return;
+            }
+        }
+
+        // Newest first; the timestamp comes from the context clock, not the server.
+        CopilotCards.Insert(0, new CopilotCardViewModel(action, title, text, _context.Time.GetUtcNow(), suggestionId, sources));
+        // Keeps at most six cards by dropping the oldest from the end, e.g. a seventh insert
+        // removes the card at index 6.
+        while (CopilotCards.Count > 6)
+        {
+            CopilotCards.RemoveAt(CopilotCards.Count - 1);
+        }
+
+        OnPropertyChanged(nameof(HasCopilotCards));
+    }
 }

@@ -8,27 +8,25 @@ using BelvoLor.Client.Http;
 using BelvoLor.Client.Realtime;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
-using BelvoLor.Desktop.ViewModels.Portal;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
 public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget, IDisposable
 {
     public string SendToolTip => IsNoteMode ? L.SaveNote : L.SendReply;
-    public bool CanCompose => Conversation is not null && !_context.IsReadOnly && (IsReplyMode == false || IsClosed == false);
     public bool CanAttach => CanCompose && IsReplyMode && !_context.UploadsDisabled;
 
-    public string AttachToolTip => IsNoteMode ? L.AttachOnlyInReplies : _context.UploadsDisabled ? L.UploadsDisabled : L.AttachFile;
 
     public bool ShowAiActiveHint => IsReplyMode && OffersTakeOver && IsAiActive;
 
     public bool ShowNoteOnlyHint => IsNoteMode && !HasPlaceholders;
 
-    public string SendText => IsNoteMode ? L.SaveNoteShort : L.SendShort;
     public bool ShowClosedHint => IsReplyMode && IsClosed && !_context.IsReadOnly;
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasTypingText))]
-    public partial string? TypingText { get; private set; }
 
     public bool HasTypingText => TypingText is not null;
 
@@ -38,7 +36,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     [ObservableProperty]
     public partial string? AiStreamText { get; private set; }
 
-    public bool HasPendingSends => Messages.Any(m => m.IsSending || m.IsFailed) || Uploads.HasPending || HasPendingDictation;
 
     /// <summary>
     /// Callers share one load task, so repeated calls start only one fetch. A failed load clears
@@ -57,17 +54,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         await _loadTask;
     }
 
-    public Task ReloadHeaderAsync()
-    {
-        lock (_headerGate)
-        {
-            // At most one header fetch runs and at most one more waits. Every call made during a
-            // fetch shares the same queued task.
-            if (_headerReload.IsCompleted)
-                return _headerReload = ReloadHeaderCoreAsync();
-            return _queuedHeaderReload ??= ReloadHeaderAfterAsync(_headerReload);
-        }
-    }
 
     async Task ReloadHeaderAfterAsync(Task running)
     {
@@ -91,44 +77,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         } catch (Exception ex) { _context.Report(ex); }
     }
 
-    async Task LoadCoreAsync()
-    {
-        IsLoading = true;
-        LoadError = null;
-        _loadingHistory = true;
-        _reactionsChangedDuringLoad = false;
-        var loaded = false;
-        try
-        {
-            // Both requests start before either is awaited, so they run in parallel. The header is
-            // applied first because the visitor name below is read from Title.
-            var conversationTask = _context.Api.GetConversationAsync(Id);
-            var historyTask = _context.Api.GetConversationHistoryAsync(Id, 1, 500);
-
-            var conversation = await conversationTask;
-            ApplyConversation(conversation);
-
-            var history = await historyTask;
-            IReadOnlyList<Message> messages = history.Items;
-            AcceptHistory(history);
-            loaded = true;
-
-            // Keep items that are already shown but not part of the fetched history.
-            var existing = Messages.Where(m => messages.All(h => h.Id != m.Id)).ToList();
-            var visitor = Title;
-            Rebuild(messages.Select(m => MessageItemViewModel.FromMessage(m, _context.Me, visitor)).Concat(existing));
-            Uploads.CompleteDelivered(Messages.Select(m => m.FileId).OfType<string>());
-            new FileActions(_context).LoadPreviewsAsync(Messages);
-
-            if (Conversation?.UnreadCount > 0)
-                await MarkReadAsync();
-        }
-        catch (Exception ex) { LoadError = ApiErrorText.Describe(ex).Message; _loadTask = null; _context.Report(ex); }
-        finally { IsLoading = false; _loadingHistory = false; }
-        // Runs only after a successful load, once _loadingHistory is false again.
-        if (loaded)
-            ReloadIfReactionsRaced();
-    }
 
     void ApplyConversation(Conversation conversation)
     {
@@ -145,8 +93,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         ConversationChanged?.Invoke(this, conversation);
     }
 
-    [RelayCommand] void SetReplyMode() => Mode = ComposerMode.Reply;
-    [RelayCommand] void SetNoteMode() => Mode = ComposerMode.Note;
 
     [RelayCommand(CanExecute = nameof(CanSend), AllowConcurrentExecutions = true)]
     async Task SendAsync()
@@ -176,15 +122,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     bool CanSend() => CanCompose && !string.IsNullOrWhiteSpace(DraftText) && !ShowDictationRow;
 
-    [RelayCommand]
-    async Task RetryAsync(MessageItemViewModel item)
-    {
-        if (!item.IsFailed) return;
-        // The failed item is replaced by a new pending item with the same text and feedback.
-        Messages.Remove(item);
-        Regroup();
-        await SendCoreAsync(item.Kind == MessageKind.Note ? ComposerMode.Note : ComposerMode.Reply, item.Text, item.CopilotFeedback);
-    }
 
     [RelayCommand]
     async Task DeleteNoteAsync(MessageItemViewModel item)
@@ -284,15 +221,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     /// </summary>
     bool CanComposeIn(ComposerMode mode) => Conversation is not null && !_context.IsReadOnly && (mode != ComposerMode.Reply || IsClosed == false);
 
-    void DeliverFileMessage(Message message) {
-        if (Messages.All(m => m.Id != message.Id))
-            Append(MessageItemViewModel.FromMessage(message, _context.Me, Title));
-    }
 
-    async Task<bool> ReloadAndFindFileAsync(string fileId) {
-        await ReloadAsync();
-        return Messages.Any(m => m.FileId == fileId);
-    }
 
     async Task SendCoreAsync(ComposerMode mode, string text, IReadOnlyList<CopilotFeedbackItem>? feedback = null)
     {
@@ -435,34 +364,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         _ = AfterAsync(TypingExpiry, () => { if (_typingVersion == version) TypingText = null; });
     }
 
-    public void OnAiStream(RealtimeEvent realtimeEvent)
-    {
-        switch (realtimeEvent.Event)
-        {
-            case "ai.stream.start":
-                AiStreamText = string.Empty;
-                IsAiStreaming = true;
-                ScheduleAiTimeout();
-                break;
-
-            case "ai.stream.delta":
-                var chunk = JsonFields.String(realtimeEvent.Data, "content") ?? JsonFields.String(realtimeEvent.Data, "delta") ?? string.Empty;
-                // Some deltas carry the whole text so far and others only the new part. A chunk
-                // that starts with the current text replaces it, otherwise it is appended. From
-                // "Hel", chunk "Hello" gives "Hello" and chunk "lo" gives "Hello". The length
-                // check is needed because every string starts with an empty one.
-                AiStreamText = AiStreamText!.Length > 0 && chunk.StartsWith(AiStreamText, StringComparison.Ordinal)
-                    ? chunk
-                    : AiStreamText + chunk;
-                IsAiStreaming = true;
-                ScheduleAiTimeout();
-                break;
-
-            case "ai.stream.end":
-                EndAiStream();
-                break;
-        }
-    }
 
     void ScheduleAiTimeout()
     {
@@ -480,19 +381,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         AiStreamText = string.Empty;
     }
 
-    public void UpdateVisitorPresence(string visitorId, string status)
-    {
-        var visitor = Conversation;
-        if (visitor is not null && ConversationText.VisitorId(visitor) == visitorId)
-            VisitorPresence = status ?? "offline";
-    }
 
-    async Task AfterAsync(TimeSpan delay, Action action)
-    {
-        // The delay uses the context time provider, and the action is posted to the UI thread.
-        await Task.Delay(delay, _context.Time);
-        _context.Ui.Post(action);
-    }
 
     void Rebuild(IEnumerable<MessageItemViewModel> items)
     {
@@ -540,10 +429,180 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
             new FileActions(_context).LoadPreviewAsync(item);
     }
 
-    public void Dispose() {
+
+    /// <summary>
+    /// Notes stay allowed on a closed conversation. Only replies are blocked.
+    /// </summary>
+    public bool CanCompose => Conversation is not null && !_context.IsReadOnly && (!IsReplyMode || !IsClosed);
+
+    public string AttachToolTip => !IsNoteMode
+        ? _context.UploadsDisabled ? L.UploadsDisabled : L.AttachFile
+        : L.AttachOnlyInReplies;
+
+    /// <summary>"Send" / "Save" — mirrors SendToolTip.</summary>
+    public string SendText => IsNoteMode ? L.SaveNoteShort : L.SendShort;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasTypingText))]
+    public partial string? TypingText { get; private set; }
+
+    /// <summary>
+    /// Failed sends count as pending, as do uploads in progress and an active dictation.
+    /// </summary>
+    public bool HasPendingSends => Messages.Any(m => m.IsSending || m.IsFailed) || Uploads.HasPending || HasPendingDictation;
+
+    /// <summary>
+    /// Re-reads the conversation header behind the transcript — the AI card after a
+    /// resume that arrived over the wire and the handoff reason on takeover, transfer,
+    /// reopen and close. Messages, notes and the composer draft are left untouched:
+    /// this is not a load.
+    ///
+    /// Coalesced: at most one fetch running and one queued. A burst of header events
+    /// is one fetch for the burst, and the one queued runs after the one in flight,
+    /// so the last event always gets at least one fetch that starts after it.
+    /// </summary>
+    public Task ReloadHeaderAsync()
+    {
+        lock (_headerGate)
+        {
+            // Coalesces header reloads. While a fetch is running, every caller gets the same
+            // queued task, so a burst of events adds at most one more fetch.
+            if (!_headerReload.IsCompleted) return _queuedHeaderReload ??= ReloadHeaderAfterAsync(_headerReload);
+            return _headerReload = ReloadHeaderCoreAsync();
+        }
+    }
+
+    private async Task LoadCoreAsync()
+    {
+        IsLoading = true;
+        LoadError = null;
+        _loadingHistory = true;
+        _reactionsChangedDuringLoad = false;
+        var loaded = false;
+        try
+        {
+            // Both requests start before either is awaited so they run at the same time. The
+            // header is applied first because history items are built with the visitor name taken
+            // from Title.
+            var headerTask = _context.Api.GetConversationAsync(Id);
+            var historyTask = _context.Api.GetConversationHistoryAsync(Id, 1, 500);
+            var conversation = await headerTask;
+            ApplyConversation(conversation);
+            var history = await historyTask;
+            var messages = history.Items;
+            AcceptHistory(history);
+            loaded = true;
+            // Items not in the fetched history, such as pending sends or live messages that
+            // arrived during the load, are kept and merged into the rebuilt list.
+            var existing = Messages.Where(m => messages.All(h => h.Id != m.Id)).ToList();
+            var visitor = Title;
+            Rebuild(messages.Select(m => MessageItemViewModel.FromMessage(m, _context.Me, visitor)).Concat(existing));
+            Uploads.CompleteDelivered(Messages.Select(m => m.FileId).OfType<string>());
+            _ = new FileActions(_context).LoadPreviewsAsync(Messages);
+            if (Conversation?.UnreadCount > 0) await MarkReadAsync();
+        }
+        catch (Exception ex)
+        {
+            LoadError = ApiErrorText.Describe(ex).Message;
+            // Clearing the cached task lets the next LoadAsync call try again instead of returning
+            // the failed load.
+            _loadTask = null;
+            _context.Report(ex);
+        }
+        finally
+        {
+            IsLoading = false;
+            _loadingHistory = false;
+        }
+        // Runs after the finally block, so _loadingHistory is already false when the reaction race
+        // check runs.
+        if (loaded) ReloadIfReactionsRaced();
+    }
+
+    public void OnAiStream(RealtimeEvent realtimeEvent)
+    {
+        switch (realtimeEvent.Event)
+        {
+            case "ai.stream.start":
+                // A new stream starts from empty text, which drops any text left over from an
+                // earlier stream.
+                AiStreamText = string.Empty;
+                IsAiStreaming = true;
+                ScheduleAiTimeout();
+                return;
+            case "ai.stream.delta":
+            {
+                var delta = JsonFields.String(realtimeEvent.Data, "content") ??
+                            JsonFields.String(realtimeEvent.Data, "delta") ?? string.Empty;
+                // Deltas may be cumulative or incremental. With "Hel" shown, "Hello" replaces it
+                // and "lo" is appended, giving "Hello" either way. The length check matters
+                // because every string starts with an empty string.
+                AiStreamText = AiStreamText.Length > 0 && delta.StartsWith(AiStreamText, StringComparison.Ordinal)
+                    ? delta : AiStreamText + delta;
+                IsAiStreaming = true;
+                ScheduleAiTimeout();
+                return;
+            }
+            case "ai.stream.end":
+                EndAiStream();
+                return;
+        }
+    }
+
+    public void UpdateVisitorPresence(string visitorId, string? status)
+    {
+        if (Conversation is { } conversation && ConversationText.VisitorId(conversation) == visitorId)
+            VisitorPresence = status ?? "offline";
+    }
+
+    public void Dispose()
+    {
         _lifetime.Cancel();
         _context.CapabilitiesChanged -= OnCapabilitiesChanged;
         Uploads.Stop();
         CancelDictation();
+    }
+
+    [RelayCommand]
+    private void SetReplyMode() => Mode = ComposerMode.Reply;
+
+    [RelayCommand]
+    private void SetNoteMode() => Mode = ComposerMode.Note;
+
+    [RelayCommand]
+    private async Task RetryAsync(MessageItemViewModel item)
+    {
+        if (!item.IsFailed) return;
+        // The failed item is removed and the text is sent again as a new pending item, keeping its
+        // copilot feedback.
+        Messages.Remove(item);
+        Regroup();
+        await SendCoreAsync(
+            item.Kind == MessageKind.Note ? ComposerMode.Note : ComposerMode.Reply,
+            item.Text!,
+            item.CopilotFeedback);
+    }
+
+    private void DeliverFileMessage(Message message)
+    {
+        if (Messages.All(m => m.Id != message.Id))
+            Append(MessageItemViewModel.FromMessage(message, _context.Me, Title));
+    }
+
+    /// <summary>
+    /// Reloads the history and reports whether the file is there now.
+    /// </summary>
+    private async Task<bool> ReloadAndFindFileAsync(string fileId)
+    {
+        await ReloadAsync();
+        return Messages.Any(m => m.FileId == fileId);
+    }
+
+    private async Task AfterAsync(TimeSpan delay, Action action)
+    {
+        await Task.Delay(delay, _context.Time);
+        // The action is posted to the UI dispatcher because the code after the delay is not
+        // guaranteed to run on the UI thread.
+        _context.Ui.Post(action);
     }
 }

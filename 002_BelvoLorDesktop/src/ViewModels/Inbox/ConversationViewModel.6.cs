@@ -4,6 +4,9 @@ using BelvoLor.Client.Api;
 using BelvoLor.Client.Http;
 using BelvoLor.Desktop.ViewModels.TeamChat;
 using BelvoLor.Desktop.Localization;
+using System.Linq;
+using System.Threading.Tasks;
+using System;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
@@ -12,19 +15,8 @@ namespace BelvoLor.Desktop.ViewModels.Inbox;
 /// </summary>
 public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget, IDisposable
 {
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(SidePanelToggleToolTip),
-         nameof(ShowDetails), nameof(ShowCopilot))]
-    public partial bool IsSidePanelOpen { get; set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ActiveSidePanelTab),
-         nameof(IsDetailsTab), nameof(IsCopilotTab), nameof(ShowDetails), nameof(ShowCopilot))]
-    public partial SidePanelTab SidePanelTab { get; set; }
 
-    /// <summary>The tab actually rendered — Copilot collapses with its entry point.</summary>
-    public SidePanelTab ActiveSidePanelTab =>
-        SidePanelTab == SidePanelTab.Copilot && OffersCopilot
-            ? SidePanelTab.Copilot
-            : SidePanelTab.Details;
 
     public bool IsDetailsTab => ActiveSidePanelTab == SidePanelTab.Details;
 
@@ -37,12 +29,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public string SidePanelToggleToolTip =>
         IsSidePanelOpen ? L.SidePanelHide : L.SidePanelShow;
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCloseInBar),
-         nameof(ShowCloseInMenu))]
-    public partial bool IsHeaderCompact { get; set; }
 
-    /// <summary>The Inbox header's close button: wide enough for one beside the other.</summary>
-    public bool ShowCloseInBar => OffersClose && !IsHeaderCompact;
 
     /// <summary>The close button, now inside the per-chat menu.</summary>
     public bool ShowCloseInMenu => OffersClose && IsHeaderCompact;
@@ -71,16 +58,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
             SidePanelChanged?.Invoke(this, new SidePanelState(open, tab));
     }
 
-    /// <summary>Loads the contact card and session once the Details tab is shown.</summary>
-    private void LoadDetailsIfShown()
-    {
-        // Nothing loads while the Details tab is hidden or the context is paused.
-        if (!ShowDetails || _context.IsPaused) return;
-        if (LoadContactCardCommand.CanExecute(null))
-            LoadContactCardCommand.Execute(null);
-        if (ShowSessionCommand.CanExecute(null))
-            ShowSessionCommand.Execute(null);
-    }
 
     /// <summary>
     /// ActiveSidePanelTab also depends on OffersCopilot, which the property attributes do not
@@ -95,12 +72,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         OnPropertyChanged(nameof(ShowCopilot));
     }
 
-    /// <summary>Fires with the channel id once a post succeeded.</summary>
-    public event EventHandler<string>? SharedToTeam;
 
-    /// <summary>Optional note sent with the shared contact snapshot.</summary>
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ShareToTeamCommand))]
-    public partial string TeamShareNote { get; set; } = null!;
 
     [ObservableProperty]
     public partial bool IsTeamShareLoading { get; private set; }
@@ -108,11 +80,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     [ObservableProperty]
     public partial bool IsTeamShareEmpty { get; private set; }
 
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ShareToTeamCommand))]
-    public partial bool IsTeamSharing { get; private set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasTeamShareResult))]
-    public partial string? TeamShareResult { get; private set; }
     public bool HasTeamShareResult => TeamShareResult is not null;
 
     /// <summary>
@@ -128,46 +96,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         OffersTeamShare && _shareChannel is not null && !IsTeamSharing &&
         TeamShareNote.Length <= 10_000;
 
-    [RelayCommand(CanExecute = nameof(OffersTeamShare))]
-    private async Task OpenTeamShareAsync()
-    {
-        // Clear the previous outcome so an old result message does not show beside a fresh channel
-        // list.
-        TeamShareResult = null;
-        IsTeamShareLoading = true;
-        IsTeamShareEmpty = false;
-        try
-        {
-            var page = await _context.Api.GetTeamChannelsAsync();
-            // Capture the old selection before clearing, so a reload keeps the chosen channel. If
-            // that channel is gone or now archived, nothing stays selected and sharing stays
-            // disabled.
-            string? previousId = _shareChannel?.Id;
-            TeamShareChannels.Clear();
-            _shareChannel = null;
-            foreach (var channel in page.Items.Where(c => !c.IsArchived))
-            {
-                var item = new TeamShareChannelViewModel(
-                    channel.Id, TeamChannelItemViewModel.TitleOf(channel));
-                TeamShareChannels.Add(item);
-                if (item.Id == previousId)
-                    SelectShareChannel(item);
-            }
-            // The list is also empty when every channel is archived.
-            IsTeamShareEmpty = TeamShareChannels.Count == 0;
-        }
-        catch (Exception error)
-        {
-            FailTeamShare(error);
-        }
-        finally
-        {
-            IsTeamShareLoading = false;
-            // CanShareToTeam reads the plain _shareChannel field, which raises no change
-            // notification, so the command must be re-queried after every reload.
-            ShareToTeamCommand.NotifyCanExecuteChanged();
-        }
-    }
 
     [RelayCommand]
     private void SelectTeamShareChannel(TeamShareChannelViewModel channel)
@@ -208,18 +136,8 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
             item.IsSelected = ReferenceEquals(item, channel);
     }
 
-    private void FailTeamShare(Exception exception)
-    {
-        // This error locks "team_chat", which OffersTeamShare checks. The error is still reported.
-        if (exception is ApiException { Code: "ERR_FEATURE_NOT_AVAILABLE" })
-            _context.Lock("team_chat");
-        _context.Report(exception);
-    }
 
-    public event EventHandler? TransferPicked;
 
-    [ObservableProperty]
-    public partial string TransferSearchText { get; set; } = null!;
 
     [ObservableProperty]
     public partial bool IsTeamLoading { get; private set; }
@@ -227,11 +145,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     [ObservableProperty]
     public partial bool IsTeamEmpty { get; private set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowDepartments))]
-    public partial bool HasDepartments { get; private set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowTransferPicker))]
-    public partial bool IsTransferDialogOpen { get; private set; }
 
     /// <summary>
     /// True for "assign to someone else": the picker shows colleagues instead of departments,
@@ -241,13 +155,10 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
          nameof(ShowDepartments))]
     public partial bool IsAssignOnly { get; private set; }
 
-    public string TransferDialogTitle => IsAssignOnly ? L.AssignOther : L.TransferDialogTitle;
 
     /// <summary>A tenant without a departments tree has no second level to show.</summary>
     public bool ShowDepartments => HasDepartments && !IsAssignOnly;
 
-    /// <summary>The popup shows the picker until the agent has committed to a recipient.</summary>
-    public bool ShowTransferPicker => IsTransferDialogOpen && !ShowTransferConfirmation;
 
     [ObservableProperty]
     public partial string TransferTargetText { get; private set; } = null!;
@@ -257,7 +168,157 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     public string TransferTargetInitials => ChatFormatting.Initials(TransferTargetName);
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowTransferPicker))]
+
+    /// <summary>Whether the conversation detail side panel is open.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SidePanelToggleToolTip), nameof(ShowDetails), nameof(ShowCopilot))]
+    private bool _isSidePanelOpen;
+
+    /// <summary>Side-panel tab selected by the user; unavailable tabs collapse to details.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(
+        nameof(ActiveSidePanelTab),
+        nameof(IsDetailsTab),
+        nameof(IsCopilotTab),
+        nameof(ShowDetails),
+        nameof(ShowCopilot))]
+    private SidePanelTab _sidePanelTab = SidePanelTab.Details;
+
+    /// <summary>
+    /// The user's choice stays in SidePanelTab; Copilot is active only while OffersCopilot holds,
+    /// otherwise Details shows, so the choice returns once Copilot is offered again.
+    /// </summary>
+    public SidePanelTab ActiveSidePanelTab =>
+        SidePanelTab == SidePanelTab.Copilot && OffersCopilot
+            ? SidePanelTab.Copilot
+            : SidePanelTab.Details;
+
+    /// <summary>The density the view reports back: compact means the Close
+    /// action lives in the menu instead of the header bar.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowCloseInBar), nameof(ShowCloseInMenu))]
+    private bool _isHeaderCompact;
+
+    /// <summary>
+    /// When Close is offered, exactly one of the bar and menu placements is true, chosen by the
+    /// header density the view reports.
+    /// </summary>
+    public bool ShowCloseInBar => OffersClose && !IsHeaderCompact;
+
+    /// <summary>
+    /// Starts the contact card and session loads while the details tab is
+    /// visible and the shell is not paused.
+    /// </summary>
+    private void LoadDetailsIfShown()
+    {
+        // Nothing loads while hidden or paused. The CanExecute checks leave a command alone
+        // whenever it refuses to run.
+        if (!ShowDetails || _context.IsPaused) return;
+        if (LoadContactCardCommand.CanExecute(null)) LoadContactCardCommand.Execute(null);
+        if (ShowSessionCommand.CanExecute(null)) ShowSessionCommand.Execute(null);
+    }
+
+    /// <summary>
+    /// Raised with the channel id once the conversation was shared to a team
+    /// channel.
+    /// </summary>
+    public event EventHandler<string>? SharedToTeam;
+
+    /// <summary>
+    /// The note posted together with the conversation; it is trimmed before
+    /// sending and may hold at most 10000 characters.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(ShareToTeamCommand))]
+    private string _teamShareNote = string.Empty;
+
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(ShareToTeamCommand))]
+    public partial bool IsTeamSharing { get; private set; }
+
+    /// <summary>Outcome shown next to the action; null until one is known.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasTeamShareResult))]
+    public partial string? TeamShareResult { get; private set; }
+
+    [RelayCommand(CanExecute = nameof(OffersTeamShare))]
+    private async Task OpenTeamShareAsync()
+    {
+        // Clears any previous outcome so a stale result is not shown with the fresh list.
+        TeamShareResult = null;
+        IsTeamShareLoading = true;
+        IsTeamShareEmpty = false;
+        try
+        {
+            // Only the first 100 channels are requested; archived ones are left out of the list.
+            var page = await _context.Api.GetTeamChannelsAsync(null, 100);
+            // Taken before the list is cleared so the earlier pick can be matched again by id.
+            string? previous = _shareChannel?.Id;
+            TeamShareChannels.Clear();
+            _shareChannel = null;
+            foreach (var channel in page.Items.Where(channel => !channel.IsArchived))
+            {
+                var item = new TeamShareChannelViewModel(channel.Id, TeamChannelItemViewModel.TitleOf(channel));
+                TeamShareChannels.Add(item);
+                // Restores the earlier selection if that channel is still listed; otherwise none
+                // stays selected.
+                if (item.Id == previous) SelectShareChannel(item);
+            }
+
+            IsTeamShareEmpty = TeamShareChannels.Count == 0;
+        }
+        catch (Exception exception)
+        {
+            FailTeamShare(exception);
+        }
+        finally
+        {
+            IsTeamShareLoading = false;
+            // _shareChannel is a plain field and raises nothing, so the share command is refreshed
+            // here, on success and failure alike.
+            ShareToTeamCommand.NotifyCanExecuteChanged();
+        }
+    }
+
+    private void FailTeamShare(Exception exception)
+    {
+        // This error locks Team Chat here, so OffersTeamShare turns false and the share icon
+        // disappears. The error is still reported either way.
+        if (exception is ApiException { Code: "ERR_FEATURE_NOT_AVAILABLE" })
+            _context.Lock("team_chat");
+        _context.Report(exception);
+    }
+
+    /// <summary>Chosen target after the confirmation step.</summary>
+    public event EventHandler? TransferPicked;
+
+    /// <summary>Filter text for the directory search (transfer / assign).</summary>
+    [ObservableProperty]
+    private string _transferSearchText = string.Empty;
+
+    /// <summary>Whether departments are offered at all.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowDepartments))]
+    public partial bool HasDepartments { get; private set; }
+
+    /// <summary>Transfer picker visibility.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowTransferPicker))]
+    public partial bool IsTransferDialogOpen { get; private set; }
+
+    /// <summary>
+    /// Assign-only mode shows its own title for the same dialog.
+    /// </summary>
+    public string TransferDialogTitle => IsAssignOnly ? L.AssignOther : L.TransferDialogTitle;
+
+    /// <summary>
+    /// The picker hides while the confirmation step is shown, even though the dialog stays open.
+    /// </summary>
+    public bool ShowTransferPicker => IsTransferDialogOpen && !ShowTransferConfirmation;
+
+    /// <summary>Confirmation step before <see cref="TransferPicked"/> runs.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowTransferPicker))]
     [NotifyCanExecuteChangedFor(nameof(ConfirmTransferCommand), nameof(ConfirmAssignOtherCommand))]
     public partial bool ShowTransferConfirmation { get; private set; }
 }

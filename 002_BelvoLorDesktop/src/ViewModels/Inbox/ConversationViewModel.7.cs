@@ -7,6 +7,11 @@ using BelvoLor.Client.Realtime;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels.Visitors;
+using BelvoLor.Client;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System;
 
 #pragma warning disable MVVMTK0050
 
@@ -37,14 +42,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     [ObservableProperty]
     public partial bool ShowTransferNote { get; private set; }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(
-        nameof(TransferNoteCounter),
-        nameof(IsTransferNoteTooLong),
-        nameof(AssignOtherHint),
-        nameof(HasAssignOtherHint))]
-    [NotifyCanExecuteChangedFor(nameof(ConfirmTransferCommand), nameof(ConfirmAssignOtherCommand))]
-    public partial string? TransferNote { get; set; }
 
     public string TransferNoteCounter => L.TransferNoteCounter(TransferNote.Length);
     public bool IsTransferNoteTooLong => TransferNote.Length > 2000;
@@ -73,24 +70,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         && string.IsNullOrWhiteSpace(TransferNote)
         && !IsPendingPersonResponsible;
 
-    public string? AssignOtherHint
-    {
-        get
-        {
-            if (!OffersAssignOther)
-            {
-                return null;
-            }
-
-            if (IsPendingPersonResponsible)
-            {
-                return L.AssignOtherAlreadyResponsible(_pendingPerson!.DisplayName);
-            }
-
-            // Already-responsible takes precedence over the note hint.
-            return string.IsNullOrWhiteSpace(TransferNote) ? null : L.AssignOtherNeedsNoNote;
-        }
-    }
 
     public bool HasAssignOtherHint => AssignOtherHint is not null;
 
@@ -158,98 +137,8 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         AskTransfer(L.TransferPersonQuestion(member.DisplayName), withNote: !IsAssignOnly);
     }
 
-    [RelayCommand]
-    private void SelectDepartment(DepartmentItemViewModel department)
-    {
-        if (!CanTransfer)
-        {
-            return;
-        }
 
-        _pendingPerson = null;
-        _pendingDepartment = department;
-        TransferTargetName = department.Name;
-        TransferTargetText = department.AutomationName;
-        AskTransfer(L.TransferDepartmentQuestion(department.Name), withNote: false);
-    }
 
-    [RelayCommand(CanExecute = nameof(CanConfirmTransfer))]
-    private async Task ConfirmTransferAsync()
-    {
-        bool done;
-
-        if (_pendingPerson is not null)
-        {
-            var person = _pendingPerson;
-            // A blank note is sent as null. The reload is requested only when a note went along.
-            var note = string.IsNullOrWhiteSpace(TransferNote) ? null : TransferNote;
-            done = await RunActionAsync(
-                () => _context.Api.TransferConversationAsync(Id, person.UserId, note),
-                reload: note is null ? null : ReloadAsync,
-                rule: error =>
-                    {
-                        if (error.Code is "ERR_USER_NOT_IN_TENANT" or "ERR_ASSIGNEE_LITE_SEAT")
-                        {
-                            // В списке осталась тень того, кому перевод уже не доступен, — обновить список.
-                            _context.TeamMembers.Invalidate();
-                        }
-                    });
-        }
-        else if (_pendingDepartment is { } department)
-        {
-            done = await RunActionAsync(
-                () => _context.Api.TransferToDepartmentAsync(Id, department.Id),
-                rule: error =>
-                    {
-                        // Отдел ушёл или ушёл из него последний отвечающий — обновить список.
-                        if (error.Code is "ERR_INVALID_DEPARTMENT" or "ERR_DEPARTMENT_NO_AGENTS")
-                        {
-                            _context.Departments.Invalidate();
-                        }
-
-                        if (error.Code == "ERR_FEATURE_NOT_AVAILABLE")
-                        {
-                            _context.Lock("departments");
-                        }
-                    });
-        }
-        else
-        {
-            return;
-        }
-
-        // On failure the question stays open, so the agent can retry or pick another target.
-        if (done)
-        {
-            CancelTransfer();
-        }
-    }
-
-    [RelayCommand(CanExecute = nameof(CanConfirmAssignOther))]
-    private async Task ConfirmAssignOtherAsync()
-    {
-        var person = _pendingPerson;
-        // The CanExecute state can lag behind the pending target, so the rule is checked again
-        // before the request.
-        if (person is null || !CanConfirmAssignOther)
-        {
-            return;
-        }
-
-        if (await RunActionAsync(
-            () => _context.Api.AssignConversationAsync(Id, person.UserId),
-            rule: error =>
-            {
-                if (error.Code is "ERR_USER_NOT_IN_TENANT" or "ERR_ASSIGNEE_LITE_SEAT")
-                {
-                    // В списке осталась тень того, кого уже не назначить, — обновить список.
-                    _context.TeamMembers.Invalidate();
-                }
-            }))
-        {
-            CancelTransfer();
-        }
-    }
 
     [RelayCommand]
     private void ChangeTransferTarget()
@@ -329,66 +218,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         }
     }
 
-    private async Task LoadDepartmentsAsync()
-    {
-        // The flag is reset on every load. While it is set, FillTeam shows no departments.
-        _departmentsFailed = false;
 
-        // Once locked, departments are neither fetched nor listed.
-        if (_context.IsLocked("departments"))
-        {
-            return;
-        }
-
-        try
-        {
-            await _context.Departments.GetAsync();
-        }
-        catch (ApiException ex)
-        {
-            // The code is observed and the feature locked before marking failure, so the next
-            // opening skips the request.
-            _context.Observe(ex);
-            if (ex.Code == "ERR_FEATURE_NOT_AVAILABLE")
-            {
-                _context.Lock("departments");
-            }
-            _departmentsFailed = true;
-        }
-        catch (Exception)
-        {
-            _departmentsFailed = true;
-        }
-    }
-
-    private void FillTeam()
-    {
-        var query = TransferSearchText.Trim();
-        // Ordering follows the UI culture, while the filter uses ordinal ignore-case matching.
-        var comparer = StringComparer.Create(L.Culture, ignoreCase: true);
-
-        TeamMembers.Clear();
-        foreach (var member in _context.TeamMembers.Items
-                     .Where(m => m.IsAssignable && !_context.Me.Is(m.UserId) && Matches(m, query))
-                     .OrderBy(m => m.DisplayName, comparer))
-        {
-            TeamMembers.Add(new TeamMemberItemViewModel(member));
-        }
-
-        Departments.Clear();
-        if (!_departmentsFailed && !_context.IsLocked("departments"))
-        {
-            foreach (var department in _context.Departments.Items
-                         .Where(d => query.Length == 0 || d.Name.Contains(query, StringComparison.OrdinalIgnoreCase))
-                         .OrderBy(d => d.Name, comparer))
-            {
-                Departments.Add(new DepartmentItemViewModel(department));
-            }
-        }
-
-        HasDepartments = Departments.Count > 0;
-        IsTeamEmpty = TeamMembers.Count == 0 && !IsTeamLoading;
-    }
 
     private static bool Matches(TeamMember member, string query) =>
         query.Length == 0
@@ -415,7 +245,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public bool CanSwitchTranslation =>
         Conversation is not null && !_context.IsReadOnly && !_translationSwitchOff && !IsTranslationBusy;
 
-    public bool OffersTranslationSwitch => Conversation is not null && !_context.IsReadOnly && !_translationSwitchOff;
 
     public string TranslationToolTip =>
         L.TranslationToolTip(TranslationEnabled, DetectedLanguage is { } language ? L.LanguageName(language) : null);
@@ -435,7 +264,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     public bool HasPreferredLanguage => PreferredLanguageText.Length > 0;
 
-    public bool CanRedetectLanguage => CanSwitchTranslation && DetectedLanguage is not null;
 
     /// <summary>
     /// The time check lifts the block after a timeout without any other trigger.
@@ -444,7 +272,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         CanSwitchTranslation && TranslationEnabled && !_translateNowOff
         && !_context.IsLocked("translate_now") && _context.Time.GetUtcNow() >= _translateNowBlockedUntil;
 
-    public bool OffersTranslateNow => OffersTranslationSwitch && !_translateNowOff && !_context.IsLocked("translate_now");
 
     public bool ShowTranslateNowHint => OffersTranslateNow && !TranslationEnabled;
 
@@ -454,11 +281,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     [RelayCommand(CanExecute = nameof(CanSwitchTranslation))]
     private Task ToggleTranslationAsync() => SetTranslationAsync(!TranslationEnabled, detectedSource: null);
 
-    /// <summary>
-    /// Стереть определенный ранее язык и определить заново.
-    /// </summary>
-    [RelayCommand(CanExecute = nameof(CanRedetectLanguage))]
-    private Task RedetectLanguageAsync() => SetTranslationAsync(TranslationEnabled, detectedSource: string.Empty);
 
     [RelayCommand(CanExecute = nameof(CanTranslateNow))]
     private async Task TranslateNowAsync()
@@ -550,41 +372,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         }
     }
 
-    private async Task SetTranslationAsync(bool enabled, string? detectedSource)
-    {
-        IsTranslationBusy = true;
-        try
-        {
-            var updated = await _context.Api.SetConversationTranslationAsync(
-                Id, enabled, detectedSource);
-
-            // A returned conversation is applied directly. Otherwise the header is fetched again.
-            if (updated is not null)
-            {
-                ApplyConversation(updated);
-                return;
-            }
-
-            await ReloadHeaderAsync();
-        }
-        catch (Exception ex)
-        {
-            if (ex is ApiException error && IsRefused(error))
-            {
-                _translationSwitchOff = true;
-            }
-
-            _context.Report(ex);
-            // Fire and forget: the error is already reported, and the refetch only re-syncs the
-            // header.
-            _ = ReloadHeaderAsync(); // состояние диалога могло разойтись
-        }
-        finally
-        {
-            IsTranslationBusy = false;
-            NotifyTranslationStates();
-        }
-    }
 
     private static bool IsRefused(ApiException error) =>
         ApiErrorCodes.IsPermissionError(error.Code)
@@ -641,5 +428,220 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         // language, returns the raw tag.
         var code = tag.Split('-', '_')[0].ToLowerInvariant();
         return code is { Length: 2 } && MessageTranslations.IsLanguageCode(code) ? L.LanguageName(code) : tag;
+    }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TransferNoteCounter), nameof(IsTransferNoteTooLong), nameof(AssignOtherHint), nameof(HasAssignOtherHint))]
+    [NotifyCanExecuteChangedFor(nameof(ConfirmTransferCommand), nameof(ConfirmAssignOtherCommand))]
+    public partial string TransferNote { get; set; }
+
+    public string? AssignOtherHint
+    {
+        get
+        {
+            if (!OffersAssignOther)
+                return null;
+            if (IsPendingPersonResponsible)
+                return L.AssignOtherAlreadyResponsible(_pendingPerson!.DisplayName);
+            // A whitespace-only note counts as empty here, matching the check in
+            // CanConfirmAssignOther and the null note sent on transfer.
+            return string.IsNullOrWhiteSpace(TransferNote) ? null : L.AssignOtherNeedsNoNote;
+        }
+    }
+
+    [RelayCommand]
+    private void SelectDepartment(DepartmentItemViewModel department)
+    {
+        if (!CanTransfer)
+            return;
+        // Only one target is pending at a time; CanConfirmTransfer and ConfirmTransferAsync rely
+        // on this.
+        _pendingPerson = null;
+        _pendingDepartment = department;
+        TransferTargetName = department.Name;
+        TransferTargetText = department.AutomationName;
+        AskTransfer(L.TransferDepartmentQuestion(department.Name), false);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanConfirmTransfer))]
+    private async Task ConfirmTransferAsync()
+    {
+        bool done;
+        if (_pendingPerson is { } person)
+        {
+            // A blank note is sent as null, and only a real note triggers a reload afterwards so
+            // the note shows in the conversation.
+            string? note = string.IsNullOrWhiteSpace(TransferNote) ? null : TransferNote;
+            done = await RunActionAsync(
+                () => _context.Api.TransferConversationAsync(Id, person.UserId, note),
+                null,
+                note == null ? null : new Func<Task>(ReloadAsync),
+                error =>
+                {
+                    // These codes mean the cached team list no longer matches the server, so it is
+                    // dropped and refetched next time.
+                    if (error.Code is "ERR_USER_NOT_IN_TENANT" or "ERR_ASSIGNEE_LITE_SEAT")
+                        _context.TeamMembers.Invalidate();
+                });
+        }
+        else if (_pendingDepartment is { } department)
+        {
+            done = await RunActionAsync(
+                () => _context.Api.TransferToDepartmentAsync(Id, department.Id),
+                null,
+                null,
+                error =>
+                {
+                    if (error.Code is "ERR_INVALID_DEPARTMENT" or "ERR_DEPARTMENT_NO_AGENTS")
+                        _context.Departments.Invalidate();
+                    // The feature lock hides departments for the rest of the session, as FillTeam
+                    // and LoadDepartmentsAsync check it.
+                    if (error.Code == "ERR_FEATURE_NOT_AVAILABLE")
+                        _context.Lock("departments");
+                });
+        }
+        else
+        {
+            return;
+        }
+
+        // On failure the dialog stays open with the choice intact so the agent can retry or pick
+        // another target.
+        if (done)
+            CancelTransfer();
+    }
+
+    [RelayCommand(CanExecute = nameof(CanConfirmAssignOther))]
+    private async Task ConfirmAssignOtherAsync()
+    {
+        TeamMemberItemViewModel? person = _pendingPerson;
+        // Checked again because the state may change between the button being enabled and the
+        // command running.
+        if (person == null || !CanConfirmAssignOther)
+            return;
+
+        bool done = await RunActionAsync(
+            () => _context.Api.AssignConversationAsync(Id, person.UserId),
+            null,
+            null,
+            error =>
+            {
+                if (error.Code is "ERR_USER_NOT_IN_TENANT" or "ERR_ASSIGNEE_LITE_SEAT")
+                    _context.TeamMembers.Invalidate();
+            });
+        if (done)
+            CancelTransfer();
+    }
+
+    private async Task LoadDepartmentsAsync()
+    {
+        // Reset on every load so an earlier failure does not hide departments once they can be
+        // loaded again.
+        _departmentsFailed = false;
+        // Once locked, no request is made; FillTeam also leaves the list empty.
+        if (_context.IsLocked("departments"))
+            return;
+        try
+        {
+            await _context.Departments.GetAsync();
+        }
+        catch (ApiException error)
+        {
+            _context.Observe(error);
+            // Only this code locks the feature; other failures hide departments just until the
+            // next load.
+            if (error.Code == "ERR_FEATURE_NOT_AVAILABLE")
+                _context.Lock("departments");
+            _departmentsFailed = true;
+        }
+        catch (Exception)
+        {
+            _departmentsFailed = true;
+        }
+    }
+
+    private void FillTeam()
+    {
+        string query = TransferSearchText.Trim();
+        // Names are ordered case-insensitively by the UI culture's rules, while search matching
+        // stays ordinal and ignores case.
+        StringComparer comparer = StringComparer.Create(L.Culture, true);
+
+        TeamMembers.Clear();
+        IEnumerable<TeamMember> members = _context.TeamMembers.Items;
+        foreach (TeamMember member in members
+                     .Where(m => m.IsAssignable && !_context.Me.Is(m.UserId) && Matches(m, query))
+                     .OrderBy(m => m.DisplayName, comparer))
+        {
+            TeamMembers.Add(new TeamMemberItemViewModel(member));
+        }
+
+        Departments.Clear();
+        if (!_departmentsFailed && !_context.IsLocked("departments"))
+        {
+            IEnumerable<Department> departments = _context.Departments.Items;
+            foreach (Department department in departments
+                         .Where(d => query.Length == 0 || d.Name.Contains(query, StringComparison.OrdinalIgnoreCase))
+                         .OrderBy(d => d.Name, comparer))
+            {
+                Departments.Add(new DepartmentItemViewModel(department));
+            }
+        }
+
+        HasDepartments = Departments.Count > 0;
+        // An empty list counts as empty only after loading finishes, so no empty message shows
+        // while the fetch runs.
+        IsTeamEmpty = TeamMembers.Count == 0 && !IsTeamLoading;
+    }
+
+    public bool OffersTranslationSwitch =>
+        Conversation is not null && !_context.IsReadOnly && !_translationSwitchOff;
+
+    /// <summary>
+    /// Re-detection needs an existing detected language to replace.
+    /// </summary>
+    public bool CanRedetectLanguage => CanSwitchTranslation && DetectedLanguage != null;
+
+    public bool OffersTranslateNow =>
+        OffersTranslationSwitch && !_translateNowOff && !_context.IsLocked("translate_now");
+
+    /// <summary>
+    /// An empty detected source asks the server to detect again; null in ToggleTranslationAsync
+    /// keeps the current one.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanRedetectLanguage))]
+    private Task RedetectLanguageAsync() => SetTranslationAsync(TranslationEnabled, string.Empty);
+
+    private async Task SetTranslationAsync(bool enabled, string? detectedSource)
+    {
+        IsTranslationBusy = true;
+        try
+        {
+            Conversation? conversation = await _context.Api.SetConversationTranslationAsync(Id, enabled, detectedSource);
+            // A null reply means the server returned no conversation, so only the header is
+            // reloaded to get the new state.
+            if (conversation is not null)
+            {
+                ApplyConversation(conversation);
+                return;
+            }
+            await ReloadHeaderAsync();
+        }
+        catch (Exception error)
+        {
+            // A refusal turns the switch off for this view so the agent does not keep retrying
+            // something they may not do.
+            if (error is ApiException apiError && IsRefused(apiError))
+                _translationSwitchOff = true;
+            _context.Report(error);
+            // Fire-and-forget reload so the header shows the server's real state even after a
+            // failed switch.
+            _ = ReloadHeaderAsync();
+        }
+        finally
+        {
+            IsTranslationBusy = false;
+            NotifyTranslationStates();
+        }
     }
 }

@@ -5,16 +5,14 @@ using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels.Contacts;
 using BelvoLor.Desktop.ViewModels.Visitors;
+using Avalonia.Threading;
+using BelvoLor.Desktop;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
 public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget, IDisposable
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSessionError), nameof(HasNoVisitorSession))]
-    public partial string? SessionError { get; private set; }
 
-    public bool HasSessionError => SessionError is not null;
 
     /// <summary>
     /// True only after a load has finished, so an unloaded card never claims the visitor has no
@@ -25,59 +23,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         && SessionError is null
         && !IsSessionLoading;
 
-    [RelayCommand]
-    private async Task ShowSessionAsync()
-    {
-        var visitorId = CardVisitorId;
-        if (visitorId is null || IsSessionLoading) return;
-
-        // Fresh enough to show as is: opening the Session tab stays a read of what's already here.
-        if (_sessionLoadedAt is { } loadedAt && _context.Time.GetUtcNow() - loadedAt < SessionMaxAge
-            && SessionError is null) return;
-
-        // Paused and still on screen: nobody is opening the tab, so there is no reason to halt the
-        // process just to refresh a card. The next Show call fetches as usual.
-        if (_sessionLoadedAt is not null && SessionError is null && _context.IsPaused) return;
-
-        // Refresh recolors the tab headers by this card's state, so it must always reach its
-        // answer, on any tab. A card that only fetches when its own tab is open leaves the
-        // other conversations green until something refreshes them one at a time.
-        var generation = ++_sessionGeneration;
-        IsSessionLoading = true;
-        // A non-null error skips the freshness check above, so a failed card always refetches.
-        SessionError = null;
-        try
-        {
-            var sessions = await _context.Api.GetVisitorActivityAsync(visitorId);
-            // A newer call began while this one awaited, so its result wins and this reply is
-            // dropped.
-            if (generation != _sessionGeneration) return;
-
-            // A null list still stamps the load time, which makes HasNoVisitorSession true.
-            var session = sessions is null ? null : VisitorSessions.Current(sessions);
-            VisitorSession = session is null ? null : new VisitorSessionDetails(session);
-            _sessionLoadedAt = _context.Time.GetUtcNow();
-        }
-        catch (Exception ex)
-        {
-            // A stale failure must not put an error over a newer request's result.
-            if (generation != _sessionGeneration) return;
-            _context.Observe(ex);
-            SessionError = ApiErrorText.Describe(ex).Message;
-        }
-        finally
-        {
-            // Only the request that is still live clears the flag; an older one finishing
-            // late must not switch off a spinner a newer request turned on.
-            if (generation == _sessionGeneration)
-            {
-                IsSessionLoading = false;
-                // _sessionLoadedAt is a plain field, so this property is raised here once the
-                // loaded state settles.
-                OnPropertyChanged(nameof(HasNoVisitorSession));
-            }
-        }
-    }
 
     partial void OnCannedSearchTextChanged(string value) => FillCanned();
 
@@ -99,49 +44,9 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         NewContactName = display == L.Visitor ? string.Empty : display;
     }
 
-    partial void OnSelectedPriorityChanged(PriorityOption? value)
-    {
-        // Selection marks follow the choice even when no update is sent.
-        foreach (var priority in PriorityOptions)
-            priority.IsSelected = ReferenceEquals(priority, value);
 
-        // Changes from applying the header, or to the current priority, send no update.
-        if (_applyingHeader || value is null || value.Value == Conversation?.Priority || !CanChangePriority)
-            return;
-        _ = RunActionAsync(() => _context.Api.UpdateConversationAsync(Id, new ConversationUpdate(null, value.Value, null)));
-    }
 
-    partial void OnDraftTextChanged(string value)
-    {
-        // Only emptying the draft walks back the last improve. Everything else (adopting a
-        // suggestion, restoring a draft after it failed to send) is content that was not typed.
-        if (!_sendingDraft && string.IsNullOrWhiteSpace(value)) _copilotFeedback.Discard();
-        UpdateSuggestions(value);
-        OnDraftChangedForDictation(value);
-        // The "customer should see you're working" hint, sent once there's something typed.
-        if (Mode == ConversationMode.Reply && CanCompose && !string.IsNullOrWhiteSpace(value))
-            _notifyTyping(Id);
-    }
 
-    partial void OnSelectedDictationLanguageChanged(DictationLanguageOption? value)
-    {
-        // A new per-read recogniser session carries the new language on the next dictation.
-        if (value is not null) _dictationLanguageCode = value.Code;
-        OnPropertyChanged(nameof(DictationToolTip));
-    }
-
-    partial void OnKnowledgeSearchTextChanged(string value)
-    {
-        // Each keystroke bumps the generation, so only the last edit within the debounce window
-        // searches.
-        var generation = ++_knowledgeSearchGeneration;
-        var query = value.Trim();
-        // A reply to a superseded search is dropped rather than rendered.
-        AfterAsync(KnowledgeDebounce, () =>
-        {
-            if (generation == _knowledgeSearchGeneration) SearchKnowledgeAsync(query, generation);
-        });
-    }
 
     partial void OnTransferSearchTextChanged(string value) => FillTeam();
 
@@ -153,4 +58,156 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     partial void OnTransferNoteChanged(string value)
         => NotifyAssignOther();
+
+    /// <summary>
+    /// This conversation's own error text for the visitor record, <c>null</c> when it loaded.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasSessionError), nameof(HasNoVisitorSession))]
+    public partial string? SessionError { get; private set; }
+
+    /// <summary>Whether the last attempt to load the visitor record failed.</summary>
+    public bool HasSessionError => SessionError != null;
+
+    /// <summary>
+    /// Fetches the visitor's current session record, reusing a result that is still fresh.
+    /// </summary>
+    [RelayCommand]
+    private async Task ShowSessionAsync()
+    {
+        // The id is read once, so the whole attempt works on a single visitor even if the card
+        // changes meanwhile.
+        var visitorId = CardVisitorId;
+        if (visitorId is null || IsSessionLoading)
+        {
+            return;
+        }
+
+        // A kept result stays fresh until its age passes, so opening a conversation again
+        // reuses it; a failure never does, so the next attempt starts at once.
+        if (_sessionLoadedAt is { } loadedAt && _context.Time.GetUtcNow() - loadedAt < SessionMaxAge
+            && SessionError == null)
+        {
+            return;
+        }
+
+        // While paused, a loaded result is kept rather than asked for again; a failed one
+        // still retries.
+        if (_sessionLoadedAt is not null && SessionError == null && _context.IsPaused)
+        {
+            return;
+        }
+
+        // Each attempt gets its own generation, so an older answer landing late cannot
+        // overwrite a newer one.
+        var generation = ++_sessionGeneration;
+
+        IsSessionLoading = true;
+        // Clearing the old error first keeps the panel from showing a failure while the retry is
+        // loading.
+        SessionError = null;
+        try
+        {
+            // One visitor can hold several sessions; the panel shows the current one.
+            var sessions = await _context.Api.GetVisitorActivityAsync(visitorId);
+            if (generation != _sessionGeneration)
+            {
+                // A newer attempt has started, so this answer is stale.
+                return;
+            }
+            // A null list and a list with no current session both end as a loaded, empty record.
+            var session = sessions is null ? null : VisitorSessions.Current(sessions);
+            VisitorSession = session is null ? null : new VisitorSessionDetails(session);
+            // The time is stamped only on success. A failure leaves any earlier stamp, but the
+            // error text alone forces a retry.
+            _sessionLoadedAt = _context.Time.GetUtcNow();
+        }
+        catch (Exception exception)
+        {
+            if (generation != _sessionGeneration)
+            {
+                // A stale failure is not this attempt's error either.
+                return;
+            }
+            _context.Observe(exception);
+            SessionError = ApiErrorText.Describe(exception).Message;
+        }
+        finally
+        {
+            // Only the latest attempt clears the flag, so an older one finishing first cannot end
+            // the loading state while a newer request is still out.
+            if (generation == _sessionGeneration)
+            {
+                IsSessionLoading = false;
+                // _sessionLoadedAt is a plain field that raises no change, so the empty-record
+                // flag is raised here once the attempt has settled.
+                OnPropertyChanged(nameof(HasNoVisitorSession));
+            }
+        }
+    }
+
+    partial void OnSelectedPriorityChanged(PriorityOption? value)
+    {
+        // Radio buttons of a single choice: only one of them shows as filled at any time.
+        foreach (var option in PriorityOptions)
+        {
+            option.IsSelected = option == value;
+        }
+
+        // A change while the header is being applied, to the current priority, or without
+        // the right to change it is not sent.
+        if (_applyingHeader || value is null || value.Value == Conversation?.Priority || !CanChangePriority)
+        {
+            return;
+        }
+
+        // Only the priority slot of the update is filled.
+        RunActionAsync(() => _context.Api.UpdateConversationAsync(Id, new ConversationUpdate(null, value.Value, null)));
+    }
+
+    partial void OnDraftTextChanged(string value)
+    {
+        // A cleared draft drops the pending copilot feedback, unless the clear comes from sending.
+        if (!_sendingDraft && string.IsNullOrWhiteSpace(value))
+        {
+            _copilotFeedback.Discard();
+        }
+
+        UpdateSuggestions(value);
+        OnDraftChangedForDictation(value);
+
+        // Typing a reply is reported as the agent typing.
+        if (Mode == Mode.Reply && CanCompose && !string.IsNullOrWhiteSpace(value))
+        {
+            _notifyTyping(Id);
+        }
+    }
+
+    partial void OnSelectedDictationLanguageChanged(DictationLanguageOption? value)
+    {
+        // Clearing the selection keeps the last code, so dictation goes on in the previous
+        // language.
+        if (value is not null)
+        {
+            _dictationLanguageCode = value.Code;
+        }
+
+        OnPropertyChanged(nameof(DictationToolTip));
+    }
+
+    partial void OnKnowledgeSearchTextChanged(string value)
+    {
+        // Each keystroke takes a new generation, so any search still waiting out KnowledgeDebounce
+        // is dropped when its delay ends.
+        var generation = ++_knowledgeSearchGeneration;
+        var query = value.Trim();
+        AfterAsync(KnowledgeDebounce, () =>
+        {
+            if (generation == _knowledgeSearchGeneration)
+            {
+                // Only the latest query gets an answer.
+                _ = SearchKnowledgeAsync(query, generation);
+            }
+        });
+    }
 }

@@ -4,6 +4,13 @@ using CommunityToolkit.Mvvm.Input;
 using BelvoLor.Client.Http;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
+using BelvoLor.Client.Api;
+using BelvoLor.Client.Realtime;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Threading;
+using System;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
@@ -27,8 +34,6 @@ public partial class ConversationViewModel
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasKnowledgePreview), nameof(ShowKnowledgeList), nameof(CanInsertKnowledge))]
     public partial KnowledgePreviewViewModel? KnowledgePreview { get; private set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasCopilotSourcePreview), nameof(CanInsertCopilotSource))]
-    public partial KnowledgePreviewViewModel? CopilotSourcePreview { get; private set; }
 
     public bool HasKnowledgeNotice => KnowledgeNotice is not null;
     public bool HasKnowledgePreview => KnowledgePreview is not null;
@@ -84,15 +89,6 @@ public partial class ConversationViewModel
         await SearchKnowledgeAsync(query, ++_knowledgeSearchGeneration);
     }
 
-    [RelayCommand]
-    private Task ShowKnowledgeHitAsync(KnowledgeHitViewModel hit)
-        => LoadPreviewAsync(
-            hit.Type,
-            hit.Id,
-            ++_knowledgePreviewGeneration,
-            preview => KnowledgePreview = preview,
-            () => _knowledgePreviewGeneration,
-            notice => KnowledgeNotice = notice);
 
     [RelayCommand]
     private void KnowledgeBack()
@@ -115,22 +111,7 @@ public partial class ConversationViewModel
         KnowledgeNotice = InsertKnowledgeText(preview) ? L.CopilotTrimmed : null;
     }
 
-    [RelayCommand]
-    private Task ShowCopilotSourceAsync(KnowledgeSourceViewModel source)
-        => LoadPreviewAsync(
-            source.Type,
-            source.Id,
-            ++_sourcePreviewGeneration,
-            preview => CopilotSourcePreview = preview,
-            () => _sourcePreviewGeneration,
-            notice => CopilotNotice = notice);
 
-    [RelayCommand]
-    private void CloseCopilotSource()
-    {
-        _sourcePreviewGeneration++;
-        CopilotSourcePreview = null;
-    }
 
     [RelayCommand]
     private void InsertCopilotSource()
@@ -285,26 +266,6 @@ public partial class ConversationViewModel
         }
     }
 
-    private bool InsertKnowledgeText(KnowledgePreviewViewModel preview)
-    {
-        if (!CanCompose || !preview.CanInsert)
-        {
-            return false;
-        }
-        var draft = DraftText;
-        // Draft "Hi" and text "See docs" give "Hi See docs"; a draft ending in whitespace gets no
-        // extra space, and a blank draft is replaced outright.
-        var combined = string.IsNullOrWhiteSpace(draft)
-            ? preview.Text
-            : draft + (char.IsWhiteSpace(draft[^1]) ? string.Empty : " ") + preview.Text;
-        // Example: a 9995-character draft, one space and a 10-character text make 10006, cut to
-        // 10000.
-        var trimmed = combined.Length > 10000;
-        DraftText = trimmed ? combined[..10000] : combined;
-        // Focus moves to the composer even when the text was cut.
-        ComposerFocusRequested?.Invoke(this, EventArgs.Empty);
-        return trimmed;
-    }
 
     private void NotifyKnowledgeLists()
     {
@@ -326,5 +287,64 @@ public partial class ConversationViewModel
         OnPropertyChanged(nameof(CanInsertKnowledge));
         OnPropertyChanged(nameof(CanInsertCopilotSource));
         OpenKnowledgeCommand.NotifyCanExecuteChanged();
+    }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasCopilotSourcePreview), nameof(CanInsertCopilotSource))]
+    public partial KnowledgePreviewViewModel? CopilotSourcePreview { get; private set; }
+
+    [RelayCommand]
+    private Task ShowKnowledgeHitAsync(KnowledgeHitViewModel hit)
+    {
+        var type = hit.Type;
+        var id = hit.Id;
+        var generation = ++_knowledgePreviewGeneration;
+        return LoadPreviewAsync(type, id, generation,
+            preview => KnowledgePreview = preview,
+            () => _knowledgePreviewGeneration,
+            notice => KnowledgeNotice = notice);
+    }
+
+    [RelayCommand]
+    private Task ShowCopilotSourceAsync(KnowledgeSourceViewModel source)
+    {
+        var type = source.Type;
+        var id = source.Id;
+        var generation = ++_sourcePreviewGeneration;
+        return LoadPreviewAsync(type, id, generation,
+            preview => CopilotSourcePreview = preview,
+            () => _sourcePreviewGeneration,
+            notice => CopilotNotice = notice);
+    }
+
+    [RelayCommand]
+    private void CloseCopilotSource()
+    {
+        // Bumping the generation makes a late source preview drop its result instead of
+        // reappearing after close.
+        _sourcePreviewGeneration++;
+        CopilotSourcePreview = null;
+    }
+
+    /// <summary>Appends to the draft as a normal edit. Limit 10 000.</summary>
+    private bool InsertKnowledgeText(KnowledgePreviewViewModel preview)
+    {
+        if (!CanCompose || !preview.CanInsert)
+        {
+            return false;
+        }
+        var draft = DraftText;
+        // A blank draft is replaced. Otherwise one space separates the texts unless the draft
+        // already ends in whitespace: "Hi" plus "there" gives "Hi there".
+        var appended = string.IsNullOrWhiteSpace(draft)
+            ? preview.Text
+            : draft + (char.IsWhiteSpace(draft[^1]) ? string.Empty : " ") + preview.Text;
+        // Cut to the first 10 000 characters. A 9 995-character draft plus a space and 10
+        // characters gives 10 006, and the last 6 are lost. True makes the caller show the trimmed
+        // notice.
+        var trimmed = appended.Length > 10_000;
+        DraftText = trimmed ? appended[..10_000] : appended;
+        ComposerFocusRequested?.Invoke(this, EventArgs.Empty);
+        return trimmed;
     }
 }

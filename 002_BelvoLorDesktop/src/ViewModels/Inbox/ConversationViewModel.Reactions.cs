@@ -3,6 +3,14 @@ using BelvoLor.Client.Http;
 using BelvoLor.Client.Realtime;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using System.Threading;
+using System;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
@@ -160,33 +168,7 @@ public partial class ConversationViewModel
         }
     }
 
-    private void AcceptHistory(MessageHistory history)
-    {
-        // Reactions are replaced wholesale by the loaded page.
-        _reactions.Clear();
-        foreach (var (id, items) in history.Reactions)
-        {
-            _reactions[id] = [.. items];
-        }
-        // Отметки о прочтении не сбрасываются при загрузке страницы истории,
-        // а только дополняются.
-        _readByVisitor.UnionWith(history.Items.Where(i => i.Direction == MessageDirection.Outgoing).Select(i => i.Id));
-    }
 
-    private void ReloadIfReactionsRaced()
-    {
-        var changed = _reactionsChangedDuringLoad;
-        _reactionsChangedDuringLoad = false;
-        // At most one reload per race: the load this starts resets the flag instead of reloading
-        // again.
-        if (changed && !_reloadedForReactions && !_context.IsPaused)
-        {
-            _reloadedForReactions = true;
-            _ = ReloadAsync();
-            return;
-        }
-        _reloadedForReactions = false;
-    }
 
     // Разовый вызов по id элемента — линейный поиск среди загруженных
     // сообщений.
@@ -223,11 +205,44 @@ public partial class ConversationViewModel
         }
     }
 
-    /// <summary>
-    /// Creates and stores an empty list on first access, so edits land in the dictionary.
-    /// </summary>
+
+    private void AcceptHistory(MessageHistory history)
+    {
+        // History replaces every reaction list, unlike read state.
+        _reactions.Clear();
+        foreach (var (messageId, reactions) in history.Reactions)
+        {
+            _reactions[messageId] = [.. reactions];
+        }
+        // Read ids are only added, never removed, so a history without a seen flag does not unmark
+        // a message.
+        _readByVisitor.UnionWith(history.Items.Where(m => m.Seen).Select(m => m.Id));
+    }
+
+    /// <summary>A reaction that raced this history's own read is missing from it. Reload once more.</summary>
+    private void ReloadIfReactionsRaced()
+    {
+        var raced = _reactionsChangedDuringLoad;
+        _reactionsChangedDuringLoad = false;
+        // Reload at most once per race. If the extra load races again, the flag resets and no
+        // further reload follows, so reloads cannot loop.
+        if (raced && !_reloadedForReactions && !_context.IsPaused)
+        {
+            _reloadedForReactions = true;
+            _ = ReloadAsync();
+        }
+        else
+        {
+            _reloadedForReactions = false;
+        }
+    }
+
     private List<MessageReaction> ReactionsOf(string messageId)
-        => _reactions.TryGetValue(messageId, out var existing)
-            ? existing
-            : _reactions[messageId] = [];
+    {
+        if (!_reactions.TryGetValue(messageId, out var list))
+        {
+            _reactions[messageId] = list = [];
+        }
+        return list;
+    }
 }

@@ -1,11 +1,21 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using BelvoLor.Client.Api;
+using BelvoLor.Client.Http;
+using BelvoLor.Client.Realtime;
+using BelvoLor.Desktop.Localization;
+using BelvoLor.Desktop.Services;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using System.Threading;
+using System;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
 public partial class ConversationViewModel
 {
-    [ObservableProperty] public partial bool ShowClosedUndo { get; private set; }
 
     public void StartReply()
     {
@@ -31,6 +41,22 @@ public partial class ConversationViewModel
             ? AssignToMeCommand.ExecuteAsync(null)
             : Task.CompletedTask;
 
+
+    [RelayCommand]
+    private async Task UndoCloseAsync()
+    {
+        // Hidden first, so the banner disappears even when reopening is not allowed.
+        HideClosedUndo();
+        if (ReopenCommand.CanExecute(null))
+        {
+            await ReopenCommand.ExecuteAsync(null);
+        }
+    }
+
+
+    [ObservableProperty]
+    public partial bool ShowClosedUndo { get; private set; }
+
     public async Task CloseByShortcutAsync()
     {
         if (!CloseCommand.CanExecute(null))
@@ -38,12 +64,13 @@ public partial class ConversationViewModel
             return;
         }
         await CloseCommand.ExecuteAsync(null);
-        // Undo is offered only when the close left the conversation closed.
+        // The close may have failed or been refused. The undo banner only appears once the
+        // conversation is actually closed.
         if (!IsClosed)
         {
             return;
         }
-        // A repeated close cancels the earlier timer so that it cannot hide the new banner early.
+        // Cancelling the earlier timer stops it from hiding a banner shown by a newer close.
         _closedUndo?.Cancel();
         _closedUndo = new CancellationTokenSource();
         var token = _closedUndo.Token;
@@ -59,19 +86,9 @@ public partial class ConversationViewModel
     }
 
     [RelayCommand]
-    private async Task UndoCloseAsync()
-    {
-        // Hidden first, so the banner disappears even when reopening is not allowed.
-        HideClosedUndo();
-        if (ReopenCommand.CanExecute(null))
-        {
-            await ReopenCommand.ExecuteAsync(null);
-        }
-    }
-
-    [RelayCommand]
     private void HideClosedUndo()
     {
+        // Cancelling the pending delay keeps it from touching the banner later.
         _closedUndo?.Cancel();
         ShowClosedUndo = false;
     }

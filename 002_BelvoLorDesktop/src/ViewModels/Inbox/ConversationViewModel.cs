@@ -5,6 +5,7 @@ using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels.Contacts;
 using BelvoLor.Desktop.ViewModels.TeamChat;
 using BelvoLor.Desktop.ViewModels.Visitors;
+using Avalonia.Platform.Storage;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
@@ -50,9 +51,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     private int _sessionGeneration;
 
     [ObservableProperty] public partial string? CannedSearchText { get; set; }
-    [ObservableProperty] public partial bool IsCannedLoading { get; private set; }
-    [ObservableProperty] public partial bool IsCannedEmpty { get; private set; }
-    [ObservableProperty] public partial bool IsSuggestionListOpen { get; private set; }
     public bool HasPlaceholders
     {
         get
@@ -63,7 +61,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
             return start >= 0 && DraftText.IndexOf("}}", start + 2, StringComparison.Ordinal) > start;
         }
     }
-    public event EventHandler? ComposerFocusRequested;
     public bool HandleSuggestionKey(SuggestionKey key)
     {
         // Returning false when nothing is listed lets the composer handle the key as ordinary
@@ -104,29 +101,6 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         return true;
     }
 
-    [RelayCommand]
-    private async Task OpenCannedAsync()
-    {
-        CannedSearchText = string.Empty;
-        IsCannedLoading = true;
-        // Fills from the cache right away, then again after the fetch. A failed fetch is reported,
-        // and the list still shows the cached replies.
-        FillCanned();
-        try
-        {
-            await _context.CannedResponses.GetAsync();
-        }
-        catch (Exception ex)
-        {
-            _context.Report(ex);
-        }
-        finally
-        {
-            IsCannedLoading = false;
-        }
-
-        FillCanned();
-    }
 
     [RelayCommand]
     private void InsertCanned(CannedResponseItemViewModel item)
@@ -176,44 +150,80 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         _ = OpenSuggestionsAsync();
     }
 
-    private async Task OpenSuggestionsAsync()
+
+
+    [ObservableProperty]
+    public partial bool IsCannedLoading { get; private set; }
+
+    [ObservableProperty]
+    public partial bool IsCannedEmpty { get; private set; }
+
+    [ObservableProperty]
+    public partial bool IsSuggestionListOpen { get; private set; }
+
+    /// <summary>Raised when the view should return focus to the composer.</summary>
+    public event EventHandler? ComposerFocusRequested;
+
+    /// <summary>Opens the canned-response picker and loads the current authorized set.</summary>
+    [RelayCommand]
+    private async Task OpenCannedAsync()
     {
-        // Only the latest call may fill the list. Older calls drop their results after the await.
-        int version = ++_suggestionVersion;
+        CannedSearchText = string.Empty;
+        IsCannedLoading = true;
+        // Filling before and after the load shows any already cached set at once, then refreshes
+        // it with the fetched one.
+        FillCanned();
         try
         {
             await _context.CannedResponses.GetAsync();
         }
-        catch (Exception ex)
+        catch (Exception exception)
         {
-            _context.Observe(ex);
+            _context.Report(exception);
+        }
+        finally
+        {
+            IsCannedLoading = false;
+        }
+
+        FillCanned();
+    }
+
+    private async Task OpenSuggestionsAsync()
+    {
+        // Each open bumps the version so only the latest request fills the list; slower earlier
+        // loads are dropped when they finish.
+        var version = ++_suggestionVersion;
+        try
+        {
+            await _context.CannedResponses.GetAsync();
+        }
+        catch (Exception exception)
+        {
+            // Failures here are only observed, not reported, so a failed background load shows
+            // nothing to the agent; the list simply stays closed.
+            _context.Observe(exception);
             return;
         }
 
-        // The draft may change during the await, so the conditions and the query are read again.
-        if (version != _suggestionVersion || !CanCompose || DraftText == _dismissedSlashDraft)
-        {
-            return;
-        }
-
-        string? query = SlashQuery(DraftText!);
-        if (query is not null)
+        // The draft, compose state and dismissal can all change during the await, so every
+        // condition is checked again against the current text.
+        if (version == _suggestionVersion && CanCompose && DraftText != _dismissedSlashDraft &&
+            SlashQuery(DraftText) is { } query)
         {
             FillSuggestions(query);
         }
     }
 
-    // Fills the suggestion list from the current cache without a network fetch.
     private void FillSuggestions(string query)
     {
         Suggestions.Clear();
-        foreach (CannedResponse response in Ordered(query).Where(r => Matches(r, query)).Take(MaxSuggestions))
+        foreach (var response in Ordered(query).Where(r => Matches(r, query)).Take(MaxSuggestions))
         {
-            Suggestions.Add(new CannedResponseItemViewModel(response, isSuggestion: false));
+            Suggestions.Add(new CannedResponseItemViewModel(response, false));
         }
-
-        // The list opens only when at least one reply matches, and at most MaxSuggestions are
-        // shown.
+        // An empty match set closes the list instead of showing an empty popup, which also makes
+        // HandleSuggestionKey ignore keys.
         IsSuggestionListOpen = Suggestions.Count > 0;
         SelectSuggestion(0);
     }
