@@ -489,6 +489,14 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     [NotifyPropertyChangedFor(nameof(IsCopilotThinking))]
     public partial CopilotAction? RunningCopilotAction { get; private set; }
 
+    public bool IsCopilotThinking => RunningCopilotAction is not null;
+
+    /// <summary>The copilot's switch for this conversation alone; off leaves it on elsewhere.</summary>
+    [ObservableProperty]
+    public partial bool IsCopilotOffForConversation { get; set; }
+
+    partial void OnIsCopilotOffForConversationChanged(bool value) => NotifyCopilotStates();
+
     /// <summary>
     /// The feedback delivery last started; the caller does not wait for it.
     /// </summary>

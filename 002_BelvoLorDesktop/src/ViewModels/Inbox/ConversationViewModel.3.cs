@@ -302,6 +302,9 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     /// </summary>
     public bool OffersTakeOver => CanWrite && (IsHandoff || (IsOpenStatus && IsAiActive));
 
+    /// <summary>Handing back is offered once a person has taken the chat over from the AI.</summary>
+    public bool OffersResumeAi => CanWrite && !IsClosed && !IsAiActive;
+
     /// <summary>
     /// Adds a suggestion card at the top. A card with a known suggestionId is never duplicated, so
     /// repeated results for the same suggestion leave the list order and count unchanged.

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System;
+using System.Net;
 
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
@@ -216,6 +217,53 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     void OnCapabilitiesChanged(object? sender, EventArgs e) => NotifyStates();
 
+    /// <summary>The system messages of a handoff (see L.HandoffKey); each one changes the header.</summary>
+    private static readonly HashSet<string> HandoffKeys =
+        ["handoff_checking", "handoff_connected", "handoff_no_agents_choice", "handoff_visitor_continue_ai", "handoff_timeout"];
+
+    /// <summary>
+    /// Runs one header action while busy, then reads the header again (or runs <paramref name="reload"/>).
+    /// <paramref name="rule"/> sees an API error first; a conflict shows <paramref name="conflictMessage"/>
+    /// instead of the server's text. Returns whether the action went through.
+    /// </summary>
+    private async Task<bool> RunActionAsync(Func<Task> action, string? conflictMessage = null,
+        Func<Task>? reload = null, Action<ApiException>? rule = null)
+    {
+        IsBusy = true;
+        NotifyStates();
+        try
+        {
+            await action();
+            await (reload ?? ReloadHeaderAsync)();
+            return true;
+        }
+        catch (ApiException error)
+        {
+            rule?.Invoke(error);
+            if (conflictMessage is not null && (error.StatusCode == HttpStatusCode.Conflict || error.Code == ApiErrorCodes.Conflict))
+            {
+                // Someone else got there first: say so, and show the state they left.
+                _context.Report(new UserMessageException(conflictMessage));
+                _ = ReloadHeaderAsync();
+            }
+            else
+            {
+                _context.Report(error);
+            }
+            return false;
+        }
+        catch (Exception error)
+        {
+            _context.Report(error);
+            return false;
+        }
+        finally
+        {
+            IsBusy = false;
+            NotifyStates();
+        }
+    }
+
     /// <summary>
     /// Checks the captured mode rather than the current Mode.
     /// </summary>
@@ -225,7 +273,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     async Task SendCoreAsync(ComposerMode mode, string text, IReadOnlyList<CopilotFeedbackItem>? feedback = null)
     {
-        var kind = mode == ComposerMode.Note ? MessageKind.Note : MessageKind.Agent;
+        var kind = mode == ComposerMode.Note ? MessageKind.Note : MessageKind.OwnAgent;
         var pending = MessageItemViewModel.Pending(kind, text, _context.Me, _context.Time.GetUtcNow());
         pending.CopilotFeedback = feedback ?? [];
         // A pending item cannot be deleted until it is confirmed.

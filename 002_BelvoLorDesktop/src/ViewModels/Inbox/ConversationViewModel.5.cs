@@ -18,6 +18,27 @@ public partial class ConversationViewModel : ViewModelBase
     /// </summary>
     public event EventHandler<SidePanelState>? SidePanelChanged;
 
+    /// <summary>
+    /// The properties computed from the conversation, the context's capabilities and the busy flag;
+    /// NotifyStates raises them together.
+    /// </summary>
+    private static readonly string[] StateProperties =
+    [
+        nameof(Title), nameof(Initials), nameof(Subject), nameof(HasSubject), nameof(HeaderDetails),
+        nameof(PriorityValue), nameof(PriorityText), nameof(IsHighPriority), nameof(IsUrgent),
+        nameof(PriorityMenuText), nameof(Status), nameof(StatusText), nameof(AssignmentText),
+        nameof(HasAssignment), nameof(IsClosed), nameof(IsHandoff), nameof(IsOpenStatus),
+        nameof(IsAssignedStatus), nameof(IsPendingStatus), nameof(IsAiActive), nameof(AiStateText),
+        nameof(OffersTakeOver), nameof(OffersAssignToMe), nameof(OffersResumeAi), nameof(OffersClose),
+        nameof(OffersReopen), nameof(CanTakeOver), nameof(CanAssignToMe), nameof(CanResumeAi),
+        nameof(CanClose), nameof(CanReopen), nameof(CanChangePriority), nameof(IsReadOnly),
+        nameof(ReadOnlyText), nameof(ComposerPlaceholder), nameof(CanCompose), nameof(CanAttach),
+        nameof(AttachToolTip), nameof(ShowAiActiveHint), nameof(ShowNoteOnlyHint), nameof(ShowClosedHint),
+        nameof(OffersTransfer), nameof(CanTransfer), nameof(OffersContactCard), nameof(OffersCreateContact),
+        nameof(OffersTeamShare), nameof(ShowCloseInBar), nameof(ShowCloseInMenu),
+        nameof(CanInsertKnowledge), nameof(CanInsertCopilotSource),
+    ];
+
     private void NotifyStates()
     {
         foreach (string name in StateProperties)

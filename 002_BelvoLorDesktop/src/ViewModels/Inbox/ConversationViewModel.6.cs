@@ -161,10 +161,10 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
 
     [ObservableProperty]
-    public partial string TransferTargetText { get; private set; } = null!;
+    public partial string TransferTargetText { get; private set; } = string.Empty;
 
     [ObservableProperty]
-    public partial string TransferTargetName { get; private set; } = null!;
+    public partial string TransferTargetName { get; private set; } = string.Empty;
 
     public string TransferTargetInitials => ChatFormatting.Initials(TransferTargetName);
 

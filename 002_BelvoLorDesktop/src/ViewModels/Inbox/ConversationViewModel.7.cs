@@ -392,6 +392,15 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
             state?.ShowOriginal == true);
     }
 
+    /// <summary>The translation properties computed from the header and the switch-off flags.</summary>
+    private static readonly string[] TranslationStateProperties =
+    [
+        nameof(TranslationEnabled), nameof(OffersTranslationSwitch), nameof(CanSwitchTranslation),
+        nameof(TranslationToolTip), nameof(DetectedLanguageText), nameof(PreferredLanguageText),
+        nameof(HasPreferredLanguage), nameof(CanRedetectLanguage), nameof(OffersTranslateNow),
+        nameof(CanTranslateNow), nameof(ShowTranslateNowHint),
+    ];
+
     private void NotifyTranslationStates()
     {
         foreach (var property in TranslationStateProperties)
@@ -433,7 +442,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(TransferNoteCounter), nameof(IsTransferNoteTooLong), nameof(AssignOtherHint), nameof(HasAssignOtherHint))]
     [NotifyCanExecuteChangedFor(nameof(ConfirmTransferCommand), nameof(ConfirmAssignOtherCommand))]
-    public partial string TransferNote { get; set; }
+    public partial string TransferNote { get; set; } = string.Empty;
 
     public string? AssignOtherHint
     {

@@ -33,7 +33,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         OnPropertyChanged(nameof(OffersCreateContact));
         // Prefill only after loading ends with no contact found, and never over an email already
         // entered.
-        if (value || !HasNoContact || NewContactEmail.Length != 0) return;
+        if (value || !HasNoContact || NewContactEmail is { Length: > 0 }) return;
 
         var conversation = Conversation;
         if (conversation is null) return;
@@ -116,7 +116,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
                 return;
             }
             // A null list and a list with no current session both end as a loaded, empty record.
-            var session = sessions is null ? null : VisitorSessions.Current(sessions);
+            var session = sessions is null ? null : VisitorSessions.Current(sessions, null);
             VisitorSession = session is null ? null : new VisitorSessionDetails(session);
             // The time is stamped only on success. A failure leaves any earlier stamp, but the
             // error text alone forces a retry.
@@ -177,7 +177,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         OnDraftChangedForDictation(value);
 
         // Typing a reply is reported as the agent typing.
-        if (Mode == Mode.Reply && CanCompose && !string.IsNullOrWhiteSpace(value))
+        if (Mode == ComposerMode.Reply && CanCompose && !string.IsNullOrWhiteSpace(value))
         {
             _notifyTyping(Id);
         }

@@ -17,7 +17,7 @@ namespace BelvoLor.Desktop.ViewModels.Inbox;
 public partial class ConversationViewModel
 {
     [ObservableProperty]
-    public partial string KnowledgeSearchText { get; set; }
+    public partial string KnowledgeSearchText { get; set; } = string.Empty;
 
     [ObservableProperty]
     public partial bool IsKnowledgeBusy { get; private set; }

@@ -50,6 +50,20 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     private DateTimeOffset? _sessionLoadedAt;
     private int _sessionGeneration;
 
+    // How long the transient states of the pane last.
+    private static readonly TimeSpan TypingExpiry = TimeSpan.FromSeconds(6);
+    private static readonly TimeSpan AiStreamTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan GroupingWindow = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan ContactCardMaxAge = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan SessionMaxAge = TimeSpan.FromMinutes(1);
+    private static readonly TimeSpan KnowledgeDebounce = TimeSpan.FromMilliseconds(300);
+    private static readonly TimeSpan DictationTick = TimeSpan.FromMilliseconds(250);
+    // The last 20 seconds of a dictation count down to BelvoLorApi.MaxDictation.
+    private static readonly TimeSpan DictationCountdown = TimeSpan.FromSeconds(100);
+    private static readonly TimeSpan TranslateNowBlock = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan TranslateNowReload = TimeSpan.FromSeconds(20);
+    private static readonly TimeSpan ClosedUndoDuration = TimeSpan.FromSeconds(6);
+
     [ObservableProperty] public partial string? CannedSearchText { get; set; }
     public bool HasPlaceholders
     {

@@ -50,7 +50,7 @@ public sealed class CopilotFeedbackTracker
             return Array.Empty<CopilotFeedbackItem>();
         }
 
-        // Both sides are trimmed, so whitespace-only differences still count as Used rather than
+        // Both sides are trimmed, so whitespace-only differences still count as Accepted rather than
         // Edited.
         var sent = sentText.Trim();
         List<CopilotFeedbackItem> items = new();
@@ -62,7 +62,7 @@ public sealed class CopilotFeedbackTracker
             // same suggestion twice.
             _settled.Add(id);
             items.Add(sent == applied
-                ? new CopilotFeedbackItem(id, CopilotFeedback.Used, null)
+                ? new CopilotFeedbackItem(id, CopilotFeedback.Accepted, null)
                 : new CopilotFeedbackItem(id, CopilotFeedback.Edited, sent));
         }
 

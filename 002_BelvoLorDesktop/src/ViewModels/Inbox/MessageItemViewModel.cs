@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BelvoLor.Client.Api;
-using BelvoLor.Client.Connectivity;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
 
@@ -39,7 +38,7 @@ public partial class MessageItemViewModel : ViewModelBase
     public bool IsOtherFile => Kind == MessageKind.File && !IsMine;
 
     /// <summary>An incoming message from the visitor, another agent or the bot, or a file they sent: the left gray bubble.</summary>
-    public bool IsOtherBubble => Kind is MessageKind.Visitor or MessageKind.Agent or MessageKind.Bot || IsOtherFile;
+    public bool IsOtherBubble => Kind is MessageKind.Visitor or MessageKind.OtherAgent or MessageKind.Bot || IsOtherFile;
 
     /// <summary>A bot message.</summary>
     public bool IsBot => Kind == MessageKind.Bot;
@@ -299,6 +298,65 @@ public partial class MessageItemViewModel : ViewModelBase
         {
             DeliveryState = MessageDeliveryState.Sending,
         };
+
+    /// <summary>
+    /// A message of the history or the live stream. A file keeps its name as text; a system card
+    /// reads in the agent's language; translations are read for the agent's own language.
+    /// </summary>
+    public static MessageItemViewModel FromMessage(Message message, OwnIdentity me, string visitorName)
+    {
+        var metadata = message.Metadata;
+        var content = message.Content ?? string.Empty;
+        var fileId = JsonFields.String(metadata, "file_id");
+        var mine = message.SenderType is SenderTypes.Agent or SenderTypes.Note && me.Is(message.SenderId);
+        var kind = message.SenderType switch
+        {
+            _ when fileId is not null => MessageKind.File,
+            SenderTypes.Visitor => MessageKind.Visitor,
+            SenderTypes.Bot => MessageKind.Bot,
+            SenderTypes.Note => MessageKind.Note,
+            SenderTypes.Agent => mine ? MessageKind.OwnAgent : MessageKind.OtherAgent,
+            _ when message.ContentType == ContentTypes.HandoffReason => MessageKind.HandoffReason,
+            _ => MessageKind.System,
+        };
+        var text = kind switch
+        {
+            MessageKind.File => JsonFields.String(metadata, "filename") ?? content,
+            MessageKind.HandoffReason => L.HandoffReason(JsonFields.String(metadata, "reason") ?? content),
+            MessageKind.System => message.ContentType switch
+            {
+                ContentTypes.AgentTakeover => L.AgentTakeover,
+                ContentTypes.AiResumed => L.AiResumed,
+                ContentTypes.ConversationTransferred => L.ConversationTransferred,
+                ContentTypes.ConversationReopened => L.ConversationReopened,
+                _ => L.HandoffKey(content),
+            },
+            _ => content,
+        };
+        var senderName = mine ? me.DisplayName : message.SenderType switch
+        {
+            SenderTypes.Visitor => message.SenderName ?? visitorName,
+            SenderTypes.Bot => L.Bot,
+            SenderTypes.System => L.SystemSender,
+            _ => message.SenderName ?? L.Agent,
+        };
+        // My own messages take the key Pending gives them, so a confirmed copy groups with them.
+        var senderKey = $"{kind}:{(mine ? me.AssignmentId : message.SenderId ?? message.SenderType)}";
+        return new(message.Id, kind, senderKey, senderName, text, message.CreatedAt, mine)
+        {
+            Detail = kind == MessageKind.HandoffReason ? JsonFields.String(metadata, "detail") : null,
+            FileId = fileId,
+            MimeType = JsonFields.String(metadata, "mime_type"),
+            FileSize = SizeOf(metadata),
+            StoredReadByVisitor = message.Seen,
+            // Visitors' words are what the agent reads translated.
+            CanBeTranslated = kind == MessageKind.Visitor,
+            StoredTranslation = MessageTranslations.Translation(metadata, me.Language),
+            StoredFailedForMe = MessageTranslations.Failed(metadata, me.Language),
+            StoredFailedForVisitor = MessageTranslations.FailedOtherThan(metadata, me.Language),
+            SourceLanguage = MessageTranslations.SourceLanguage(metadata),
+        };
+    }
 
     /// <summary>
     /// The reaction chips this message carries, in the keys' order.
