@@ -104,3 +104,10 @@ internal static class CardGridLayout
         return (slots, y);
     }
 }
+
+/// <summary>One card as the packing sees it: its measured height, how many columns it asks for,
+/// and whether it is shown.</summary>
+internal readonly record struct CardInput(double Height, int Span, bool Visible);
+
+/// <summary>Where a card goes.</summary>
+internal readonly record struct CardSlot(double X, double Y, double Width, double Height);

@@ -44,6 +44,7 @@ public sealed partial class ContactDetails : ViewModelBase
     public IReadOnlyList<string> Tags { get; }
     public bool   HasTags        => Tags.Count > 0;
     public string ScoreText      => Contact.Score?.ToString(L.Culture) ?? string.Empty;
+    public bool   HasScore       => ScoreText.Length > 0;
     public string LastActivityText =>
         Contact.LastActivityAt is { } at ? ChatFormatting.ConversationTimestamp(at) : string.Empty;
     public bool   HasLastActivity => LastActivityText.Length > 0;

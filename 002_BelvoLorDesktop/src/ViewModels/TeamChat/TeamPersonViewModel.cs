@@ -16,7 +16,7 @@ public sealed class TeamPersonViewModel
     /// <summary>
     /// Creates one directory row.
     /// </summary>
-    /// <param name="member">Validated team directory member returned by <see cref="BelvoLor.Client.SilentServerClient"/>.</param>
+    /// <param name="member">Validated team directory member returned by <see cref="BelvoLorApi.GetTeamMembersAsync"/>.</param>
     public TeamPersonViewModel(TeamMember member)
     {
         _member = member;
@@ -28,10 +28,10 @@ public sealed class TeamPersonViewModel
         Presence = new TeamPresenceView(_member.Presence);
     }
 
-    /// <summary>Immutable SilentServer user id used to create direct recovery chats.</summary>
+    /// <summary>Immutable user id used to create direct chats.</summary>
     public string UserId { get; }
 
-    /// <summary>Immutable display name assigned by SilentServer Developer.</summary>
+    /// <summary>Immutable display name from the team directory.</summary>
     public string DisplayName { get; }
 
     /// <summary>Optional user email for client-side search; empty means the field was absent.</summary>

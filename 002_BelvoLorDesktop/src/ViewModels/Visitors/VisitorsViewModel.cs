@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelvoLor.Client.Api;
 using BelvoLor.Client.Realtime;
-using BelvoLor.Desktop.Data.Hubs;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels.Inbox;
@@ -56,6 +55,9 @@ public sealed partial class VisitorsViewModel : ViewModelBase, IDisposable
     public partial string? ErrorText { get; private set; }
 
     public bool HasError => ErrorText is not null;
+
+    /// <summary>A load went through and nobody is on the website.</summary>
+    public bool IsEmpty => !IsLoading && !HasError && _loadedAt is not null && Items.Count == 0;
 
     [ObservableProperty]
     public partial string? AsOfText { get; private set; }
