@@ -12,14 +12,8 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Input;
 using Avalonia.VisualTree;
-using BelvoLor.Desktop.Attachments;
-using BelvoLor.Desktop.Clipboard;
-using BelvoLor.Desktop.Contacts;
 using BelvoLor.Desktop.Converters;
-using BelvoLor.Desktop.History;
-using BelvoLor.Desktop.Alerting;
 using BelvoLor.Desktop.Localization;
-using BelvoLor.Desktop.Preview;
 using BelvoLor.Desktop.ViewModels.Inbox;
 
 namespace BelvoLor.Desktop.Views;
@@ -28,21 +22,21 @@ public partial class ConversationView : UserControl
 {
     /// <summary>
     /// Every message uses one shared tree, with all seven row variants built up front. Each
-    /// variant's IsVisible is bound to a MessageViewModel flag, so a recycled container just
+    /// variant's IsVisible is bound to a MessageItemViewModel flag, so a recycled container just
     /// switches which variant shows instead of rebuilding controls.
     /// </summary>
-    internal static readonly FuncDataTemplate<MessageViewModel> MessageTemplate =
+    internal static readonly FuncDataTemplate<MessageItemViewModel> MessageTemplate =
         new((_, _) => BuildMessageItem());
 
     /// <summary>
     /// Children are added in visual order: the day divider sits above whichever variant is visible.
-    /// The "last" class mirrors IsLast so styles can space out the final message of a run.
+    /// The "last" class mirrors IsLastInGroup so styles can space out the final message of a run.
     /// </summary>
     private static Control BuildMessageItem()
     {
         var item = new StackPanel();
         item.Classes.Add("message");
-        item.BindClass("last", new Binding("IsLast"), null);
+        item.BindClass("last", new Binding("IsLastInGroup"), null);
         item.Children.Add(BuildDayDivider());
         item.Children.Add(BuildIncomingMessage());
         item.Children.Add(BuildOwnTextMessage());
@@ -57,7 +51,7 @@ public partial class ConversationView : UserControl
     {
         // The chip sits in the Auto centre column, and the two star columns split the remaining
         // width for the lines on either side.
-        var chip = new Border { Margin = new Thickness(12, 0), Child = BoundText("DayLabel", "caption") };
+        var chip = new Border { Margin = new Thickness(12, 0), Child = BoundText("DateSeparatorText", "caption") };
         chip.Classes.Add("dayChip");
         Grid.SetColumn(chip, 1);
 
@@ -65,7 +59,7 @@ public partial class ConversationView : UserControl
         divider.Children.Add(DividerLine(0));
         divider.Children.Add(chip);
         divider.Children.Add(DividerLine(2));
-        return VisibleWhen(divider, "ShowDayDivider");
+        return VisibleWhen(divider, "ShowDateSeparator");
     }
 
     private static Border DividerLine(int column)
@@ -92,7 +86,7 @@ public partial class ConversationView : UserControl
         // Both the avatar fill and the sender name colour come from SenderName through the same
         // converter, so a given sender keeps one colour in both places.
         avatar.Bind(Border.BackgroundProperty, new Binding("SenderName") { Converter = AppConverters.AvatarBrush });
-        var initials = BoundText("Initials");
+        var initials = BoundText("SenderInitials");
         initials.FontSize = 12;
         avatar.Child = initials;
 
@@ -103,10 +97,10 @@ public partial class ConversationView : UserControl
         time.HorizontalAlignment = HorizontalAlignment.Right;
 
         var content = new StackPanel { Spacing = 4 };
-        content.Children.Add(VisibleWhen(new FileCard(), "HasAttachment"));
-        // Text and attachment are shown by opposite bindings on HasAttachment, so an incoming
+        content.Children.Add(VisibleWhen(new FileCard(), "IsFile"));
+        // Text and attachment are shown by opposite bindings on IsFile, so an incoming
         // message shows exactly one of them.
-        content.Children.Add(VisibleWhen(BoundSelectableText("DisplayText"), "!HasAttachment"));
+        content.Children.Add(VisibleWhen(BoundSelectableText("DisplayText"), "!IsFile"));
         content.Children.Add(BuildTranslationInfo());
         content.Children.Add(VisibleWhen(FixedText(L.TranslationFailed, "meta"), "TranslationFailed"));
         content.Children.Add(time);
@@ -126,25 +120,25 @@ public partial class ConversationView : UserControl
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("40,*") };
         row.Children.Add(avatar);
         row.Children.Add(body);
-        return VisibleWhen(row, "IsIncoming");
+        return VisibleWhen(row, "IsOtherBubble");
     }
 
     private static Control BuildTranslationInfo()
     {
-        var language = BoundText("TranslationLabel", "meta");
+        var language = BoundText("TranslationNote", "meta");
         language.VerticalAlignment = VerticalAlignment.Center;
 
         var toggle = LinkButton();
         toggle.Padding = new Thickness(0);
-        toggle.Bind(ContentControl.ContentProperty, new Binding("TranslationToggleLabel"));
-        toggle.Bind(AutomationProperties.NameProperty, new Binding("TranslationToggleLabel"));
-        BindConversationCommand(toggle, "ToggleTranslationCommand");
+        toggle.Bind(ContentControl.ContentProperty, new Binding("ToggleTranslationText"));
+        toggle.Bind(AutomationProperties.NameProperty, new Binding("ToggleTranslationText"));
+        BindConversationCommand(toggle, "ToggleMessageTranslationCommand");
 
         var info = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         info.Children.Add(Icon("SemiIconLanguage", "meta"));
         info.Children.Add(language);
         info.Children.Add(toggle);
-        return VisibleWhen(info, "IsTranslated");
+        return VisibleWhen(info, "HasTranslation");
     }
 
     private static Control BuildOwnTextMessage()
@@ -154,9 +148,9 @@ public partial class ConversationView : UserControl
 
         var status = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
         status.Children.Add(BoundText("TimeText", "meta"));
-        status.Children.Add(VisibleWhen(Icon("SemiIconClock", "meta"), "IsPending"));
-        status.Children.Add(VisibleWhen(Icon("SemiIconTick", "meta"), "IsDelivered"));
-        status.Children.Add(VisibleWhen(FixedText(L.ReadByVisitor, "meta"), "IsRead"));
+        status.Children.Add(VisibleWhen(Icon("SemiIconClock", "meta"), "IsSending"));
+        status.Children.Add(VisibleWhen(Icon("SemiIconTick", "meta"), "ShowSentTick"));
+        status.Children.Add(VisibleWhen(FixedText(L.ReadByVisitor, "meta"), "IsReadByVisitor"));
         status.Children.Add(VisibleWhen(FixedText(L.NotSent, "meta", "failed"), "IsFailed"));
 
         var content = new StackPanel { Spacing = 4 };
@@ -174,7 +168,7 @@ public partial class ConversationView : UserControl
         body.Children.Add(bubble);
         body.Children.Add(new ReactionRow());
         body.Children.Add(retry);
-        return VisibleWhen(body, "IsOwnText");
+        return VisibleWhen(body, "IsOwnBubble");
     }
 
     private static Control BuildOwnAttachmentMessage()
@@ -192,7 +186,7 @@ public partial class ConversationView : UserControl
         var body = OwnBody();
         body.Children.Add(bubble);
         body.Children.Add(new ReactionRow());
-        return VisibleWhen(body, "IsOwnAttachment");
+        return VisibleWhen(body, "IsOwnFile");
     }
 
     private static Control BuildSystemEvent()
@@ -209,7 +203,7 @@ public partial class ConversationView : UserControl
         };
         systemEvent.Children.Add(text);
         systemEvent.Children.Add(BoundText("TimeText", "caption"));
-        return VisibleWhen(systemEvent, "IsSystemEvent");
+        return VisibleWhen(systemEvent, "IsSystemLine");
     }
 
     private static Control BuildHandoffCard()
@@ -232,11 +226,11 @@ public partial class ConversationView : UserControl
         var content = new StackPanel { Spacing = 4 };
         content.Children.Add(header);
         content.Children.Add(reason);
-        content.Children.Add(VisibleWhen(BoundSelectableText("HandoffDetail"), "HasHandoffDetail"));
+        content.Children.Add(VisibleWhen(BoundSelectableText("Detail"), "HasDetail"));
 
         var card = new Border { Child = content };
         card.Classes.Add("handoffCard");
-        return VisibleWhen(card, "IsHandoff");
+        return VisibleWhen(card, "IsHandoffReason");
     }
 
     private static Control BuildNote()
@@ -273,7 +267,7 @@ public partial class ConversationView : UserControl
         var meta = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         meta.Children.Add(BoundText("SenderName", "noteMeta"));
         meta.Children.Add(BoundText("TimeText", "noteMeta"));
-        meta.Children.Add(VisibleWhen(Icon("SemiIconClock", "noteMeta"), "IsPending"));
+        meta.Children.Add(VisibleWhen(Icon("SemiIconClock", "noteMeta"), "IsSending"));
         meta.Children.Add(VisibleWhen(FixedText(L.NotSent, "noteMeta", "failed"), "IsFailed"));
         meta.Children.Add(retry);
 
@@ -304,8 +298,8 @@ public partial class ConversationView : UserControl
         else
             bubble.BindClass("bot", new Binding("IsBot"), null);
         // The first and last classes let styles shape the corners of grouped consecutive bubbles.
-        bubble.BindClass("first", new Binding("IsFirst"), null);
-        bubble.BindClass("last", new Binding("IsLast"), null);
+        bubble.BindClass("first", new Binding("IsFirstInGroup"), null);
+        bubble.BindClass("last", new Binding("IsLastInGroup"), null);
         return bubble;
     }
 
@@ -323,7 +317,7 @@ public partial class ConversationView : UserControl
         // The retry button appears only for failed sends and reuses the link look.
         VisibleWhen(retry, "IsFailed");
         retry.Content = L.RetrySend;
-        BindConversationCommand(retry, "RetrySendCommand");
+        BindConversationCommand(retry, "RetryCommand");
         return retry;
     }
 
@@ -336,7 +330,7 @@ public partial class ConversationView : UserControl
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });
-        // An empty Binding passes the item's own DataContext, the MessageViewModel, as the
+        // An empty Binding passes the item's own DataContext, the MessageItemViewModel, as the
         // parameter. That tells the shared command which message it acts on.
         button.Bind(Button.CommandParameterProperty, new Binding());
     }
@@ -380,139 +374,4 @@ public partial class ConversationView : UserControl
 
     private static void BindResource(Control control, AvaloniaProperty property, string resourceKey) =>
         control.Bind(property, control.GetResourceObservable(resourceKey));
-
-    private void ScrollToMessage(string messageId)
-    {
-        // ContainerFromItem is given a freshly built MessageViewModel that carries only the id. A
-        // container is found only if the items source matches it against that instance; when none
-        // matches, the method returns without scrolling.
-        var item = this.FindControl<ItemsControl>("Items")
-            ?.ContainerFromItem(new MessageViewModel(messageId, string.Empty, string.Empty, DateTime.MinValue, MessageKind.UserMessage, false, false));
-        if (item is null) return;
-        var scroller = item.FindAncestorOfType<ScrollViewer>();
-        if (scroller is null) return;
-        try
-        {
-            var pos = item.TranslatePoint(new Point(0, 0), scroller);
-            if (pos is null) return;
-            // This brings the item's top to 16 px below the viewport's top edge. For example, an
-            // offset of 300 and an item 120 px below the viewport top give 300 + 120 - 16 = 404.
-            // Max keeps the offset from going negative near the start of the list.
-            scroller.Offset = new Vector(scroller.Offset.X, Math.Max(0, scroller.Offset.Y + pos.Value.Y - 16));
-        }
-        catch (Exception ex)
-        {
-            // A failed scroll is only logged, so a layout problem during the jump never reaches
-            // the user.
-            Debug.WriteLine($"[scroll] scroll-to-message failed: {ex.Message}");
-        }
-    }
-
-    private void ReplyReference_OnTapped(object? sender, TappedEventArgs e)
-    {
-        // Handlers from here on cast DataContext to ConversationViewModel without a check, so the
-        // view must only be hosted with that DataContext. An item whose DataContext is not a
-        // MessageViewModel is ignored.
-        if (sender is Control { DataContext: MessageViewModel message })
-            ((ConversationViewModel)DataContext!).JumpToMessage(message.ReplyToMessageId);
-    }
-
-    private void ReplyButton_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is Control { DataContext: MessageViewModel message })
-            ((ConversationViewModel)DataContext!).StartReply(message);
-    }
-
-    private void ForwardButton_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is Control { DataContext: MessageViewModel message })
-            ((ConversationViewModel)DataContext!).RequestForward(message);
-    }
-
-    private void TextLinePortal_OnPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        // All conditions must hold: a left press with Shift held, on a SelectableTextBlock whose
-        // parent carries a message with non-blank text, inside a TopLevel. If any fails, the event
-        // is left unhandled so normal text selection still works.
-        if (sender is not SelectableTextBlock
-            || e.GetCurrentPoint((Control)sender).Properties.PointerUpdateKind != PointerUpdateKind.LeftButtonPressed
-            || !e.KeyModifiers.HasFlag(KeyModifiers.Shift)
-            || sender is not Control { Parent.DataContext: MessageViewModel message }
-            || string.IsNullOrWhiteSpace(message.Text)
-            || (SelectableTextBlock)sender is not { } textBlock
-            || TopLevel.GetTopLevel(textBlock) is not { StorageProvider: var provider })
-            return;
-
-        // The event is marked handled before the open call so the press does not also start a
-        // selection. The returned task is discarded, so failures from it are not observed here.
-        e.Handled = true;
-        _ = provider.OpenFileDownloadsAsync();
-    }
-
-    private void ReactionRow_OnReact(object? sender, ReactionActionEventArgs e)
-    {
-        var vm = (ConversationViewModel)DataContext!;
-        // E.Add picks the operation, and the same event serves both adding and removing a
-        // reaction.
-        if (e.Add) vm.AddReaction(e.MessageId, e.Emoji);
-        else vm.RemoveReaction(e.MessageId, e.Emoji);
-    }
-
-    private async void ForwardMarkdownDownload_OnClick(object? sender, RoutedEventArgs e)
-    {
-        var topLevel = TopLevel.GetTopLevel(this);
-        // Files are saved from the clicked item's message, not from any selection. Nothing is
-        // saved when no TopLevel exists, for example before the view is attached.
-        if (topLevel is null || sender is not Control { DataContext: MessageViewModel message }) return;
-        await topLevel.StorageProvider.SaveTextFileAsync(
-            HistoryExporter.SuggestFileNameForForward(string.IsNullOrWhiteSpace(message.Text) ? "message" : message.Text),
-            "Markdown",
-            "md",
-            writer => HistoryExporter.WriteForwardMarkdownAsync(writer, message.Text, message.Attachments));
-    }
-
-    private async void IntroCardViewOnIntroSaveAsContactRequested(object? sender, EventArgs e)
-    {
-        if (DataContext is not ConversationViewModel conversation) return;
-        var topLevel = TopLevel.GetTopLevel(this);
-        if (topLevel is null) return;
-        // An export failure is shown to the user through AppAlert. This is an async void handler,
-        // so an uncaught exception here would not reach any caller.
-        try { await new ContactFileService(topLevel).ExportAsync(conversation); }
-        catch (Exception ex) { AppAlert.ShowError(ex); }
-    }
-
-    private void CopyMessage_OnClick(object? sender, RoutedEventArgs e)
-    {
-        // Empty text is skipped so the clipboard keeps its previous contents, for example for an
-        // attachment-only message.
-        if (sender is not Control { DataContext: MessageViewModel message } || string.IsNullOrEmpty(message.Text))
-            return;
-        ClipboardController.SetText(this, message.Text);
-    }
-
-    private async void DownloadMarkdownMessage_OnClick(object? sender, RoutedEventArgs e)
-    {
-        var topLevel = TopLevel.GetTopLevel(this);
-        if (topLevel is null || sender is not Control { DataContext: MessageViewModel message }) return;
-        await topLevel.StorageProvider.SaveTextFileAsync(
-            HistoryExporter.SuggestFileNameForForward(string.IsNullOrWhiteSpace(message.Text) ? "message" : message.Text),
-            "Markdown",
-            "md",
-            writer => HistoryExporter.WriteForwardMarkdownAsync(writer, message.Text, message.Attachments));
-    }
-
-    private void ForwardButton_OnToggled(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not ConversationViewModel c || sender is not ToggleButton { DataContext: MessageViewModel m })
-            return;
-        // IsChecked is a nullable bool, so true.Equals treats both null and false as unstaging.
-        if (true.Equals(((ToggleButton)sender).IsChecked)) c.StageForForward(m);
-        else c.UnstageForForward(m);
-    }
-
-    private void CloseForward_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is ConversationViewModel c) c.CancelForward();
-    }
 }

@@ -1,8 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
-using Microsoft.Extensions.DependencyInjection;
-using BelvoLor.Client.Storage;
 using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels;
 
@@ -16,9 +14,4 @@ public partial class ConversationView : UserControl
     /// </summary>
     private static readonly ITemplate<Panel?> WrapItemsPanelTemplate =
         new FuncTemplate<Panel?>(() => new WrapPanel());
-
-    /// <summary>
-    /// Null until the emoji picker is first opened.
-    /// </summary>
-    private EmojiPickerWindow? _emojiPickerPopup;
 }

@@ -111,7 +111,7 @@ public sealed partial class ConversationView : UserControl
         removeButton.Bind(Visual.IsVisibleProperty, new Binding("CanRemove"));
         removeButton.Bind(ToolTip.TipProperty, new Binding("RemoveLabel"));
         removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveLabel"));
-        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveUploadCommand")
+        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.DismissUploadCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
         });

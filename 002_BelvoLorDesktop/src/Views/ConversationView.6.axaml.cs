@@ -56,7 +56,7 @@ public partial class ConversationView : UserControl
 
         var sources = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<KnowledgeSourceViewModel>((source, _) => BuildKnowledgeSourceItem(source))
+            ItemTemplate = new FuncDataTemplate<KnowledgeSourceViewModel>((_, _) => BuildLinkButton())
         };
         sources.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sources"));
         sourcesPanel.Children.Add(sources);
@@ -68,13 +68,13 @@ public partial class ConversationView : UserControl
         // Only the apply button is hidden per suggestion; copy and dismiss are always shown.
         applyButton.Bind(Visual.IsVisibleProperty, new Binding("CanApply"));
         AutomationProperties.SetName(applyButton, L.CopilotApply);
-        BindSuggestionCommand(applyButton, "ApplySuggestionCommand");
+        BindSuggestionCommand(applyButton, "ApplyCopilotCommand");
         actions.Children.Add(applyButton);
 
         var copyButton = new Button { Content = L.CopilotCopy };
         copyButton.Bind(StyledElement.ThemeProperty, copyButton.GetResourceObservable("SubtleButton"));
         AutomationProperties.SetName(copyButton, L.CopilotCopy);
-        BindSuggestionCommand(copyButton, "CopySuggestionCommand");
+        BindSuggestionCommand(copyButton, "CopyCopilotCommand");
         actions.Children.Add(copyButton);
 
         var dismissButton = new Button();
@@ -82,7 +82,7 @@ public partial class ConversationView : UserControl
         ToolTip.SetTip(dismissButton, L.CopilotDismiss);
         // The button has no text content, so screen readers depend on this name.
         AutomationProperties.SetName(dismissButton, L.CopilotDismiss);
-        BindSuggestionCommand(dismissButton, "DismissSuggestionCommand");
+        BindSuggestionCommand(dismissButton, "DismissCopilotCommand");
         var dismissIcon = new PathIcon { Width = 16, Height = 16 };
         // If the Semi icon resource is absent, the button keeps an empty icon; its tooltip and
         // automation name still identify it.

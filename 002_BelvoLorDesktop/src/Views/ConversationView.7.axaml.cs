@@ -27,11 +27,11 @@ public partial class ConversationView : UserControl
         // Binding to the resource observable lets the theme follow resource changes and apply once
         // the button joins the tree.
         button.Bind(StyledElement.ThemeProperty, button.GetResourceObservable("LinkButton"));
-        button.Bind(AutomationProperties.NameProperty, new Binding("Description"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
         // AncestorLevel 2 skips the nearest ItemsControl, the one listing these links, and takes
         // the command from the enclosing one. Nesting these buttons more or less deeply changes
         // which DataContext is searched.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenLinkCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.ShowCopilotSourceCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -57,7 +57,7 @@ public partial class ConversationView : UserControl
         button.Bind(StyledElement.ThemeProperty, button.GetResourceObservable("SubtleButton"));
         // Level 1 binds to the nearest ItemsControl, the list that holds these rows, so the row
         // must not be nested inside another ItemsControl.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenParticipantCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectDepartmentCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -66,7 +66,7 @@ public partial class ConversationView : UserControl
             }
         });
         button.Bind(Button.CommandParameterProperty, new Binding());
-        button.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
 
         var row = new Border();
         row.Classes.Add("listRow");
@@ -87,7 +87,7 @@ public partial class ConversationView : UserControl
             CornerRadius = new CornerRadius(6)
         };
         avatar.Classes.Add("avatar");
-        avatar.Bind(Border.BackgroundProperty, new Binding("DisplayName") { Converter = AppConverters.AvatarBrush });
+        avatar.Bind(Border.BackgroundProperty, new Binding("Name") { Converter = AppConverters.AvatarBrush });
 
         var initials = new TextBlock { FontSize = 11 };
         initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
@@ -102,15 +102,15 @@ public partial class ConversationView : UserControl
         Grid.SetColumn(details, 1);
 
         var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         details.Children.Add(name);
 
         var caption = new TextBlock();
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        caption.Bind(TextBlock.TextProperty, new Binding("MembersText"));
         // The caption is collapsed when there is no subtitle, so single-line rows take no extra
         // height.
-        caption.Bind(Visual.IsVisibleProperty, new Binding("HasSubtitle"));
+        caption.Bind(Visual.IsVisibleProperty, new Binding("HasMembersText"));
         details.Children.Add(caption);
 
         grid.Children.Add(details);

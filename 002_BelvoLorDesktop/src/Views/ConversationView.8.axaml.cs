@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using BelvoLor.Client.Services;
 using BelvoLor.Desktop.Converters;
 using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels;
@@ -31,8 +30,8 @@ public partial class ConversationView : UserControl
         button.Bind(ThemeProperty, button.GetResourceObservable("SubtleButton"));
         // The command comes from the DataContext of the nearest ItemsControl ancestor, so the row
         // only gets a command once it sits inside an ItemsControl whose DataContext exposes
-        // OpenMemberCommand.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenMemberCommand")
+        // SelectTransferCommand.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectTransferCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -41,7 +40,7 @@ public partial class ConversationView : UserControl
         });
         // An empty-path binding passes the whole member item as the command parameter.
         button.Bind(Button.CommandParameterProperty, new Binding());
-        button.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
 
         var row = new Border();
         row.Classes.Add("listRow");
@@ -81,9 +80,9 @@ public partial class ConversationView : UserControl
             CornerRadius = new CornerRadius(6)
         };
         presence.Classes.Add("presence");
-        // The dot and the presence text share ShowPresence, so they appear and disappear together.
-        presence.Bind(IsVisibleProperty, new Binding("ShowPresence"));
-        presence.Bind(Border.BackgroundProperty, new Binding("Presence.State") { Converter = AppConverters.TeamPresenceBrush });
+        // The dot and the presence text share HasPresence, so they appear and disappear together.
+        presence.Bind(IsVisibleProperty, new Binding("HasPresence"));
+        presence.Bind(Border.BackgroundProperty, new Binding("Member.Presence") { Converter = AppConverters.TeamPresenceBrush });
         avatarHost.Children.Add(presence);
 
         var details = new StackPanel
@@ -100,8 +99,8 @@ public partial class ConversationView : UserControl
 
         var subtitle = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         subtitle.Classes.Add("caption");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
-        subtitle.Bind(IsVisibleProperty, new Binding("HasSubtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Email"));
+        subtitle.Bind(IsVisibleProperty, new Binding("HasEmail"));
         details.Children.Add(subtitle);
 
         var status = new WrapPanel { Orientation = Orientation.Horizontal };
@@ -112,13 +111,13 @@ public partial class ConversationView : UserControl
         var presenceText = new TextBlock { Margin = new Thickness(0, 0, 8, 0) };
         presenceText.Classes.Add("caption");
         presenceText.Bind(TextBlock.TextProperty, new Binding("PresenceText"));
-        presenceText.Bind(IsVisibleProperty, new Binding("ShowPresence"));
+        presenceText.Bind(IsVisibleProperty, new Binding("HasPresence"));
         status.Children.Add(presenceText);
 
         var lastSeen = new TextBlock();
         lastSeen.Classes.Add("caption");
-        lastSeen.Bind(TextBlock.TextProperty, new Binding("LastSeenText"));
-        lastSeen.Bind(IsVisibleProperty, new Binding("HasLastSeen"));
+        lastSeen.Bind(TextBlock.TextProperty, new Binding("OpenConversationsText"));
+        lastSeen.Bind(IsVisibleProperty, new Binding("HasOpenConversations"));
         status.Children.Add(lastSeen);
 
         return button;

@@ -9,7 +9,7 @@ using Avalonia.Media;
 
 namespace BelvoLor.Desktop.Views;
 
-public partial class ConversationView : UserControl
+public partial class InboxView : UserControl
 {
     private partial class XamlClosure_7
     {
