@@ -64,6 +64,7 @@ public sealed partial class TicketViewModel : ViewModelBase
         : L.TicketReplyPlaceholder;
 
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(AddCommentCommand))]
+    [NotifyPropertyChangedFor(nameof(CanComment))]
     private string _commentText;
 
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(AddCommentCommand))]
