@@ -62,8 +62,10 @@ public sealed class SimulatedAudioRecorder(TimeProvider time) : IAudioRecorder
 
     public bool IsRecording => _startedAt is not null;
 
-    /// <summary>A simulated microphone is never unplugged.</summary>
-    public event EventHandler? DeviceLost { add { } remove { } }
+    /// <summary>Never raised: a simulated microphone is never unplugged.</summary>
+#pragma warning disable CS0067
+    public event EventHandler? DeviceLost;
+#pragma warning restore CS0067
 
     public Task StartAsync()
     {
