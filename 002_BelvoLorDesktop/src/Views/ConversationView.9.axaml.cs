@@ -54,6 +54,11 @@ public partial class ConversationView
         root.Children.Add(BuildIndicators());
         root.Children.Add(BuildComposer());
         root.Children.Add(SidePane = BuildSidePane());
+        // The named controls carry their names, as a loaded layout would give them.
+        Control[] named = [SidePane, HeaderBar, CommandBar, CloseButton, MoreButton, TeamShareAnchor, KnowledgeButton, KnowledgeSearchBox, CannedButton, ComposerBox, SidePanelToggle, SidePanelCloseButton, TransferButton, TransferSearchBox, TransferNoteBox, DictationFinishButton];
+        string[] names = [nameof(SidePane), nameof(HeaderBar), nameof(CommandBar), nameof(CloseButton), nameof(MoreButton), nameof(TeamShareAnchor), nameof(KnowledgeButton), nameof(KnowledgeSearchBox), nameof(CannedButton), nameof(ComposerBox), nameof(SidePanelToggle), nameof(SidePanelCloseButton), nameof(TransferButton), nameof(TransferSearchBox), nameof(TransferNoteBox), nameof(DictationFinishButton)];
+        for (var i = 0; i < named.Length; i++)
+            named[i].Name = names[i];
         Content = root;
     }
 
