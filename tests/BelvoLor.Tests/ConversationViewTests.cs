@@ -7,7 +7,12 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Avalonia.Controls.Primitives;
 using BelvoLor.Client.Api;
+using BelvoLor.Client.Demo;
+using BelvoLor.Desktop.Behaviors;
+using BelvoLor.Desktop.Localization;
+using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels.Inbox;
 using BelvoLor.Desktop.Views;
 
@@ -31,6 +36,177 @@ public class ConversationViewTests
         Assert.True(Ui.Shows(view, "Ich sehe mir das an."));
     }
 
+    [AvaloniaFact]
+    public async Task R_and_N_switch_the_composer_and_a_note_is_saved_then_deleted()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+
+        Assert.Equal(ShortcutAction.Note, KeyboardShortcuts.Map(Key.N, KeyModifiers.None, typing: false, conversationOpen: true));
+        vm.StartNote();
+        Ui.Flush();
+        Assert.True(Ui.Toggle(view, L.ModeNote).IsChecked);
+        vm.DraftText = "Kundin ruft morgen an.";
+        Ui.Click(view, L.SaveNoteShort);
+        await Ui.Until(() => vm.Messages[^1] is { IsNote: true, IsSending: false, CanDelete: true });
+        Assert.Equal("Kundin ruft morgen an.", Assert.Single(await shell.Context.Api.GetNotesAsync(Mine)).Content);
+
+        Ui.Click(view, L.DeleteNote);
+        await Ui.Until(() => !vm.Messages.Any(m => m.Text == "Kundin ruft morgen an."));
+        Assert.Empty(await shell.Context.Api.GetNotesAsync(Mine));
+        Assert.Equal(ShortcutAction.Reply, KeyboardShortcuts.Map(Key.R, KeyModifiers.None, false, true));
+        vm.StartReply();
+        Ui.Flush();
+        Assert.True(Ui.Toggle(view, L.ModeReply).IsChecked);
+    }
+
+    [AvaloniaFact]
+    public async Task A_reply_the_server_refused_is_sent_again_with_Retry()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+        await shell.Context.Api.CloseConversationAsync(Mine);
+
+        vm.DraftText = "Noch eine Frage?";
+        Ui.Click(view, L.SendShort);
+        await Ui.Until(() => vm.Messages[^1].IsFailed);
+        Assert.True(Ui.Shows(view, L.NotSent));
+        await shell.Context.Api.ReopenConversationAsync(Mine);
+        Ui.Click(view, L.RetrySend);
+
+        await Ui.Until(() => vm.Messages[^1].IsSent);
+        Assert.Equal("Noch eine Frage?", (await shell.Context.Api.GetConversationHistoryAsync(Mine, 1, 500)).Items[^1].Content);
+    }
+
+    [AvaloniaFact]
+    public async Task Take_over_and_hand_back_to_the_AI()
+    {
+        var (shell, vm, view) = await OpenAsync();
+
+        Ui.Click(view, L.TakeOver);
+        await Ui.Until(() => vm.OffersResumeAi);
+        Assert.Equal(DemoData.AgentId, (await shell.Context.Api.GetConversationAsync(Demo.Handoff)).AssignedUserId);
+        Ui.Click(view, L.ResumeAi);
+
+        await Ui.Until(() => vm.IsAiActive);
+        Assert.Null((await shell.Context.Api.GetConversationAsync(Demo.Handoff)).AiDisabledAt);
+    }
+
+    [AvaloniaFact]
+    public async Task Assign_to_me_asks_first_when_a_colleague_has_the_conversation()
+    {
+        var (shell, vm, view) = await OpenAsync(Colleagues);
+
+        Assert.Equal(ShortcutAction.AssignToMe, KeyboardShortcuts.Map(Key.A, KeyModifiers.None, false, true));
+        await vm.AssignToMeByShortcutAsync();
+        Assert.True(Ui.Shows(view, L.ConfirmAssignQuestion("Tom Richter")));
+        Ui.Click(view, L.ConfirmAssign);
+
+        await Ui.Until(() => vm.AssignmentText == L.AssignedToYou);
+        Assert.Equal(DemoData.AgentId, (await shell.Context.Api.GetConversationAsync(Colleagues)).AssignedUserId);
+    }
+
+    [AvaloniaFact]
+    public async Task E_closes_with_an_undo_and_Reopen_opens_a_closed_conversation()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+
+        Assert.Equal(ShortcutAction.Close, KeyboardShortcuts.Map(Key.E, KeyModifiers.None, false, true));
+        _ = vm.CloseByShortcutAsync();
+        await Ui.Until(() => vm.ShowClosedUndo);
+        Assert.True(Ui.Shows(view, L.ClosedUndoText));
+        Ui.Click(view, L.ContactUndo);
+        await Ui.Until(() => !vm.IsClosed && !vm.IsBusy);
+        Assert.Equal("assigned", (await shell.Context.Api.GetConversationAsync(Mine)).Status);
+
+        Ui.Click(view, L.CloseConversation);
+        await Ui.Until(() => vm.OffersReopen);
+        Ui.Click(view, L.Reopen);
+        await Ui.Until(() => !vm.IsClosed && !vm.IsBusy);
+        Assert.Equal("assigned", (await shell.Context.Api.GetConversationAsync(Mine)).Status);
+    }
+
+    [AvaloniaFact]
+    public async Task The_priority_menu_sets_the_priority()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+
+        var menu = Ui.OpenFlyout(view, L.PriorityMenu(L.Priority("normal")));
+        Ui.Click(menu, L.Priority("urgent"));
+
+        await Ui.Until(() => vm.IsUrgent);
+        Assert.Equal("urgent", (await shell.Context.Api.GetConversationAsync(Mine)).Priority);
+    }
+
+    [AvaloniaFact]
+    public async Task Transfer_to_a_colleague_with_a_note()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+
+        Ui.Click(view, L.TransferTo);
+        await Ui.Until(() => !vm.IsTeamLoading);
+        Ui.Click(view, vm.TeamMembers.Single(m => m.UserId == DemoData.ColleagueId).AutomationName);
+        ConversationViewTests.Named<TextBox>(view, "TransferNoteBox").Text = "Bitte übernehmen";
+        Ui.Click(view, L.TransferConfirm);
+
+        await Ui.Until(() => !vm.IsTransferDialogOpen && !vm.IsBusy);
+        Assert.Equal(DemoData.ColleagueId, (await shell.Context.Api.GetConversationAsync(Mine)).AssignedUserId);
+    }
+
+    [AvaloniaFact]
+    public async Task Transfer_to_a_department_hands_it_to_someone_there()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+
+        Ui.Click(view, L.TransferTo);
+        await Ui.Until(() => vm.ShowDepartments);
+        Ui.Click(view, vm.Departments.Single(d => d.Name == "Support").AutomationName);
+        Ui.Click(view, L.TransferConfirm);
+
+        await Ui.Until(() => !vm.IsTransferDialogOpen && !vm.IsBusy);
+        Assert.Equal(DemoData.ColleagueId, (await shell.Context.Api.GetConversationAsync(Mine)).AssignedUserId);
+    }
+
+    [AvaloniaFact]
+    public async Task A_dropped_file_is_uploaded_and_shows_as_a_file_message()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+        var target = view.GetLogicalDescendants().OfType<Control>().Single(c => FileDropBehaviors.GetDropCommand(c) is not null);
+
+        FileDropBehaviors.GetDropCommand(target)!.Execute(new FileDrop([new TestFile("bericht.pdf", "application/pdf", new byte[3000])], false));
+
+        await Ui.Until(() => vm.Messages[^1] is { IsOwnFile: true });
+        Assert.True(Ui.Shows(view, "bericht.pdf"));
+        Assert.Equal("bericht.pdf", (await shell.Context.Api.GetConversationHistoryAsync(Mine, 1, 500)).Items[^1].Content);
+    }
+
+    [AvaloniaFact]
+    public async Task A_failed_upload_is_retried_from_its_chip_and_another_dismissed()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+        shell.Dialogs.Picks.AddRange([new UnreadableOnce("a.pdf"), new UnreadableOnce("b.pdf")]);
+
+        Ui.Click(view, L.AttachFile);
+        await Ui.Until(() => vm.Uploads.Items.Count(i => i.IsFailed) == 2);
+        Ui.Click(view, L.Retry);
+        Ui.Click(view, L.RemoveUpload);
+
+        await Ui.Until(() => vm.Uploads.Items.Count == 0);
+        Assert.Equal(["b.pdf"], (await shell.Context.Api.GetConversationHistoryAsync(Mine, 1, 500)).Items.Where(m => m.ContentType == "file").Select(m => m.Content));
+    }
+
+    [AvaloniaFact]
+    public async Task A_visitor_file_is_saved_from_its_card()
+    {
+        var (shell, vm, view) = await OpenAsync();
+
+        Ui.Click(view, L.SaveFileAs);
+
+        await Ui.Until(() => shell.Dialogs.Saved!.ToArray().Length > 0);
+        Assert.False(vm.Messages.Single(m => m.IsFile).IsDownloading);
+    }
+
+    internal const string Mine = "c0a80001-0000-4000-8000-000000000003";
+    internal const string Colleagues = "c0a80001-0000-4000-8000-000000000008";
+
     internal static async Task<(TestShell Shell, ConversationViewModel Vm, ConversationView View)> OpenAsync(string id = Demo.Handoff)
     {
         var shell = await TestShell.AgentAsync();
@@ -40,6 +216,17 @@ public class ConversationViewTests
         await vm.LoadAsync();
         Ui.Flush();
         return (shell, vm, view);
+    }
+
+    /// <summary>A file that cannot be read the first time, as one still locked by another program.</summary>
+    private sealed class UnreadableOnce(string name) : IPickedFile
+    {
+        private bool _tried;
+        public string Name => name;
+        public string MimeType => "application/pdf";
+        public long Size => 100;
+        public Task<Stream> OpenReadAsync() =>
+            _tried ? Task.FromResult<Stream>(new MemoryStream(new byte[100])) : Task.FromException<Stream>(new IOException((_tried = true).ToString()));
     }
 
     internal static T Named<T>(Control root, string name) where T : Control =>
@@ -75,11 +262,24 @@ internal static class Ui
         return root.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text && t.IsEffectivelyVisible);
     }
 
-    /// <summary>Clicks the visible button with that text, as a pointer or a screen reader would.</summary>
+    public static ToggleButton Toggle(Control root, string text) =>
+        root.GetLogicalDescendants().OfType<ToggleButton>().First(b => Equals(b.Content, text));
+
+    /// <summary>Opens the flyout of the visible button with that text and returns its content.</summary>
+    public static Control OpenFlyout(Control root, string text)
+    {
+        var button = root.GetLogicalDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && Equals(b.Content, text));
+        button.Flyout!.ShowAt(button);
+        Flush();
+        return (Control)((Flyout)button.Flyout).Content!;
+    }
+
+    /// <summary>Clicks the (last, newest) visible button with that text or name, as a pointer or a
+    /// screen reader would.</summary>
     public static void Click(Control root, string text)
     {
         var button = root.GetLogicalDescendants().OfType<Button>()
-            .First(b => b.IsEffectivelyVisible && (Equals(b.Content, text) || Avalonia.Automation.AutomationProperties.GetName(b) == text));
+            .Last(b => b.IsEffectivelyVisible && (Equals(b.Content, text) || Avalonia.Automation.AutomationProperties.GetName(b) == text));
         Assert.True(button.IsEffectivelyEnabled, text);
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
         Flush();
