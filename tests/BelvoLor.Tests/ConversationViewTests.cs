@@ -10,6 +10,9 @@ using Avalonia.VisualTree;
 using Avalonia.Controls.Primitives;
 using BelvoLor.Client.Api;
 using BelvoLor.Client.Demo;
+using BelvoLor.Client.Realtime;
+using Microsoft.Extensions.Time.Testing;
+using System.Text.Json;
 using BelvoLor.Desktop.Behaviors;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
@@ -141,7 +144,7 @@ public class ConversationViewTests
     {
         var (shell, vm, view) = await OpenAsync(Mine);
 
-        Ui.Click(view, L.TransferTo);
+        Ui.Click(view, L.TransferDialogTitle);
         await Ui.Until(() => !vm.IsTeamLoading);
         Ui.Click(view, vm.TeamMembers.Single(m => m.UserId == DemoData.ColleagueId).AutomationName);
         ConversationViewTests.Named<TextBox>(view, "TransferNoteBox").Text = "Bitte übernehmen";
@@ -156,7 +159,7 @@ public class ConversationViewTests
     {
         var (shell, vm, view) = await OpenAsync(Mine);
 
-        Ui.Click(view, L.TransferTo);
+        Ui.Click(view, L.TransferDialogTitle);
         await Ui.Until(() => vm.ShowDepartments);
         Ui.Click(view, vm.Departments.Single(d => d.Name == "Support").AutomationName);
         Ui.Click(view, L.TransferConfirm);
@@ -204,12 +207,196 @@ public class ConversationViewTests
         Assert.False(vm.Messages.Single(m => m.IsFile).IsDownloading);
     }
 
+    [AvaloniaFact]
+    public async Task A_slash_suggestion_and_a_canned_response_go_into_the_draft()
+    {
+        var (_, vm, view) = await OpenAsync(Mine);
+        var composer = Named<TextBox>(view, "ComposerBox");
+
+        composer.Text = "/versand";
+        await Ui.Until(() => vm.IsSuggestionListOpen);
+        composer.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Assert.StartsWith("Innerhalb Deutschlands", composer.Text);
+
+        composer.Text = "";
+        var canned = Ui.OpenFlyout(view, L.CannedResponses);
+        vm.OpenCannedCommand.Execute(null);
+        await Ui.Until(() => vm.CannedItems.Count > 0);
+        Ui.Click(canned, "Begrüßung");
+        Assert.StartsWith("Hallo und danke", vm.DraftText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_knowledge_article_is_found_previewed_and_inserted()
+    {
+        var (_, vm, view) = await OpenAsync(Mine);
+
+        var knowledge = Ui.OpenFlyout(view, L.KnowledgeBase);
+        vm.OpenKnowledgeCommand.Execute(null);
+        Named<TextBox>(knowledge, "KnowledgeSearchBox").Text = "Rückerstattung Fristen";
+        await Ui.Until(() => vm.KnowledgeArticles.Count > 0);
+        Ui.Click(knowledge, "Rückerstattung: Ablauf und Fristen");
+        await Ui.Until(() => vm.HasKnowledgePreview);
+        Ui.Click(knowledge, L.KnowledgeInsert);
+
+        Assert.Contains("14 Tagen", vm.DraftText);
+    }
+
+    [AvaloniaFact]
+    public async Task The_copilot_suggests_with_sources_and_its_cards_apply_copy_and_dismiss()
+    {
+        var (shell, vm, view) = await OpenAsync();
+        Ui.Click(view, L.SidePanelShow);
+        Ui.Click(view, L.Copilot);
+
+        Ui.Click(view, L.CopilotSuggest);
+        await Ui.Until(() => vm.CopilotCards.Count == 1 && !vm.IsCopilotThinking);
+        Ui.Click(view, L.CopilotApply);
+        Assert.Equal(vm.CopilotCards[0].Text, vm.DraftText);
+        Ui.Click(view, L.CopilotCopy);
+        await Ui.Until(() => shell.Clipboard.Text == vm.DraftText);
+        Ui.Click(view, vm.CopilotCards[0].Sources[0].AccessibleName);
+        await Ui.Until(() => vm.HasCopilotSourcePreview);
+
+        Ui.Click(view, L.CopilotSummarize);
+        await Ui.Until(() => vm.CopilotCards.Count == 2 && !vm.IsCopilotThinking);
+        Ui.Click(view, L.CopilotSentiment);
+        await Ui.Until(() => vm.CopilotCards.Count == 3 && !vm.IsCopilotThinking);
+        var improve = view.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, L.CopilotImprove));
+        improve.Flyout!.ShowAt(improve);
+        Ui.Flush();
+        var formal = ((MenuFlyout)improve.Flyout).Items.OfType<MenuItem>().First();
+        formal.Command!.Execute(formal.CommandParameter);
+        await Ui.Until(() => vm.CopilotCards.Count == 4 && !vm.IsCopilotThinking);
+        Ui.Click(view, L.CopilotDismiss);
+        Assert.Equal(3, vm.CopilotCards.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task A_reaction_chosen_under_a_message_reaches_the_server_and_shows()
+    {
+        var (shell, vm, view) = await OpenAsync();
+        var message = vm.Messages.Last(m => m.CanReact);
+
+        var options = Ui.OpenFlyout(view, L.React);
+        Ui.Click(options, L.ReactionName(ReactionKeys.Heart));
+
+        await Ui.Until(() => message.Reactions.Any(r => r.ReactedByMe));
+        var history = await shell.Context.Api.GetConversationHistoryAsync(Demo.Handoff, 1, 500);
+        Assert.True(Assert.Single(history.Reactions[message.Id]).ReactedByMe);
+    }
+
+    [AvaloniaFact]
+    public async Task Read_receipts_typing_and_the_AI_stream_arrive_through_the_router()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+        var router = new RealtimeEventRouter(new InboxViewModel(shell.Context, _ => { }), () => vm, () => { });
+        vm.DraftText = "Hat es geklappt?";
+        Ui.Click(view, L.SendShort);
+        await Ui.Until(() => vm.Messages[^1].IsSent);
+
+        router.Route([
+            Event("message.read", $$"""{"conversation_id":"{{Mine}}","message_ids":["{{vm.Messages[^1].Id}}"]}"""),
+            Event("typing.start", $$"""{"conversation_id":"{{Mine}}","sender_type":"visitor","sender_id":"v-1003"}"""),
+            Event("ai.stream.start", $$"""{"conversation_id":"{{Mine}}"}"""),
+            Event("ai.stream.delta", $$"""{"conversation_id":"{{Mine}}","content":"Einen Moment"}"""),
+        ]);
+
+        Assert.True(Ui.Shows(view, L.ReadByVisitor));
+        Assert.True(Ui.Shows(view, vm.TypingText!));
+        Assert.True(Ui.Shows(view, "Einen Moment"));
+    }
+
+    [AvaloniaFact]
+    public async Task Translation_is_switched_on_and_run_now_from_the_details()
+    {
+        var (shell, vm, view) = await OpenAsync();
+        Ui.Click(view, L.SidePanelShow);
+
+        view.GetLogicalDescendants().OfType<ToggleSwitch>().Single().Command!.Execute(null);
+        await Ui.Until(() => vm.TranslationEnabled && !vm.IsTranslationBusy);
+        Ui.Click(view, L.TranslateNow);
+
+        await Ui.Until(() => vm.HasTranslationResult);
+        Assert.True((await shell.Context.Api.GetConversationAsync(Demo.Handoff)).TranslationEnabled);
+        Assert.True(Ui.Shows(view, vm.TranslationResult!));
+    }
+
+    [AvaloniaFact]
+    public async Task Dictation_records_until_Finish_and_puts_the_words_into_the_draft()
+    {
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var (_, vm, view) = await OpenAsync(Mine, clock);
+
+        Ui.Click(view, L.DictationStart);
+        await Ui.Until(() => vm.IsDictating);
+        clock.Advance(TimeSpan.FromSeconds(3));
+        Ui.Click(view, L.DictationFinish);
+
+        await Ui.Until(() => vm.DraftText.Length > 0);
+        Assert.False(vm.ShowDictationRow);
+    }
+
+    [AvaloniaFact]
+    public async Task The_details_show_the_visitor_session_and_create_and_open_the_contact()
+    {
+        var (shell, vm, view) = await OpenAsync("c0a80001-0000-4000-8000-000000000004");
+        Contact? opened = null;
+        vm.ContactAreaRequested += (_, contact) => opened = contact;
+
+        Ui.Click(view, L.SidePanelShow);
+        await Ui.Until(() => vm.HasNoContact && vm.HasVisitorSession);
+        Assert.True(Ui.Shows(view, vm.VisitorSessionTitle));
+        vm.NewContactEmail = "sabine.roth@example.com";
+        Ui.Click(view, L.ContactCreate);
+        await Ui.Until(() => vm.HasContact);
+        Ui.Click(view, L.ContactOpenInArea);
+
+        Assert.Equal("sabine.roth@example.com", opened?.Email);
+    }
+
+    [AvaloniaFact]
+    public async Task The_conversation_is_shared_to_a_team_channel_from_the_More_menu()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+        var share = ((MenuFlyout)Named<Button>(view, "MoreButton").Flyout!).Items.OfType<MenuItem>().First();
+
+        share.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        await Ui.Until(() => vm.TeamShareChannels.Count > 0);
+        var flyout = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(Named<Panel>(view, "TeamShareAnchor"))!).Content!;
+        Assert.True(flyout.IsEffectivelyVisible);
+        Ui.Click(flyout, "Support-Team");
+        Ui.Click(flyout, L.TeamShareSend);
+
+        await Ui.Until(() => vm.HasTeamShareResult);
+        var messages = await shell.Context.Api.GetTeamMessagesAsync("tc-support");
+        Assert.Contains(messages.Items, m => m.ConversationId == Mine);
+    }
+
+    [AvaloniaFact]
+    public async Task A_narrow_view_lays_the_side_pane_over_the_messages_and_Escape_closes_it()
+    {
+        var (_, vm, view) = await OpenAsync(Mine);
+        ((Window)view.Parent!).Width = 700;
+        Ui.Click(view, L.SidePanelShow);
+        var pane = Named<Border>(view, "SidePane");
+        Assert.Contains("overlay", pane.Classes);
+
+        pane.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
+
+        Assert.False(vm.IsSidePanelOpen);
+        Assert.False(pane.IsVisible);
+    }
+
+    private static RealtimeEvent Event(string name, string json) => new(name, JsonDocument.Parse(json).RootElement, null);
+
     internal const string Mine = "c0a80001-0000-4000-8000-000000000003";
     internal const string Colleagues = "c0a80001-0000-4000-8000-000000000008";
 
-    internal static async Task<(TestShell Shell, ConversationViewModel Vm, ConversationView View)> OpenAsync(string id = Demo.Handoff)
+    internal static async Task<(TestShell Shell, ConversationViewModel Vm, ConversationView View)> OpenAsync(
+        string id = Demo.Handoff, TimeProvider? time = null)
     {
-        var shell = await TestShell.AgentAsync();
+        var shell = await TestShell.AgentAsync(time);
         var vm = new ConversationViewModel(id, shell.Context, _ => { });
         var view = new ConversationView { DataContext = vm };
         new Window { Width = 1280, Height = 900, Content = view }.Show();
@@ -265,10 +452,11 @@ internal static class Ui
     public static ToggleButton Toggle(Control root, string text) =>
         root.GetLogicalDescendants().OfType<ToggleButton>().First(b => Equals(b.Content, text));
 
-    /// <summary>Opens the flyout of the visible button with that text and returns its content.</summary>
+    /// <summary>Opens the flyout of the (last) visible button with that text or name and returns its content.</summary>
     public static Control OpenFlyout(Control root, string text)
     {
-        var button = root.GetLogicalDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && Equals(b.Content, text));
+        var button = root.GetLogicalDescendants().OfType<Button>()
+            .Last(b => b.IsEffectivelyVisible && (Equals(b.Content, text) || Avalonia.Automation.AutomationProperties.GetName(b) == text));
         button.Flyout!.ShowAt(button);
         Flush();
         return (Control)((Flyout)button.Flyout).Content!;
@@ -278,10 +466,14 @@ internal static class Ui
     /// screen reader would.</summary>
     public static void Click(Control root, string text)
     {
+        Flush();
         var button = root.GetLogicalDescendants().OfType<Button>()
             .Last(b => b.IsEffectivelyVisible && (Equals(b.Content, text) || Avalonia.Automation.AutomationProperties.GetName(b) == text));
         Assert.True(button.IsEffectivelyEnabled, text);
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        if (ControlAutomationPeer.CreatePeerForElement(button) is IInvokeProvider invoke)
+            invoke.Invoke();
+        else
+            button.Command!.Execute(button.CommandParameter);
         Flush();
     }
 }

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BelvoLor.Client.Api;
@@ -135,7 +136,9 @@ public partial class ConversationView
 
     private Control BuildCopilot()
     {
-        var improve = CommandButton(L.CopilotImprove, "CopilotImproveCommand", null);
+        // Improve asks for the tone first; each tone runs the command.
+        var improve = new Button { Content = L.CopilotImprove, [!InputElement.IsEnabledProperty] = new Binding("CanImproveDraft") };
+        BindResource(improve, StyledElement.ThemeProperty, "SecondaryButton");
         var tones = new MenuFlyout();
         foreach (var (label, tone) in new[] { (L.CopilotToneFormal, CopilotTones.Formal), (L.CopilotToneFriendly, CopilotTones.Friendly), (L.CopilotToneConcise, CopilotTones.Concise) })
             tones.Items.Add(new MenuItem { Header = label, CommandParameter = tone, [!MenuItem.CommandProperty] = new Binding("CopilotImproveCommand") });

@@ -101,7 +101,7 @@ public partial class ConversationView
         var assign = CommandButton(L.AssignToMe, "AssignToMeCommand", "OffersAssignToMe");
         ToolTip.SetTip(assign, L.AssignToMeTip);
         CommandBar.Children.Add(assign);
-        CommandBar.Children.Add(TransferButton = CommandButton(L.TransferTo, "OpenTransferCommand", "OffersTransfer"));
+        CommandBar.Children.Add(TransferButton = CommandButton(L.TransferDialogTitle, "OpenTransferCommand", "OffersTransfer"));
         CommandBar.Children.Add(CommandButton(L.Reopen, "ReopenCommand", "OffersReopen"));
         CloseButton = CommandButton(L.CloseConversation, "CloseCommand", "ShowCloseInBar");
         ToolTip.SetTip(CloseButton, L.CloseConversationTip);
