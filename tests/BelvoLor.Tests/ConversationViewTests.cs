@@ -470,10 +470,13 @@ internal static class Ui
         var button = root.GetLogicalDescendants().OfType<Button>()
             .Last(b => b.IsEffectivelyVisible && (Equals(b.Content, text) || Avalonia.Automation.AutomationProperties.GetName(b) == text));
         Assert.True(button.IsEffectivelyEnabled, text);
-        if (ControlAutomationPeer.CreatePeerForElement(button) is IInvokeProvider invoke)
+        var peer = ControlAutomationPeer.CreatePeerForElement(button);
+        if (peer is IInvokeProvider invoke)
             invoke.Invoke();
+        else if (button.Command is { } command)
+            command.Execute(button.CommandParameter);
         else
-            button.Command!.Execute(button.CommandParameter);
+            ((IToggleProvider)peer).Toggle();
         Flush();
     }
 }

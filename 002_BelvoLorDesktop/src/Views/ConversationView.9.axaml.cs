@@ -304,17 +304,17 @@ public partial class ConversationView
         ComposerBox.Bind(TextBoxBehaviors.SubmitCommandProperty, new Binding("SendCommand"));
         ComposerBox.Bind(TextBoxBehaviors.SuggestionTargetProperty, new Binding());
 
-        var attach = IconButton("SemiIconFile", "AttachCommand", null);
+        var attach = IconButton("SemiIconPaperclip", "AttachCommand", null);
         attach.Bind(ToolTip.TipProperty, new Binding("AttachToolTip"));
         attach.Bind(AutomationProperties.NameProperty, new Binding("AttachToolTip"));
-        CannedButton = IconButton("SemiIconComment", "OpenCannedCommand", L.CannedResponses);
+        CannedButton = IconButton("SemiIconArticle", "OpenCannedCommand", L.CannedResponses);
         CannedButton.Flyout = new Flyout { Content = BuildCannedFlyout() };
-        KnowledgeButton = IconButton("SemiIconStar", "OpenKnowledgeCommand", null);
+        KnowledgeButton = IconButton("SemiIconBookStroked", "OpenKnowledgeCommand", null);
         KnowledgeButton.Bind(ToolTip.TipProperty, new Binding("KnowledgeToolTip"));
         KnowledgeButton.Bind(Visual.IsVisibleProperty, new Binding("OffersKnowledge"));
         AutomationProperties.SetName(KnowledgeButton, L.KnowledgeBase);
         KnowledgeButton.Flyout = new Flyout { Content = BuildKnowledgeFlyout() };
-        var dictate = IconButton("SemiIconLanguage", "StartDictationCommand", null);
+        var dictate = IconButton("SemiIconMicrophone", "StartDictationCommand", null);
         dictate.Bind(ToolTip.TipProperty, new Binding("DictationToolTip"));
         dictate.Bind(Visual.IsVisibleProperty, new Binding("OffersDictation"));
         AutomationProperties.SetName(dictate, L.DictationStart);
@@ -472,7 +472,9 @@ public partial class ConversationView
     /// <summary>An icon-only button; its name and tooltip are the given text when there is one.</summary>
     private static Button IconButton(string icon, string? command, string? name)
     {
-        var button = new Button { Content = Icon(icon) };
+        var glyph = Icon(icon);
+        glyph.Width = glyph.Height = 16;
+        var button = new Button { Content = glyph };
         if (command is not null) button.Bind(Button.CommandProperty, new Binding(command));
         if (name is not null)
         {
