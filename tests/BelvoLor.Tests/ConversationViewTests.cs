@@ -169,6 +169,22 @@ public class ConversationViewTests
     }
 
     [AvaloniaFact]
+    public async Task Assign_to_someone_else_from_the_More_menu()
+    {
+        var (shell, vm, view) = await OpenAsync(Mine);
+        var assign = ((MenuFlyout)Named<Button>(view, "MoreButton").Flyout!).Items.OfType<MenuItem>().Single(i => Equals(i.Header, L.AssignOther));
+
+        Named<Button>(view, "MoreButton").Flyout!.ShowAt(view);
+        assign.Command!.Execute(null);
+        await Ui.Until(() => !vm.IsTeamLoading);
+        Ui.Click(view, vm.TeamMembers.Single(m => m.UserId == DemoData.ColleagueId).AutomationName);
+        Ui.Click(view, L.AssignOtherConfirm);
+
+        await Ui.Until(() => !vm.IsTransferDialogOpen && !vm.IsBusy);
+        Assert.Equal(DemoData.ColleagueId, (await shell.Context.Api.GetConversationAsync(Mine)).AssignedUserId);
+    }
+
+    [AvaloniaFact]
     public async Task A_dropped_file_is_uploaded_and_shows_as_a_file_message()
     {
         var (shell, vm, view) = await OpenAsync(Mine);
@@ -308,7 +324,7 @@ public class ConversationViewTests
     }
 
     [AvaloniaFact]
-    public async Task Translation_is_switched_on_and_run_now_from_the_details()
+    public async Task Translation_is_switched_on_run_now_and_shown_or_not_per_message()
     {
         var (shell, vm, view) = await OpenAsync();
         Ui.Click(view, L.SidePanelShow);
@@ -320,6 +336,13 @@ public class ConversationViewTests
         await Ui.Until(() => vm.HasTranslationResult);
         Assert.True((await shell.Context.Api.GetConversationAsync(Demo.Handoff)).TranslationEnabled);
         Assert.True(Ui.Shows(view, vm.TranslationResult!));
+
+        var visitor = vm.Messages.First(m => m.IsOtherBubble);
+        new RealtimeEventRouter(new InboxViewModel(shell.Context, _ => { }), () => vm, () => { }).Route([Event("message.translated",
+            $$"""{"conversation_id":"{{Demo.Handoff}}","message_id":"{{visitor.Id}}","target":"{{shell.Context.Me.Language}}","content":"About my last invoice."}""")]);
+        Assert.True(Ui.Shows(view, "About my last invoice."));
+        Ui.Click(view, L.ShowOriginal);
+        Assert.True(Ui.Shows(view, visitor.Text!));
     }
 
     [AvaloniaFact]

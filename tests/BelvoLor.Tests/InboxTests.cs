@@ -82,6 +82,8 @@ public class InboxTests
         Assert.Equal(("Sabine Roth", "online", true), (inbox.Items[0].DisplayName, inbox.Items[0].Presence, inbox.Items[0].IsOpen));
         Assert.True(Ui.Shows(view, "Ist die Adresse geändert?"));
         Assert.Equal(1, refreshes);
+        await inbox.RefreshAsync();
+        Assert.Equal("Ist die Adresse geändert?", inbox.Items.Single(i => i.Id == opened).LastMessagePreview);
         inbox.MarkRead("c0a80001-0000-4000-8000-000000000001");
         Assert.Equal("1", inbox.UnreadBadgeText);
     }

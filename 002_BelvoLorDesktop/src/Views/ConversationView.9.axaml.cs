@@ -55,10 +55,17 @@ public partial class ConversationView
         root.Children.Add(BuildComposer());
         root.Children.Add(SidePane = BuildSidePane());
         // The named controls carry their names, as a loaded layout would give them.
-        Control[] named = [SidePane, HeaderBar, CommandBar, CloseButton, MoreButton, TeamShareAnchor, KnowledgeButton, KnowledgeSearchBox, CannedButton, ComposerBox, SidePanelToggle, SidePanelCloseButton, TransferButton, TransferSearchBox, TransferNoteBox, DictationFinishButton];
-        string[] names = [nameof(SidePane), nameof(HeaderBar), nameof(CommandBar), nameof(CloseButton), nameof(MoreButton), nameof(TeamShareAnchor), nameof(KnowledgeButton), nameof(KnowledgeSearchBox), nameof(CannedButton), nameof(ComposerBox), nameof(SidePanelToggle), nameof(SidePanelCloseButton), nameof(TransferButton), nameof(TransferSearchBox), nameof(TransferNoteBox), nameof(DictationFinishButton)];
-        for (var i = 0; i < named.Length; i++)
-            named[i].Name = names[i];
+        foreach (var (control, name) in new (Control, string)[]
+        {
+            (SidePane, nameof(SidePane)), (HeaderBar, nameof(HeaderBar)), (CommandBar, nameof(CommandBar)),
+            (CloseButton, nameof(CloseButton)), (MoreButton, nameof(MoreButton)), (TeamShareAnchor, nameof(TeamShareAnchor)),
+            (KnowledgeButton, nameof(KnowledgeButton)), (KnowledgeSearchBox, nameof(KnowledgeSearchBox)),
+            (CannedButton, nameof(CannedButton)), (ComposerBox, nameof(ComposerBox)), (SidePanelToggle, nameof(SidePanelToggle)),
+            (SidePanelCloseButton, nameof(SidePanelCloseButton)), (TransferButton, nameof(TransferButton)),
+            (TransferSearchBox, nameof(TransferSearchBox)), (TransferNoteBox, nameof(TransferNoteBox)),
+            (DictationFinishButton, nameof(DictationFinishButton)),
+        })
+            control.Name = name;
         Content = root;
     }
 
