@@ -35,7 +35,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public partial bool IsAiStreaming { get; private set; }
 
     [ObservableProperty]
-    public partial string? AiStreamText { get; private set; }
+    public partial string? AiStreamText { get; private set; } = string.Empty;
 
 
     /// <summary>
