@@ -15,8 +15,6 @@ namespace BelvoLor.Desktop.Views;
 
 public partial class TeamChatView : UserControl
 {
-    private AppRunCoordinator? _coordinator;
-
     /// <summary>
     /// Templates are built without a view model, so commands are reached through the DataContext of
     /// the nearest enclosing ItemsControl rather than the item itself.
@@ -78,10 +76,10 @@ public partial class TeamChatView : UserControl
 
             var caption = new TextBlock();
             caption.Classes.Add("caption");
-            caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            caption.Bind(TextBlock.TextProperty, new Binding("Email"));
             // Hidden when there is no caption, so rows without one keep the title vertically
             // centred.
-            caption.Bind(IsVisibleProperty, new Binding("HasSubtitle"));
+            caption.Bind(IsVisibleProperty, new Binding("HasEmail"));
             details.Children.Add(caption);
 
             grid.Children.Add(details);

@@ -328,7 +328,7 @@ public partial class TeamChatView : UserControl
         private static ClrPropertyInfo MessageProperty<T>(string name, Func<TeamChatMessageViewModel, T> getter) =>
             new ClrPropertyInfo(name, o => getter((TeamChatMessageViewModel)o), null, typeof(T));
 
-        private static CompiledBinding MessageBinding<T>(
+        private static CompiledBindingExtension MessageBinding<T>(
             IServiceProvider serviceProvider,
             string name,
             Func<TeamChatMessageViewModel, T> getter,
@@ -356,7 +356,7 @@ public partial class TeamChatView : UserControl
             return extension.ProvideValue(serviceProvider);
         }
 
-        private static CompiledBinding ChannelCommandBinding(IServiceProvider serviceProvider, string name, Func<TeamChannelViewModel, ICommand> getter)
+        private static CompiledBindingExtension ChannelCommandBinding(IServiceProvider serviceProvider, string name, Func<TeamChannelViewModel, ICommand> getter)
         {
             // Walks up to the nearest ItemsControl ancestor, at level 0, and reads its DataContext
             // as TeamChannelViewModel. The attachments ItemsControl is a sibling of these buttons,
@@ -370,7 +370,7 @@ public partial class TeamChatView : UserControl
             return extension.ProvideValue(serviceProvider);
         }
 
-        private static CompiledBinding ParentCommandBinding(IServiceProvider serviceProvider, string name, Func<TeamChatViewModel, ICommand> getter)
+        private static CompiledBindingExtension ParentCommandBinding(IServiceProvider serviceProvider, string name, Func<TeamChatViewModel, ICommand> getter)
         {
             var extension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
                 .Property(MessageProperty("ParentViewModel", m => m.ParentViewModel), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
@@ -386,7 +386,7 @@ public partial class TeamChatView : UserControl
         /// An empty path binds to the item itself, so commands receive the whole
         /// TeamChatMessageViewModel as their parameter.
         /// </summary>
-        private static CompiledBinding ItemBinding(IServiceProvider serviceProvider) =>
+        private static CompiledBindingExtension ItemBinding(IServiceProvider serviceProvider) =>
             new CompiledBindingExtension().ProvideValue(serviceProvider);
     }
 }

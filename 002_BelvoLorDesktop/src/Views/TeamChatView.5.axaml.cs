@@ -3,7 +3,6 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
 using BelvoLor.Desktop.Converters;
@@ -12,8 +11,6 @@ namespace BelvoLor.Desktop.Views;
 
 public partial class TeamChatView : UserControl
 {
-    public TeamChatView() => AvaloniaXamlLoader.Load(this);
-
     private static Control BuildMemberRow()
     {
         var button = new Button { Focusable = false };

@@ -22,7 +22,8 @@ public sealed class RealtimeEventRouter
     /// Surfaces <c>notification.new</c> (Desktop foreground/background/OS-notification presentation).
     /// </param>
     /// <param name="onTeamEvent">
-    /// Surfaces <c>team.chat.message</c> / <c>team.chat.auto_message</c> (live team chat + FAB).
+    /// Surfaces <c>team.message.new</c> / <c>team.message.updated</c>, <c>team.read</c> and
+    /// <c>team.channel.*</c> (live team chat).
     /// </param>
     /// <param name="onVisitorPresence">
     /// Fires once per <c>visitor.presence.update</c> applied to the inbox plus the open conversation,
@@ -176,8 +177,11 @@ public sealed class RealtimeEventRouter
                     break;
                 }
 
-                case "team.chat.message":
-                case "team.chat.auto_message":
+                case "team.message.new":
+                case "team.message.updated":
+                case "team.read":
+                case "team.channel.updated":
+                case "team.channel.added":
                 {
                     var teamEvent = ev.ToTeamChatEvent();
                     // Team events never set the refresh flag because they do not affect the

@@ -295,6 +295,14 @@ public sealed partial class TeamChannelViewModel : ViewModelBase
     }
 
     [RelayCommand]
+    private void DropFiles(FileDrop drop)
+    {
+        AddFiles(drop.Files);
+        if (drop.HadUnsupportedItems)
+            _context.Report(new UserMessageException(L.DropNotSupported));
+    }
+
+    [RelayCommand]
     private void RetryUpload(TeamUploadItemViewModel upload)
     {
         if (!upload.IsFailed)
