@@ -388,6 +388,7 @@ public partial class TeamChatView : UserControl
         var name = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var fileIcon = new PathIcon { Width = 14, Height = 14 };
         BindResource(fileIcon, PathIcon.DataProperty, "SemiIconFile");
+        BindResource(fileIcon, PathIcon.ForegroundProperty, "TextSecondaryBrush");
         name.Children.Add(fileIcon);
         name.Children.Add(new TextBlock
         {
@@ -397,7 +398,7 @@ public partial class TeamChatView : UserControl
             [!TextBlock.TextProperty] = new Binding("FileName"),
             [!ToolTip.TipProperty] = new Binding("FileName"),
         });
-        name.Children.Add(new TextBlock { Classes = { "meta" }, VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding("SizeText") });
+        name.Children.Add(new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 11, [!TextBlock.TextProperty] = new Binding("SizeText") });
         stack.Children.Add(name);
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
@@ -413,6 +414,9 @@ public partial class TeamChatView : UserControl
         actions.Children.Add(warning);
         actions.Children.Add(new ProgressBar { Width = 40, Height = 3, MinHeight = 0, IsIndeterminate = true, VerticalAlignment = VerticalAlignment.Center, [!IsVisibleProperty] = new Binding("IsDownloading") });
         stack.Children.Add(actions);
+        // The card keeps its own colours inside an own (accent) bubble, whose style whitens every text.
+        foreach (var text in name.Children.OfType<TextBlock>().Concat(actions.Children.OfType<Button>().Select(b => ((Panel)b.Content!).Children.OfType<TextBlock>().First())))
+            BindResource(text, TextBlock.ForegroundProperty, "TextPrimaryBrush");
         return card;
     }
 
