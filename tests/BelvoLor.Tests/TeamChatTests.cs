@@ -1,7 +1,6 @@
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BelvoLor.Client;
@@ -11,6 +10,7 @@ using BelvoLor.Client.Realtime;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
 using BelvoLor.Desktop.ViewModels;
+using BelvoLor.Desktop.ViewModels.Inbox;
 using BelvoLor.Desktop.ViewModels.TeamChat;
 using BelvoLor.Desktop.Views;
 using Microsoft.Extensions.DependencyInjection;
@@ -249,6 +249,22 @@ public class TeamChatTests
         await UntilAsync(() => channel.Messages[^1].Id == sent.Id && own.IsSeen);
         Assert.Equal((0, "Passt, danke!"), (channel.Item.UnreadCount, channel.Item.LastMessageText));
         Assert.Contains(L.TeamSeen, section.Texts());
+    }
+
+    [AvaloniaFact]
+    public async Task A_conversation_shared_from_its_screen_lands_in_the_channel_as_a_reference()
+    {
+        var section = await Section.OpenAsync();
+        var conversation = new ConversationViewModel(Demo.Handoff, section.Shell.Context, _ => { });
+        await conversation.LoadAsync();
+        await conversation.OpenTeamShareCommand.ExecuteAsync(null);
+        conversation.SelectTeamShareChannelCommand.Execute(conversation.TeamShareChannels.Single(c => c.Title == "Allgemein"));
+        conversation.TeamShareNote = "Kann das jemand übernehmen?";
+        await conversation.ShareToTeamCommand.ExecuteAsync(null);
+
+        var shared = (await section.OpenChannelAsync("tc-general")).Messages[^1];
+        Assert.Equal(("Kann das jemand übernehmen?", true, true), (shared.DisplayMessage, shared.HasThreadRoot, shared.IsOutgoing));
+        Assert.Contains(L.TeamConversationReference, section.Texts());
     }
 
     /// <summary>The rail counts unmuted channels; events of other channels count, the agent's own

@@ -122,7 +122,6 @@ public sealed partial class TeamChatViewModel : ViewModelBase
             _cursor = page.Cursor;
             HasMoreChannels = page.HasMore;
             _loaded = true;
-            _unreadElsewhere = 0;
             _unreadElsewhere = Math.Max(0, (unread ?? 0) - LoadedUnread());
             ApplyFilter();
             RecountUnread();
