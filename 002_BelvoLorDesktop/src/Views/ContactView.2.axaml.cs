@@ -99,7 +99,7 @@ public partial class ContactView : UserControl
                     [!IsVisibleProperty] = new Binding("Contact.HasType"),
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("Contact.TypeLabel")
+                        [!TextBlock.TextProperty] = new Binding("Contact.TypeText")
                     }
                 }
             }
@@ -108,7 +108,7 @@ public partial class ContactView : UserControl
         {
             Classes = { "caption" },
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!TextBlock.TextProperty] = new Binding("Contact.Subtitle")
+            [!TextBlock.TextProperty] = new Binding("Contact.HeaderDetails")
         });
         grid.Children.Add(titles);
 
@@ -270,7 +270,7 @@ public partial class ContactView : UserControl
 
     /// <summary>
     /// The data, classification and notes cards bind their content to "Contact". Their row paths
-    /// such as "HasEmail" and "TypeLabel" therefore resolve on the contact, while the card's
+    /// such as "HasEmail" and "TypeText" therefore resolve on the contact, while the card's
     /// IsVisible path resolves on the screen's view model.
     /// </summary>
     private Control BuildDataCard()
@@ -304,7 +304,7 @@ public partial class ContactView : UserControl
         var rows = new StackPanel { Classes = { "kv" } };
         rows.Children.Add(KeyValueRow(L.ContactTypeLabel, "HasType", new SelectableTextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("TypeLabel")
+            [!TextBlock.TextProperty] = new Binding("TypeText")
         }));
         rows.Children.Add(KeyValueRow(L.ContactScore, "HasScore", new TextBlock
         {
@@ -349,7 +349,7 @@ public partial class ContactView : UserControl
             Classes = { "link" },
             Padding = new Thickness(0),
             HorizontalAlignment = HorizontalAlignment.Left,
-            [!IsVisibleProperty] = new Binding("HasMoreNotes"),
+            [!IsVisibleProperty] = new Binding("HasLongNotes"),
             [!ContentControl.ContentProperty] = new Binding("NotesToggleText"),
             [!AutomationProperties.NameProperty] = new Binding("NotesToggleText"),
             [!Button.CommandProperty] = new Binding("ToggleNotesCommand")
@@ -368,7 +368,7 @@ public partial class ContactView : UserControl
                     Heading(L.ContactNotes),
                     new SelectableTextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("Notes"),
+                        [!TextBlock.TextProperty] = new Binding("NotesText"),
                         TextWrapping = TextWrapping.Wrap
                     },
                     toggle
@@ -429,8 +429,8 @@ public partial class ContactView : UserControl
         form.Children.Add(Label(L.ContactTypeLabel));
         form.Children.Add(new ComboBox
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("ContactTypes"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedContactType"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("TypeOptions"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedType"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             [AutomationProperties.NameProperty] = L.ContactTypeLabel,
             ItemTemplate = new FuncDataTemplate<ContactTypeOption>((_, _) => BuildContactTypeItem())
@@ -441,8 +441,8 @@ public partial class ContactView : UserControl
         // and the input.
         form.Children.Add(new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Tags"),
-            [!IsVisibleProperty] = new Binding("HasTags"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("TagChips"),
+            [!IsVisibleProperty] = new Binding("HasTagChips"),
             ItemsPanel = new FuncTemplate<Panel>(BuildEditTagsPanel),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildEditTagChip())
         });
@@ -451,7 +451,7 @@ public partial class ContactView : UserControl
         {
             [!TextBox.TextProperty] = new Binding("NewTag"),
             [!IsEnabledProperty] = new Binding("CanEditTags"),
-            PlaceholderText = L.ContactTagAdd,
+            Watermark = L.ContactTagAdd,
             [AutomationProperties.NameProperty] = L.ContactTagAdd
         };
         // Enter adds the typed tag instead of leaving the key to the text box. The command is
@@ -491,8 +491,8 @@ public partial class ContactView : UserControl
         form.Children.Add(new TextBlock
         {
             Classes = { "fieldError" },
-            [!TextBlock.TextProperty] = new Binding("NotesError"),
-            [!IsVisibleProperty] = new Binding("HasNotesError"),
+            [!TextBlock.TextProperty] = new Binding("GeneralError"),
+            [!IsVisibleProperty] = new Binding("HasGeneralError"),
             TextWrapping = TextWrapping.Wrap
         });
 
@@ -630,6 +630,95 @@ public partial class ContactView : UserControl
                 value
             }
         };
+    }
+
+    private static Panel BuildTagsPanel() => new WrapPanel { ItemSpacing = 6, LineSpacing = 6 };
+
+    private static Panel BuildEditTagsPanel() => BuildTagsPanel();
+
+    private static Control BuildTagChip() => new Border
+    {
+        Classes = { "ticketValue" },
+        Child = new TextBlock { [!TextBlock.TextProperty] = new Binding() }
+    };
+
+    /// <summary>
+    /// A tag of the form with its remove button. The chip's DataContext is the tag itself, so the
+    /// command is taken from the editor on the chip list and gets the tag as its parameter.
+    /// </summary>
+    private static Control BuildEditTagChip()
+    {
+        var remove = WithResource(new Button
+        {
+            Padding = new Thickness(2),
+            [!Button.CommandProperty] = new Binding("DataContext.RemoveTagCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+            },
+            [!Button.CommandParameterProperty] = new Binding(),
+            [!AutomationProperties.NameProperty] = new Binding { Converter = AppConverters.TagRemoveName },
+            [!ToolTip.TipProperty] = new Binding { Converter = AppConverters.TagRemoveName },
+            [!IsEnabledProperty] = new Binding("DataContext.CanEditTags")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+            },
+            Content = WithResource(new PathIcon { Width = 10, Height = 10 }, PathIcon.DataProperty, "SemiIconClose")
+        }, ThemeProperty, "IconButton");
+        return new Border
+        {
+            Classes = { "ticketValue" },
+            Child = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 4,
+                Children =
+                {
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding(), VerticalAlignment = VerticalAlignment.Center },
+                    remove
+                }
+            }
+        };
+    }
+
+    private static Control BuildContactTypeItem() => new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") };
+
+    /// <summary>One conversation of the contact's visitor; the row's own command opens it in the inbox.</summary>
+    private static Control BuildConversationItem()
+    {
+        var row = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto"),
+            ColumnSpacing = 10,
+            Children =
+            {
+                new TextBlock
+                {
+                    Classes = { "itemTitle" },
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                    [!TextBlock.TextProperty] = new Binding("Subject")
+                },
+                new TextBlock
+                {
+                    Classes = { "caption" },
+                    [Grid.ColumnProperty] = 1,
+                    [!TextBlock.TextProperty] = new Binding("TimeText")
+                },
+                new TextBlock
+                {
+                    Classes = { "caption" },
+                    [Grid.RowProperty] = 1,
+                    [!TextBlock.TextProperty] = new Binding("StatusText")
+                }
+            }
+        };
+        return WithResource(new Button
+        {
+            Classes = { "rowButton" },
+            [!Button.CommandProperty] = new Binding("OpenCommand"),
+            [!AutomationProperties.NameProperty] = new Binding("Subject"),
+            Content = new Border { Classes = { "listRow" }, Child = row }
+        }, ThemeProperty, "SubtleButton");
     }
 
     /// <summary>
