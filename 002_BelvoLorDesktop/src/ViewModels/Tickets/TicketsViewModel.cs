@@ -13,8 +13,6 @@ namespace BelvoLor.Desktop.ViewModels.Tickets;
 /// </summary>
 public sealed partial class TicketsViewModel : ViewModelBase
 {
-    private const int PageSize = 25;
-
     private readonly ShellContext _context;
     private readonly List<TicketItemViewModel> _loaded = [];
     private int _page;
@@ -25,6 +23,9 @@ public sealed partial class TicketsViewModel : ViewModelBase
     {
         _context = context;
     }
+
+    /// <summary>How many tickets one "load more" asks for.</summary>
+    internal int PageSize { get; init; } = 25;
 
     /// <summary>The loaded tickets that match the search.</summary>
     public ObservableCollection<TicketItemViewModel> Items { get; } = [];
