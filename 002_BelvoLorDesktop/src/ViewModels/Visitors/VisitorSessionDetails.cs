@@ -45,10 +45,10 @@ public sealed class VisitorSessionDetails
                 var label = Shorten(!string.IsNullOrEmpty(title) ? title : VisitorPageview.CleanUrl(p.Url));
                 var address = Shorten(VisitorPageview.CleanUrl(p.Url));
                 // Durations round to whole minutes with a floor of one, so 20 seconds shows as 1
-                // minute and 150 seconds as 3 (2.5 rounds to even gives 2, shown as 2); zero,
-                // negative or missing shows nothing.
+                // minute and 150 seconds as 3 (2.5 rounds away from zero); zero, negative or
+                // missing shows nothing.
                 var duration = p.DurationSeconds is > 0
-                    ? L.VisitorMinutes(Math.Max(1, (int)Math.Round(p.DurationSeconds.Value / 60d)))
+                    ? L.VisitorMinutes(Math.Max(1, (int)Math.Round(p.DurationSeconds.Value / 60d, MidpointRounding.AwayFromZero)))
                     : string.Empty;
                 return new VisitorPageItem(label, address, duration);
             })

@@ -65,14 +65,14 @@ public sealed partial class VisitorsViewModel : ViewModelBase, IDisposable
     [ObservableProperty]
     public partial bool ShowPlaceholders { get; private set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasBadge), nameof(BadgeText), nameof(RailToolTip))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnread), nameof(UnreadBadgeText), nameof(RailTooltip))]
     public partial int? LiveCount { get; private set; }
 
-    public bool HasBadge => LiveCount is > 0;
+    public bool HasUnread => LiveCount is > 0;
 
-    public string BadgeText => LiveCount is > 99 ? "99+" : LiveCount?.ToString(L.Culture) ?? string.Empty;
+    public string UnreadBadgeText => LiveCount is > 99 ? "99+" : LiveCount?.ToString(L.Culture) ?? string.Empty;
 
-    public string RailToolTip => L.VisitorsRailToolTip(LiveCount);
+    public string RailTooltip => L.VisitorsRailToolTip(LiveCount);
 
     /// <summary>Tab switch / window reactivation: reload if stale.</summary>
     public Task OnShownAsync()
