@@ -27,8 +27,6 @@ public sealed partial class NotificationSettingsViewModel : ViewModelBase
         _store = context.NotificationPreferences;
         var first = (int)L.Culture.DateTimeFormat.FirstDayOfWeek;
         QuietDays = [.. Enumerable.Range(0, 7).Select(i => new QuietDayViewModel((DayOfWeek)((first + i) % 7), OnQuietEdited))];
-        QuietFrom = string.Empty;
-        QuietTo = string.Empty;
         _store.Changed += (_, _) => Refresh();
         Refresh();
     }
@@ -62,10 +60,10 @@ public sealed partial class NotificationSettingsViewModel : ViewModelBase
     public partial bool SoundEnabled { get; set; }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsOverMidnight))]
-    public partial string QuietFrom { get; set; }
+    public partial string QuietFrom { get; set; } = string.Empty;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsOverMidnight))]
-    public partial string QuietTo { get; set; }
+    public partial string QuietTo { get; set; } = string.Empty;
 
     [ObservableProperty]
     public partial bool QuietEnabled { get; set; }
