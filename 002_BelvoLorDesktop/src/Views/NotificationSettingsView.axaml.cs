@@ -46,6 +46,8 @@ public partial class NotificationSettingsView : UserControl
         cards.Children.Add(Card(L.SoundSection, new ToggleSwitch
         {
             Content = L.SoundSetting,
+            OnContent = null,
+            OffContent = null,
             [AutomationProperties.NameProperty] = L.SoundSetting,
             [!ToggleButton.IsCheckedProperty] = new Binding("SoundEnabled") { Mode = BindingMode.TwoWay }
         }));
@@ -225,6 +227,7 @@ public partial class NotificationSettingsView : UserControl
             WithResource(new Button
             {
                 Content = L.QuietApply,
+                HorizontalAlignment = HorizontalAlignment.Left,
                 [!Button.CommandProperty] = new Binding("ApplyQuietCommand")
             }, ThemeProperty, "PrimaryButton"));
     }

@@ -313,7 +313,7 @@ public partial class VisitorsView : UserControl
         facts.Children.Add(new TextBlock
         {
             Classes = { "cardTitle" },
-            [!TextBlock.TextProperty] = new Binding("Details.StartedText"),
+            [!TextBlock.TextProperty] = new Binding("Details.StartedText") { StringFormat = L.VisitorCurrentSession + " · {0}" },
             [AutomationProperties.HeadingLevelProperty] = 2
         });
         facts.Children.Add(KeyValueRow(L.VisitorCurrentPage, "Details.HasCurrentPage", new StackPanel
