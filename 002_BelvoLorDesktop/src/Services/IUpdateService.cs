@@ -30,3 +30,24 @@ public sealed record AvailableUpdate(string Version, Uri? DownloadUrl, IReadOnly
 
 /// <summary>An update was found but refused: its signature or source could not be trusted.</summary>
 public sealed class UntrustedUpdateException(string message) : Exception(message);
+
+/// <summary>
+/// A run that no installer put in place (started from a build) has nothing to update: the About
+/// dialog says so and offers no check, so none of these is ever asked for more than that.
+/// </summary>
+public sealed class NotInstalledUpdateService : IUpdateService
+{
+    public bool CanUpdate => false;
+
+    public bool RestartsApp => false;
+
+    public Task<AvailableUpdate?> CheckAsync(bool throwOnError, CancellationToken cancellationToken = default) =>
+        Task.FromResult<AvailableUpdate?>(null);
+
+    public Task DownloadAsync(AvailableUpdate update, Action<int> progress, CancellationToken cancellationToken = default) =>
+        Task.CompletedTask;
+
+    public void ApplyAfterExit(AvailableUpdate update)
+    {
+    }
+}
