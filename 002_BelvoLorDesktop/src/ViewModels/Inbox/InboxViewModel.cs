@@ -196,7 +196,9 @@ public sealed partial class InboxViewModel : ViewModelBase, IDisposable
         try
         {
             var counts = _context.Api.GetConversationCountsAsync();
-            var pages = await Task.WhenAll(Queries().Select(q => _context.Api.GetConversationsAsync(q)));
+            var lists = Task.WhenAll(Queries().Select(q => _context.Api.GetConversationsAsync(q)));
+            await Task.WhenAll(counts, lists);
+            var pages = lists.Result;
             // A newer load (another filter, a new search) has started; its rows win.
             if (generation != _generation) return;
             Merge(pages.SelectMany(p => p.Items)
@@ -207,7 +209,7 @@ public sealed partial class InboxViewModel : ViewModelBase, IDisposable
             _total = pages.Sum(p => p.Total);
             HasMore = Items.Count < _total;
             _loaded = true;
-            ApplyCounts(await counts);
+            ApplyCounts(counts.Result);
         }
         catch (Exception ex)
         {
