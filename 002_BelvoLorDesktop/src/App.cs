@@ -2,6 +2,7 @@ using System.Net;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Notifications;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using BelvoLor.Client;
@@ -131,7 +132,9 @@ public class App : Application
         var shells = new ShellViewModelFactory(
             client.GetRequiredService<BelvoLorApi>(),
             new FileServices(client.GetRequiredService<FileTransferClient>(), dialogs, new DownloadStore(), urls),
-            new NotificationServices(ui, time),
+            new NotificationServices(ui, time,
+                new WindowNotificationManager(window) { Position = NotificationPosition.TopRight, MaxItems = 3 },
+                new WindowAttention(window)),
             session, settings, urls,
             new RealtimeClientFactory(session, transports, options, time),
             new InputActivityMonitor(window, time),

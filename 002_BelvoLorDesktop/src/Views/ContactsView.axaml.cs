@@ -26,11 +26,13 @@ public partial class ContactsView : UserControl
     {
         var root = new Grid { ColumnDefinitions = new ColumnDefinitions("320,*") };
         root.Children.Add(BuildList());
-        root.Children.Add(new ContactView
+        // The visibility is read on a wrapper, against the list: on the view itself it would be read
+        // against the selected contact, which is null when none is selected.
+        root.Children.Add(new Panel
         {
             [Grid.ColumnProperty] = 1,
-            [!DataContextProperty] = new Binding("Selected"),
-            [!IsVisibleProperty] = new Binding("HasSelection")
+            [!IsVisibleProperty] = new Binding("HasSelection"),
+            Children = { new ContactView { [!DataContextProperty] = new Binding("Selected") } }
         });
         root.Children.Add(new TextBlock
         {

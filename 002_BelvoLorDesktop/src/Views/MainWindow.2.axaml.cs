@@ -36,6 +36,11 @@ public partial class MainWindow
             [!IsVisibleProperty] = new Binding("Login") { Converter = ObjectConverters.IsNotNull },
             Children = { new LoginView { [!DataContextProperty] = new Binding("Login") } },
         });
+        root.Children.Add(new Panel
+        {
+            [!IsVisibleProperty] = new Binding("Shell") { Converter = ObjectConverters.IsNotNull },
+            Children = { new ShellView { [!DataContextProperty] = new Binding("Shell") } },
+        });
         root.Children.Add(BuildAbout());
         Content = root;
 

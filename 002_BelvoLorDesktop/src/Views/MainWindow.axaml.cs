@@ -81,7 +81,7 @@ public partial class MainWindow : Window
 
         // Conversation shortcuts need the chat section, an active conversation and no open
         // transfer dialog; otherwise conversation stays null and Map is told none is available.
-        var conversation = shell.IsChatSection && shell.ActiveConversation is { IsTransferDialogOpen: false } value
+        var conversation = shell.IsConversationsSection && shell.ActiveConversation is { IsTransferDialogOpen: false } value
             ? value
             : null;
 

@@ -10,6 +10,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using AppConverters = BelvoLor.Desktop.Converters.AppConverters;
+using PresenceBrushes = BelvoLor.Desktop.Converters.PresenceBrushes;
 using L = BelvoLor.Desktop.Localization.L;
 namespace BelvoLor.Desktop.Views;
 
@@ -70,15 +71,15 @@ public partial class ShellView : UserControl {
         avatar.Children.Add(avatarCircle);
 
         var availabilityDot = new Border { Classes = { "availabilityDot" }, Margin = new Thickness(0, 0, -2, -2) };
-        // The fallback "online" only picks the dot colour while Availability is null, so the dot
-        // shows the online colour instead of none before availability loads.
-        availabilityDot.Bind(Border.BackgroundProperty, new Binding("Availability.Status") { FallbackValue = "online", Converter = AppConverters.AvailabilityBrush });
+        // The fallback is the online brush itself (a fallback does not pass through the converter),
+        // so the dot shows the online colour instead of none before availability loads.
+        availabilityDot.Bind(Border.BackgroundProperty, new Binding("Availability.Status") { FallbackValue = PresenceBrushes.Online, Converter = AppConverters.AvailabilityBrush });
         availabilityDot.Bind(ToolTip.TipProperty, new Binding("Availability.StatusLabel") { FallbackValue = "" });
         availabilityDot.Bind(AutomationProperties.NameProperty, new Binding("Availability.StatusLabel") { FallbackValue = "" });
         avatar.Children.Add(availabilityDot);
 
         var updateDot = new Border { Classes = { "updateDot" } };
-        updateDot.Bind(Visual.IsVisibleProperty, new Binding("IsUpdateAvailable"));
+        updateDot.Bind(Visual.IsVisibleProperty, new Binding("Updates.HasUpdateHint"));
         avatar.Children.Add(updateDot);
 
         button.Content = avatar;
@@ -111,10 +112,10 @@ public partial class ShellView : UserControl {
         menu.Items.Add(notifications);
 
         var update = new MenuItem();
-        update.Bind(MenuItem.HeaderProperty, new Binding("Updates.MenuHeader") { FallbackValue = "" });
+        update.Bind(MenuItem.HeaderProperty, new Binding("Updates.MenuText") { FallbackValue = "" });
         // While Updates is null the item has an empty header and no command, so it stays in the
         // menu but cannot be invoked.
-        update.Bind(MenuItem.CommandProperty, new Binding("Updates.MenuCommand") { FallbackValue = null });
+        update.Bind(MenuItem.CommandProperty, new Binding("Updates.OpenCommand") { FallbackValue = null });
         menu.Items.Add(update);
 
         menu.Items.Add(new Separator());
@@ -152,7 +153,7 @@ public partial class ShellView : UserControl {
         sections.AddHandler(InputElement.TappedEvent, OnRailTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
         sections.Items.Add(RailItem(L.SectionConversations, "SemiIconComment", "Inbox"));
         sections.Items.Add(RailItem(L.SectionTickets, "SemiIconCheckList", "Tickets"));
-        sections.Items.Add(RailItem(L.SectionTeam, "SemiIconUserList", "TeamChat"));
+        sections.Items.Add(RailItem(L.SectionTeam, "SemiIconUserListStroked", "TeamChat"));
         sections.Items.Add(ContactsRailItem());
         sections.Items.Add(RailItem(L.SectionVisitors, "SemiIconGlobe", "Visitors"));
         return sections;
@@ -336,7 +337,7 @@ public partial class ShellView : UserControl {
             BorderThickness = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        dot.Bind(Border.BackgroundProperty, new Binding("Availability.Status") { FallbackValue = "online", Converter = AppConverters.AvailabilityBrush });
+        dot.Bind(Border.BackgroundProperty, new Binding("Availability.Status") { FallbackValue = PresenceBrushes.Online, Converter = AppConverters.AvailabilityBrush });
         layout.Children.Add(dot);
 
         var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };

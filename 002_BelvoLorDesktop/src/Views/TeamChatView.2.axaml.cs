@@ -239,12 +239,13 @@ public partial class TeamChatView : UserControl
         {
             RowDefinitions = new RowDefinitions("Auto,*,Auto"),
             [!DataContextProperty] = new Binding("Selected"),
-            [!IsVisibleProperty] = new Binding("HasSelection"),
         };
         channel.Children.Add(BuildChannelHeader());
         channel.Children.Add(BuildMessageList());
         channel.Children.Add(BuildComposer());
-        return new Panel { [Grid.ColumnProperty] = 1, Children = { placeholder, channel } };
+        // The visibility is read on a wrapper, against the section, not against the (null) channel.
+        var shown = new Panel { [!IsVisibleProperty] = new Binding("HasSelection"), Children = { channel } };
+        return new Panel { [Grid.ColumnProperty] = 1, Children = { placeholder, shown } };
     }
 
     private static Control BuildChannelHeader()

@@ -31,12 +31,12 @@ public partial class TicketsView : UserControl
     {
         var root = new Grid { ColumnDefinitions = new ColumnDefinitions("320,*") };
         root.Children.Add(BuildList());
-        root.Children.Add(new ContentControl
+        // The visibility is read on a wrapper, against the list, not against the (null) selection.
+        root.Children.Add(new Panel
         {
             [Grid.ColumnProperty] = 1,
-            Content = BuildDetail(),
-            [!DataContextProperty] = new Binding("Selected"),
-            [!IsVisibleProperty] = new Binding("HasSelection")
+            [!IsVisibleProperty] = new Binding("HasSelection"),
+            Children = { new ContentControl { Content = BuildDetail(), [!DataContextProperty] = new Binding("Selected") } }
         });
         root.Children.Add(new StackPanel
         {
