@@ -73,7 +73,8 @@ public class App : Application
             var configuration = AppConfiguration.Current;
             var window = new MainWindow();
             var main = Compose(window, configuration, _policies, new JsonAppSettingsStore(), new FileTokenStore(),
-                configuration.IsDemo ? new DemoApiHandler(TimeProvider.System) : null, _errors, () => desktop.Shutdown());
+                configuration.IsDemo ? new DemoApiHandler(TimeProvider.System) : null, TimeProvider.System, _errors,
+                () => desktop.Shutdown());
             window.DataContext = main;
             desktop.MainWindow = window;
             _ = main.StartAsync();
@@ -90,9 +91,8 @@ public class App : Application
     /// </summary>
     internal static MainWindowViewModel Compose(MainWindow window, AppConfiguration configuration,
         PolicySettings policies, IAppSettingsStore settings, ITokenStore tokens, DemoApiHandler? server,
-        ErrorTraceObserver? errors, Action exit)
+        TimeProvider time, ErrorTraceObserver? errors, Action exit)
     {
-        var time = TimeProvider.System;
         var ui = new AvaloniaUiDispatcher();
         var urls = new UrlLauncher();
         var dialogs = new AvaloniaFileDialogs(() => window);
@@ -113,7 +113,10 @@ public class App : Application
         IRealtimeTransportFactory transports = server is null
             ? new ClientWebSocketTransportFactory()
             : new DemoRealtimeTransportFactory(server);
-        IUpdateService updates = configuration.IsDemo ? new DemoUpdateService(time) : new NotInstalledUpdateService();
+        // The demo offers its one made-up version, so the check and the install can be gone through.
+        IUpdateService updates = configuration.IsDemo
+            ? new DemoUpdateService(time) { OffersUpdate = true }
+            : new NotInstalledUpdateService();
         var mode = policies.UpdateMode ?? UpdateMode.Enabled;
         var diagnostics = new DiagnosticsPackage(ErrorFileTrace.DefaultDirectory, time, policies,
             new DiagnosticsFacts(AppVersion.Current, configuration.IsDemo ? "demo" : "portable", configuration.IsDemo,

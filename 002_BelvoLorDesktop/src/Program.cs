@@ -12,7 +12,7 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        var policies = new PolicySettings();
+        var policies = PolicySettings.Load();
         using var errors = new ErrorTraceObserver(policies.ErrorLog == true
             ? new ErrorFileTrace(ErrorFileTrace.DefaultDirectory)
             : NullErrorTrace.Instance);

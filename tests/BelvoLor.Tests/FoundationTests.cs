@@ -94,4 +94,17 @@ public class FoundationTests
         Assert.False(context.Recorder.IsRecording);
         Assert.NotEmpty(dictation.Text);
     }
+
+    [Fact]
+    public void Policies_are_read_from_the_administrators_file_and_none_without_it()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"belvolor-policies-{Guid.NewGuid():N}.json");
+        File.WriteAllText(path, """{"ErrorLog": true, "UpdateMode": "Disabled"}""");
+
+        var policies = PolicySettings.Load(path);
+
+        Assert.Equal((true, UpdateMode.Disabled), (policies.ErrorLog, policies.UpdateMode));
+        Assert.Equal(["UpdateMode", "ErrorLog"], policies.ManagedNames);
+        Assert.Empty(PolicySettings.Load(path + ".missing").ManagedNames);
+    }
 }

@@ -14,19 +14,20 @@ namespace BelvoLor.Tests;
 /// <summary>The program as App.Compose builds it over the demo server, with its window shown.</summary>
 public class StartTests
 {
-    private static async Task<(MainWindowViewModel Main, MainWindow Window)> StartAsync(DemoApiHandler server, ITokenStore tokens)
+    internal static async Task<(MainWindowViewModel Main, MainWindow Window)> StartAsync(DemoApiHandler server,
+        ITokenStore tokens, TimeProvider? time = null)
     {
         var window = new MainWindow();
         var main = App.Compose(window, new AppConfiguration(null), new PolicySettings(),
             new JsonAppSettingsStore(Path.Combine(Path.GetTempPath(), $"belvolor-{Guid.NewGuid():N}.json")),
-            tokens, server, null, () => { });
+            tokens, server, time ?? TimeProvider.System, null, () => { });
         window.DataContext = main;
         window.Show();
         await main.StartAsync();
         return (main, window);
     }
 
-    private static async Task<LoginViewModel> AtCodeStepAsync(MainWindowViewModel main, string email)
+    internal static async Task<LoginViewModel> AtCodeStepAsync(MainWindowViewModel main, string email)
     {
         var login = main.Login!;
         login.Email = email;

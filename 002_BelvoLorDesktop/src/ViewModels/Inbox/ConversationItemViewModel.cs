@@ -78,9 +78,14 @@ public sealed partial class ConversationItemViewModel : ViewModelBase
     /// <summary>A message that arrived live: its words become the preview and its time the row's.</summary>
     public void Apply(Message message)
     {
-        // A file message carries the file's name as its content.
-        LastMessagePreview = message.Content;
-        _previewFromMessage = true;
+        // A file message carries the file's name as its content. A system line (a takeover, a
+        // transfer) carries a key rather than words, so the preview keeps what it showed.
+        if (message.SenderType != SenderTypes.System)
+        {
+            LastMessagePreview = message.Content;
+            _previewFromMessage = true;
+        }
+
         LastActivityAt = message.CreatedAt;
     }
 }
