@@ -33,8 +33,9 @@ public class DemoRealtimeTests
         var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
         var server = new DemoApiHandler(clock);
         using var sp = Demo.Over(server, clientTime: TimeProvider.System);
-        await sp.SignInAsync();
-        const string waiting = "c0a80001-0000-4000-8000-000000000007";
+        // Tom's conversation has waited longest, so its visitor writes, and Tom is told.
+        await sp.SignInAsync("tom@demo.example");
+        const string waiting = "c0a80001-0000-4000-8000-000000000008";
         var (realtime, events) = await ConnectAsync(sp, new DemoRealtimeTransportFactory(server), waiting);
         await using var _ = realtime;
 
@@ -42,6 +43,7 @@ public class DemoRealtimeTests
 
         var typing = await UntilAsync(events, e => e.ToTyping() is not null);
         var written = await UntilAsync(events, e => e.ToMessage() is { SenderType: "visitor" });
+        await UntilAsync(events, e => e.ToNotification() is { Kind: NotificationKinds.NewMessageInMyConversation });
         var arrived = await UntilAsync(events, e => e.ToVisitorPresence() is not null);
         Assert.Equal((waiting, waiting), (typing.ToTyping()!.ConversationId, written.ConversationId()));
         Assert.Equal(("v-1010", "online"), (arrived.ToVisitorPresence()!.VisitorId, arrived.ToVisitorPresence()!.Status));

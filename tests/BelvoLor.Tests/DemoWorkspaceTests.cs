@@ -86,7 +86,8 @@ public class DemoWorkspaceTests
         Assert.Equal((4, 4), (live.Entries.Count, await api.GetLiveVisitorCountAsync()));
         Assert.Equal(3, sessions!.Count);
         Assert.Equal("Passwort zurücksetzen", VisitorSessions.CurrentPage(VisitorSessions.Current(sessions, null)!)!.Title);
-        Assert.Equal(("assigned", DemoData.AgentId), (started.Status, started.AssignedUserId));
+        // The visitor's open conversation goes on and becomes the caller's.
+        Assert.Equal(("c0a80001-0000-4000-8000-000000000002", "assigned", DemoData.AgentId), (id, started.Status, started.AssignedUserId));
     }
 
     [Fact]

@@ -49,8 +49,15 @@ public class InboxTests
     public async Task Load_more_brings_the_next_page()
     {
         var shell = await TestShell.AgentAsync();
+        // A visitor's open conversation goes on, so each start is closed to make the next one new.
+        var started = new List<string>();
         for (var i = 0; i < InboxViewModel.PageSize; i++)
-            await shell.Context.Api.StartConversationAsync("v-1002", $"Guten Tag ({i})", null);
+        {
+            started.Add((await shell.Context.Api.StartConversationAsync("v-1002", $"Guten Tag ({i})", null))!);
+            await shell.Context.Api.CloseConversationAsync(started[^1]);
+        }
+        foreach (var id in started)
+            await shell.Context.Api.ReopenConversationAsync(id);
         var (_, inbox, view) = await OpenAsync(shell);
         Assert.Equal(InboxViewModel.PageSize, inbox.Items.Count);
 

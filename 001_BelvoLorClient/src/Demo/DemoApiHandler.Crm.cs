@@ -251,13 +251,25 @@ public sealed partial class DemoApiHandler
         return new JsonObject { ["sessions"] = sessions };
     }
 
-    /// <summary>The caller writes first: a new conversation, already theirs, with the message in it.</summary>
+    /// <summary>The caller writes first: the visitor's open conversation goes on (and becomes theirs when nobody
+    /// owns it), else a new conversation, already theirs, with the message in it.</summary>
     private JsonObject StartConversation(Call c, DemoVisitor visitor)
     {
         var message = c.Required("message");
         if (c.Text("widget_id") is { } widget && widget != WidgetId)
         {
             throw Refused(HttpStatusCode.BadRequest, "ERR_INVALID_WIDGET", "Unknown widget.");
+        }
+
+        if (_conversations.FirstOrDefault(x => x.VisitorId == visitor.Id && x.Status != "closed") is { } open)
+        {
+            if (open.AssignedUserId is null)
+            {
+                Assign(c, open, c.UserId);
+            }
+
+            AddMessage(open, "agent", c.UserId, c.Account.DisplayName, message);
+            return new JsonObject { ["conversation"] = new JsonObject { ["id"] = open.Id } };
         }
 
         var conversation = new DemoConversation

@@ -34,9 +34,10 @@ public sealed partial class DemoApiHandler
     }
 
     /// <summary>
-    /// One step per tick, in turn: the visitor of the handoff conversation that waited longest
-    /// starts typing; the next tick it reads the agent's replies and sends what it typed; the third
-    /// tick a visitor arrives on the site or leaves it.
+    /// One step per tick, in turn: the visitor of the handoff or assigned conversation that waited
+    /// longest starts typing; the next tick it reads the agent's replies and sends what it typed,
+    /// which the conversation's owner is told of; the third tick a visitor arrives on the site or
+    /// leaves it.
     /// </summary>
     private void SimulateTraffic()
     {
@@ -45,7 +46,7 @@ public sealed partial class DemoApiHandler
             switch (_trafficStep++ % 3)
             {
                 case 0:
-                    _typing = _conversations.Where(c => c.Status == "handoff" && c.VisitorPresence != "offline").MinBy(LastMessageAt);
+                    _typing = _conversations.Where(c => c.Status is "handoff" or "assigned" && c.VisitorPresence != "offline").MinBy(LastMessageAt);
                     if (_typing is { } typing)
                     {
                         Publish(typing.TenantId, "typing.start", new JsonObject
@@ -58,7 +59,7 @@ public sealed partial class DemoApiHandler
                     }
 
                     break;
-                case 1 when _typing is { Status: "handoff" } conversation:
+                case 1 when _typing is { Status: "handoff" or "assigned" } conversation:
                     var read = conversation.Messages.Where(m => m.SenderType == "agent" && m.ReadAt is null).ToList();
                     read.ForEach(m => m.ReadAt = Now);
                     if (read.Count > 0)

@@ -60,9 +60,10 @@ public sealed class JsonAppSettingsStore : IAppSettingsStore
             Save();
     }
 
-    /// <summary>The folder the app keeps its settings and its sign-in in.</summary>
+    /// <summary>The folder the app keeps its settings and its sign-in in; DoNotVerify names the
+    /// config folder even before it exists, where the plain call gives an empty path.</summary>
     public static string AppFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BelvoLor");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BelvoLor");
 
     public AppSettings Settings { get; }
 

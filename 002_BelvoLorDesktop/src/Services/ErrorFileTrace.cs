@@ -22,7 +22,8 @@ internal sealed class ErrorFileTrace(string directory, Func<DateTime>? utcNow = 
     private bool _disabled;
 
     public static string DefaultDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelvoLor", "logs");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.DoNotVerify), "BelvoLor", "logs");
 
     internal string FilePath => Path.Combine(directory, $"errors-{_utcNow():yyyyMMdd}.log");
 

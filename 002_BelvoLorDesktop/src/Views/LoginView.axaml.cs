@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BelvoLor.Desktop.Behaviors;
@@ -24,7 +25,10 @@ public partial class LoginView : UserControl
     {
         var card = new StackPanel { Spacing = 12 };
         card.Children.Add(Text("Heading", "title"));
-        card.Children.Add(Text("Subheading", "secondary"));
+        // The deletion step has no subheading; hidden, it leaves no gap.
+        var subheading = Text("Subheading", "secondary");
+        subheading.Bind(IsVisibleProperty, new Binding("Subheading") { Converter = StringConverters.IsNotNullOrEmpty });
+        card.Children.Add(subheading);
         card.Children.Add(Banner("InfoMessage", "HasInfo", "infoBanner"));
         card.Children.Add(Banner("ErrorMessage", "HasError", "errorBanner"));
         card.Children.Add(WithResource(new Button
@@ -116,9 +120,11 @@ public partial class LoginView : UserControl
         return text;
     }
 
+    /// <summary>The padding is set here because the errorBanner style, a bar in the shell, has none.</summary>
     private static Control Banner(string textPath, string visiblePath, string styleClass) => new Border
     {
         Classes = { styleClass },
+        Padding = new Thickness(12, 10),
         Child = Text(textPath, null),
         [!IsVisibleProperty] = new Binding(visiblePath),
     };
