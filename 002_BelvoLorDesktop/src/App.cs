@@ -70,6 +70,9 @@ public class App : Application
                 L.SetLanguage(language);
             }
 
+            // Semi's own texts (the file dialogs) follow the app's language, not Semi's default.
+            Styles.OfType<SemiTheme>().Single().Locale = L.Culture;
+
             var configuration = AppConfiguration.Current;
             var window = new MainWindow();
             var main = Compose(window, configuration, _policies, new JsonAppSettingsStore(), new FileTokenStore(),

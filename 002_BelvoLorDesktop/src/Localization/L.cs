@@ -1239,6 +1239,7 @@ public static class L
     {
         "online" => T("online", "online"),
         "away" => T("abwesend", "away"),
+        "busy" => T("beschäftigt", "busy"),
         "offline" => T("offline", "offline"),
         _ => presence ?? string.Empty,
     };

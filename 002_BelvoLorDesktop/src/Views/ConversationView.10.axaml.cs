@@ -257,6 +257,8 @@ public partial class ConversationView
         question.TextWrapping = TextWrapping.Wrap;
         var assignHint = BoundText("AssignOtherHint", "caption");
         assignHint.TextWrapping = TextWrapping.Wrap;
+        var assignExplanation = BoundText("AssignOtherExplanation", "caption");
+        assignExplanation.TextWrapping = TextWrapping.Wrap;
         var confirmation = new StackPanel
         {
             Spacing = 8,
@@ -265,7 +267,7 @@ public partial class ConversationView
                 target,
                 question,
                 VisibleWhen(note, "ShowTransferNote"),
-                VisibleWhen(BoundText("AssignOtherExplanation", "caption"), "OffersAssignOther"),
+                VisibleWhen(assignExplanation, "OffersAssignOther"),
                 VisibleWhen(assignHint, "HasAssignOtherHint"),
                 new WrapPanel
                 {
@@ -366,13 +368,15 @@ public partial class ConversationView
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Reactions"),
                 ItemTemplate = new FuncDataTemplate<ReactionChipViewModel>((_, _) => Chip(withCount: true)),
             };
+            var flyout = new Flyout();
             var options = new ItemsControl
             {
                 ItemsPanel = WrapItemsPanelTemplate,
                 [!ItemsControl.ItemsSourceProperty] = new Binding("ReactionOptions"),
-                ItemTemplate = new FuncDataTemplate<ReactionChipViewModel>((_, _) => Chip(withCount: false)),
+                ItemTemplate = new FuncDataTemplate<ReactionChipViewModel>((_, _) => Chip(withCount: false, flyout)),
             };
-            var react = new Button { Content = L.React, Padding = new Thickness(6, 0), Flyout = new Flyout { Content = options } };
+            flyout.Content = options;
+            var react = new Button { Content = L.React, Padding = new Thickness(6, 0), Flyout = flyout };
             BindResource(react, StyledElement.ThemeProperty, "SubtleButton");
             ToolTip.SetTip(react, L.ReactHint);
             VisibleWhen(react, "CanReact");
@@ -380,7 +384,8 @@ public partial class ConversationView
             Children.Add(react);
         }
 
-        private static Button Chip(bool withCount)
+        /// <summary>A reaction chip; one chosen from <paramref name="picker"/> closes it.</summary>
+        private static Button Chip(bool withCount, Flyout? picker = null)
         {
             var chip = new Button
             {
@@ -391,6 +396,7 @@ public partial class ConversationView
                 [!AutomationProperties.NameProperty] = new Binding("Name"),
             };
             chip.BindClass("marked", new Binding("ReactedByMe"), null!);
+            if (picker is not null) chip.Click += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(picker.Hide);
             BindResource(chip, StyledElement.ThemeProperty, "SubtleButton");
             var text = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, Children = { BoundText("Character") } };
             if (withCount) text.Children.Add(BoundText("Count", "meta"));

@@ -361,7 +361,7 @@ public partial class ConversationView : UserControl
 
     private static SelectableTextBlock BoundSelectableText(string path)
     {
-        var text = new SelectableTextBlock();
+        var text = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
         text.Bind(TextBlock.TextProperty, new Binding(path));
         return text;
     }

@@ -96,8 +96,12 @@ public partial class ConversationView
 
         var title = BoundText("Title", "title");
         title.TextTrimming = TextTrimming.CharacterEllipsis;
-        var status = new Border { Classes = { "ticketValue" }, Child = BoundText("StatusText") };
-        var titleLine = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { title, status, BuildPriorityButton() } };
+        var status = new Border { Classes = { "ticketValue" }, Child = BoundText("StatusText"), [Grid.ColumnProperty] = 1 };
+        var priority = BuildPriorityButton();
+        priority[Grid.ColumnProperty] = 2;
+        // Left-aligned with a star column: the title takes its own width and gives way (trimmed)
+        // before the status and the priority do.
+        var titleLine = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), ColumnSpacing = 8, HorizontalAlignment = HorizontalAlignment.Left, Children = { title, status, priority } };
         var details = BoundText("HeaderDetails", "caption");
         details.TextTrimming = TextTrimming.CharacterEllipsis;
         var titles = new StackPanel { [Grid.ColumnProperty] = 1, Spacing = 2, Margin = new Thickness(10, 0), VerticalAlignment = VerticalAlignment.Center, Children = { titleLine, details } };
@@ -131,22 +135,25 @@ public partial class ConversationView
 
     private static Button BuildPriorityButton()
     {
+        var flyout = new Flyout();
         var options = new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("PriorityOptions"),
             ItemTemplate = new FuncDataTemplate<PriorityOption>((_, _) =>
             {
                 var row = CreateRowButton("SetPriorityCommand", "Label");
+                row.Click += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(flyout.Hide);
                 var check = VisibleWhen(Icon("SemiIconTick"), "IsSelected");
                 check.Width = 12;
                 row.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { BoundText("Label"), check } };
                 return row;
             }),
         };
+        flyout.Content = options;
         var button = new Button
         {
             Padding = new Thickness(6, 2),
-            Flyout = new Flyout { Content = options },
+            Flyout = flyout,
             [!ContentControl.ContentProperty] = new Binding("PriorityMenuText"),
             [!InputElement.IsEnabledProperty] = new Binding("CanChangePriority"),
         };
@@ -217,6 +224,8 @@ public partial class ConversationView
         error.Bind(Visual.IsVisibleProperty, new Binding("LoadError") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
         error.Classes.Add("error");
         var readOnly = Banner(BoundText("ReadOnlyText"), "IsReadOnly");
+        foreach (var bar in new[] { error, confirm, undo, readOnly })
+            bar.Classes.Add("bar");
         return new StackPanel { [Grid.RowProperty] = 1, Children = { error, confirm, undo, readOnly } };
     }
 
