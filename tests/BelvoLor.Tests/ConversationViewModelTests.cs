@@ -61,10 +61,13 @@ public class ConversationViewModelTests
         pane.DraftText = "Rechnung RE-2026-0815 prüfen";
 
         await pane.SendCommand.ExecuteAsync(null);
-        var note = pane.Messages[^1];
-        Assert.True(note.IsNote && note.CanDelete);
-        Assert.Contains(await shell.Context.Api.GetNotesAsync(Demo.Handoff), n => n.Id == note.Id);
+        var sent = pane.Messages[^1];
+        Assert.Contains(await shell.Context.Api.GetNotesAsync(Demo.Handoff), n => n.Id == sent.Id);
 
+        // The note stands in the history, so a reload brings it back, still deletable.
+        await pane.ReloadAsync();
+        var note = pane.Messages.Single(m => m.Id == sent.Id);
+        Assert.True(note.IsNote && note.CanDelete);
         await pane.DeleteNoteCommand.ExecuteAsync(note);
 
         Assert.DoesNotContain(note, pane.Messages);

@@ -51,11 +51,11 @@ public class ConversationViewTests
         vm.DraftText = "Kundin ruft morgen an.";
         Ui.Click(view, L.SaveNoteShort);
         await Ui.Until(() => vm.Messages[^1] is { IsNote: true, IsSending: false, CanDelete: true });
-        Assert.Equal("Kundin ruft morgen an.", Assert.Single(await shell.Context.Api.GetNotesAsync(Mine)).Content);
+        Assert.Contains(await shell.Context.Api.GetNotesAsync(Mine), n => n.Content == "Kundin ruft morgen an.");
 
         Ui.Click(view, L.DeleteNote);
         await Ui.Until(() => !vm.Messages.Any(m => m.Text == "Kundin ruft morgen an."));
-        Assert.Empty(await shell.Context.Api.GetNotesAsync(Mine));
+        Assert.DoesNotContain(await shell.Context.Api.GetNotesAsync(Mine), n => n.Content == "Kundin ruft morgen an.");
         Assert.Equal(ShortcutAction.Reply, KeyboardShortcuts.Map(Key.R, KeyModifiers.None, false, true));
         vm.StartReply();
         Ui.Flush();
@@ -152,6 +152,8 @@ public class ConversationViewTests
 
         await Ui.Until(() => !vm.IsTransferDialogOpen && !vm.IsBusy);
         Assert.Equal(DemoData.ColleagueId, (await shell.Context.Api.GetConversationAsync(Mine)).AssignedUserId);
+        // The note is kept as an internal note of the conversation.
+        await Ui.Until(() => vm.Messages.Any(m => m.IsNote && m.Text == "Bitte übernehmen"));
     }
 
     [AvaloniaFact]

@@ -45,6 +45,19 @@ public class DemoRealtimeTests
         var arrived = await UntilAsync(events, e => e.ToVisitorPresence() is not null);
         Assert.Equal((waiting, waiting), (typing.ToTyping()!.ConversationId, written.ConversationId()));
         Assert.Equal(("v-1010", "online"), (arrived.ToVisitorPresence()!.VisitorId, arrived.ToVisitorPresence()!.Status));
+
+        // A visitor the AI still answers asks again; the answer streams into its room, then stands as the bot's message.
+        const string withAi = "c0a80001-0000-4000-8000-000000000002";
+        realtime.SetActiveConversation(withAi);
+        for (var i = 0; i < 60 && !events.Any(e => e.Event == "ai.stream.end"); i++)
+        {
+            clock.Advance(TimeSpan.FromSeconds(1));
+            await Task.Delay(20);
+        }
+
+        var answer = await UntilAsync(events, e => e.ToMessage() is { SenderType: "bot" });
+        Assert.Equal(withAi, (await UntilAsync(events, e => e.Event == "ai.stream.end")).ConversationId());
+        Assert.Contains(events, e => e.Event == "ai.stream.delta" && e.Data.GetProperty("content").GetString() == answer.ToMessage()!.Content);
     }
 
     /// <summary>Starts a realtime client with the conversation open and waits until it counts as connected.</summary>

@@ -13,8 +13,6 @@ public sealed partial class DemoApiHandler
     /// <summary>Closed conversations older than this count as archived.</summary>
     private static readonly TimeSpan ArchiveAfter = TimeSpan.FromDays(7);
 
-    private readonly List<JsonObject> _notes = [];
-
     /// <summary>Per message the reactions on it, each with who reacted.</summary>
     private readonly Dictionary<string, List<(string Emoji, string ReactorType, string ReactorId)>> _reactions = [];
 
@@ -228,6 +226,11 @@ public sealed partial class DemoApiHandler
             ["to"] = _accounts.First(a => a.Id == userId).DisplayName,
             ["note"] = note,
         });
+        if (note is not null)
+        {
+            SaveNote(c, conversation, note);
+        }
+
         return null;
     }
 
@@ -349,27 +352,41 @@ public sealed partial class DemoApiHandler
     private JsonObject AddNote(Call c)
     {
         var conversation = Conversation(c, c.Required("conversation_id"));
-        var note = new JsonObject
-        {
-            ["id"] = NewId(),
-            ["conversation_id"] = conversation.Id,
-            ["content"] = c.Required("content"),
-            ["author_id"] = c.UserId,
-            ["author_name"] = c.Account.DisplayName,
-            ["created_at"] = Now,
-        };
-        _notes.Add(note);
-        return new JsonObject { ["note"] = note.DeepClone() };
+        return new JsonObject { ["note"] = NoteJson(conversation, SaveNote(c, conversation, c.Required("content"))) };
     }
 
-    private JsonObject Notes(DemoConversation conversation) =>
-        new() { ["notes"] = Clones(_notes.Where(n => Text(n, "conversation_id") == conversation.Id)) };
+    /// <summary>
+    /// An internal note by the caller (written in the composer, or the note of a transfer). Like the
+    /// sample data's note it stands in the thread, so the history brings it back; it is announced to
+    /// nobody.
+    /// </summary>
+    private DemoMessage SaveNote(Call c, DemoConversation conversation, string content)
+    {
+        var note = new DemoMessage(NewId(), Now, SenderTypes.Note, c.UserId, c.Account.DisplayName, content, ContentTypes.Text);
+        conversation.Messages.Add(note);
+        return note;
+    }
+
+    private static JsonObject NoteJson(DemoConversation conversation, DemoMessage note) => new()
+    {
+        ["id"] = note.Id,
+        ["conversation_id"] = conversation.Id,
+        ["content"] = note.Content,
+        ["author_id"] = note.SenderId,
+        ["author_name"] = note.SenderName,
+        ["created_at"] = note.CreatedAt,
+    };
+
+    private static JsonObject Notes(DemoConversation conversation) => new()
+    {
+        ["notes"] = new JsonArray([.. conversation.Messages.Where(m => m.SenderType == SenderTypes.Note).Select(m => (JsonNode)NoteJson(conversation, m))]),
+    };
 
     private JsonObject? DeleteNote(Call c, string id)
     {
-        var note = _notes.FirstOrDefault(n => Id(n) == id
-            && _conversations.Any(x => x.Id == Text(n, "conversation_id") && x.TenantId == c.TenantId)) ?? throw NotFound();
-        _notes.Remove(note);
+        var conversation = _conversations.FirstOrDefault(x => x.TenantId == c.TenantId
+            && x.Messages.Any(m => m.Id == id && m.SenderType == SenderTypes.Note)) ?? throw NotFound();
+        conversation.Messages.RemoveAll(m => m.Id == id);
         return null;
     }
 
@@ -389,7 +406,14 @@ public sealed partial class DemoApiHandler
     private DemoMessage AddMessage(DemoConversation conversation, string senderType, string? senderId, string? senderName,
         string content, string contentType = "text", JsonObject? metadata = null)
     {
-        var message = new DemoMessage(DemoData.MessageId(conversation.Id, conversation.Messages.Count + 100), Now,
+        // A deleted note leaves the count short, so the number moves past ids still in use.
+        var number = conversation.Messages.Count + 100;
+        while (conversation.Messages.Any(m => m.Id == DemoData.MessageId(conversation.Id, number)))
+        {
+            number++;
+        }
+
+        var message = new DemoMessage(DemoData.MessageId(conversation.Id, number), Now,
             senderType, senderId!, senderName!, content, contentType, metadata);
         conversation.Messages.Add(message);
         var data = MessageJson(conversation, message);

@@ -5,7 +5,8 @@ namespace BelvoLor.Client.Demo;
 
 /// <summary>
 /// Simulierter Besucherverkehr: ein Takt, der abwechselnd einen Besucher tippen und schreiben
-/// und einen Besucher die Website betreten oder verlassen lässt.
+/// und einen Besucher die Website betreten oder verlassen lässt, und ein zweiter, in dem die KI
+/// einem Besucher gestreamt antwortet.
 /// </summary>
 public sealed partial class DemoApiHandler
 {
@@ -19,7 +20,15 @@ public sealed partial class DemoApiHandler
         "Vielen Dank schon einmal für Ihre Hilfe!",
     ];
 
+    /// <summary>How often a visitor asks the AI again, and how fast its answer streams in.</summary>
+    private static readonly TimeSpan AiReplyInterval = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan AiWordInterval = TimeSpan.FromMilliseconds(250);
+
+    private const string AiQuestion = "Können Sie mir noch einmal kurz helfen?";
+    private const string AiAnswer = "Sehr gern! Beschreiben Sie mir kurz, worum es geht – ich helfe Ihnen sofort weiter.";
+
     private ITimer? _traffic;
+    private ITimer? _aiTraffic;
     private int _trafficStep;
     private int _followUps;
     private DemoConversation? _typing;
@@ -30,6 +39,46 @@ public sealed partial class DemoApiHandler
         lock (_gate)
         {
             _traffic ??= Time.CreateTimer(_ => SimulateTraffic(), null, TrafficInterval, TrafficInterval);
+            _aiTraffic ??= Time.CreateTimer(_ => _ = SimulateAiReplyAsync(), null, AiReplyInterval, AiReplyInterval);
+        }
+    }
+
+    /// <summary>
+    /// The visitor of the conversation the AI still answers that waited longest asks again; the AI
+    /// answers in a stream to the conversation's room, word by word, and then as its message.
+    /// </summary>
+    private async Task SimulateAiReplyAsync()
+    {
+        DemoConversation? chat;
+        lock (_gate)
+        {
+            chat = _conversations.Where(c => c.Status == "open" && c.AiDisabledAt is null && c.VisitorPresence != "offline").MinBy(LastMessageAt);
+            if (chat is null)
+            {
+                return;
+            }
+
+            AddMessage(chat, "visitor", chat.VisitorId, chat.VisitorName, AiQuestion);
+            chat.UnreadCount++;
+        }
+
+        var room = $"conversation:{chat.Id}";
+        var words = AiAnswer.Split(' ');
+        for (var count = 0; count <= words.Length; count++)
+        {
+            lock (_gate)
+            {
+                Publish(chat.TenantId, count == 0 ? "ai.stream.start" : "ai.stream.delta",
+                    new JsonObject { ["conversation_id"] = chat.Id, ["content"] = string.Join(' ', words[..count]) }, room);
+            }
+
+            await Task.Delay(AiWordInterval, Time);
+        }
+
+        lock (_gate)
+        {
+            Publish(chat.TenantId, "ai.stream.end", new JsonObject { ["conversation_id"] = chat.Id }, room);
+            AddMessage(chat, "bot", null, null, AiAnswer);
         }
     }
 
