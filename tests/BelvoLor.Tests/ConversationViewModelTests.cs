@@ -79,6 +79,8 @@ public class ConversationViewModelTests
     {
         var (_, pane) = await OpenAsync(OpenWithAi);
         Assert.True(pane.OffersTakeOver && !pane.OffersResumeAi);
+        // The bot's HTML answer reads as text.
+        Assert.Contains(pane.Messages, m => m.IsBot && m.Text == "Versand nach Österreich: 3–5 Werktage.");
 
         await pane.TakeOverCommand.ExecuteAsync(null);
         Assert.True(!pane.IsAiActive && pane.OffersResumeAi && pane.AssignmentText == L.AssignedToYou);

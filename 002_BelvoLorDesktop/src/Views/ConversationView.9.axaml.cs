@@ -92,16 +92,13 @@ public partial class ConversationView
             [!Border.BackgroundProperty] = new Binding("VisitorPresence") { Converter = AppConverters.VisitorPresenceBrush },
             [!ToolTip.TipProperty] = new Binding("VisitorPresenceText"),
         };
-        var face = new Panel { Children = { avatar, presence } };
+        var face = new Panel { VerticalAlignment = VerticalAlignment.Center, Children = { avatar, presence } };
 
         var title = BoundText("Title", "title");
         title.TextTrimming = TextTrimming.CharacterEllipsis;
-        var status = new Border { Classes = { "ticketValue" }, Child = BoundText("StatusText"), [Grid.ColumnProperty] = 1 };
-        var priority = BuildPriorityButton();
-        priority[Grid.ColumnProperty] = 2;
-        // Left-aligned with a star column: the title takes its own width and gives way (trimmed)
-        // before the status and the priority do.
-        var titleLine = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), ColumnSpacing = 8, HorizontalAlignment = HorizontalAlignment.Left, Children = { title, status, priority } };
+        var status = new Border { Classes = { "ticketValue" }, Child = BoundText("StatusText") };
+        // Where the buttons leave too little room, the status and the priority wrap under the title.
+        var titleLine = new WrapPanel { ItemSpacing = 8, Children = { title, status, BuildPriorityButton() } };
         var details = BoundText("HeaderDetails", "caption");
         details.TextTrimming = TextTrimming.CharacterEllipsis;
         var titles = new StackPanel { [Grid.ColumnProperty] = 1, Spacing = 2, Margin = new Thickness(10, 0), VerticalAlignment = VerticalAlignment.Center, Children = { titleLine, details } };

@@ -331,6 +331,8 @@ public partial class MessageItemViewModel : ViewModelBase
                 ContentTypes.ConversationReopened => L.ConversationReopened,
                 _ => L.HandoffKey(content),
             },
+            // An HTML answer (the bot's) reads as its text, not as markup.
+            _ when message.ContentType == ContentTypes.Html => KnowledgeText.FromHtml(content),
             _ => content,
         };
         var senderName = mine ? me.DisplayName : message.SenderType switch
