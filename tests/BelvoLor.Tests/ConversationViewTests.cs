@@ -331,6 +331,7 @@ public class ConversationViewTests
 
         view.GetLogicalDescendants().OfType<ToggleSwitch>().Single().Command!.Execute(null);
         await Ui.Until(() => vm.TranslationEnabled && !vm.IsTranslationBusy);
+        Assert.True(vm.RedetectLanguageCommand.CanExecute(null));
         Ui.Click(view, L.TranslateNow);
 
         await Ui.Until(() => vm.HasTranslationResult);
@@ -389,6 +390,7 @@ public class ConversationViewTests
         var flyout = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(Named<Panel>(view, "TeamShareAnchor"))!).Content!;
         Assert.True(flyout.IsEffectivelyVisible);
         Ui.Click(flyout, "Support-Team");
+        Assert.Single(flyout.GetLogicalDescendants().OfType<Border>(), row => row.Classes.Contains("marked"));
         Ui.Click(flyout, L.TeamShareSend);
 
         await Ui.Until(() => vm.HasTeamShareResult);

@@ -123,6 +123,18 @@ public class ShellTests
     }
 
     [AvaloniaFact]
+    public async Task The_next_conversation_opens_with_the_side_panel_as_it_was_left()
+    {
+        var (shell, _, _) = await SignedInAsync();
+        shell.OpenConversation(Demo.Handoff);
+        shell.ActiveConversation!.ShowCopilotTabCommand.Execute(null);
+
+        shell.OpenConversation(ConversationViewTests.Mine);
+
+        Assert.True(shell.ActiveConversation is { IsSidePanelOpen: true, SidePanelTab: SidePanelTab.Copilot });
+    }
+
+    [AvaloniaFact]
     public async Task A_live_notification_shows_as_a_toast()
     {
         var server = new DemoApiHandler(TimeProvider.System);

@@ -234,9 +234,15 @@ public sealed partial class DemoApiHandler
     private JsonObject SetTranslation(Call c, DemoConversation conversation)
     {
         conversation.TranslationEnabled = Flag(c.Body, "enabled");
-        conversation.TranslationDetectedSource = c.Text("detected_source") is { Length: > 0 } source
-            ? source
-            : conversation.TranslationDetectedSource;
+        // An empty source asks to detect again, and switching on detects once. The demo has no
+        // language detector: it takes the language the visitor's browser reports.
+        var reported = _visitors.FirstOrDefault(v => v.Id == conversation.VisitorId)?.Language;
+        conversation.TranslationDetectedSource = c.Text("detected_source") switch
+        {
+            { Length: > 0 } source => source,
+            "" => reported,
+            _ => conversation.TranslationDetectedSource ?? (conversation.TranslationEnabled ? reported : null),
+        };
         Publish(conversation.TenantId, "conversation.translation_changed", new JsonObject { ["conversation_id"] = conversation.Id });
         return new JsonObject { ["conversation"] = ConversationJson(conversation) };
     }

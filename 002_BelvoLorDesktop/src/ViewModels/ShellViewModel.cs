@@ -39,6 +39,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IDisposable
     private RealtimeClient? _realtime;
     private ITimer? _countsTimer;
     private Uri? _errorLink;
+    /// <summary>The side panel as the agent last left it; the next conversation opens with it.</summary>
+    private SidePanelState _sidePanel = new(false, SidePanelTab.Details);
     private bool _listRefreshScheduled;
     private bool _disposed;
 
@@ -203,6 +205,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IDisposable
             _ = Contacts?.OpenContactAsync(contact);
         };
         conversation.SharedToTeam += (_, _) => _ = TeamChat?.LoadAsync();
+        conversation.SidePanelChanged += (_, state) => _sidePanel = state;
         return conversation;
     }
 
@@ -216,6 +219,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IDisposable
 
         SelectSection(0);
         var conversation = _conversations.Get(conversationId, out _);
+        conversation.IsSidePanelOpen = _sidePanel.IsOpen;
+        conversation.SidePanelTab = _sidePanel.Tab;
         ActiveConversation = conversation;
         _ = conversation.LoadAsync();
     }

@@ -6,6 +6,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using BelvoLor.Client.Api;
 using BelvoLor.Desktop.Converters;
@@ -37,6 +38,9 @@ public partial class ConversationView
             Children = { new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { details, copilot } }, SidePanelCloseButton },
         };
         var body = new StackPanel { Spacing = 12, Children = { tabs, VisibleWhen(BuildDetails(), "ShowDetails"), VisibleWhen(BuildCopilot(), "ShowCopilot") } };
+        // Hints, notices and errors wrap at the pane's width instead of running out of it.
+        foreach (var text in body.GetLogicalDescendants().OfType<TextBlock>())
+            text.TextWrapping = TextWrapping.Wrap;
         var pane = new Border
         {
             [Grid.ColumnProperty] = 1,

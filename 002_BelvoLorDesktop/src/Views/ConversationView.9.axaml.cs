@@ -177,8 +177,9 @@ public partial class ConversationView
             ItemTemplate = new FuncDataTemplate<object>((_, _) =>
             {
                 var row = CreateRowButton("SelectTeamShareChannelCommand", "Title");
-                row.BindClass("marked", new Binding("IsSelected"), null!);
-                row.Content = BoundText("Title");
+                var line = new Border { Classes = { "listRow" }, Child = BoundText("Title") };
+                line.BindClass("marked", new Binding("IsSelected"), null!);
+                row.Content = line;
                 return row;
             }),
         };
@@ -461,7 +462,7 @@ public partial class ConversationView
                 BoundText(path + ".Title", "bodyStrong"),
                 VisibleWhen(BoundText(path + ".Note", "caption"), path + ".HasNote"),
                 new ScrollViewer { MaxHeight = 260, Content = text },
-                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { CommandButton(backText, backCommand, null), insert } },
+                new WrapPanel { ItemSpacing = 6, LineSpacing = 6, Children = { CommandButton(backText, backCommand, null), insert } },
             },
         };
     }
