@@ -29,7 +29,7 @@ public partial class ConversationView : UserControl
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         content.Children.Add(header);
 
-        var title = new TextBlock();
+        var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
         title.Classes.Add("bodyStrong");
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
         header.Children.Add(title);
