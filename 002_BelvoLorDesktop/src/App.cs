@@ -43,7 +43,8 @@ public class App : Application
 
     public override void Initialize()
     {
-        var semi = new SemiTheme();
+        // Semi's own texts (the file dialogs) in the app's language, not Semi's Chinese fallback.
+        var semi = new SemiTheme { Locale = L.Culture };
         Styles.Add(semi);
 
         var theme = new ResourceDictionary();
@@ -68,6 +69,7 @@ public class App : Application
             if (_policies.Language is { } language)
             {
                 L.SetLanguage(language);
+                Styles.OfType<SemiTheme>().First().Locale = L.Culture;
             }
 
             var configuration = AppConfiguration.Current;

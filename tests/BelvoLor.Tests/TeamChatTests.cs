@@ -1,6 +1,7 @@
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BelvoLor.Client;
@@ -136,6 +137,11 @@ public class TeamChatTests
 
         section.Vm.BeginEditMessageCommand.Execute(own);
         Assert.Equal((true, "Ich übernehme", L.TeamSaveEdit), (channel.IsEditing, channel.ComposerText, channel.SendLabel));
+        // Escape in the composer leaves the edit, as its hint says.
+        section.Window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == "Ich übernehme")
+            .RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
+        Assert.Equal((false, ""), (channel.IsEditing, channel.ComposerText));
+        section.Vm.BeginEditMessageCommand.Execute(own);
         channel.ComposerText = "Ich übernehme das";
         await channel.SendCommand.ExecuteAsync(null);
         Assert.Equal(("Ich übernehme das", true, false), (own.DisplayMessage, own.IsEdited, channel.IsEditing));
@@ -182,6 +188,24 @@ public class TeamChatTests
         Assert.Contains("bestellung.txt", section.Texts());
         await channel.SaveFileCommand.ExecuteAsync(attachment);
         Assert.Equal(bytes, section.Shell.Dialogs.Saved!.ToArray());
+    }
+
+    /// <summary>The live room's copy of a shown message takes its place: a loaded preview stays on
+    /// its card, and the channel's row shows the changed text.</summary>
+    [AvaloniaFact]
+    public async Task A_live_copy_of_a_message_keeps_its_preview_and_updates_the_channel_row()
+    {
+        var section = await Section.OpenAsync();
+        var channel = await section.OpenChannelAsync(DirectTom);
+        channel.AddFiles([new TestFile("foto.png", "image/png", Encoding.UTF8.GetBytes("Bilddaten"))]);
+        await UntilAsync(() => channel.Messages[^1].Attachments is [{ HasPreview: true }]);
+        var shown = channel.Messages[^1];
+        var card = shown.Attachments[0];
+
+        section.Vm.OnTeamEvent(new TeamChatEvent("team.message.updated", DirectTom, shown.Id, DemoData.AgentId, null,
+            shown.Message with { Content = "Das Foto" }, true));
+
+        Assert.Equal((card, true, "Das Foto"), (shown.Attachments[0], card.HasPreview, channel.Item.LastMessageText));
     }
 
     [AvaloniaFact]

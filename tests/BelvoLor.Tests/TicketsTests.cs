@@ -84,6 +84,7 @@ public class TicketsTests
         await ticket.ConfirmResolveCommand.ExecuteAsync(null);
 
         Assert.Equal("resolved", ticket.Item.Status);
+        Assert.DoesNotContain("resolved", View.Texts(window)); // the chip names the status, not its key
         await View.Until(() => tickets.Counts?.Open == 1);
         Assert.False(tickets.HasUnread);
     }

@@ -226,6 +226,7 @@ public static class L
         "assigned" => T("Zugewiesen", "Assigned"),
         "pending" => T("Wartend", "Pending"),
         "handoff" => T("Übergabe", "Handoff"),
+        "resolved" => T("Gelöst", "Resolved"),
         "closed" => T("Geschlossen", "Closed"),
         _ => status ?? string.Empty,
     };

@@ -60,9 +60,10 @@ public sealed class JsonAppSettingsStore : IAppSettingsStore
             Save();
     }
 
-    /// <summary>The folder the app keeps its settings and its sign-in in.</summary>
+    /// <summary>The folder the app keeps its settings and its sign-in in. The user's config folder is
+    /// created when missing; unverified it would read as empty and the folder land in the working directory.</summary>
     public static string AppFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BelvoLor");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "BelvoLor");
 
     public AppSettings Settings { get; }
 

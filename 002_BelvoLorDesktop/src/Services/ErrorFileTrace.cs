@@ -22,7 +22,7 @@ internal sealed class ErrorFileTrace(string directory, Func<DateTime>? utcNow = 
     private bool _disabled;
 
     public static string DefaultDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelvoLor", "logs");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "BelvoLor", "logs");
 
     internal string FilePath => Path.Combine(directory, $"errors-{_utcNow():yyyyMMdd}.log");
 

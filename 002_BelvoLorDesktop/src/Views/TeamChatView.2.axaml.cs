@@ -341,6 +341,7 @@ public partial class TeamChatView : UserControl
         };
         TeamComposer.Bind(AutomationProperties.NameProperty, new Binding("ComposerPlaceholder"));
         TeamComposer.Bind(TextBoxBehaviors.SubmitCommandProperty, new Binding("SendCommand"));
+        TeamComposer.KeyDown += OnComposerKeyDown;
         row.Children.Add(TeamComposer);
 
         var send = new Button { [Grid.ColumnProperty] = 2, Content = new PathIcon { Width = 16, Height = 16 }, VerticalAlignment = VerticalAlignment.Bottom, [!Button.CommandProperty] = new Binding("SendCommand") };

@@ -67,6 +67,15 @@ public partial class TeamChatView : UserControl
             _channel.ComposerFocusRequested += OnComposerFocusRequested;
     }
 
+    private void OnComposerKeyDown(object? sender, KeyEventArgs e)
+    {
+        // Escape leaves the edit, as the editing hint says.
+        if (e.Key != Key.Escape || _channel is not { IsEditing: true } channel)
+            return;
+        channel.CancelEditCommand.Execute(null);
+        e.Handled = true;
+    }
+
     private void OnComposerFocusRequested(object? sender, EventArgs e)
     {
         // Posted to the UI dispatcher so focus is set after the current event and any pending

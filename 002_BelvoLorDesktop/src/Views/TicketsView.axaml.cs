@@ -310,7 +310,7 @@ public partial class TicketsView : UserControl
             }
         };
         // Internal notes sit on the note colours, so they are not taken for replies to the customer.
-        var border = new Border { Padding = new Thickness(0, 4), Child = entry };
+        var border = new Border { Margin = new Thickness(0, 4), Child = entry };
         border.BindClass("note", new Binding("IsInternal"), null!);
         return border;
     }

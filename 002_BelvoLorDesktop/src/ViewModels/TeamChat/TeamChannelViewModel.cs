@@ -433,6 +433,7 @@ public sealed partial class TeamChannelViewModel : ViewModelBase
         if (shown is not null)
         {
             shown.Apply(message);
+            Item.ShowLast(message);
             return;
         }
 

@@ -92,8 +92,9 @@ public sealed partial class TeamChatMessageViewModel : ViewModelBase
 
     public string CreatedLabel => Message.CreatedAt is { } created ? ChatFormatting.MessageTime(created) : string.Empty;
 
+    /// <summary>A file already shown keeps its card, so a loaded preview stays when the server's copy arrives.</summary>
     partial void OnMessageChanged(TeamMessage value) =>
-        Attachments = [.. value.Attachments.Select(a => new TeamAttachmentItemViewModel(a))];
+        Attachments = [.. value.Attachments.Select(a => Attachments.FirstOrDefault(shown => shown.Id == a.Id) ?? new TeamAttachmentItemViewModel(a))];
 
     /// <summary>Takes the server's version of the message (stored, edited or removed).</summary>
     public void Apply(TeamMessage message)
