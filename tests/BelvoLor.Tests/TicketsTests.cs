@@ -67,6 +67,7 @@ public class TicketsTests
         Assert.Equal("", ticket.CommentText);
         Assert.False(ticket.CanComment);
         Assert.Contains("Nur fürs Team.", View.Texts(window));
+        Assert.Contains(ticket.HeaderDetails, View.Texts(window)); // the header's time follows the new entries
     }
 
     [AvaloniaFact]

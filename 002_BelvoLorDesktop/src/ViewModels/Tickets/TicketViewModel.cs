@@ -169,6 +169,7 @@ public sealed partial class TicketViewModel : ViewModelBase
             if (detail is not null)
             {
                 Item.Update(detail);
+                OnPropertyChanged(nameof(HeaderDetails));
             }
         }
         catch (Exception exception)
@@ -218,6 +219,7 @@ public sealed partial class TicketViewModel : ViewModelBase
             if (detail is not null)
             {
                 Item.Update(detail);
+                OnPropertyChanged(nameof(HeaderDetails));
             }
         }
         catch (Exception exception)
