@@ -72,9 +72,6 @@ public class App : Application
                 Styles.OfType<SemiTheme>().First().Locale = L.Culture;
             }
 
-            // Semi's own texts (the file dialogs) follow the app's language, not Semi's default.
-            Styles.OfType<SemiTheme>().Single().Locale = L.Culture;
-
             var configuration = AppConfiguration.Current;
             var window = new MainWindow();
             var main = Compose(window, configuration, _policies, new JsonAppSettingsStore(), new FileTokenStore(),
