@@ -67,6 +67,7 @@ public class TicketsTests
         Assert.Equal("", ticket.CommentText);
         Assert.False(ticket.CanComment);
         Assert.Contains("Nur fürs Team.", View.Texts(window));
+        Assert.Contains(ticket.HeaderDetails, View.Texts(window)); // the header's time follows the new entries
     }
 
     [AvaloniaFact]
@@ -84,6 +85,7 @@ public class TicketsTests
         await ticket.ConfirmResolveCommand.ExecuteAsync(null);
 
         Assert.Equal("resolved", ticket.Item.Status);
+        Assert.DoesNotContain("resolved", View.Texts(window)); // the chip names the status, not its key
         await View.Until(() => tickets.Counts?.Open == 1);
         Assert.False(tickets.HasUnread);
     }

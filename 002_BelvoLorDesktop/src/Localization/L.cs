@@ -226,6 +226,7 @@ public static class L
         "assigned" => T("Zugewiesen", "Assigned"),
         "pending" => T("Wartend", "Pending"),
         "handoff" => T("Übergabe", "Handoff"),
+        "resolved" => T("Gelöst", "Resolved"),
         "closed" => T("Geschlossen", "Closed"),
         _ => status ?? string.Empty,
     };
@@ -1239,6 +1240,7 @@ public static class L
     {
         "online" => T("online", "online"),
         "away" => T("abwesend", "away"),
+        "busy" => T("beschäftigt", "busy"),
         "offline" => T("offline", "offline"),
         _ => presence ?? string.Empty,
     };

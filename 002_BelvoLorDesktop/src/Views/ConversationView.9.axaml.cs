@@ -92,12 +92,13 @@ public partial class ConversationView
             [!Border.BackgroundProperty] = new Binding("VisitorPresence") { Converter = AppConverters.VisitorPresenceBrush },
             [!ToolTip.TipProperty] = new Binding("VisitorPresenceText"),
         };
-        var face = new Panel { Children = { avatar, presence } };
+        var face = new Panel { VerticalAlignment = VerticalAlignment.Center, Children = { avatar, presence } };
 
         var title = BoundText("Title", "title");
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         var status = new Border { Classes = { "ticketValue" }, Child = BoundText("StatusText") };
-        var titleLine = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { title, status, BuildPriorityButton() } };
+        // Where the buttons leave too little room, the status and the priority wrap under the title.
+        var titleLine = new WrapPanel { ItemSpacing = 8, Children = { title, status, BuildPriorityButton() } };
         var details = BoundText("HeaderDetails", "caption");
         details.TextTrimming = TextTrimming.CharacterEllipsis;
         var titles = new StackPanel { [Grid.ColumnProperty] = 1, Spacing = 2, Margin = new Thickness(10, 0), VerticalAlignment = VerticalAlignment.Center, Children = { titleLine, details } };
@@ -131,22 +132,25 @@ public partial class ConversationView
 
     private static Button BuildPriorityButton()
     {
+        var flyout = new Flyout();
         var options = new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("PriorityOptions"),
             ItemTemplate = new FuncDataTemplate<PriorityOption>((_, _) =>
             {
                 var row = CreateRowButton("SetPriorityCommand", "Label");
+                row.Click += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(flyout.Hide);
                 var check = VisibleWhen(Icon("SemiIconTick"), "IsSelected");
                 check.Width = 12;
                 row.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { BoundText("Label"), check } };
                 return row;
             }),
         };
+        flyout.Content = options;
         var button = new Button
         {
             Padding = new Thickness(6, 2),
-            Flyout = new Flyout { Content = options },
+            Flyout = flyout,
             [!ContentControl.ContentProperty] = new Binding("PriorityMenuText"),
             [!InputElement.IsEnabledProperty] = new Binding("CanChangePriority"),
         };
@@ -177,8 +181,9 @@ public partial class ConversationView
             ItemTemplate = new FuncDataTemplate<object>((_, _) =>
             {
                 var row = CreateRowButton("SelectTeamShareChannelCommand", "Title");
-                row.BindClass("marked", new Binding("IsSelected"), null!);
-                row.Content = BoundText("Title");
+                var line = new Border { Classes = { "listRow" }, Child = BoundText("Title") };
+                line.BindClass("marked", new Binding("IsSelected"), null!);
+                row.Content = line;
                 return row;
             }),
         };
@@ -217,6 +222,8 @@ public partial class ConversationView
         error.Bind(Visual.IsVisibleProperty, new Binding("LoadError") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
         error.Classes.Add("error");
         var readOnly = Banner(BoundText("ReadOnlyText"), "IsReadOnly");
+        foreach (var bar in new[] { error, confirm, undo, readOnly })
+            bar.Classes.Add("bar");
         return new StackPanel { [Grid.RowProperty] = 1, Children = { error, confirm, undo, readOnly } };
     }
 
@@ -461,7 +468,7 @@ public partial class ConversationView
                 BoundText(path + ".Title", "bodyStrong"),
                 VisibleWhen(BoundText(path + ".Note", "caption"), path + ".HasNote"),
                 new ScrollViewer { MaxHeight = 260, Content = text },
-                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { CommandButton(backText, backCommand, null), insert } },
+                new WrapPanel { ItemSpacing = 6, LineSpacing = 6, Children = { CommandButton(backText, backCommand, null), insert } },
             },
         };
     }
