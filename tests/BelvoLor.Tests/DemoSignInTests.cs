@@ -23,7 +23,7 @@ public class DemoSignInTests
         var signedIn = Assert.IsType<LoginResult.SignedIn>(await session.SignInWithEmailCodeAsync("agent@demo.example", "123456"));
         var inbox = await sp.GetRequiredService<BelvoLorApi>().GetConversationsAsync();
 
-        Assert.Equal(("Julia Berger", DemoData.TenantMuster, 8), (signedIn.User.DisplayName, session.Claims?.TenantId, inbox.Total));
+        Assert.Equal(("Julia Berger", DemoData.TenantMuster, 9), (signedIn.User.DisplayName, session.Claims?.TenantId, inbox.Total));
     }
 
     [Fact]

@@ -83,7 +83,7 @@ public class DemoWorkspaceTests
         var id = await api.StartConversationAsync("v-1002", "Kann ich Ihnen helfen?", null);
         var started = await api.GetConversationAsync(id!);
 
-        Assert.Equal((4, 4), (live.Entries.Count, await api.GetLiveVisitorCountAsync()));
+        Assert.Equal((5, 5), (live.Entries.Count, await api.GetLiveVisitorCountAsync()));
         Assert.Equal(3, sessions!.Count);
         Assert.Equal("Passwort zurücksetzen", VisitorSessions.CurrentPage(VisitorSessions.Current(sessions, null)!)!.Title);
         // The visitor's open conversation goes on and becomes the caller's.

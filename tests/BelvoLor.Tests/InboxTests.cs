@@ -18,8 +18,8 @@ public class InboxTests
     public async Task Every_view_shows_its_count_and_the_handoff_view_lists_the_queue()
     {
         var (_, inbox, view) = await OpenAsync();
-        Assert.Equal([4, 2, 1, 2], inbox.Filters.Select(f => f.Count ?? -1));
-        Assert.Equal(L.InboxViewText(L.FilterActive, 4), inbox.ViewText);
+        Assert.Equal([5, 2, 1, 2], inbox.Filters.Select(f => f.Count ?? -1));
+        Assert.Equal(L.InboxViewText(L.FilterActive, 5), inbox.ViewText);
 
         view.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedItem = inbox.Filters[(int)InboxFilter.Handoff];
         await Ui.Until(() => !inbox.IsLoading);
@@ -38,11 +38,11 @@ public class InboxTests
         await Ui.Until(() => inbox.IsEmpty);
         Assert.True(Ui.Shows(view, L.InboxEmptySearchHint));
         Ui.Click(view, L.InboxClearSearch);
-        await Ui.Until(() => inbox.Items.Count == 4);
+        await Ui.Until(() => inbox.Items.Count == 5);
 
         Ui.Click(view, L.FilterMine);
-        await Ui.Until(() => inbox.Items.Count == 2);
-        Assert.Equal(["Thomas Brandt", "Sabine Roth"], inbox.Items.Select(i => i.DisplayName));
+        await Ui.Until(() => inbox.Items.Count == 3);
+        Assert.Equal(["Camille Martin", "Thomas Brandt", "Sabine Roth"], inbox.Items.Select(i => i.DisplayName));
     }
 
     [AvaloniaFact]
@@ -63,7 +63,7 @@ public class InboxTests
 
         Ui.Click(view, L.LoadMore);
 
-        await Ui.Until(() => inbox.Items.Count == InboxViewModel.PageSize + 4);
+        await Ui.Until(() => inbox.Items.Count == InboxViewModel.PageSize + 5);
         Assert.False(inbox.HasMore);
     }
 

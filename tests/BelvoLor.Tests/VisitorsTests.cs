@@ -29,8 +29,8 @@ public class VisitorsTests
         var window = Sections.Show(new VisitorsView(), visitors);
 
         await visitors.OnShownAsync();
-        Assert.Equal(4, visitors.Items.Count);
-        Assert.Equal(("4", L.VisitorsRailToolTip(4)), (visitors.UnreadBadgeText, visitors.RailTooltip));
+        Assert.Equal(5, visitors.Items.Count);
+        Assert.Equal(("5", L.VisitorsRailToolTip(5)), (visitors.UnreadBadgeText, visitors.RailTooltip));
         Assert.True(Sections.Shows(window, visitors.Items[0].DisplayName));
 
         // Jonas arrives with the third traffic step (75 s); the list's own timer picks him up at 90 s.

@@ -125,6 +125,28 @@ public sealed partial class DemoApiHandler
             new JsonObject { ["id"] = "cm-2", ["ticket_id"] = "t-1", ["content"] = "Wir erstatten den doppelten Betrag in den nächsten Tagen.", ["is_internal"] = false, ["user"] = PersonJson(AgentId), ["created_at"] = now.AddHours(-1) },
         ]);
 
+        // A French-speaking visitor whose messages carry stored translations, so single messages can
+        // be read in translation or in the original: the demo has no translation engine of its own.
+        var french = new DemoConversation
+        {
+            Id = "c0a80001-0000-4000-8000-000000000010", TenantId = TenantMuster, Status = "assigned", Priority = "normal",
+            Subject = "Livraison en France", AssignedUserId = AgentId, VisitorId = "v-1011", VisitorName = "Camille Martin",
+            VisitorPresence = "online", AiDisabledAt = now.AddMinutes(-30), TranslationEnabled = true, TranslationDetectedSource = "fr",
+        };
+        JsonObject Translated(string de, string en) =>
+            new() { ["language_code"] = "fr", ["translations"] = new JsonObject { ["de"] = de, ["en"] = en } };
+        french.Messages.Add(new DemoMessage(MessageId(french.Id, 1), now.AddMinutes(-32), "visitor", "v-1011", "Camille Martin",
+            "Bonjour, livrez-vous aussi en France ?", "text",
+            Translated("Hallo, liefern Sie auch nach Frankreich?", "Hello, do you also deliver to France?")));
+        french.Messages.Add(new DemoMessage(MessageId(french.Id, 2), now.AddMinutes(-31), "visitor", "v-1011", "Camille Martin",
+            "Et combien de temps faut-il ?", "text", Translated("Und wie lange dauert das?", "And how long does it take?")));
+        _conversations.Add(french);
+        _visitors.Add(new DemoVisitor
+        {
+            Id = french.VisitorId, TenantId = TenantMuster, Name = french.VisitorName, Language = "fr", Presence = "online",
+            FirstSeenAt = now.AddDays(-2), Pages = Walk(TenantMuster, now, "Versand"), Referrer = "google.fr",
+        });
+
         // Every visitor of a sample conversation browses the shop; Jonas comes and goes with the traffic.
         foreach (var conversation in _conversations)
         {
