@@ -123,6 +123,30 @@ public class ShellTests
     }
 
     [AvaloniaFact]
+    public async Task A_conversation_opened_again_shows_what_came_while_another_was_open()
+    {
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var server = new DemoApiHandler(clock);
+        var (shell, _, _) = await SignedInAsync(server);
+        await Until(() => server.ClientEventCount("join") > 0);
+        shell.OpenConversation(Demo.Handoff);
+        await Until(() => shell.ActiveConversation is { IsLoading: false, Messages.Count: > 0 });
+        var shown = shell.ActiveConversation!.Messages.Count;
+        shell.OpenConversation(ConversationViewTests.Mine);
+        int Unread() => shell.Inbox!.Items.Single(i => i.Id == Demo.Handoff).UnreadCount;
+
+        // The visitors write in turn, the one who waited longest first, until Martina does.
+        await Until(() =>
+        {
+            clock.Advance(TimeSpan.FromSeconds(5));
+            return Unread() > 0;
+        });
+        shell.OpenConversation(Demo.Handoff);
+
+        await Until(() => shell.ActiveConversation is { IsLoading: false } c && c.Messages.Count > shown && Unread() == 0);
+    }
+
+    [AvaloniaFact]
     public async Task The_next_conversation_opens_with_the_side_panel_as_it_was_left()
     {
         var (shell, _, _) = await SignedInAsync();
@@ -138,8 +162,9 @@ public class ShellTests
     public async Task A_live_notification_shows_as_a_toast()
     {
         var server = new DemoApiHandler(TimeProvider.System);
-        var (shell, _, window) = await SignedInAsync(server);
-        await Until(() => !shell.IsDisconnected);
+        var (_, _, window) = await SignedInAsync(server);
+        // The shell's realtime connection has joined its rooms, the user room first.
+        await Until(() => server.ClientEventCount("join") > 0);
 
         // Tom assigns a handoff to me, and the server notifies me (conversation.assigned_to_me).
         var tom = await Demo.Over(server).SignInAsync("tom@demo.example");

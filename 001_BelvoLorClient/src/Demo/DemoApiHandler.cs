@@ -253,6 +253,15 @@ public sealed partial class DemoApiHandler : HttpMessageHandler
         }
     }
 
+    /// <summary>How many frames of that name clients have sent after auth.</summary>
+    internal int ClientEventCount(string eventName)
+    {
+        lock (_gate)
+        {
+            return _clientEvents.GetValueOrDefault(eventName);
+        }
+    }
+
     /// <summary>
     /// Sends one event to the sockets of the tenant: to all of them when room is null, otherwise
     /// to those that joined the room. Called under the lock.

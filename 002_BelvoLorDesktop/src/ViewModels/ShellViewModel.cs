@@ -218,11 +218,12 @@ public sealed partial class ShellViewModel : ViewModelBase, IDisposable
         }
 
         SelectSection(0);
-        var conversation = _conversations.Get(conversationId, out _);
+        var conversation = _conversations.Get(conversationId, out var created);
         conversation.IsSidePanelOpen = _sidePanel.IsOpen;
         conversation.SidePanelTab = _sidePanel.Tab;
         ActiveConversation = conversation;
-        _ = conversation.LoadAsync();
+        // One the cache held missed what came while it was not open: it is brought up to date.
+        _ = created ? conversation.LoadAsync() : conversation.ReloadAsync();
     }
 
     partial void OnActiveConversationChanged(ConversationViewModel? value)
