@@ -62,6 +62,26 @@ public class DemoRealtimeTests
         Assert.Contains(events, e => e.Event == "ai.stream.delta" && e.Data.GetProperty("content").GetString() == answer.ToMessage()!.Content);
     }
 
+    [Fact]
+    public async Task The_traffic_simulation_brings_a_handoff_and_a_colleagues_mention()
+    {
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var server = new DemoApiHandler(clock);
+        using var sp = Demo.Over(server, clientTime: TimeProvider.System);
+        var api = await sp.SignInAsync();
+        var (realtime, events) = await ConnectAsync(sp, new DemoRealtimeTransportFactory(server));
+        await using var _ = realtime;
+
+        // The fourth step: the visitor the AI answers asks for a person; the fifth: Tom mentions Julia.
+        clock.Advance(TimeSpan.FromSeconds(125));
+
+        var handoff = await UntilAsync(events, e => e.ToNotification() is { Kind: NotificationKinds.HandoffReceived });
+        var mention = await UntilAsync(events, e => e.ToNotification() is { Kind: NotificationKinds.TeamMessageEvent, IsMention: true });
+        const string asking = "c0a80001-0000-4000-8000-000000000002";
+        Assert.Equal((asking, "handoff"), (handoff.ToNotification()!.ConversationId, (await api.GetConversationAsync(asking)).Status));
+        Assert.Equal("tc-general", mention.ToNotification()!.ChannelId);
+    }
+
     /// <summary>Starts a realtime client with the conversation open and waits until it counts as connected.</summary>
     private static async Task<(RealtimeClient, ConcurrentQueue<RealtimeEvent>)> ConnectAsync(ServiceProvider sp,
         IRealtimeTransportFactory transports, string? conversationId = null)

@@ -52,10 +52,10 @@ public class VisitorsTests
         detail.OpenConversationCommand.Execute(null);
         Assert.Equal(jonas.Entry.ActiveConversationId, opened);
 
-        // Live presence reaches the row at once; Jonas leaves at 150 s and the open card says so.
+        // Live presence reaches the row at once; Jonas leaves at 200 s and the open card says so.
         visitors.OnPresence(new VisitorPresenceEvent(visitors.Items[1].VisitorId!, "background", null));
         Assert.Equal(L.VisitorInBackground, visitors.Items[1].PresenceText);
-        clock.Advance(TimeSpan.FromSeconds(90));
+        clock.Advance(TimeSpan.FromSeconds(120));
         await Sections.Until(() => detail.HasLeft ? detail : null);
         Assert.Equal((false, L.VisitorLeft), (detail.CanStart, detail.StartUnavailableText));
     }

@@ -1,12 +1,14 @@
 using System.Text.Json.Nodes;
+using BelvoLor.Client.Api;
 using BelvoLor.Client.Realtime;
 
 namespace BelvoLor.Client.Demo;
 
 /// <summary>
-/// Simulierter Besucherverkehr: ein Takt, der abwechselnd einen Besucher tippen und schreiben
-/// und einen Besucher die Website betreten oder verlassen lässt, und ein zweiter, in dem die KI
-/// einem Besucher gestreamt antwortet.
+/// Simulierter Besucherverkehr: ein Takt, der abwechselnd einen Besucher tippen und schreiben,
+/// einen Besucher die Website betreten oder verlassen, einen Besucher nach einem Menschen fragen
+/// und Tom eine Kollegin im Team-Chat erwähnen lässt, und ein zweiter, in dem die KI einem
+/// Besucher gestreamt antwortet.
 /// </summary>
 public sealed partial class DemoApiHandler
 {
@@ -86,13 +88,14 @@ public sealed partial class DemoApiHandler
     /// One step per tick, in turn: the visitor of the handoff or assigned conversation that waited
     /// longest starts typing; the next tick it reads the agent's replies and sends what it typed,
     /// which the conversation's owner is told of; the third tick a visitor arrives on the site or
-    /// leaves it.
+    /// leaves it; the fourth a visitor the AI still answers asks for a person, and every agent is
+    /// told of the handoff; the fifth Tom mentions Julia in a team channel of both.
     /// </summary>
     private void SimulateTraffic()
     {
         lock (_gate)
         {
-            switch (_trafficStep++ % 3)
+            switch (_trafficStep++ % 5)
             {
                 case 0:
                     _typing = _conversations.Where(c => c.Status is "handoff" or "assigned" && c.VisitorPresence != "offline").MinBy(LastMessageAt);
@@ -152,6 +155,24 @@ public sealed partial class DemoApiHandler
                         ["status"] = visitor.Presence,
                         ["last_seen_at"] = Now,
                     });
+                    break;
+                case 3 when _conversations.FirstOrDefault(c => c.Status == "open" && c.AiDisabledAt is null && c.VisitorPresence != "offline") is { } asking:
+                    AddMessage(asking, "visitor", asking.VisitorId, asking.VisitorName, "Kann ich bitte mit einem Menschen sprechen?");
+                    asking.UnreadCount++;
+                    asking.Status = "handoff";
+                    asking.HandoffAt = Now;
+                    AddCard(asking, ContentTypes.HandoffReason, new JsonObject { ["reason"] = "visitor_request" });
+                    Publish(asking.TenantId, "ai.handoff", new JsonObject { ["conversation_id"] = asking.Id });
+                    foreach (var (agent, _) in Members(asking.TenantId))
+                    {
+                        Notify(asking.TenantId, agent.Id, NotificationKinds.HandoffReceived, asking.Subject ?? "Konversation",
+                            $"{asking.VisitorName ?? "Ein Besucher"} wartet auf eine Person aus dem Support.", asking.Id);
+                    }
+
+                    break;
+                case 4 when _channels.FirstOrDefault(ch => ch.Kind == "group" && ch.Members.ContainsKey(DemoData.ColleagueId)
+                        && ch.Members.ContainsKey(DemoData.AgentId)) is { } channel:
+                    PostTeamMessage(channel, DemoData.ColleagueId, "@Julia kannst du bitte in die Übergaben schauen? Ich stecke gerade in einem Gespräch.");
                     break;
             }
         }
