@@ -162,7 +162,7 @@ public partial class InboxView
         var button = (Button)XamlClosure_7.Build_15(NoServices.Instance);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-        button.BindClass("marked", new Binding("IsOpen"), null!);
+        ((Border)button.Content!).BindClass("marked", new Binding("IsOpen"), null!);
         var lines = (StackPanel)((Border)button.Content!).Child!;
 
         var presence = new Border
