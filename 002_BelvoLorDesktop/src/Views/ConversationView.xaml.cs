@@ -40,6 +40,7 @@ public partial class ConversationView : UserControl
 
         var row = new Border();
         row.Classes.Add("listRow");
+        row.BindClass("marked", new Binding("IsSelected"), null!);
         button.Content = row;
 
         // The text column takes the spare width; the shortcut column is sized to its content.
