@@ -123,6 +123,15 @@ public class TeamChatTests
         Assert.Equal(("Danke @Tom Richter ich schaue es mir an", false, true, ""), (sent.Message.Content, sent.IsPending, sent.IsOutgoing, channel.ComposerText));
         Assert.Equal(DemoData.ColleagueId, Assert.Single(sent.Message.Mentions));
         Assert.Contains(sent.DisplayMessage, section.Texts());
+
+        // The keys pick as well: Down marks the second member, Enter takes it and sends nothing.
+        var general = await section.OpenChannelAsync("tc-general");
+        general.ComposerText = "@";
+        var composer = section.Window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == "@");
+        composer.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Down });
+        Assert.Equal([false, true, false], general.MentionSuggestions.Select(m => m.IsSelected));
+        composer.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Assert.Equal(("@Kai Sommer ", 3), (general.ComposerText, general.Messages.Count));
     }
 
     [AvaloniaFact]

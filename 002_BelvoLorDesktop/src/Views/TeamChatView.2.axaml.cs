@@ -341,6 +341,7 @@ public partial class TeamChatView : UserControl
         };
         TeamComposer.Bind(AutomationProperties.NameProperty, new Binding("ComposerPlaceholder"));
         TeamComposer.Bind(TextBoxBehaviors.SubmitCommandProperty, new Binding("SendCommand"));
+        TeamComposer.Bind(TextBoxBehaviors.SuggestionTargetProperty, new Binding());
         TeamComposer.KeyDown += OnComposerKeyDown;
         row.Children.Add(TeamComposer);
 

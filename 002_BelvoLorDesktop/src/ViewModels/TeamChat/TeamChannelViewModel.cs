@@ -3,6 +3,7 @@ using BelvoLor.Client.Api;
 using BelvoLor.Client.Realtime;
 using BelvoLor.Desktop.Localization;
 using BelvoLor.Desktop.Services;
+using BelvoLor.Desktop.ViewModels.Inbox;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -12,7 +13,7 @@ namespace BelvoLor.Desktop.ViewModels.TeamChat;
 /// The open team channel: its messages, newest last and paged back on request, the composer with
 /// its @-mentions and edit mode, and the files on their way in.
 /// </summary>
-public sealed partial class TeamChannelViewModel : ViewModelBase
+public sealed partial class TeamChannelViewModel : ViewModelBase, ISuggestionKeyTarget
 {
     /// <summary>The team chat takes at most 20 MB per file (L.TeamFileTooLarge).</summary>
     public const long MaxFileBytes = 20 * 1024 * 1024;
@@ -402,6 +403,30 @@ public sealed partial class TeamChannelViewModel : ViewModelBase
             return;
         ComposerText = ComposerText[.._mentionStart] + "@" + member.DisplayName + " ";
         ComposerFocusRequested?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>The composer's keys while members are offered: Up and Down move the mark, Tab or
+    /// Enter takes the marked member, Esc closes the list.</summary>
+    public bool HandleSuggestionKey(SuggestionKey key)
+    {
+        var marked = MentionSuggestions.FirstOrDefault(m => m.IsSelected);
+        if (marked is null || key is SuggestionKey.PageUp or SuggestionKey.PageDown)
+            return false;
+        switch (key)
+        {
+            case SuggestionKey.Accept:
+                SelectMember(marked);
+                break;
+            case SuggestionKey.Close:
+                MentionSuggestions.Clear();
+                OnPropertyChanged(nameof(HasMentionSuggestions));
+                break;
+            default:
+                marked.IsSelected = false;
+                MentionSuggestions[Math.Clamp(MentionSuggestions.IndexOf(marked) + (key == SuggestionKey.Down ? 1 : -1), 0, MentionSuggestions.Count - 1)].IsSelected = true;
+                break;
+        }
+        return true;
     }
 
     /// <summary>A live event of this channel: a message new or changed, or another member's read marker.</summary>
