@@ -367,7 +367,8 @@ public partial class ConversationView
 
     private static ToggleButton ModeButton(string text, string tip, string checkedPath, string command)
     {
-        var button = new ToggleButton
+        // A radio button stays checked when clicked again, so the chosen one keeps its mark.
+        var button = new RadioButton
         {
             Content = text,
             [!ToggleButton.IsCheckedProperty] = new Binding(checkedPath) { Mode = BindingMode.OneWay },
