@@ -108,6 +108,7 @@ internal sealed class AppStyles : Styles
         Set(Of<Border>("uploadChip"), (Border.BackgroundProperty, R("AttachmentBrush")), (Border.BorderBrushProperty, R("DividerBrush")),
             (Border.BorderThicknessProperty, new Thickness(1)), (Border.CornerRadiusProperty, new CornerRadius(8)), (Border.PaddingProperty, new Thickness(8, 6)));
         Set(Of<Border>("uploadChip", "failed"), (Border.BackgroundProperty, R("ErrorSubtleBrush")), (Border.BorderBrushProperty, R("ErrorBrush")));
+        Set(Of<Button>("marked"), (TemplatedControl.BackgroundProperty, R("AccentSubtleBrush")), (TemplatedControl.BorderBrushProperty, R("AccentBrush")));
 
         // List rows: the button stretches over the row and the row carries the padding.
         Set(Of<Button>("rowButton"), (Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch),
