@@ -463,6 +463,10 @@ public partial class ContactView : UserControl
         // editor that tagInput inherits from the form.
         addTag.Bind(KeyBinding.CommandProperty, new Binding("DataContext.AddTagCommand") { Source = tagInput });
         tagInput.KeyBindings.Add(addTag);
+        // A comma commits the tag and clears NewTag while the box is still writing it, so the box
+        // takes NewTag again once its input is done.
+        tagInput.TextChanged += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            tagInput.SetCurrentValue(TextBox.TextProperty, (tagInput.DataContext as ContactEditorViewModel)?.NewTag));
         form.Children.Add(tagInput);
 
         form.Children.Add(new TextBlock
