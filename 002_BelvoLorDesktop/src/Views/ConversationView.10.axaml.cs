@@ -230,7 +230,7 @@ public partial class ConversationView
             },
         };
 
-        TransferNoteBox = new TextBox { Watermark = L.TransferNote, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 60, [!TextBox.TextProperty] = new Binding("TransferNote") { Mode = BindingMode.TwoWay } };
+        TransferNoteBox = new TextBox { Watermark = L.TransferNote, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 60, MaxHeight = 160, [!TextBox.TextProperty] = new Binding("TransferNote") { Mode = BindingMode.TwoWay } };
         var note = new StackPanel
         {
             Spacing = 2,
