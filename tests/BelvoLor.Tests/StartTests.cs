@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Input;
 using Avalonia.Headless;
 using BelvoLor.Client.Auth;
@@ -14,11 +16,11 @@ namespace BelvoLor.Tests;
 /// <summary>The program as App.Compose builds it over the demo server, with its window shown.</summary>
 public class StartTests
 {
-    internal static async Task<(MainWindowViewModel Main, MainWindow Window)> StartAsync(DemoApiHandler server,
-        ITokenStore tokens, TimeProvider? time = null)
+    internal static async Task<(MainWindowViewModel Main, MainWindow Window)> StartAsync(DemoApiHandler? server,
+        ITokenStore tokens, TimeProvider? time = null, string? apiUrl = null)
     {
         var window = new MainWindow();
-        var main = App.Compose(window, new AppConfiguration(null), new PolicySettings(),
+        var main = App.Compose(window, new AppConfiguration(apiUrl), new PolicySettings(),
             new JsonAppSettingsStore(Path.Combine(Path.GetTempPath(), $"belvolor-{Guid.NewGuid():N}.json")),
             tokens, server, time ?? TimeProvider.System, null, () => { });
         window.DataContext = main;
@@ -51,6 +53,16 @@ public class StartTests
         Assert.NotNull(main.Shell);
         var (restored, _) = await StartAsync(server, tokens);
         Assert.NotNull(restored.Shell);
+
+        // Offline at the next start (nothing listens there): the sign-in shows the error with
+        // Retry, and Retry tries again.
+        var (offline, window) = await StartAsync(null, tokens, apiUrl: "http://127.0.0.1:9/api/v1/");
+        var retry = window.GetLogicalDescendants().OfType<Button>().Single(b => b.Command == offline.Login!.RetryRestoreCommand);
+        Assert.Equal((L.ErrorOffline, true), (offline.Login!.ErrorMessage, retry.IsEffectivelyVisible));
+        retry.Command!.Execute(null);
+        Assert.True(offline.Login.IsRestoringStep);
+        await Ui.Until(() => offline.Login.CanRetryRestore);
+        Assert.True(retry.IsEffectivelyVisible);
     }
 
     [AvaloniaFact]

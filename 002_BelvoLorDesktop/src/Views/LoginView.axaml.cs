@@ -38,10 +38,10 @@ public partial class LoginView : UserControl
             [!IsVisibleProperty] = new Binding("HasErrorLink"),
         }, ThemeProperty, "LinkButton"));
 
+        card.Children.Add(Action(L.Retry, "RetryRestoreCommand", "PrimaryButton", "CanRetryRestore"));
         card.Children.Add(Step("IsRestoringStep",
             new TextBlock { Text = L.Restoring },
-            new ProgressBar { IsIndeterminate = true, [!IsVisibleProperty] = new Binding("!CanRetryRestore") },
-            Action(L.Retry, "RetryRestoreCommand", "PrimaryButton", "CanRetryRestore")));
+            new ProgressBar { IsIndeterminate = true, [!IsVisibleProperty] = new Binding("!CanRetryRestore") }));
         card.Children.Add(Step("IsEmailStep",
             Field(L.EmailLabel, "Email", "ContinueCommand", L.EmailPlaceholder),
             Action(L.Continue, "ContinueCommand", "PrimaryButton"),
