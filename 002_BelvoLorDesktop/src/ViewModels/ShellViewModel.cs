@@ -222,7 +222,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IDisposable
         conversation.IsSidePanelOpen = _sidePanel.IsOpen;
         conversation.SidePanelTab = _sidePanel.Tab;
         ActiveConversation = conversation;
-        // One the cache held missed what came while it was not open: it is brought up to date.
+        // A conversation the cache held missed what came while it was not shown: it is fetched again.
         _ = created ? conversation.LoadAsync() : conversation.ReloadAsync();
     }
 
