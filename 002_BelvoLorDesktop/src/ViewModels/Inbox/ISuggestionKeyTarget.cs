@@ -1,11 +1,11 @@
 namespace BelvoLor.Desktop.ViewModels.Inbox;
 
-/// <summary>Suggestion-list keys the reply box forwards to its owning
+/// <summary>Suggestion-list keys the reply box and the team composer forward to their owning
 /// view-model.</summary>
 public enum SuggestionKey
 {
   /// <summary>
-  /// The reply box forwards only these keys; every other key keeps its default handling.
+  /// The composers forward only these keys; every other key keeps its default handling.
   /// </summary>
   Up,
   Down,
@@ -15,7 +15,7 @@ public enum SuggestionKey
   Close,
 }
 
-/// <summary>Receives the suggestion keys forwarded by the reply box.</summary>
+/// <summary>Receives the suggestion keys forwarded by the reply box or the team composer.</summary>
 public interface ISuggestionKeyTarget
 {
   /// <summary>Consume a suggestion key. Returns true when the key was
