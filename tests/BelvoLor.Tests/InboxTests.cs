@@ -90,7 +90,12 @@ public class InboxTests
         Assert.True(Ui.Shows(view, "Ist die Adresse geändert?"));
         Assert.Equal(1, refreshes);
         await inbox.RefreshAsync();
-        Assert.Equal("Ist die Adresse geändert?", inbox.Items.Single(i => i.Id == opened).LastMessagePreview);
+        var row = inbox.Items.Single(i => i.Id == opened);
+        Assert.Equal("Ist die Adresse geändert?", row.LastMessagePreview);
+        // A later message the reload knows of, and that never came live, ends that preview.
+        await shell.Context.Api.SendMessageAsync(opened, "Ja, sie ist geändert.");
+        await inbox.RefreshAsync();
+        Assert.Equal(row.Conversation.Subject, row.LastMessagePreview);
         inbox.MarkRead("c0a80001-0000-4000-8000-000000000001");
         Assert.Equal("1", inbox.UnreadBadgeText);
     }

@@ -301,7 +301,8 @@ public class TeamChatTests
     }
 
     /// <summary>The rail counts unmuted channels; events of other channels count, the agent's own
-    /// read marker clears, and an event of the wrong shape changes nothing.</summary>
+    /// read marker clears, and an event of the wrong shape changes nothing. A notification of a
+    /// message in another channel shows it on that channel's row with the server's count.</summary>
     [AvaloniaFact]
     public async Task The_rail_count_follows_team_events_of_the_other_channels()
     {
@@ -315,7 +316,10 @@ public class TeamChatTests
         Assert.Equal((1, true, "1"), (vm.UnreadCount, vm.HasUnread, vm.UnreadBadgeText));
 
         vm.OnTeamEvent(Event("team.channel.updated", Support, muted: true));
+        using var tomSide = Demo.Over(section.Shell.Server);
+        await (await tomSide.SignInAsync("tom@demo.example")).SendTeamMessageAsync(DirectTom, "Hallo");
         vm.OnNotification(new NotificationEvent("n", NotificationKinds.TeamMessageEvent, "Tom", "Hallo", null, null, null, DirectTom, false));
+        await UntilAsync(() => section.Item(DirectTom).LastMessageText == "Hallo");
         Assert.Equal((1, 1), (vm.UnreadCount, section.Item(DirectTom).UnreadCount));
     }
 }

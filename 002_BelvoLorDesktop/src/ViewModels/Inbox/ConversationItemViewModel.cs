@@ -17,7 +17,8 @@ public sealed partial class ConversationItemViewModel : ViewModelBase
         LastMessagePreview = conversation.Subject;
     }
 
-    private bool _previewFromMessage;
+    /// <summary>When the last message this client saw arrive was written.</summary>
+    private DateTimeOffset? _liveMessageAt;
 
     public Conversation Conversation { get; private set; }
 
@@ -27,8 +28,8 @@ public sealed partial class ConversationItemViewModel : ViewModelBase
 
     public string DisplayName => ConversationText.VisitorName(Conversation);
 
-    /// <summary>The text of the last message this client saw arrive; until one arrives, the
-    /// subject stands in.</summary>
+    /// <summary>The text of the last message this client saw arrive; until one arrives, or once a
+    /// reload knows a later one, the subject stands in.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasLastMessagePreview))]
     public partial string? LastMessagePreview { get; private set; }
 
@@ -61,7 +62,8 @@ public sealed partial class ConversationItemViewModel : ViewModelBase
     [ObservableProperty]
     public partial bool IsOpen { get; set; }
 
-    /// <summary>A fresher copy from a list reload; a preview from a live message is kept.</summary>
+    /// <summary>A fresher copy from a list reload; a preview from a live message is kept unless
+    /// the reload knows a later message.</summary>
     public void Update(Conversation conversation)
     {
         Conversation = conversation;
@@ -69,7 +71,7 @@ public sealed partial class ConversationItemViewModel : ViewModelBase
         UnreadCount = conversation.UnreadCount;
         if (conversation.LastMessageAt > LastActivityAt || LastActivityAt is null)
             LastActivityAt = conversation.LastMessageAt;
-        if (!_previewFromMessage)
+        if (_liveMessageAt is null || conversation.LastMessageAt > _liveMessageAt)
             LastMessagePreview = conversation.Subject;
         // Every computed text reads the new conversation.
         OnPropertyChanged(string.Empty);
@@ -81,11 +83,8 @@ public sealed partial class ConversationItemViewModel : ViewModelBase
         // A file message carries the file's name as its content. A system line (a takeover, a
         // transfer) carries a key rather than words, so the preview keeps what it showed.
         if (message.SenderType != SenderTypes.System)
-        {
             LastMessagePreview = message.Content;
-            _previewFromMessage = true;
-        }
 
-        LastActivityAt = message.CreatedAt;
+        LastActivityAt = _liveMessageAt = message.CreatedAt;
     }
 }

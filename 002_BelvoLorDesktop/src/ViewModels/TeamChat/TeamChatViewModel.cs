@@ -311,18 +311,33 @@ public sealed partial class TeamChatViewModel : ViewModelBase
         RecountUnread();
     }
 
-    /// <summary>A team-message notification: counts for a channel other than the open one, whose
-    /// live room does not carry its messages.</summary>
+    /// <summary>A team-message notification for a channel other than the open one, whose live room
+    /// does not carry its messages: a loaded channel's row is read again, any other is counted.</summary>
     public void OnNotification(NotificationEvent notification)
     {
         if (!NotificationKinds.IsTeamMessage(notification.Kind ?? string.Empty) || notification.ChannelId is not { } channelId
             || Selected?.Id == channelId)
             return;
         if (_channels.FirstOrDefault(c => c.Id == channelId) is { } item)
-            item.UnreadCount++;
+            _ = RefreshChannelAsync(item);
         else
             _unreadElsewhere++;
         RecountUnread();
+    }
+
+    /// <summary>The channel's row as the server now has it: its last message and unread count.</summary>
+    private async Task RefreshChannelAsync(TeamChannelItemViewModel item)
+    {
+        try
+        {
+            if (await _context.Api.GetTeamChannelAsync(item.Id) is { } channel)
+                item.Update(channel);
+            RecountUnread();
+        }
+        catch (Exception exception)
+        {
+            Fail(exception);
+        }
     }
 
     /// <summary>The rail's count: every channel that is not muted.</summary>
