@@ -48,6 +48,18 @@ public class ClientRulesTests
         Assert.Equal(ApiErrorCodes.AuthSessionRevoked, ex.Code);
         Assert.Equal(SignOutReason.SessionRevoked, reason);
         Assert.Equal(SessionState.SignedOut, session.State);
+
+        // The same signal on a healthy socket ends the session, and the realtime loop reports Stopped.
+        await session.SignInWithEmailCodeAsync("a@b.example", "123456");
+        reason = null;
+        await using var realtime = new RealtimeClient(session, new RevokingTransport(),
+            sp.GetRequiredService<BelvoLor.Client.BelvoLorClientOptions>(), TimeProvider.System, "t-1", jitter: 0);
+        var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        realtime.StateChanged += (_, state) => { if (state == RealtimeState.Stopped) stopped.TrySetResult(); };
+        realtime.Start();
+
+        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(SignOutReason.SessionRevoked, reason);
     }
 
     [Fact]
@@ -89,6 +101,21 @@ public class ClientRulesTests
         await transports.SecondAttempt.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.NotEqual(RealtimeState.Stopped, realtime.State);
+    }
+
+    /// <summary>A connection that delivers an event, so it counts as healthy, then the server's session_revoked.</summary>
+    private sealed class RevokingTransport : IRealtimeTransportFactory, IRealtimeTransport
+    {
+        private readonly Queue<string> _frames = new(
+            ["""{"event":"message.new","data":{"id":"m"},"room":"conversation:c"}""", """{"event":"session_revoked"}"""]);
+        public IRealtimeTransport Create() => this;
+        public System.Net.WebSockets.WebSocketCloseStatus? CloseStatus => null;
+        public string CloseDescription => string.Empty;
+        public Task ConnectAsync(Uri url, CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task SendAsync(string text, CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task<string> ReceiveAsync(CancellationToken cancellationToken) => Task.FromResult(_frames.Dequeue());
+        public Task CloseAsync() => Task.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     /// <summary>Every connect fails, and closing a never-opened socket throws, as ClientWebSocket does.</summary>

@@ -69,13 +69,26 @@ public class DemoSignInTests
             await first.SignInAsync();
         }
 
-        using var sp = Demo.Over(server, store);
+        var front = new HeldRefresh { InnerHandler = server };
+        using var sp = Demo.Over(server, store, front: front);
         var session = sp.GetRequiredService<AuthSession>();
         Assert.True(await session.TryRestoreAsync());
         Assert.True(await session.SwitchTenantAsync(DemoData.TenantBeispiel));
         var inbox = await sp.GetRequiredService<BelvoLorApi>().GetConversationsAsync();
 
         Assert.Equal("c0a80001-0000-4000-8000-000000000006", Assert.Single(inbox.Items).Id);
+
+        // A renewal still on the network when the agent signs in again belongs to the old session:
+        // the new session's token does not wait for it, and its end does not sign the new one out.
+        var gate = front.Gate = new TaskCompletionSource();
+        var superseded = session.RenewAfterUnauthorizedAsync(null);
+        await front.Reached.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await sp.SignInAsync();
+        await session.GetAccessTokenAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        gate.SetResult();
+
+        await Assert.ThrowsAsync<SessionExpiredException>(() => superseded);
+        Assert.Equal(SessionState.SignedIn, session.State);
     }
 
     [Fact]
@@ -127,5 +140,23 @@ public class DemoSignInTests
         Assert.Equal(["full", "lite"], tenants.Select(t => t.SeatType));
         Assert.Equal("busy", await api.GetAvailabilityAsync());
         Assert.Equal("agent@demo.example", (await api.GetProfileAsync()).Email);
+    }
+
+    /// <summary>Holds the next refresh request until the test opens <see cref="Gate"/>.</summary>
+    private sealed class HeldRefresh : DelegatingHandler
+    {
+        public TaskCompletionSource? Gate { get; set; }
+        public TaskCompletionSource Reached { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("auth/refresh") && Gate is { } gate)
+            {
+                Gate = null;
+                Reached.TrySetResult();
+                await gate.Task;
+            }
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 }

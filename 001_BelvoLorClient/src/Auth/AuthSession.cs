@@ -53,6 +53,7 @@ public sealed class AuthSession
     private string? _preferredTenantId;
     private int _generation;
     private Task<string>? _renewal;
+    private int _renewalGeneration;
 
     internal AuthSession(
         AuthApi authApi, ITokenStore tokenStore, TimeProvider time, BelvoLorClientOptions options)
@@ -318,8 +319,9 @@ public sealed class AuthSession
             }
 
             // This check runs before the staleness test, so a caller holding a rejected token
-            // still joins a renewal that is already running instead of starting a second one.
-            if (_renewal is { IsCompleted: false } inFlight)
+            // still joins a renewal that is already running instead of starting a second one. A
+            // renewal of an older generation is not joined: a sign-in or restore superseded it.
+            if (_renewal is { IsCompleted: false } inFlight && _renewalGeneration == _generation)
             {
                 return inFlight;
             }
@@ -338,7 +340,7 @@ public sealed class AuthSession
                 }
             }
 
-            var generation = _generation;
+            var generation = _renewalGeneration = _generation;
             // Every caller that arrives while this task is still running gets this same task back,
             // so the server sees one refresh request however many callers are waiting. The
             // generation captured here ties its results to the session that started it.

@@ -528,12 +528,9 @@ public sealed class RealtimeClient(
         }
         finally
         {
-            // Reached after Stop or after the session ends or is revoked. Any state other than
-            // Connected is reported as Stopped.
-            if (stop.IsCancellationRequested || State is not RealtimeState.Connected)
-            {
-                SetState(RealtimeState.Stopped);
-            }
+            // Reached after Stop or after the session ends or is revoked, also from a healthy
+            // connection: no connection or reconnect remains, so the state is Stopped.
+            SetState(RealtimeState.Stopped);
         }
     }
 
