@@ -72,9 +72,19 @@ public class NotificationSettingsTests
     public async Task A_failed_load_is_shown_until_a_reload_works_and_a_rejected_save_flows_back()
     {
         var (status, body) = (HttpStatusCode.ServiceUnavailable, """{"error":{"code":"ERR_DOWN","message":"down"}}""");
-        var context = await Sections.StubContextAsync(request => Task.FromResult(request.Method == HttpMethod.Put
-            ? StubHandler.Json(HttpStatusCode.UnprocessableEntity, """{"error":{"code":"ERR_VALIDATION_ERROR","message":"no"}}""")
-            : StubHandler.Json(status, body)), TimeProvider.System);
+        // The first save is refused, and the reload behind it waits for the gate; a later save is stored.
+        var (refused, gate) = (false, new TaskCompletionSource());
+        var context = await Sections.StubContextAsync(async request =>
+        {
+            if (request.Method == HttpMethod.Put && !refused)
+            {
+                refused = true;
+                return StubHandler.Json(HttpStatusCode.UnprocessableEntity, """{"error":{"code":"ERR_VALIDATION_ERROR","message":"no"}}""");
+            }
+            if (request.Method == HttpMethod.Put) body = $$"""{"preferences":{{await request.Content!.ReadAsStringAsync()}}}""";
+            else if (refused) await gate.Task;
+            return StubHandler.Json(status, body);
+        }, TimeProvider.System);
         var settings = new NotificationSettingsViewModel(context);
 
         await settings.OnShownAsync();
@@ -87,5 +97,11 @@ public class NotificationSettingsTests
         settings.SoundEnabled = false;
         await Sections.Until(() => settings.ErrorText);
         Assert.Equal((L.PreferencesRejected, true), (settings.ErrorText, settings.SoundEnabled));
+
+        // A change made while that reload runs is saved after it.
+        settings.SoundEnabled = false;
+        gate.SetResult();
+        await Sections.Until(() => settings.ErrorText is null ? body : null);
+        Assert.Equal(("""{"preferences":{"sound_enabled":false}}""", false), (body, settings.SoundEnabled));
     }
 }

@@ -47,9 +47,8 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public async Task ReloadAsync()
     {
         // A new load starts only after the running one ends, so two loads never rebuild Messages
-        // at the same time.
-        var running = _loadTask;
-        if (running is not null && !running.IsCompleted)
+        // at the same time; a caller that waited behind another caller's new load waits again.
+        while (_loadTask is { IsCompleted: false } running)
             await running;
         _loadTask = LoadCoreAsync();
         await _loadTask;
@@ -320,7 +319,17 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
     async Task RefreshNotesAsync(MessageItemViewModel pending, Note? added)
     {
-        var notes = await _context.Api.GetNotesAsync(Id);
+        IReadOnlyList<Note> notes = [];
+        try
+        {
+            notes = await _context.Api.GetNotesAsync(Id);
+        }
+        catch (Exception ex)
+        {
+            // The note is saved; only the list behind it could not be read, so it is confirmed
+            // from the save's answer rather than marked failed and saved twice on a retry.
+            _context.Observe(ex);
+        }
         // The note with the id returned by the API is preferred. Otherwise the newest note with
         // the same text that isn't shown yet is used.
         var confirmed = notes.FirstOrDefault(n => n.Id == added?.Id)

@@ -196,6 +196,11 @@ public partial class ConversationViewModel
                 IsKnowledgeBusy = false;
             }
         }
+        // A superseded search leaves the newer one's lists and empty state alone.
+        if (generation != _knowledgeSearchGeneration)
+        {
+            return;
+        }
         // Reached after a shown error too: with no hits at all, the empty state shows beside the
         // notice.
         IsKnowledgeEmpty = KnowledgeArticles.Count == 0 && KnowledgeSnippets.Count == 0;

@@ -186,9 +186,10 @@ public sealed class NotificationPreferencesStore : IDisposable
                     _ => ApiErrorText.Describe(exception).Message,
                 };
                 Raise();
-                // Not reported, so the save error set above is kept.
+                // Not reported, so the save error set above is kept. Changes queued during this
+                // reload are saved on the next pass.
                 await LoadCoreAsync(report: false);
-                return;
+                continue;
             }
             Raise();
         }

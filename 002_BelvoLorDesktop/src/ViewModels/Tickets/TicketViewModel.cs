@@ -121,14 +121,14 @@ public sealed partial class TicketViewModel : ViewModelBase
             {
                 Item.Update(detail);
                 Requester = detail.RequesterName ?? string.Empty;
+                // Description reads through Item, which has no notification of its own here, so
+                // the binding is refreshed by hand after Item.Update, before the comments load.
+                OnPropertyChanged(nameof(Description));
+                OnPropertyChanged(nameof(HasDescription));
             }
 
             var comments = await _context.Api.GetTicketCommentsAsync(Id);
             Fill(comments);
-            // Description reads through Item, which has no notification of its own here, so the
-            // binding is refreshed by hand after Item.Update.
-            OnPropertyChanged(nameof(Description));
-            OnPropertyChanged(nameof(HasDescription));
         }
         catch (Exception exception)
         {
