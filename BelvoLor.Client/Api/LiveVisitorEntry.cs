@@ -87,7 +87,7 @@ public sealed record Visitor(
 
     private static IReadOnlyList<VisitorField> ReadMetadata(JsonElement? metadata)
     {
-        if (metadata is not { ValueKind: JsonValueKind.Object } obj)
+        if (metadata is not { ValueKind: JsonValueKind.Object } metadataObject)
         {
             // Missing or non-object metadata gives an empty list, never null.
             return new List<VisitorField>();
@@ -96,7 +96,7 @@ public sealed record Visitor(
         // Each value is flattened to text: numbers keep their raw JSON text (1.50 stays "1.50"),
         // null becomes empty, and objects or arrays keep their raw JSON. Properties with an empty
         // name are dropped, and repeated names are all kept in document order.
-        return obj.EnumerateObject().Select(p => new VisitorField(p.Name, p.Value.ValueKind switch
+        return metadataObject.EnumerateObject().Select(p => new VisitorField(p.Name, p.Value.ValueKind switch
         {
             JsonValueKind.String => p.Value.GetString() ?? string.Empty,
             JsonValueKind.Number => p.Value.GetRawText(),

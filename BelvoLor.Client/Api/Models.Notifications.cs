@@ -57,7 +57,7 @@ public sealed record QuietHours(
     /// are dropped, and the rest are deduplicated and sorted.
     /// </summary>
     internal static QuietHours From(JsonObject quiet) => new(
-        quiet["enabled"] is JsonValue enabled && enabled.TryGetValue(out bool flag) ? flag : default,
+        quiet["enabled"] is JsonValue enabled && enabled.TryGetValue(out bool isEnabled) ? isEnabled : default,
         quiet["tz"] is JsonValue zone && zone.TryGetValue(out string? name) ? name : null,
         (quiet["days"] is JsonArray days ? days : [])
             .Select(node => node is JsonValue value && value.TryGetValue(out int day) ? day : -1)
@@ -65,8 +65,8 @@ public sealed record QuietHours(
             .Distinct()
             .Order()
             .ToList(),
-        quiet["start"] is JsonValue start && start.TryGetValue(out string? beginning) ? beginning : null,
-        quiet["end"] is JsonValue end && end.TryGetValue(out string? stopping) ? stopping : null);
+        quiet["start"] is JsonValue start && start.TryGetValue(out string? startTime) ? startTime : null,
+        quiet["end"] is JsonValue end && end.TryGetValue(out string? endTime) ? endTime : null);
 
     /// <summary>Whether a value is a valid "HH:mm" time.</summary>
     public static bool IsTime(string? value) =>
@@ -101,16 +101,15 @@ public sealed record SetInApp(string Event, bool Enabled) : NotificationPreferen
         JsonObject? entry = events[Event] as JsonObject;
         if (entry is null)
         {
-            if (!NotificationPreferences.Defaults.TryGetValue(Event, out (bool, bool) known))
+            if (!NotificationPreferences.Defaults.TryGetValue(Event, out var known))
             {
                 return;
             }
 
-            // The second item of the default pair seeds the push flag for an event that has no
-            // entry yet.
+            // The default push setting seeds the push flag for an event that has no entry yet.
             entry = new JsonObject
             {
-                ["push"] = known.Item2,
+                ["push"] = known.Push,
             };
             events[Event] = entry;
         }

@@ -221,7 +221,7 @@ public sealed class RealtimeClient(
     public void SetIdle(bool idle)
     {
         Connection? connection;
-        string frame;
+        string eventName;
         lock (_gate)
         {
             connection = _connection;
@@ -233,7 +233,7 @@ public sealed class RealtimeClient(
                 }
 
                 _idle = true;
-                frame = "agent.idle";
+                eventName = "agent.idle";
             }
             else
             {
@@ -247,13 +247,13 @@ public sealed class RealtimeClient(
 
                 _idle = false;
                 _lastActiveSentAt = _time.GetTimestamp();
-                frame = "agent.active";
+                eventName = "agent.active";
             }
         }
 
         // Without a connection the idle flag is still stored and resent on the next connect. An
         // active signal is not.
-        connection?.Enqueue(RealtimeProtocol.ClientFrame(frame, null, null), droppable: false);
+        connection?.Enqueue(RealtimeProtocol.ClientFrame(eventName, null, null), droppable: false);
     }
 
     public async ValueTask DisposeAsync()
