@@ -32,7 +32,7 @@ public sealed record ContactChanges(
         // body.
         if (Tags is not null)
         {
-            json["tags"] = new JsonArray([.. Tags.Select(t => (JsonNode)t)]);
+            json["tags"] = new JsonArray([.. Tags]);
         }
         return json;
     }

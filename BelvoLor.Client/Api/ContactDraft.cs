@@ -31,7 +31,7 @@ public sealed record ContactDraft(
         // sends an empty list.
         if (Tags is { Count: > 0 })
         {
-            json["tags"] = new JsonArray([.. Tags.Select(t => (JsonNode)t)]);
+            json["tags"] = new JsonArray([.. Tags]);
         }
         ContactChanges.Add(json, "visitor_id", VisitorId);
         return json;

@@ -94,10 +94,10 @@ public sealed class ClientWebSocketTransport : IRealtimeTransport
             buffer.Write(_chunk, 0, result.Count);
             // The cap is checked after each chunk, so the buffer can exceed 1 MiB by up to one 16
             // KiB chunk before the throw.
-            if (buffer.Length > 1024 * 1024)
+            if (buffer.Length > RealtimeProtocol.MaxIncomingMessageBytes)
             {
                 throw new RealtimeProtocolException(
-                    $"Incoming message exceeds {1024 * 1024} bytes.");
+                    $"Incoming message exceeds {RealtimeProtocol.MaxIncomingMessageBytes} bytes.");
             }
 
             if (result.EndOfMessage)
