@@ -19,9 +19,9 @@ public sealed partial class DemoApiHandler
     private DemoConversation Conversation(Call c, string id) =>
         _conversations.FirstOrDefault(x => x.Id == id && x.TenantId == c.TenantId) ?? throw NotFound();
 
-    private static DateTimeOffset? LastMessageAt(DemoConversation c) => c.Messages.Count > 0 ? c.Messages.Max(m => m.CreatedAt) : null;
+    private static DateTimeOffset? LastMessageAt(DemoConversation conversation) => conversation.Messages.Count > 0 ? conversation.Messages.Max(m => m.CreatedAt) : null;
 
-    private static DateTimeOffset? CreatedAt(DemoConversation c) => c.Messages.Count > 0 ? c.Messages.Min(m => m.CreatedAt) : null;
+    private static DateTimeOffset? CreatedAt(DemoConversation conversation) => conversation.Messages.Count > 0 ? conversation.Messages.Min(m => m.CreatedAt) : null;
 
     /// <summary>The list honours every filter of ConversationQuery; newest activity first.</summary>
     private JsonObject Conversations(Call c)
@@ -51,8 +51,8 @@ public sealed partial class DemoApiHandler
         };
     }
 
-    private static bool Matches(DemoConversation c, string search) =>
-        new[] { c.Subject, c.VisitorName, c.VisitorEmail }.Concat(c.Messages.Select(m => m.Content))
+    private static bool Matches(DemoConversation conversation, string search) =>
+        new[] { conversation.Subject, conversation.VisitorName, conversation.VisitorEmail }.Concat(conversation.Messages.Select(m => m.Content))
             .Any(text => text?.Contains(search, StringComparison.OrdinalIgnoreCase) == true);
 
     /// <summary>The inbox counts: active is the handoff queue plus the caller's own open claims.</summary>
@@ -70,34 +70,34 @@ public sealed partial class DemoApiHandler
         };
     }
 
-    private JsonObject ConversationJson(DemoConversation c) => new()
+    private JsonObject ConversationJson(DemoConversation conversation) => new()
     {
-        ["id"] = c.Id,
-        ["tenant_id"] = c.TenantId,
-        ["status"] = c.Status,
-        ["priority"] = c.Priority,
-        ["subject"] = c.Subject,
-        ["assigned_user_id"] = c.AssignedUserId,
-        ["assigned_user"] = c.AssignedUserId is { } user ? PersonJson(user) : null,
-        ["visitor_id"] = c.VisitorId,
-        ["visitor_name"] = c.VisitorName,
-        ["visitor_email"] = c.VisitorEmail,
-        ["visitor_presence"] = c.VisitorPresence,
-        ["visitor_preferred_language"] = _visitors.FirstOrDefault(v => v.Id == c.VisitorId)?.Language,
-        ["unread_count"] = c.UnreadCount,
-        ["translation_enabled"] = c.TranslationEnabled,
-        ["translation_detected_source"] = c.TranslationDetectedSource,
-        ["ai_disabled_at"] = c.AiDisabledAt,
-        ["handoff_at"] = c.HandoffAt,
-        ["closed_at"] = c.ClosedAt,
-        ["last_message_at"] = LastMessageAt(c),
-        ["created_at"] = CreatedAt(c),
+        ["id"] = conversation.Id,
+        ["tenant_id"] = conversation.TenantId,
+        ["status"] = conversation.Status,
+        ["priority"] = conversation.Priority,
+        ["subject"] = conversation.Subject,
+        ["assigned_user_id"] = conversation.AssignedUserId,
+        ["assigned_user"] = conversation.AssignedUserId is { } user ? PersonJson(user) : null,
+        ["visitor_id"] = conversation.VisitorId,
+        ["visitor_name"] = conversation.VisitorName,
+        ["visitor_email"] = conversation.VisitorEmail,
+        ["visitor_presence"] = conversation.VisitorPresence,
+        ["visitor_preferred_language"] = _visitors.FirstOrDefault(v => v.Id == conversation.VisitorId)?.Language,
+        ["unread_count"] = conversation.UnreadCount,
+        ["translation_enabled"] = conversation.TranslationEnabled,
+        ["translation_detected_source"] = conversation.TranslationDetectedSource,
+        ["ai_disabled_at"] = conversation.AiDisabledAt,
+        ["handoff_at"] = conversation.HandoffAt,
+        ["closed_at"] = conversation.ClosedAt,
+        ["last_message_at"] = LastMessageAt(conversation),
+        ["created_at"] = CreatedAt(conversation),
     };
 
-    private static JsonObject MessageJson(DemoConversation c, DemoMessage m) => new()
+    private static JsonObject MessageJson(DemoConversation conversation, DemoMessage m) => new()
     {
         ["id"] = m.Id,
-        ["conversation_id"] = c.Id,
+        ["conversation_id"] = conversation.Id,
         ["sender_type"] = m.SenderType,
         ["sender_id"] = m.SenderId,
         ["sender_name"] = m.SenderName,
@@ -151,7 +151,7 @@ public sealed partial class DemoApiHandler
 
     private JsonObject? TakeOver(Call c, DemoConversation conversation)
     {
-        Open(conversation);
+        RequireOpen(conversation);
         Assign(c, conversation, c.UserId);
         AddCard(conversation, ContentTypes.AgentTakeover, new JsonObject { ["agent_name"] = c.Account.DisplayName });
         Publish(conversation.TenantId, "conversation.ai_disabled", new JsonObject { ["conversation_id"] = conversation.Id });
@@ -161,7 +161,7 @@ public sealed partial class DemoApiHandler
     /// <summary>The bot answers again: nobody owns the conversation any more.</summary>
     private JsonObject? ResumeAi(Call c, DemoConversation conversation)
     {
-        Open(conversation);
+        RequireOpen(conversation);
         conversation.AssignedUserId = null;
         conversation.AiDisabledAt = null;
         conversation.Status = "open";
@@ -172,7 +172,7 @@ public sealed partial class DemoApiHandler
 
     private JsonObject? Close(DemoConversation conversation)
     {
-        Open(conversation);
+        RequireOpen(conversation);
         conversation.Status = "closed";
         conversation.ClosedAt = Now;
         AddMessage(conversation, "system", null, null, "Gespräch wurde geschlossen.", ContentTypes.System);
@@ -200,7 +200,7 @@ public sealed partial class DemoApiHandler
     /// </summary>
     private JsonObject? Transfer(Call c, DemoConversation conversation)
     {
-        Open(conversation);
+        RequireOpen(conversation);
         var userId = c.Text("user_id");
         if (c.Text("department_id") is { } departmentId)
         {
@@ -313,7 +313,7 @@ public sealed partial class DemoApiHandler
     {
         var conversation = Conversation(c, c.Required("conversation_id"));
         var content = c.Required("content");
-        Open(conversation);
+        RequireOpen(conversation);
         var message = AddMessage(conversation, "agent", c.UserId, c.Account.DisplayName, content, c.Text("content_type") ?? "text");
         return new JsonObject { ["message"] = MessageJson(conversation, message) };
     }
@@ -385,7 +385,7 @@ public sealed partial class DemoApiHandler
 
     private static JsonObject Notes(DemoConversation conversation) => new()
     {
-        ["notes"] = new JsonArray([.. conversation.Messages.Where(m => m.SenderType == SenderTypes.Note).Select(m => (JsonNode)NoteJson(conversation, m))]),
+        ["notes"] = new JsonArray([.. conversation.Messages.Where(m => m.SenderType == SenderTypes.Note).Select(m => NoteJson(conversation, m))]),
     };
 
     private JsonObject? DeleteNote(Call c, string id)
@@ -396,7 +396,7 @@ public sealed partial class DemoApiHandler
         return null;
     }
 
-    private static void Open(DemoConversation conversation)
+    private static void RequireOpen(DemoConversation conversation)
     {
         if (conversation.Status == "closed")
         {

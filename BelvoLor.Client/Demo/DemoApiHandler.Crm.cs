@@ -142,7 +142,7 @@ public sealed partial class DemoApiHandler
 
     private JsonObject AddTicketComment(Call c, JsonObject ticket)
     {
-        FullSeat(c);
+        RequireFullSeat(c);
         var comment = new JsonObject
         {
             ["id"] = NewId(),
@@ -159,14 +159,14 @@ public sealed partial class DemoApiHandler
 
     private JsonObject? ResolveTicket(Call c, JsonObject ticket)
     {
-        FullSeat(c);
+        RequireFullSeat(c);
         ticket["status"] = "resolved";
         ticket["updated_at"] = Now;
         return null;
     }
 
     /// <summary>A lite seat reads tickets but does not change them.</summary>
-    private static void FullSeat(Call c)
+    private static void RequireFullSeat(Call c)
     {
         if (c.Membership.SeatType != "full")
         {
@@ -367,7 +367,7 @@ public sealed partial class DemoApiHandler
     private JsonObject PreferencesJson(string userId)
     {
         var document = (JsonObject)Preferences(userId).DeepClone();
-        document["known_events"] = new JsonArray([.. NotificationPreferences.Defaults.Keys.Select(k => (JsonNode)k)]);
+        document["known_events"] = new JsonArray([.. NotificationPreferences.Defaults.Keys]);
         return new JsonObject { ["preferences"] = document };
     }
 

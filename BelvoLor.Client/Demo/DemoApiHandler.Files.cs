@@ -37,7 +37,7 @@ public sealed partial class DemoApiHandler
     {
         if (c.Text("conversation_id") is { } conversationId)
         {
-            Open(Conversation(c, conversationId));
+            RequireOpen(Conversation(c, conversationId));
         }
 
         var size = (c.Body?["size"] as JsonValue)?.TryGetValue(out long s) == true ? s : -1;
@@ -62,7 +62,7 @@ public sealed partial class DemoApiHandler
     {
         var file = File(c, c.Required("file_id"));
         var conversation = Conversation(c, c.Required("conversation_id"));
-        Open(conversation);
+        RequireOpen(conversation);
         if (file.Bytes is null)
         {
             throw Refused(HttpStatusCode.Conflict, "ERR_CONFLICT", "The upload has not finished.");
@@ -124,7 +124,7 @@ public sealed partial class DemoApiHandler
     /// </summary>
     private JsonObject Dictate(Call c, DemoConversation conversation)
     {
-        Open(conversation);
+        RequireOpen(conversation);
         if (!c.Parts.TryGetValue("audio", out var wav) || wav.Length == 0)
         {
             throw Refused(HttpStatusCode.BadRequest, "ERR_VOICE_NO_AUDIO", "No recording was sent.");

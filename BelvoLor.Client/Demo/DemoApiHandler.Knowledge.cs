@@ -37,7 +37,7 @@ public sealed partial class DemoApiHandler
     {
         var words = (c.Arg("q") ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var limit = Math.Clamp(int.TryParse(c.Arg("limit"), out var l) ? l : 10, 1, 10);
-        IEnumerable<JsonNode> hits = words.Length == 0 ? [] : MatchArticles(c.TenantId, words, all: true).Take(limit).Select(a => (JsonNode)new JsonObject
+        IEnumerable<JsonNode> hits = words.Length == 0 ? [] : MatchArticles(c.TenantId, words, all: true).Take(limit).Select(a => new JsonObject
         {
             ["id"] = Id(a),
             ["title"] = Text(a, "title"),
@@ -81,12 +81,12 @@ public sealed partial class DemoApiHandler
 
     private static JsonObject Summarize(DemoConversation conversation)
     {
-        var visitor = conversation.Messages.Where(m => m.SenderType == "visitor" && m.ContentType == "text").ToList();
+        var visitorMessages = conversation.Messages.Where(m => m.SenderType == "visitor" && m.ContentType == "text").ToList();
         var summary = $"{conversation.VisitorName ?? "Ein Besucher"} schreibt zu „{conversation.Subject ?? "ohne Betreff"}“";
-        summary += visitor.Count > 0 ? $": {visitor[0].Content}" : ".";
-        if (visitor.Count > 1)
+        summary += visitorMessages.Count > 0 ? $": {visitorMessages[0].Content}" : ".";
+        if (visitorMessages.Count > 1)
         {
-            summary += $" Zuletzt: {visitor[^1].Content}";
+            summary += $" Zuletzt: {visitorMessages[^1].Content}";
         }
 
         return new JsonObject { ["summary"] = summary + $" ({conversation.Messages.Count} Nachrichten, Status {conversation.Status})." };
@@ -95,8 +95,8 @@ public sealed partial class DemoApiHandler
     /// <summary>Counts the charged words of the visitor's messages; the later messages weigh double.</summary>
     private static JsonObject Sentiment(DemoConversation conversation)
     {
-        var visitor = conversation.Messages.Where(m => m.SenderType == "visitor").ToList();
-        var score = visitor.Select((m, i) => (i >= visitor.Count / 2 ? 2 : 1) *
+        var visitorMessages = conversation.Messages.Where(m => m.SenderType == "visitor").ToList();
+        var score = visitorMessages.Select((m, i) => (i >= visitorMessages.Count / 2 ? 2 : 1) *
             (PositiveWords.Count(w => m.Content.Contains(w, StringComparison.OrdinalIgnoreCase))
              - NegativeWords.Count(w => m.Content.Contains(w, StringComparison.OrdinalIgnoreCase)))).Sum();
         return new JsonObject { ["sentiment"] = score > 0 ? "positive" : score < 0 ? "negative" : "neutral" };

@@ -92,7 +92,7 @@ public sealed partial class DemoApiHandler
             string? company, int daysAgo, params string[] tags) =>
             Item(tenant, id, ("name", name), ("email", email), ("visitor_id", visitorId), ("type", type), ("score", score),
                 ("company", company), ("company_data", company is null ? null : new JsonObject { ["name"] = company }),
-                ("tags", new JsonArray([.. tags.Select(t => (JsonNode)t)])), ("created_at", now.AddDays(-daysAgo - 30)),
+                ("tags", new JsonArray([.. tags])), ("created_at", now.AddDays(-daysAgo - 30)),
                 ("last_activity_at", now.AddDays(-daysAgo)));
         _contacts.AddRange(
         [
@@ -192,7 +192,7 @@ public sealed partial class DemoApiHandler
                 ["content"] = content,
                 ["content_type"] = "text",
                 ["conversation_id"] = conversationId,
-                ["mentions"] = new JsonArray([.. Mentions(channel, content).Select(m => (JsonNode)m)]),
+                ["mentions"] = new JsonArray([.. Mentions(channel, content)]),
                 ["attachments"] = new JsonArray(),
                 ["created_at"] = now.AddMinutes(-minutesAgo),
             };
@@ -226,14 +226,14 @@ public sealed partial class DemoApiHandler
             "c0a80001-0000-4000-8000-000000000001");
         Message("tc-beispiel", AgentId, 30, "Bitte die Störung im Kundenportal im Blick behalten.");
 
-        void Note(string kind, string title, string body, int minutesAgo, string? conversationId, string? channelId = null) =>
+        void SeedNotification(string kind, string title, string body, int minutesAgo, string? conversationId, string? channelId = null) =>
             _notifications.Add(Item(TenantMuster, NewId(), ("user_id", AgentId), ("event", kind), ("title", title), ("body", body),
                 ("conversation_id", conversationId),
                 ("metadata", new JsonObject { ["channel_id"] = channelId, ["mention"] = channelId is null ? "false" : "true" }),
                 ("created_at", now.AddMinutes(-minutesAgo)), ("is_read", false)));
-        Note(NotificationKinds.HandoffReceived, "Rückerstattung", "Heike Brandes wartet auf eine Person aus dem Support.", 6,
+        SeedNotification(NotificationKinds.HandoffReceived, "Rückerstattung", "Heike Brandes wartet auf eine Person aus dem Support.", 6,
             "c0a80001-0000-4000-8000-000000000007");
-        Note(NotificationKinds.TeamMessageEvent, "Tom Richter", Text(mention, "content")!, 5, null, "tc-support");
+        SeedNotification(NotificationKinds.TeamMessageEvent, "Tom Richter", Text(mention, "content")!, 5, null, "tc-support");
 
         // The file of the first sample conversation holds a one-page PDF.
         const string page = "BT /F1 18 Tf 72 760 Td (Rechnung RE-2026-0815) Tj ET";

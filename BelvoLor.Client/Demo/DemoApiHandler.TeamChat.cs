@@ -91,7 +91,7 @@ public sealed partial class DemoApiHandler
     {
         var list = MyChannels(c).OrderByDescending(ch => LastMessageAt(ch) ?? ch.CreatedAt).ToList();
         var offset = Cursor(c);
-        return Paged(list.Skip(offset).Select(ch => (JsonNode)ChannelJson(ch, c.UserId)), c, offset);
+        return Paged(list.Skip(offset).Select(ch => ChannelJson(ch, c.UserId)), c, offset);
     }
 
     /// <summary>Messages newest first; the cursor pages on to older ones.</summary>
@@ -172,7 +172,7 @@ public sealed partial class DemoApiHandler
             ["content"] = content,
             ["content_type"] = "text",
             ["conversation_id"] = conversationId,
-            ["mentions"] = new JsonArray([.. mentions.Select(m => (JsonNode)m)]),
+            ["mentions"] = new JsonArray([.. mentions]),
             ["attachments"] = attachments ?? [],
             ["created_at"] = Now,
         };
@@ -214,7 +214,7 @@ public sealed partial class DemoApiHandler
         var (channel, message) = OwnTeamMessage(c, messageId);
         var content = c.Required("content");
         message["content"] = content;
-        message["mentions"] = new JsonArray([.. Mentions(channel, content).Select(m => (JsonNode)m)]);
+        message["mentions"] = new JsonArray([.. Mentions(channel, content)]);
         message["edited_at"] = Now;
         Publish(channel.TenantId, "team.message.updated", message.DeepClone(), $"team:{channel.Id}");
         return new JsonObject { ["message"] = message.DeepClone() };
@@ -300,7 +300,7 @@ public sealed partial class DemoApiHandler
 
     private JsonObject UpdateChannel(Call c, DemoChannel channel)
     {
-        Manage(c, channel);
+        RequireChannelOwner(c, channel);
         channel.Name = c.Text("name")?.Trim() ?? channel.Name;
         if ((c.Body?["is_archived"] as JsonValue)?.TryGetValue(out bool archived) == true)
         {
@@ -312,7 +312,7 @@ public sealed partial class DemoApiHandler
 
     private JsonObject AddChannelMembers(Call c, DemoChannel channel)
     {
-        Manage(c, channel);
+        RequireChannelOwner(c, channel);
         var userIds = (c.Body?["user_ids"] as JsonArray ?? []).Select(id => id?.GetValue<string>() ?? string.Empty).ToList();
         CheckMembers(c, userIds);
         Join(channel, userIds);
@@ -324,13 +324,13 @@ public sealed partial class DemoApiHandler
     {
         if (userId != c.UserId)
         {
-            Manage(c, channel);
+            RequireChannelOwner(c, channel);
         }
 
         return channel.Members.Remove(userId) ? null : throw NotFound();
     }
 
-    private static void Manage(Call c, DemoChannel channel)
+    private static void RequireChannelOwner(Call c, DemoChannel channel)
     {
         if (channel.Kind != "group" || channel.Members[c.UserId].Role != "owner")
         {

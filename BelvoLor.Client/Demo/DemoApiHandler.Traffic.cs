@@ -119,7 +119,7 @@ public sealed partial class DemoApiHandler
                         Publish(conversation.TenantId, "message.read", new JsonObject
                         {
                             ["conversation_id"] = conversation.Id,
-                            ["message_ids"] = new JsonArray([.. read.Select(m => (JsonNode)m.Id)]),
+                            ["message_ids"] = new JsonArray([.. read.Select(m => m.Id)]),
                             ["read_at"] = Now,
                         }, $"conversation:{conversation.Id}");
                     }
