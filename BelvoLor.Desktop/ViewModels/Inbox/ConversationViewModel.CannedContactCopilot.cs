@@ -250,7 +250,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     public bool HasImproveHint => ImproveHintText is not null;
 
     /// <summary>The server caps a prompt at 5,000 characters; a longer draft would only come back as a validation error.</summary>
-    private bool IsDraftTooLongToImprove => DraftText.Trim().Length > 5000;
+    private bool IsDraftTooLongToImprove => DraftText.Trim().Length > BelvoLorApi.MaxImproveDraftLength;
 
     private bool CanRun(CopilotAction action) => CanUseCopilot && !_deniedCopilotActions.Contains(action);
 
@@ -577,7 +577,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         var draft = DraftText.Trim();
         // The length is checked again on the same trimmed text that is sent, in case the command
         // runs with a stale `CanExecute`.
-        if (draft.Length > 5000)
+        if (draft.Length > BelvoLorApi.MaxImproveDraftLength)
         {
             return Task.CompletedTask;
         }
@@ -618,9 +618,9 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
             : draft + (char.IsWhiteSpace(draft[^1]) ? string.Empty : " ") + card.Text;
 
         // Truncating an applied suggestion must say so.
-        CopilotNotice = text.Length > 10000 ? L.CopilotTrimmed : null;
+        CopilotNotice = text.Length > BelvoLorApi.MaxMessageLength ? L.CopilotTrimmed : null;
         // The draft is capped at 10000 characters, the same limit the notice above tests.
-        DraftText = text.Length > 10000 ? text[..10000] : text;
+        DraftText = text.Length > BelvoLorApi.MaxMessageLength ? text[..BelvoLorApi.MaxMessageLength] : text;
 
         ComposerFocusRequested?.Invoke(this, EventArgs.Empty);
 
@@ -667,5 +667,5 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         RunCopilotAsync(
             action,
             title,
-            async () => await call() is { } text ? (text, (string?)null, (IReadOnlyList<KnowledgeSource>)[]) : (null, null, Array.Empty<KnowledgeSource>()));
+            async () => await call() is { } text ? (text, null, []) : (null, null, Array.Empty<KnowledgeSource>()));
 }

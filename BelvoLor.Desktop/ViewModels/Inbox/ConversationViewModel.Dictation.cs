@@ -218,18 +218,18 @@ public partial class ConversationViewModel : ViewModelBase
 
         // Clips shorter than the minimum or with a peak below 500 are rejected locally and never
         // uploaded.
-        string? tooShort = recording.Duration < BelvoLorApi.MinDictation
+        string? rejection = recording.Duration < BelvoLorApi.MinDictation
             ? L.DictationTooShort
             : recording.Peak < 500
                 ? L.DictationSilent
                 : null;
 
-        if (tooShort is not null)
+        if (rejection is not null)
         {
             // Too short or silent: say so, discard the clip and keep the draft untouched.
             recording.Clear();
             DictationState = DictationState.Idle;
-            DictationNotice = tooShort;
+            DictationNotice = rejection;
             return;
         }
 
@@ -502,9 +502,9 @@ public partial class ConversationViewModel : ViewModelBase
 
         // The draft is capped at 10000 characters, and the notice tells the agent the text was
         // trimmed.
-        bool truncated = result.Length > 10000;
+        bool truncated = result.Length > BelvoLorApi.MaxMessageLength;
         if (truncated)
-            result = result[..10000];
+            result = result[..BelvoLorApi.MaxMessageLength];
 
         // Both snapshots are stored so undo can confirm the draft is untouched before restoring
         // the earlier text.
@@ -628,10 +628,8 @@ public partial class ConversationViewModel : ViewModelBase
         // replaced and the picker is not reset.
         if (!codes.SequenceEqual(DictationLanguages.Select(o => o.Code)))
         {
-            var options = codes.Select((code, i) =>
+            DictationLanguages = codes.Select((code, i) =>
                 new DictationLanguageOption(code, L.DictationLanguageOption(code, i > 0))).ToList();
-
-            DictationLanguages = options;
             OnPropertyChanged(nameof(DictationLanguages));
             OnPropertyChanged(nameof(HasDictationLanguageChoice));
         }

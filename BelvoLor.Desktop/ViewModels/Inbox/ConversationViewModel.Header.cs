@@ -336,7 +336,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         CopilotCards.Insert(0, new CopilotCardViewModel(action, title, text, _context.Time.GetUtcNow(), suggestionId, sources));
         // Keeps at most six cards by dropping the oldest from the end, e.g. a seventh insert
         // removes the card at index 6.
-        while (CopilotCards.Count > 6)
+        while (CopilotCards.Count > MaxCopilotCards)
         {
             CopilotCards.RemoveAt(CopilotCards.Count - 1);
         }

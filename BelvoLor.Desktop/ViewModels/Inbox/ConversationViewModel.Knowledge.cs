@@ -132,7 +132,7 @@ public partial class ConversationViewModel
         IsKnowledgeEmpty = false;
         // Пустой и слишком короткий текст не уходят на сервер; пустой шкаф — не
         // состояние отказа.
-        if (query.Length < 2 || _context.KnowledgeBase.IsLocked)
+        if (query.Length < BelvoLorApi.MinKnowledgeQueryLength || _context.KnowledgeBase.IsLocked)
         {
             NotifyKnowledgeLists();
             return;
@@ -157,7 +157,7 @@ public partial class ConversationViewModel
         try
         {
             // At most 10 articles are requested.
-            var articles = await _context.Api.SearchKnowledgeAsync(query, 10, _lifetime.Token);
+            var articles = await _context.Api.SearchKnowledgeAsync(query, BelvoLorApi.MaxKnowledgeSearchResults, _lifetime.Token);
             if (generation != _knowledgeSearchGeneration)
             {
                 // Ответ на заменённый запрос не переписывает видимые результаты.
@@ -301,10 +301,8 @@ public partial class ConversationViewModel
     [RelayCommand]
     private Task ShowKnowledgeHitAsync(KnowledgeHitViewModel hit)
     {
-        var type = hit.Type;
-        var id = hit.Id;
         var generation = ++_knowledgePreviewGeneration;
-        return LoadPreviewAsync(type, id, generation,
+        return LoadPreviewAsync(hit.Type, hit.Id, generation,
             preview => KnowledgePreview = preview,
             () => _knowledgePreviewGeneration,
             notice => KnowledgeNotice = notice);
@@ -313,10 +311,8 @@ public partial class ConversationViewModel
     [RelayCommand]
     private Task ShowCopilotSourceAsync(KnowledgeSourceViewModel source)
     {
-        var type = source.Type;
-        var id = source.Id;
         var generation = ++_sourcePreviewGeneration;
-        return LoadPreviewAsync(type, id, generation,
+        return LoadPreviewAsync(source.Type, source.Id, generation,
             preview => CopilotSourcePreview = preview,
             () => _sourcePreviewGeneration,
             notice => CopilotNotice = notice);
@@ -347,8 +343,8 @@ public partial class ConversationViewModel
         // Cut to the first 10 000 characters. A 9 995-character draft plus a space and 10
         // characters gives 10 006, and the last 6 are lost. True makes the caller show the trimmed
         // notice.
-        var trimmed = appended.Length > 10_000;
-        DraftText = trimmed ? appended[..10_000] : appended;
+        var trimmed = appended.Length > BelvoLorApi.MaxMessageLength;
+        DraftText = trimmed ? appended[..BelvoLorApi.MaxMessageLength] : appended;
         ComposerFocusRequested?.Invoke(this, EventArgs.Empty);
         return trimmed;
     }

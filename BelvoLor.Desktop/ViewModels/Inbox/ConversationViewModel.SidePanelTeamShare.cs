@@ -94,7 +94,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
     /// </summary>
     public bool CanShareToTeam =>
         OffersTeamShare && _shareChannel is not null && !IsTeamSharing &&
-        TeamShareNote.Length <= 10_000;
+        TeamShareNote.Length <= BelvoLorApi.MaxTeamMessageLength;
 
 
     [RelayCommand]
@@ -251,7 +251,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         try
         {
             // Only the first 100 channels are requested; archived ones are left out of the list.
-            var page = await _context.Api.GetTeamChannelsAsync(null, 100);
+            var page = await _context.Api.GetTeamChannelsAsync(null, BelvoLorApi.MaxTeamPageSize);
             // Taken before the list is cleared so the earlier pick can be matched again by id.
             string? previous = _shareChannel?.Id;
             TeamShareChannels.Clear();

@@ -102,7 +102,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         var mode = Mode;
         var text = DraftText.Trim();
         // Empty text or text over 10000 characters after trimming is silently dropped.
-        if (text.Length == 0 || text.Length > 10000 || !CanComposeIn(mode))
+        if (text.Length == 0 || text.Length > BelvoLorApi.MaxMessageLength || !CanComposeIn(mode))
             return;
 
         IReadOnlyList<CopilotFeedbackItem> feedback = Array.Empty<CopilotFeedbackItem>();
@@ -542,7 +542,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
             // header is applied first because history items are built with the visitor name taken
             // from Title.
             var headerTask = _context.Api.GetConversationAsync(Id);
-            var historyTask = _context.Api.GetConversationHistoryAsync(Id, 1, 500);
+            var historyTask = _context.Api.GetConversationHistoryAsync(Id, 1, BelvoLorApi.MaxMessagePageSize);
             var conversation = await headerTask;
             ApplyConversation(conversation);
             var history = await historyTask;

@@ -44,7 +44,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
 
 
     public string TransferNoteCounter => L.TransferNoteCounter(TransferNote.Length);
-    public bool IsTransferNoteTooLong => TransferNote.Length > 2000;
+    public bool IsTransferNoteTooLong => TransferNote.Length > BelvoLorApi.MaxTransferNoteLength;
 
     public bool OffersTransfer => CanWrite && !OffersTakeOver && !IsClosed;
     public bool CanTransfer => OffersTransfer && !IsBusy;
@@ -484,7 +484,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
             done = await RunActionAsync(
                 () => _context.Api.TransferConversationAsync(Id, person.UserId, note),
                 null,
-                note == null ? null : new Func<Task>(ReloadAsync),
+                note == null ? null : ReloadAsync,
                 error =>
                 {
                     // These codes mean the cached team list no longer matches the server, so it is
@@ -577,8 +577,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         StringComparer comparer = StringComparer.Create(L.Culture, true);
 
         TeamMembers.Clear();
-        IEnumerable<TeamMember> members = _context.TeamMembers.Items;
-        foreach (TeamMember member in members
+        foreach (TeamMember member in _context.TeamMembers.Items
                      .Where(m => m.IsAssignable && !_context.Me.Is(m.UserId) && Matches(m, query))
                      .OrderBy(m => m.DisplayName, comparer))
         {
@@ -588,8 +587,7 @@ public partial class ConversationViewModel : ViewModelBase, ISuggestionKeyTarget
         Departments.Clear();
         if (!_departmentsFailed && !_context.IsLocked("departments"))
         {
-            IEnumerable<Department> departments = _context.Departments.Items;
-            foreach (Department department in departments
+            foreach (Department department in _context.Departments.Items
                          .Where(d => query.Length == 0 || d.Name.Contains(query, StringComparison.OrdinalIgnoreCase))
                          .OrderBy(d => d.Name, comparer))
             {
