@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using BelvoLor.Client.Api;
 
 namespace BelvoLor.Desktop.Localization;
 
@@ -1104,7 +1105,7 @@ public static class L
     /// </summary>
     public static string CopilotTrimmed => F(
         T("Der Text wurde auf {0} Zeichen gekürzt.", "The text was shortened to {0} characters."),
-        10_000);
+        BelvoLorApi.MaxMessageLength);
     public static string CopilotOffForConversation => T(
         "Der Copilot ist für dieses Gespräch abgeschaltet.",
         "The copilot is switched off for this conversation.");
@@ -1114,7 +1115,7 @@ public static class L
     public static string CopilotImproveTooLong => F(
         T("„Entwurf verbessern“ nimmt höchstens {0:N0} Zeichen an – kürzen Sie den Entwurf.",
           "“Improve the draft” takes at most {0:N0} characters – please shorten the draft."),
-        5_000);
+        BelvoLorApi.MaxImproveDraftLength);
 
     public static string CopilotToneMenu => T("Ton wählen", "Choose a tone");
     public static string CopilotToneFormal => T("Förmlicher", "More formal");
@@ -1535,7 +1536,7 @@ public static class L
     public static string DictationTrimmed => F(
         T("Das Diktat steht im Entwurf, gekürzt auf {0} Zeichen.",
           "The dictation is in the draft, shortened to {0} characters."),
-        10_000);
+        BelvoLorApi.MaxMessageLength);
 
     // These name what happened on this computer.
 

@@ -223,7 +223,7 @@ public sealed partial class AboutViewModel : ViewModelBase
 
         // Cancels whatever check or download was running; the local token lets this run tell later
         // whether it has been replaced.
-        var cancel = Restart();
+        var cancel = StartNewRun();
         // Reset before the state changes, so the first status line reads 0 and not the previous
         // download's figure.
         Progress = 0;
@@ -274,7 +274,7 @@ public sealed partial class AboutViewModel : ViewModelBase
             _time.GetUtcNow().ToString("O", CultureInfo.InvariantCulture);
         _settings.Save();
 
-        var cancel = Restart();
+        var cancel = StartNewRun();
         // Captured before Checking is set, so a quiet failure can put back exactly what was shown.
         var before = State;
         State = UpdateState.Checking;
@@ -316,7 +316,7 @@ public sealed partial class AboutViewModel : ViewModelBase
         OnPropertyChanged(nameof(StatusText));
     }
 
-    CancellationTokenSource Restart()
+    CancellationTokenSource StartNewRun()
     {
         _running?.Cancel();
         _running = new CancellationTokenSource();

@@ -23,5 +23,5 @@ public sealed class LoginViewModelFactory
     /// Each call builds a new LoginViewModel over the same shared session, settings, launcher and
     /// configuration; only the notice differs between calls.
     /// </summary>
-    public LoginViewModel Create(string notice) => new(_session, _settings, _urlLauncher, _configuration, notice);
+    public LoginViewModel Create(string? notice) => new(_session, _settings, _urlLauncher, _configuration, notice);
 }

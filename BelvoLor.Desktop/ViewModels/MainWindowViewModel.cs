@@ -46,7 +46,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void ShowLogin(string? notice)
     {
-        var login = _loginFactory.Create(notice!);
+        var login = _loginFactory.Create(notice);
         login.SignedIn += OnSignedIn;
         Login = login;
     }

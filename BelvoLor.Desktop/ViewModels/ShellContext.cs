@@ -154,15 +154,15 @@ public sealed class ShellContext
     /// <summary>What a failure says about the workspace holds for every section.</summary>
     private void Learn(Exception exception)
     {
-        if (exception is not ApiException api) return;
-        if (api is { StatusCode: HttpStatusCode.TooManyRequests, RetryAfter: { } wait })
+        if (exception is not ApiException apiError) return;
+        if (apiError is { StatusCode: HttpStatusCode.TooManyRequests, RetryAfter: { } wait })
             _pausedUntil = Time.GetUtcNow() + wait;
-        else if (api.Code == ApiErrorCodes.TenantReadOnly && !IsTenantReadOnly)
+        else if (apiError.Code == ApiErrorCodes.TenantReadOnly && !IsTenantReadOnly)
         {
             IsTenantReadOnly = true;
             CapabilitiesChanged?.Invoke(this, EventArgs.Empty);
         }
-        else if (api.Code == ApiErrorCodes.FileUploadsDisabled && !UploadsDisabled)
+        else if (apiError.Code == ApiErrorCodes.FileUploadsDisabled && !UploadsDisabled)
         {
             UploadsDisabled = true;
             CapabilitiesChanged?.Invoke(this, EventArgs.Empty);

@@ -142,7 +142,7 @@ public sealed class KnowledgeBaseStore
             {
                 // No cancellation, so a load runs to its end even if the search that triggered it
                 // is gone.
-                var result = await context.Api.GetKnowledgeSnippetsAsync(page, 200, cancellationToken: default);
+                var result = await context.Api.GetKnowledgeSnippetsAsync(page, BelvoLorApi.KnowledgeSnippetPageSize, cancellationToken: default);
                 loaded.AddRange(result.Items);
                 // Each page overwrites the total, so the last page's figure decides completeness.
                 total = result.Total;

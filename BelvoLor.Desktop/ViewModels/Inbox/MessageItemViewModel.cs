@@ -165,7 +165,7 @@ public partial class MessageItemViewModel : ViewModelBase
     /// </summary>
     public bool CanShowPreview =>
         HasFileId &&
-        FileSize <= 2L * 1024 * 1024 &&
+        FileSize <= FileActions.MaxPreviewBytes &&
         ((MimeType?.StartsWith("image/", StringComparison.OrdinalIgnoreCase) ?? false)
          || (MimeType is null && FileTypes.IsImage(SafeFileName)));
 

@@ -179,10 +179,9 @@ public sealed class NotificationPreferencesStore : IDisposable
                 {
                     SessionExpiredException => null,
                     InvalidOperationException => L.PreferencesUnreadable,
-                    _ when (exception as ApiException)?.Code == "ERR_VALIDATION_ERROR" => L.PreferencesRejected,
-                    _ when (exception as ApiException)?.Code == "ERR_UPDATE_FAILED" => L.PreferencesSaveFailed,
-                    _ when (exception as ApiException)?.StatusCode
-                           == System.Net.HttpStatusCode.TooManyRequests => L.PreferencesRateLimited,
+                    ApiException { Code: ApiErrorCodes.ValidationError } => L.PreferencesRejected,
+                    ApiException { Code: ApiErrorCodes.UpdateFailed } => L.PreferencesSaveFailed,
+                    ApiException { StatusCode: System.Net.HttpStatusCode.TooManyRequests } => L.PreferencesRateLimited,
                     _ => ApiErrorText.Describe(exception).Message,
                 };
                 Raise();

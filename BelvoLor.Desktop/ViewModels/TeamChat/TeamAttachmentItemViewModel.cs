@@ -48,7 +48,7 @@ public sealed partial class TeamAttachmentItemViewModel : ViewModelBase
     /// Unknown or zero size disables the preview. The limit is 2 MiB, that is 2 × 1024 × 1024 =
     /// 2,097,152 bytes.
     /// </summary>
-    public bool CanShowPreview => IsImage && Size is > 0 and <= 2L * 1024 * 1024;
+    public bool CanShowPreview => IsImage && Size is > 0 and <= TeamFileActions.MaxPreviewBytes;
 
     [ObservableProperty]
     private bool _isDownloading;

@@ -151,7 +151,7 @@ public sealed partial class TicketViewModel : ViewModelBase
         var internalNote = IsInternalMode;
         // The agent may flip back to "Ответ" while the request is in flight: the mode is
         // captured once so the recorded entry cannot diverge from the sent flag.
-        if (text.Length is 0 or > 10000 || !CanWrite)
+        if (text.Length is 0 or > BelvoLorApi.MaxMessageLength || !CanWrite)
         {
             return;
         }
