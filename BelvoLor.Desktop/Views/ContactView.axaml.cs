@@ -8,7 +8,7 @@ namespace BelvoLor.Desktop.Views;
 public partial class ContactView : UserControl
 {
     /// <summary>
-    /// Avalonia code-behind for the contact panel; layout is built in code by ContactView.2.axaml.cs.
+    /// Avalonia code-behind for the contact panel; layout is built in code by ContactView.Layout.cs.
     /// </summary>
     public ContactView()
     {

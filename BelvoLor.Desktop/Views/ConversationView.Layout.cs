@@ -17,7 +17,7 @@ namespace BelvoLor.Desktop.Views;
 
 /// <summary>
 /// The conversation's tree: header, banners, the message list, the composer, and beside them the
-/// side pane (ConversationView.10). Rows 0-4 of the first column hold header, banners, messages,
+/// side pane (ConversationView.SidePane.cs). Rows 0-4 of the first column hold header, banners, messages,
 /// indicators and composer; the side pane spans all five rows of the second column, or lies over
 /// the message row when the view is narrow (ApplySidePanelLayout).
 /// </summary>
