@@ -55,7 +55,7 @@ public class App : Application
         // implicit Button theme is added.
         semi.TryGetResource(typeof(Button), null, out var semiButton);
         var buttons = new ResourceDictionary();
-        nh.AddButtonThemes(buttons, (ControlTheme)semiButton!);
+        ButtonThemes.AddButtonThemes(buttons, (ControlTheme)semiButton!);
         Resources.MergedDictionaries.Add(buttons);
 
         Styles.Add(new AppStyles());

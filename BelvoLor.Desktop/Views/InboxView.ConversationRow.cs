@@ -11,13 +11,13 @@ namespace BelvoLor.Desktop.Views;
 
 public partial class InboxView : UserControl
 {
-    private partial class XamlClosure_7
+    private partial class ConversationRowTemplate
     {
         /// <summary>
         /// Builds one conversation row: the whole row is a button, so clicking anywhere on it opens
         /// the conversation bound to this item.
         /// </summary>
-        public static object Build_15(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("rowButton");
@@ -71,14 +71,14 @@ public partial class InboxView : UserControl
             return button;
         }
 
-        public static object Build_16(IServiceProvider serviceProvider)
+        public static object BuildDisplayNameText(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
             return textBlock;
         }
 
-        public static object Build_17(IServiceProvider serviceProvider)
+        public static object BuildAutomationNameText(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             var path = new CompiledBindingPathBuilder()

@@ -154,12 +154,12 @@ public partial class InboxView
     }
 
     /// <summary>
-    /// The row of XamlClosure_7.Build_15 (name and preview, the whole row opening the
+    /// The row of ConversationRowTemplate.Build (name and preview, the whole row opening the
     /// conversation) with a line of status, priority, time, presence and unread count under it.
     /// </summary>
     private static Control BuildRow()
     {
-        var button = (Button)XamlClosure_7.Build_15(NoServices.Instance);
+        var button = (Button)ConversationRowTemplate.Build(NoServices.Instance);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         ((Border)button.Content!).BindClass("marked", new Binding("IsOpen"), null!);

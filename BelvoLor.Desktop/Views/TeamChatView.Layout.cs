@@ -260,8 +260,8 @@ public partial class TeamChatView : UserControl
         return header;
     }
 
-    /// <summary>The messages, oldest first, under the button that pages back; TeamChatView.4's
-    /// Build_9 is the message template.</summary>
+    /// <summary>The messages, oldest first, under the button that pages back; TeamMessageTemplate.Build
+    /// is the message template.</summary>
     private static Control BuildMessageList()
     {
         var list = new StackPanel { Margin = new Thickness(16, 8) };
@@ -270,7 +270,7 @@ public partial class TeamChatView : UserControl
         list.Children.Add(older);
         list.Children.Add(new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<TeamChatMessageViewModel>((_, _) => (Control)XamlClosure_13.Build_9(NoServices)),
+            ItemTemplate = new FuncDataTemplate<TeamChatMessageViewModel>((_, _) => (Control)TeamMessageTemplate.Build(NoServices)),
             [!ItemsControl.ItemsSourceProperty] = new Binding("Messages"),
         });
 

@@ -21,14 +21,14 @@ namespace BelvoLor.Desktop.Views;
 
 public partial class TeamChatView : UserControl
 {
-    private partial class XamlClosure_13
+    private partial class TeamMessageTemplate
     {
         /// <summary>
         /// Builds the template for one TeamChatMessageViewModel item. Both the incoming and
         /// outgoing layouts are always created, and IsOutgoing shows exactly one of them, so a
         /// message that changes direction needs no rebuild.
         /// </summary>
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var root = new StackPanel { Margin = new Thickness(0, 2, 0, 2) };
             // The automation name is set on the root so a screen reader announces the sender for

@@ -35,12 +35,12 @@ namespace CompiledAvaloniaXaml {
         }
     }
 
-    public partial class nh {
+    public partial class ButtonThemes {
         private static ResourceDictionary? _owner;
 
         /// <summary>
         /// Adds the button themes to <paramref name="dictionary"/>: AppButtonBase on Semi's
-        /// <paramref name="semiButton"/>, the themes built by XamlClosure_1 under the keys the views
+        /// <paramref name="semiButton"/>, the themes built by ButtonThemeBuilders under the keys the views
         /// use (the one based on SecondaryButton without setters of its own is the implicit Button
         /// theme), and LinkButton and DangerFillButton.
         /// </summary>
@@ -64,11 +64,11 @@ namespace CompiledAvaloniaXaml {
             appButtonBase.Add(disabledPresenter);
             dictionary.Add("AppButtonBase", appButtonBase);
 
-            dictionary.AddDeferred("PrimaryButton", sp => XamlClosure_1.Build_3(sp!));
-            dictionary.AddDeferred("SecondaryButton", sp => XamlClosure_1.Build_4(sp!));
-            dictionary.AddDeferred(typeof(Button), sp => XamlClosure_1.Build_5(sp!));
-            dictionary.AddDeferred("SubtleButton", sp => XamlClosure_1.Build_6(sp!));
-            dictionary.AddDeferred("IconButton", sp => XamlClosure_1.Build_7(sp!));
+            dictionary.AddDeferred("PrimaryButton", sp => ButtonThemeBuilders.BuildPrimaryButton(sp!));
+            dictionary.AddDeferred("SecondaryButton", sp => ButtonThemeBuilders.BuildSecondaryButton(sp!));
+            dictionary.AddDeferred(typeof(Button), sp => ButtonThemeBuilders.BuildDefaultButton(sp!));
+            dictionary.AddDeferred("SubtleButton", sp => ButtonThemeBuilders.BuildSubtleButton(sp!));
+            dictionary.AddDeferred("IconButton", sp => ButtonThemeBuilders.BuildIconButton(sp!));
 
             var link = new ControlTheme(typeof(Button)) { BasedOn = appButtonBase };
             link.Add(new Setter(Layoutable.MinHeightProperty, 0d));
@@ -90,7 +90,7 @@ namespace CompiledAvaloniaXaml {
         }
 
         /// <summary>
-        /// A state of the button's content presenter, like the states of the XamlClosure_1 themes:
+        /// A state of the button's content presenter, like the states of the ButtonThemeBuilders themes:
         /// two properties set, each to a resource or, with a null key, to transparent.
         /// </summary>
         private static Style PresenterState(string pseudoClass, AvaloniaProperty first, string? firstKey, AvaloniaProperty second, string? secondKey) {
@@ -100,7 +100,7 @@ namespace CompiledAvaloniaXaml {
             return style;
         }
 
-        private partial class XamlClosure_1 {
+        private partial class ButtonThemeBuilders {
             private static XamlIlContext.Context<ResourceDictionary> CreateContext(IServiceProvider? serviceProvider) =>
                 new(serviceProvider, _owner!, Application.Current!);
         }

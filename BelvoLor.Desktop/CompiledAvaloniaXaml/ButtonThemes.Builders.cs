@@ -1,11 +1,11 @@
 #pragma warning disable 1591
 
 namespace CompiledAvaloniaXaml {
-    public partial class nh
+    public partial class ButtonThemes
     {
-        private partial class XamlClosure_1
+        private partial class ButtonThemeBuilders
         {
-public static object Build_3(global::System.IServiceProvider serviceProvider)
+public static object BuildPrimaryButton(global::System.IServiceProvider serviceProvider)
 {
 XamlIlContext.Context<global::Avalonia.Controls.ResourceDictionary> context = CreateContext(serviceProvider);
 global::Avalonia.Styling.ControlTheme theme = new global::Avalonia.Styling.ControlTheme();
@@ -30,7 +30,7 @@ focusVisible.Add(new global::Avalonia.Styling.Setter(global::Avalonia.Controls.P
 theme.Add(focusVisible);
 return theme;
 }
-public static object Build_4(global::System.IServiceProvider serviceProvider)
+public static object BuildSecondaryButton(global::System.IServiceProvider serviceProvider)
 {
 XamlIlContext.Context<global::Avalonia.Controls.ResourceDictionary> context = CreateContext(serviceProvider);
 global::Avalonia.Styling.ControlTheme theme = new global::Avalonia.Styling.ControlTheme();
@@ -54,7 +54,7 @@ isChecked.Add(new global::Avalonia.Styling.Setter(global::Avalonia.Controls.Pres
 theme.Add(isChecked);
 return theme;
 }
-public static object Build_5(global::System.IServiceProvider serviceProvider)
+public static object BuildDefaultButton(global::System.IServiceProvider serviceProvider)
 {
 XamlIlContext.Context<global::Avalonia.Controls.ResourceDictionary> context = CreateContext(serviceProvider);
 global::Avalonia.Styling.ControlTheme theme = new global::Avalonia.Styling.ControlTheme();
@@ -62,7 +62,7 @@ theme.TargetType = typeof(global::Avalonia.Controls.Button);
 theme.BasedOn = (global::Avalonia.Styling.ControlTheme)new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension("SecondaryButton").ProvideValue(context);
 return theme;
 }
-public static object Build_6(global::System.IServiceProvider serviceProvider)
+public static object BuildSubtleButton(global::System.IServiceProvider serviceProvider)
 {
 XamlIlContext.Context<global::Avalonia.Controls.ResourceDictionary> context = CreateContext(serviceProvider);
 global::Avalonia.Styling.ControlTheme theme = new global::Avalonia.Styling.ControlTheme();
@@ -78,7 +78,7 @@ pressed.Add(new global::Avalonia.Styling.Setter(global::Avalonia.Controls.Presen
 theme.Add(pressed);
 return theme;
 }
-public static object Build_7(global::System.IServiceProvider serviceProvider)
+public static object BuildIconButton(global::System.IServiceProvider serviceProvider)
 {
 XamlIlContext.Context<global::Avalonia.Controls.ResourceDictionary> context = CreateContext(serviceProvider);
 global::Avalonia.Styling.ControlTheme theme = new global::Avalonia.Styling.ControlTheme();
