@@ -174,14 +174,14 @@ public partial class ContactsView : UserControl
         title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         grid.Children.Add(title);
 
-        var ticketBorder = new Border();
-        Grid.SetColumn(ticketBorder, 2);
-        ticketBorder.Classes.Add("ticketValue");
-        ticketBorder.Bind(IsVisibleProperty, new Binding("HasType"));
-        var ticketText = new TextBlock();
-        ticketText.Bind(TextBlock.TextProperty, new Binding("TypeText"));
-        ticketBorder.Child = ticketText;
-        grid.Children.Add(ticketBorder);
+        var typeChip = new Border();
+        Grid.SetColumn(typeChip, 2);
+        typeChip.Classes.Add("ticketValue");
+        typeChip.Bind(IsVisibleProperty, new Binding("HasType"));
+        var typeText = new TextBlock();
+        typeText.Bind(TextBlock.TextProperty, new Binding("TypeText"));
+        typeChip.Child = typeText;
+        grid.Children.Add(typeChip);
 
         var caption = new TextBlock
         {

@@ -19,8 +19,8 @@ public partial class ConversationView : UserControl
     internal static readonly FuncDataTemplate<object> CannedResponseTemplate =
         new((_, _) => BuildCannedResponseItem());
 
-    internal static readonly FuncDataTemplate<object> SuggestionTemplate =
-        new((_, _) => BuildSuggestionItem());
+    internal static readonly FuncDataTemplate<object> KnowledgeHitTemplate =
+        new((_, _) => BuildKnowledgeHitItem());
 
     private static Control BuildCannedResponseItem()
     {
@@ -83,7 +83,7 @@ public partial class ConversationView : UserControl
         return panel;
     }
 
-    private static Control BuildSuggestionItem()
+    private static Control BuildKnowledgeHitItem()
     {
         var button = CreateRowButton("ShowKnowledgeHitCommand", "Title");
 

@@ -56,7 +56,7 @@ public partial class ConversationView : UserControl
 
         var sources = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<KnowledgeSourceViewModel>((_, _) => BuildLinkButton())
+            ItemTemplate = new FuncDataTemplate<KnowledgeSourceViewModel>((_, _) => BuildCopilotSourceLink())
         };
         sources.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sources"));
         sourcesPanel.Children.Add(sources);

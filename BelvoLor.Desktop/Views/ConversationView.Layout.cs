@@ -424,8 +424,8 @@ public partial class ConversationView
     private Control BuildKnowledgeFlyout()
     {
         KnowledgeSearchBox = new TextBox { Watermark = L.KnowledgeSearch, [!TextBox.TextProperty] = new Binding("KnowledgeSearchText") { Mode = BindingMode.TwoWay } };
-        var articles = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("KnowledgeArticles"), ItemTemplate = SuggestionTemplate };
-        var snippets = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("KnowledgeSnippets"), ItemTemplate = SuggestionTemplate };
+        var articles = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("KnowledgeArticles"), ItemTemplate = KnowledgeHitTemplate };
+        var snippets = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("KnowledgeSnippets"), ItemTemplate = KnowledgeHitTemplate };
         var list = new StackPanel
         {
             Spacing = 4,

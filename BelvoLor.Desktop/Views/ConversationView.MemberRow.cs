@@ -106,19 +106,19 @@ public partial class ConversationView : UserControl
         var status = new WrapPanel { Orientation = Orientation.Horizontal };
         details.Children.Add(status);
 
-        // The right margin of 8 only separates the presence text from the last-seen text in the
-        // wrap panel.
+        // The right margin of 8 only separates the presence text from the open-conversations text
+        // in the wrap panel.
         var presenceText = new TextBlock { Margin = new Thickness(0, 0, 8, 0) };
         presenceText.Classes.Add("caption");
         presenceText.Bind(TextBlock.TextProperty, new Binding("PresenceText"));
         presenceText.Bind(IsVisibleProperty, new Binding("HasPresence"));
         status.Children.Add(presenceText);
 
-        var lastSeen = new TextBlock();
-        lastSeen.Classes.Add("caption");
-        lastSeen.Bind(TextBlock.TextProperty, new Binding("OpenConversationsText"));
-        lastSeen.Bind(IsVisibleProperty, new Binding("HasOpenConversations"));
-        status.Children.Add(lastSeen);
+        var openConversations = new TextBlock();
+        openConversations.Classes.Add("caption");
+        openConversations.Bind(TextBlock.TextProperty, new Binding("OpenConversationsText"));
+        openConversations.Bind(IsVisibleProperty, new Binding("HasOpenConversations"));
+        status.Children.Add(openConversations);
 
         return button;
     }

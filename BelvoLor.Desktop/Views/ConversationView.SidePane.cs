@@ -214,7 +214,7 @@ public partial class ConversationView
     {
         TransferSearchBox = new TextBox { Watermark = L.TransferSearch, [!TextBox.TextProperty] = new Binding("TransferSearchText") { Mode = BindingMode.TwoWay } };
         var people = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("TeamMembers"), ItemTemplate = new FuncDataTemplate<TeamMemberItemViewModel>((_, _) => BuildMemberRow()) };
-        var departments = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Departments"), ItemTemplate = new FuncDataTemplate<DepartmentItemViewModel>((_, _) => BuildParticipantRow()) };
+        var departments = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Departments"), ItemTemplate = new FuncDataTemplate<DepartmentItemViewModel>((_, _) => BuildDepartmentRow()) };
         var picker = new StackPanel
         {
             Spacing = 6,

@@ -16,7 +16,7 @@ namespace BelvoLor.Desktop.Views;
 
 public partial class ConversationView : UserControl
 {
-    private static Button BuildLinkButton()
+    private static Button BuildCopilotSourceLink()
     {
         var button = new Button
         {
@@ -50,7 +50,7 @@ public partial class ConversationView : UserControl
         return button;
     }
 
-    private static Button BuildParticipantRow()
+    private static Button BuildDepartmentRow()
     {
         var button = new Button();
         button.Classes.Add("rowButton");

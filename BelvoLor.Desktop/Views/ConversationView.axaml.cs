@@ -76,8 +76,8 @@ public partial class ConversationView : UserControl
         // CloseButton may be hidden while this is measured (for example when it already sits in
         // the menu), so its last known width plus spacing is added back. Otherwise the header
         // would leave compact mode and then fit badly once the button shows again.
-        var requiredSegmentedWidth = CommandBar.DesiredSize.Width + (CloseButton.IsVisible ? 0 : _closeButtonWidth + CommandBar.Spacing);
-        vm.IsHeaderCompact = SidePanelLayout.CloseInMenu(HeaderBar.Bounds.Width, requiredSegmentedWidth);
+        var requiredBarWidth = CommandBar.DesiredSize.Width + (CloseButton.IsVisible ? 0 : _closeButtonWidth + CommandBar.Spacing);
+        vm.IsHeaderCompact = SidePanelLayout.CloseInMenu(HeaderBar.Bounds.Width, requiredBarWidth);
     }
 
     protected override void OnDataContextChanged(EventArgs e)

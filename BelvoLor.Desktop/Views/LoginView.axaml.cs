@@ -49,7 +49,7 @@ public partial class LoginView : UserControl
         card.Children.Add(Step("IsCodeStep",
             Field(L.CodeLabel, "Code", "SubmitCodeCommand"),
             Action(L.SignIn, "SubmitCodeCommand", "PrimaryButton"),
-            Action(null, "ResendCodeCommand", "LinkButton", content: "ResendText"),
+            Action(null, "ResendCodeCommand", "LinkButton", contentPath: "ResendText"),
             Action(L.UsePassword, "UsePasswordCommand", "LinkButton", "HasPassword"),
             Action(L.OtherEmail, "BackCommand", "LinkButton")));
         card.Children.Add(Step("IsPasswordStep",
@@ -148,16 +148,16 @@ public partial class LoginView : UserControl
     }
 
     private static Button Action(string? text, string command, string theme, string? visiblePath = null,
-        string? content = null)
+        string? contentPath = null)
     {
         var button = WithResource(new Button
         {
             Content = text,
             [!Button.CommandProperty] = new Binding(command),
         }, ThemeProperty, theme);
-        if (content is not null)
+        if (contentPath is not null)
         {
-            button.Bind(ContentProperty, new Binding(content));
+            button.Bind(ContentProperty, new Binding(contentPath));
         }
 
         if (visiblePath is not null)

@@ -7,6 +7,7 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using BelvoLor.Client.Api;
 using BelvoLor.Desktop.Behaviors;
 using BelvoLor.Desktop.Converters;
 using BelvoLor.Desktop.Localization;
@@ -206,7 +207,7 @@ public partial class TeamChatView : UserControl
     {
         var panel = new StackPanel { Width = 280, Spacing = 6 };
         panel.Children.Add(new TextBlock { Text = L.TeamNewGroup, Classes = { "bodyStrong" } });
-        var name = new TextBox { Watermark = L.TeamGroupName, MaxLength = 100, [!TextBox.TextProperty] = new Binding("GroupName") { Mode = BindingMode.TwoWay } };
+        var name = new TextBox { Watermark = L.TeamGroupName, MaxLength = BelvoLorApi.MaxTeamChannelNameLength, [!TextBox.TextProperty] = new Binding("GroupName") { Mode = BindingMode.TwoWay } };
         AutomationProperties.SetName(name, L.TeamGroupName);
         panel.Children.Add(name);
         panel.Children.Add(new TextBlock { Text = L.TeamGroupMembers, Classes = { "label" } });
@@ -299,8 +300,8 @@ public partial class TeamChatView : UserControl
 
         var mentions = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<TeamMentionItemViewModel>((_, _) => BuildMemberRow()),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildMemberPanel),
+            ItemTemplate = new FuncDataTemplate<TeamMentionItemViewModel>((_, _) => BuildMentionRow()),
+            ItemsPanel = new FuncTemplate<Panel?>(BuildMentionPanel),
             [!ItemsControl.ItemsSourceProperty] = new Binding("MentionSuggestions"),
             [!IsVisibleProperty] = new Binding("HasMentionSuggestions"),
         };
@@ -335,7 +336,7 @@ public partial class TeamChatView : UserControl
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MaxHeight = 160,
-            MaxLength = 10_000,
+            MaxLength = BelvoLorApi.MaxTeamMessageLength,
             [!TextBox.WatermarkProperty] = new Binding("ComposerPlaceholder"),
             [!TextBox.TextProperty] = new Binding("ComposerText") { Mode = BindingMode.TwoWay },
         };

@@ -11,7 +11,7 @@ namespace BelvoLor.Desktop.Views;
 
 public partial class TeamChatView : UserControl
 {
-    private static Control BuildMemberRow()
+    private static Control BuildMentionRow()
     {
         var button = new Button { Focusable = false };
         button.Classes.Add("rowButton");
@@ -72,5 +72,5 @@ public partial class TeamChatView : UserControl
         return button;
     }
 
-    private static Panel BuildMemberPanel() => new WrapPanel();
+    private static Panel BuildMentionPanel() => new WrapPanel();
 }
